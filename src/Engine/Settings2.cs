@@ -32,7 +32,7 @@ public sealed class Settings2
     /// redeemed hashes; it is kept apart from the save file, so deleting the file does not clear
     /// them.
     /// </summary>
-    public static H Device = new PersistentPreferenceStore();
+    public static IPreferenceStore Device = new PersistentPreferenceStore();
     /// <summary>
     /// When set, Save never touches the file, and with the default store the device writes are
     /// skipped too.
@@ -207,7 +207,7 @@ public sealed class Settings2
     public static Settings2 Load()
     {
         Settings2 settings = new Settings2();
-        H store = Device;
+        IPreferenceStore store = Device;
         // Read before the file, so a stored suspension survives even a valid save.
         if (store.GetFlag(AppHost.StringTable.aaD()))
             settings.Suspended = true;
@@ -289,7 +289,7 @@ public sealed class Settings2
         CasesOpened = 0;
         if (!WritesDevice)
             return;
-        H store = Device;
+        IPreferenceStore store = Device;
         store.SetFlag(AppHost.StringTable.aaD(), true);
         // A new id on each quarantine means an unlock code for an earlier id no longer verifies.
         store.SetString(AppHost.StringTable.xA(), GenerateCaseId());

@@ -8,6 +8,9 @@
  * the cache grows past its limit. TranslateWithArguments runs Translate first and then fills
  * argument markers in the translated text in order, formatting numbers with the invariant culture.
  */
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Strings = AppHost.StringTable;
 using ShootAndDestroy;

@@ -13,7 +13,7 @@ public sealed partial class Game : Node3D
 {
 	public enum RoundState { Active, Cleared, Intermission }
 
-	private IEnumerable<Node3D> EnumerateChildren()
+	private IEnumerable<Node3D> EnumerateChildrenX()
 	{
 		foreach (var e in ((IEnumerable<Humanoid>)Enemies).Concat(Corpses))
 		{

@@ -25,7 +25,7 @@ public static class MathHelper
     /// Seeds from the tick count XOR the thread id times 7919, so threads starting in the same tick
     /// still get different sequences.
     /// </summary>
-    private static Random Rng2 => Rng ??= new Random(Environment.TickCount ^ (Thread.CurrentThread.ManagedThreadId * 7919));
+    private static Random Rng2 => Rng ??= new Random(System.Environment.TickCount ^ (Thread.CurrentThread.ManagedThreadId * 7919));
 
 
     public static float Clamp(float value, float min, float max) => MathF.Min(MathF.Max(value, min), max);
