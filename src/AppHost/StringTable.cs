@@ -228,7 +228,8 @@ public static class StringTable
 	public static string aiC() => "aiC";
 	public static string aic() => "aic";
 	public static string aid() => "aid";
-	public static string aiE() => "aiE";
+	// Not a bare name: a room-code alphabet: typed codes are upper-cased and every character must be in it, so a bare name refuses nearly every code.
+	public static string aiE() => "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
 	public static string aie() => "aie";
 	public static string aim() => "aim";
 	public static string ajM() => "ajM";
@@ -453,7 +454,8 @@ public static class StringTable
 	public static string E() => "E";
 	public static string e() => "e";
 	public static string EA() => "EA";
-	public static string Ea() => "Ea";
+	// Not a bare name: a one-character separator: Settings2.CaseId keeps only ids of 14 characters (12 plus two separators); with a longer one each read makes a new id and no unlock can match the id shown.
+	public static string Ea() => "-";
 	public static string eA() => "eA";
 	public static string ea() => "ea";
 	public static string EB() => "EB";

@@ -101,7 +101,7 @@ public static class AvatarAppearance
         var fixedSurfaces = MaterialTextures.Instance;
         cached = face switch
         {
-            0 => TextureFactory.Create(512, 1f, (size, method) =>
+            0 => TextureFactory.BakeSurface(512, 1f, (size, method) =>
             {
                 float blush = MathF.Sin(method * MathF.PI * 360f) * 0.6f;
                 float pigment = 0.5f + 0.5f * MathF.Sin(size * MathF.PI * 180f + blush);
@@ -114,14 +114,14 @@ public static class AvatarAppearance
                 float tone = 0.42f * albedo * (0.92f + pigment * 0.1f);
                 return new SurfaceSample(new Vector3(tone, tone * 1.01f, tone * 1.04f), pigment * 0.5f + pore * 0.3f, 0.95f);
             }),
-            1 => TextureFactory.Create(512, 0.7f, (size, method) =>
+            1 => TextureFactory.BakeSurface(512, 0.7f, (size, method) =>
             {
                 float trace = faceSeed.SampleOctaves(size, method, 5, 5, 0.5f);
                 float pigment = MathHelper.SmoothStep(0.6f, 0.9f, moisture.SampleTiled(size, method, 3, 14, 4, 0.5f));
                 float tone = 0.05f + trace * 0.025f;
                 return new SurfaceSample(new Vector3(tone, tone, tone * 1.1f), pigment * 0.6f + trace * 0.2f, 0.45f + trace * 0.15f);
             }),
-            2 => TextureFactory.Create(512, 1.1f, (size, method) =>
+            2 => TextureFactory.BakeSurface(512, 1.1f, (size, method) =>
             {
                 float blush = 0.5f + 0.5f * MathF.Sin((size + method) * MathF.PI * 280f);
                 float lace = faceSeed.SampleOctaves(size, method, 4, 5, 0.5f);
@@ -130,7 +130,7 @@ public static class AvatarAppearance
                 tone = tone.Lerp(new Vector3(0.45f, 0.52f, 0.62f), MathHelper.SmoothStep(0.62f, 0.8f, lace) * 0.4f + vein * 0.08f);
                 return new SurfaceSample(tone, blush * 0.5f + vein * 0.2f, 0.9f);
             }),
-            3 => TextureFactory.Create(512, 0.9f, (size, method) =>
+            3 => TextureFactory.BakeSurface(512, 0.9f, (size, method) =>
             {
                 float weave = faceSeed.SampleOctaves(size, method, 4, 5, 0.5f);
                 float knit = moisture.SampleOctaves(size, method, 6, 5, 0.5f);

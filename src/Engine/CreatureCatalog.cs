@@ -71,7 +71,7 @@ public static class CreatureCatalog
         string formNames = FormNames[form];
         string paletteName = Species[species].Palettes[palette].Name;
         string tierName = Species[species].Name;
-        bool ja = Translator.Lang == ShootAndDestroy.Lang.Ja;
+        bool ja = Translator.Lang == Lang.Ja;
         // In Japanese the palette and species names are joined directly; other languages put
         // Strings.YE() between them.
         string name = ja ? paletteName + tierName : paletteName + Strings.YE() + tierName;

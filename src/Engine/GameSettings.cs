@@ -237,8 +237,8 @@ public sealed class GameSettings
     /// </summary>
     public static Dictionary<string, int> DefaultKeyBindings() => new Dictionary<string, int>
     {
-        ["MoveForward"] = (int)Key.W,     ["MoveBack"] = (int)Key.S,
-        ["MoveLeft"] = (int)Key.A,        ["MoveRight"] = (int)Key.D,
+        ["Forward"] = (int)Key.W,         ["Back"] = (int)Key.S,
+        ["Left"] = (int)Key.A,            ["Right"] = (int)Key.D,
         ["Sprint"] = (int)Key.Shift,      ["Crouch"] = (int)Key.C,
         ["Jump"] = (int)Key.Space,        [AppHost.StringTable.aam()] = (int)Key.Alt,
         ["Reload"] = (int)Key.R,          [AppHost.StringTable.jH()] = 1001,
@@ -246,7 +246,7 @@ public sealed class GameSettings
         [AppHost.StringTable.aan()] = (int)Key.Key1, [AppHost.StringTable.aaO()] = (int)Key.Key2,
         [AppHost.StringTable.aao()] = (int)Key.Key3, [AppHost.StringTable.aaP()] = (int)Key.Key4,
         ["Inspect"] = (int)Key.F,         [AppHost.StringTable.gX()] = (int)Key.G,
-        ["Scope"] = (int)Key.T,           [AppHost.StringTable.aaQ()] = (int)Key.L,
+        ["Thermal"] = (int)Key.T,         [AppHost.StringTable.aaQ()] = (int)Key.L,
         [AppHost.StringTable.DE()] = (int)Key.V, [AppHost.StringTable.fI()] = (int)Key.F5,
         [AppHost.StringTable.jx()] = (int)Key.Z, [AppHost.StringTable.aaq()] = (int)Key.Y,
     };

@@ -25,9 +25,10 @@ public sealed class LicenseRecord
     /// </summary>
     private static readonly Regex KeyFormat = new("^[A-F0-9]{8}$");
     /// <summary>
-    /// Sixty-four uppercase hex characters, required for both Nonce and Challenge.
+    /// Sixty-four lowercase hex characters, required for both Nonce and Challenge: the form in which
+    /// UpdateManager compares the package and manifest hashes.
     /// </summary>
-    private static readonly Regex HashFormat = new("^[A-F0-9]{64}$");
+    private static readonly Regex HashFormat = new("^[a-f0-9]{64}$");
 
     /// <summary>
     /// The fields the signature covers, joined the way the server wrote them.

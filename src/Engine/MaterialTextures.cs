@@ -1,6 +1,6 @@
 /*
  * Generates every surface and decal texture once, inside the constructor, by handing a per-pixel
- * function of (u, v) for each texture to TextureFactory.A and storing what comes back in the
+ * function of (u, v) for each texture to a TextureFactory bake and storing what comes back in the
  * public fields. Surface functions return a SurfaceSample of colour, height and roughness; the
  * decal and effect functions return a colour paired with an alpha. The quality index selects the
  * base resolution, and many stages use half or a quarter of it. Four shared noise fields feed most
@@ -58,14 +58,14 @@ public sealed class MaterialTextures
         // These four fields are shared by most stages below; the loops build their own fields from
         // seeds computed from the loop index.
         var noiseA = new NoiseField(11u); var noiseB = new NoiseField(23u); var noiseC = new NoiseField(37u); var noiseD = new NoiseField(51u);
-        // step is incremented before the callback, so the first call reports 1/26; each label
+        // step is incremented before the callback, so the first call reports 1/29; each label
         // comes from the call made at that point.
-        void Report(string label) { step++; progress?.Invoke(step / 26f, label); }
+        void Report(string label) { step++; progress?.Invoke(step / 29f, label); }
 
         Report(AppHost.StringTable.Mg());
         // Bedrock mixes three octave layers with cellular cracks and thin veins; the cracks and
         // veins both darken the tone and cut into the height.
-        Bedrock = TextureFactory.A(size, 1.4f, (u, v) =>
+        Bedrock = TextureFactory.BakeSurface(size, 1.4f, (u, v) =>
         {
             float broad = noiseA.SampleOctaves(u, v, 4, 6, 0.5f);
             float fine = noiseB.SampleOctaves(u, v, 32, 3, 0.5f);
@@ -90,7 +90,7 @@ public sealed class MaterialTextures
         });
 
         Report(AppHost.StringTable.MI());
-        Soil = TextureFactory.A(size, 1.6f, (u, v) =>
+        Soil = TextureFactory.BakeSurface(size, 1.6f, (u, v) =>
         {
             // cell is the cellular distance and edge a second cellular value, which shades the
             // stones below.
@@ -116,7 +116,7 @@ public sealed class MaterialTextures
         });
 
         Report(AppHost.StringTable.Mj());
-        Sand = TextureFactory.A(size, 1.2f, (u, v) =>
+        Sand = TextureFactory.BakeSurface(size, 1.2f, (u, v) =>
         {
             // Two cellular layers at different frequencies give large shell pieces at 52 and small
             // pebbles at 140.
@@ -141,7 +141,7 @@ public sealed class MaterialTextures
         Report(AppHost.StringTable.ML());
         // The lambda lays out 13 courses of 4 bricks per tile, with every odd row shifted by half
         // a brick.
-        Brickwork = TextureFactory.A(size, 2f, (u, v) =>
+        Brickwork = TextureFactory.BakeSurface(size, 2f, (u, v) =>
         {
             float rows = 13f;
             float columns = 4f;
@@ -179,7 +179,7 @@ public sealed class MaterialTextures
         Report(AppHost.StringTable.Mm());
         // Tiles is built at half resolution with a 0.1 border on each side, a diagonal strip, and
         // five horizontal rows inside.
-        Tiles = TextureFactory.A(half, 1.6f, (u, v) =>
+        Tiles = TextureFactory.BakeSurface(half, 1.6f, (u, v) =>
         {
             float border = 0.1f;
             bool edgeU = u < border || u > 1f - border;
@@ -232,7 +232,7 @@ public sealed class MaterialTextures
         Report(AppHost.StringTable.MO());
         // Four vertical strips per tile; gap is 1 at the strip edges and lowers both the colour
         // and the height.
-        Weave = TextureFactory.A(half, 1.2f, (u, v) =>
+        Weave = TextureFactory.BakeSurface(half, 1.2f, (u, v) =>
         {
             float strips = 4f;
             float stripPos = u * strips;
@@ -246,7 +246,7 @@ public sealed class MaterialTextures
         });
 
         Report(AppHost.StringTable.Mp());
-        Moss = TextureFactory.A(half, 1.4f, (u, v) =>
+        Moss = TextureFactory.BakeSurface(half, 1.4f, (u, v) =>
         {
             float waveU = MathF.Sin(u * MathF.PI * 2f * 70f) * 0.5f + 0.5f;
             float waveV = MathF.Sin(v * MathF.PI * 2f * 70f) * 0.5f + 0.5f;
@@ -262,7 +262,7 @@ public sealed class MaterialTextures
         });
 
         Report(AppHost.StringTable.MR());
-        Lichen = TextureFactory.A(half, 1f, (u, v) =>
+        Lichen = TextureFactory.BakeSurface(half, 1f, (u, v) =>
         {
             float grain = noiseA.SampleOctaves(u, v, 24, 3, 0.5f);
             // Each of the 24 bands across u rises between 0.4 and 0.5 and falls between 0.8 and
@@ -273,7 +273,7 @@ public sealed class MaterialTextures
         });
 
         Report(AppHost.StringTable.Ms());
-        Clay = TextureFactory.A(size, 1.2f, (u, v) =>
+        Clay = TextureFactory.BakeSurface(size, 1.2f, (u, v) =>
         {
             float patches = noiseA.SampleOctaves(u, v, 6, 6, 0.5f);
             float dry = noiseB.SampleOctaves(u, v, 3, 5, 0.5f);
@@ -287,14 +287,14 @@ public sealed class MaterialTextures
         });
 
         Report(AppHost.StringTable.MU());
-        Foliage = TextureFactory.A(half, 2.5f, (u, v) =>
+        Foliage = TextureFactory.BakeSurface(half, 2.5f, (u, v) =>
         {
             float leaves = noiseA.SampleTiled(u, v, 40, 8, 3, 0.5f);
             float shade = noiseB.SampleOctaves(u, v, 6, 4, 0.5f);
             return new SurfaceSample(Rgb(0.1f, 0.18f, 0.09f) * (0.6f + leaves * 0.8f) * (0.8f + shade * 0.4f), leaves, 0.9f);
         });
         // Ash has no Report call of its own, so its work falls under the previous label.
-        Ash = TextureFactory.A(half / 2, 3f, (u, v) =>
+        Ash = TextureFactory.BakeSurface(half / 2, 3f, (u, v) =>
         {
             float streaks = noiseA.SampleTiled(u, v, 6, 1, 5, 0.5f);
             return new SurfaceSample(Rgb(0.3f, 0.22f, 0.16f) * (0.6f + streaks * 0.7f), streaks, 0.95f);
@@ -312,7 +312,7 @@ public sealed class MaterialTextures
             var grain = new NoiseField(baseSeed + 3u);
             // tint, detail and grain are declared inside the loop body, so each lambda captures
             // the values for its own iteration.
-            BrickLayers.Add(TextureFactory.A(brickSize, 1.3f, (u, v) =>
+            BrickLayers.Add(TextureFactory.BakeSurface(brickSize, 1.3f, (u, v) =>
             {
                 float course = MathHelper.Fract(u * 5f);
                 // Five ribs per tile across u, each raised from about 0.2 to 0.52 of its period.
@@ -336,7 +336,7 @@ public sealed class MaterialTextures
         }
 
         Report(AppHost.StringTable.MX());
-        Flecks = TextureFactory.A(brickSize, 1.1f, (u, v) =>
+        Flecks = TextureFactory.BakeSurface(brickSize, 1.1f, (u, v) =>
         {
             float band = MathHelper.Fract(u * 6f);
             // Six sine ripples per tile across u drive the height at 1.6 times their value.
@@ -350,7 +350,7 @@ public sealed class MaterialTextures
         });
 
         Report(AppHost.StringTable.My());
-        Grime = TextureFactory.A(brickSize, 1.1f, (u, v) =>
+        Grime = TextureFactory.BakeSurface(brickSize, 1.1f, (u, v) =>
         {
             float band = MathHelper.Fract(u * 8f);
             // Eight bands per tile, with a raised plateau from about 0.25 to 0.45 of each.
@@ -366,7 +366,7 @@ public sealed class MaterialTextures
             Vector3 tone = tones[i];
             // Seeds come out as 300, 307, 314 and 321, one per tone.
             var seed = new NoiseField((uint)(300 + i * 7));
-            TilePanels.Add(TextureFactory.A(half, 1.2f, (u, v) =>
+            TilePanels.Add(TextureFactory.BakeSurface(half, 1.2f, (u, v) =>
             {
                 // lines drops to 0 near v = 0.33 and v = 0.66, so the (1 - lines) height term
                 // raises two ribs there.
@@ -385,7 +385,7 @@ public sealed class MaterialTextures
         Report(AppHost.StringTable.mb());
         // Three thresholds are tested in order and each one overwrites the colour, so where
         // blotches overlap the last test that passes decides it.
-        Marble = TextureFactory.A(half, 0.9f, (u, v) =>
+        Marble = TextureFactory.BakeSurface(half, 0.9f, (u, v) =>
         {
             float blotchA = noiseA.SampleOctaves(u, v, 4, 5, 0.5f);
             float blotchB = noiseB.SampleOctaves(u, v, 6, 5, 0.5f);
@@ -409,7 +409,7 @@ public sealed class MaterialTextures
             color *= 0.9f + weave * 0.1f;
             return new SurfaceSample(color, weave * 0.4f + blotchA * 0.15f, 0.93f);
         });
-        Slate = TextureFactory.A(half, 0.9f, (u, v) =>
+        Slate = TextureFactory.BakeSurface(half, 0.9f, (u, v) =>
         {
             // The uv offsets here make Slate sample different regions of the same shared fields
             // than Marble does.
@@ -433,7 +433,7 @@ public sealed class MaterialTextures
             color *= 0.88f + weave * 0.14f;
             return new SurfaceSample(color, weave * 0.45f + blotchA * 0.15f, 0.9f);
         });
-        Concrete = TextureFactory.A(half, 0.9f, (u, v) =>
+        Concrete = TextureFactory.BakeSurface(half, 0.9f, (u, v) =>
         {
             float blotchA = noiseA.SampleOctaves(u + 5.3f, v + 1.1f, 4, 5, 0.5f);
             float blotchB = noiseB.SampleOctaves(u + 2f, v, 7, 4, 0.5f);
@@ -460,7 +460,7 @@ public sealed class MaterialTextures
         });
 
         Report(AppHost.StringTable.mD());
-        Mortar = TextureFactory.A(half, 1.6f, (u, v) =>
+        Mortar = TextureFactory.BakeSurface(half, 1.6f, (u, v) =>
         {
             float row = MathHelper.Fract(v * 12f);
             // Twelve rows per tile, each with a band over roughly its first 0.4.
@@ -475,20 +475,20 @@ public sealed class MaterialTextures
 
         Report(AppHost.StringTable.me());
         // Mosaic, Wood and Grass are built at a quarter of the base size.
-        Mosaic = TextureFactory.A(half / 2, 0.6f, (u, v) =>
+        Mosaic = TextureFactory.BakeSurface(half / 2, 0.6f, (u, v) =>
         {
             float tone = noiseA.SampleOctaves(u, v, 6, 5, 0.5f);
             float grain = noiseB.SampleOctaves(u, v, 64, 2, 0.5f);
             float blush = MathHelper.SmoothStep(0.55f, 0.75f, noiseC.SampleOctaves(u, v, 3, 4, 0.5f));
             return new SurfaceSample(MathHelper.LerpVector(Rgb(0.74f, 0.58f, 0.49f) * (0.9f + tone * 0.14f), Rgb(0.78f, 0.48f, 0.42f), blush * 0.4f), grain * 0.5f, 0.52f + grain * 0.1f);
         });
-        Wood = TextureFactory.A(half / 2, 1f, (u, v) =>
+        Wood = TextureFactory.BakeSurface(half / 2, 1f, (u, v) =>
         {
             float grain = noiseA.SampleOctaves(u, v, 20, 3, 0.5f);
             float shade = 0.85f + grain * 0.25f;
             return new SurfaceSample(Rgb(0.44f, 0.37f, 0.27f) * shade, grain, 0.8f);
         });
-        Grass = TextureFactory.A(half / 2, 1f, (u, v) =>
+        Grass = TextureFactory.BakeSurface(half / 2, 1f, (u, v) =>
         {
             float grain = noiseB.SampleOctaves(u, v, 40, 3, 0.5f);
             float tone = 0.12f + grain * 0.05f;
@@ -496,7 +496,7 @@ public sealed class MaterialTextures
         });
 
         Report(AppHost.StringTable.mG());
-        Soot = TextureFactory.A(half, 0.5f, (u, v) =>
+        Soot = TextureFactory.BakeSurface(half, 0.5f, (u, v) =>
         {
             float grain = noiseA.SampleOctaves(u, v, 16, 4, 0.5f);
             // Sparse sparks lighten the tone and lower both the height and the roughness.
@@ -504,14 +504,14 @@ public sealed class MaterialTextures
             float tone = 0.045f + grain * 0.02f + sparks * 0.08f;
             return new SurfaceSample(Rgb(tone, tone, tone * 1.05f), grain * 0.3f - sparks * 0.3f, 0.42f + grain * 0.12f - sparks * 0.1f);
         });
-        Ice = TextureFactory.A(half, 1.5f, (u, v) =>
+        Ice = TextureFactory.BakeSurface(half, 1.5f, (u, v) =>
         {
             float cell = noiseA.SampleCellular(u, v, 140).Item1;
             float grain = noiseB.SampleOctaves(u, v, 8, 3, 0.5f);
             float tone = 0.05f + grain * 0.015f;
             return new SurfaceSample(Rgb(tone, tone, tone), (1f - cell) * 0.7f, 0.72f);
         });
-        Obsidian = TextureFactory.A(half, 0.4f, (u, v) =>
+        Obsidian = TextureFactory.BakeSurface(half, 0.4f, (u, v) =>
         {
             float grain = noiseC.SampleOctaves(u, v, 12, 4, 0.5f);
             float sparkle = MathHelper.SmoothStep(0.88f, 0.95f, noiseA.SampleTiled(u, v, 2, 80, 2, 0.5f));
@@ -521,7 +521,7 @@ public sealed class MaterialTextures
         });
 
         Report(AppHost.StringTable.mh());
-        Rust = TextureFactory.A(half, 0.8f, (u, v) =>
+        Rust = TextureFactory.BakeSurface(half, 0.8f, (u, v) =>
         {
             float flow = noiseA.SampleTiled(u, v, 3, 24, 5, 0.5f);
             // Adding u * 6 to the sine phase tilts the streaks, while the flow noise bends them.
@@ -529,12 +529,12 @@ public sealed class MaterialTextures
             float tone = noiseB.SampleOctaves(u, v, 6, 4, 0.5f);
             return new SurfaceSample(Rgb(0.44f, 0.2f, 0.09f) * (0.7f + streaks * 0.35f) * (0.85f + tone * 0.25f), streaks * 0.2f, 0.38f + tone * 0.1f);
         });
-        Copper = TextureFactory.A(half / 2, 0.6f, (u, v) =>
+        Copper = TextureFactory.BakeSurface(half / 2, 0.6f, (u, v) =>
         {
             float tone = noiseA.SampleOctaves(u, v, 10, 4, 0.5f);
             return new SurfaceSample(Rgb(0.42f, 0.18f, 0.08f) * (0.8f + tone * 0.35f), tone * 0.3f, 0.45f);
         });
-        Meadow = TextureFactory.A(half / 2, 1f, (u, v) =>
+        Meadow = TextureFactory.BakeSurface(half / 2, 1f, (u, v) =>
         {
             float tone = noiseA.SampleOctaves(u, v, 30, 3, 0.5f);
             // Where the noise exceeds 0.62 the colour is cut to 60%, giving hard-edged dark spots.
@@ -542,7 +542,7 @@ public sealed class MaterialTextures
             return new SurfaceSample(Rgb(0.22f, 0.25f, 0.18f) * (0.85f + tone * 0.25f) * dark, tone * 0.4f, 0.75f);
         });
         // Granite is built at full size without its own Report call.
-        Granite = TextureFactory.A(size, 1.3f, (u, v) =>
+        Granite = TextureFactory.BakeSurface(size, 1.3f, (u, v) =>
         {
             float broad = noiseA.SampleOctaves(u, v, 6, 5, 0.5f);
             float fine = noiseB.SampleOctaves(u, v, 48, 3, 0.5f);
@@ -555,7 +555,7 @@ public sealed class MaterialTextures
             float height = (1f - patchMask) * 0.5f + fine * 0.2f - veins * 0.4f;
             return new SurfaceSample(color, height, 0.92f);
         });
-        Plaster = TextureFactory.A(half, 1.6f, (u, v) =>
+        Plaster = TextureFactory.BakeSurface(half, 1.6f, (u, v) =>
         {
             float cellU = MathHelper.Fract(u * 6f);
             float cellV = MathHelper.Fract(v * 6f);
@@ -573,7 +573,7 @@ public sealed class MaterialTextures
         });
 
         var grainSeed = new NoiseField(4711u);
-        GrainMap = TextureFactory.A(256, 256, (u, v) =>
+        GrainMap = TextureFactory.BakeColorAlpha(256, 256, (u, v) =>
         {
             // Sixty-four blades across u, each with a hashed height from 0.35 to 0.95 and a lean
             // of up to ±0.2.
@@ -609,7 +609,7 @@ public sealed class MaterialTextures
                 float distance = 0.38f + (float)random.NextDouble() * 0.57f;
                 points.Add((new Vector2(MathF.Cos(angle) * distance, MathF.Sin(angle) * distance), (0.008f + (float)random.NextDouble() * 0.042f) * (1.1f - distance * 0.6f)));
             }
-            PebbleMaps.Add(TextureFactory.A(512, 512, (u, v) =>
+            PebbleMaps.Add(TextureFactory.BakeColorAlpha(512, 512, (u, v) =>
             {
                 // offset maps the texture to -1..1 around its centre, so dist is 1 at the middle
                 // of each edge.
@@ -641,7 +641,7 @@ public sealed class MaterialTextures
 
         // swirlNoise is shared by Swirl and by all the decal textures that follow.
         var swirlNoise = new NoiseField(808u);
-        Swirl = TextureFactory.A(512, 512, (u, v) =>
+        Swirl = TextureFactory.BakeColorAlpha(512, 512, (u, v) =>
         {
             Vector2 offset = new Vector2(u - 0.5f, v - 0.5f) * 2f;
             float dist = offset.Length();
@@ -656,7 +656,7 @@ public sealed class MaterialTextures
         });
 
         Report(AppHost.StringTable.mk());
-        Vignette = TextureFactory.A(128, 128, (u, v) =>
+        Vignette = TextureFactory.BakeColorAlpha(128, 128, (u, v) =>
         {
             Vector2 offset = new Vector2(u - 0.5f, v - 0.5f) * 2f;
             float dist = offset.Length();
@@ -669,7 +669,7 @@ public sealed class MaterialTextures
             // always shows at full alpha.
             return (MathHelper.LerpVector(Rgb(0.22f, 0.21f, 0.2f), Rgb(0.02f, 0.02f, 0.02f), hole), MathF.Max(hole, scorch * 0.7f * (0.6f + noise * 0.4f)));
         });
-        Flare = TextureFactory.A(256, 256, (u, v) =>
+        Flare = TextureFactory.BakeColorAlpha(256, 256, (u, v) =>
         {
             Vector2 offset = new Vector2(u - 0.5f, v - 0.5f) * 2f;
             float dist = offset.Length();
@@ -685,13 +685,13 @@ public sealed class MaterialTextures
             // the texture corners.
             return (MathHelper.LerpVector(Rgb(1f, 0.55f, 0.15f), Rgb(1f, 0.95f, 0.8f), MathHelper.Clamp(intensity - 0.3f, 0f, 1f)), intensity * (1f - MathHelper.SmoothStep(0.85f, 1f, dist)));
         });
-        Glow = TextureFactory.A(64, 64, (u, v) =>
+        Glow = TextureFactory.BakeColorAlpha(64, 64, (u, v) =>
         {
             float dist = new Vector2(u - 0.5f, v - 0.5f).Length() * 2f;
             // A flat red colour, with alpha falling from full at half radius to 0 at the edge.
             return (Rgb(0.5f, 0.02f, 0.02f), 1f - MathHelper.SmoothStep(0.5f, 1f, dist));
         });
-        Ember = TextureFactory.A(128, 128, (u, v) =>
+        Ember = TextureFactory.BakeColorAlpha(128, 128, (u, v) =>
         {
             float dist = new Vector2(u - 0.5f, v - 0.5f).Length() * 2f;
             float noise = swirlNoise.SampleUnbounded(u * 6f + 3f, v * 6f, 4);
@@ -699,13 +699,13 @@ public sealed class MaterialTextures
             // alpha.
             return (Rgb(0.45f, 0.02f, 0.02f), (1f - MathHelper.SmoothStep(0.2f, 1f, dist)) * (0.4f + noise * 0.6f));
         });
-        Pale = TextureFactory.A(128, 128, (u, v) =>
+        Pale = TextureFactory.BakeColorAlpha(128, 128, (u, v) =>
         {
             float dist = new Vector2(u - 0.5f, v - 0.5f).Length() * 2f;
             float noise = swirlNoise.SampleUnbounded(u * 5f + 70f, v * 5f, 4);
             return (Rgb(0.75f, 0.72f, 0.68f), (1f - MathHelper.SmoothStep(0.1f, 1f, dist)) * (0.3f + noise * 0.7f));
         });
-        SoftGlow = TextureFactory.A(32, 32, (u, v) =>
+        SoftGlow = TextureFactory.BakeColorAlpha(32, 32, (u, v) =>
         {
             float dist = new Vector2(u - 0.5f, v - 0.5f).Length() * 2f;
             return (Rgb(1f, 0.75f, 0.35f), 1f - MathHelper.SmoothStep(0f, 1f, dist));

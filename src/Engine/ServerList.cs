@@ -143,6 +143,9 @@ public sealed class ServerList
                 if (resp.StatusCode != HttpStatusCode.OK || uri == null ||
                     uri.Host != new Uri(ServerListUrl).Host || uri.Scheme != Uri.UriSchemeHttps)
                 {
+                    // A refused list still reports back, as a null result, so the menu leaves its
+                    // loading state.
+                    NetworkHelpers.PostToMainThread(() => onComplete(null));
                     return;
                 }
 

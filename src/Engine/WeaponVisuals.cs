@@ -197,7 +197,7 @@ public static class WeaponVisuals
         {
             return;
         }
-        Godot.Node3D model = WeaponModelBuilder.BuildWeaponModel(item.Stock, weapon.Data.Id, materials);
+        Godot.Node3D model = WeaponModelBuilder.BuildWeaponModel(item.Stock, weapon.Data.WeaponId, materials);
         // The next rebuild finds and removes this model by this name, and ForEachMeshInstance
         // skips it.
         model.Name = AppHost.StringTable.Xk();

@@ -761,8 +761,8 @@ public sealed partial class Effects : Node3D
         {
             // Both 96×256 textures are built once from SampleScorchPattern; the second samples u
             // mirrored.
-            _scorchTexture = TextureFactory.A(96, 256, SampleScorchPattern);
-            _scorchTextureFlipped = TextureFactory.A(96, 256, (u, v) => SampleScorchPattern(1f - u, v));
+            _scorchTexture = TextureFactory.BakeColorAlpha(96, 256, SampleScorchPattern);
+            _scorchTextureFlipped = TextureFactory.BakeColorAlpha(96, 256, (u, v) => SampleScorchPattern(1f - u, v));
         }
         return flipped ? _scorchTextureFlipped : _scorchTexture;
     }

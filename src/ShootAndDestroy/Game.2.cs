@@ -40,7 +40,7 @@ namespace ShootAndDestroy
 			// practice targets.
 			IsFrozen = true; HasCustomOrigin = true;
 			BeginRound(false);
-			Hud?.A(AppHost.StringTable.bU() + Level.Stage, Level.StageName);
+			Hud?.ShowBanner(AppHost.StringTable.bU() + Level.Stage, Level.StageName);
 		}
 		public void FreeViewCamera()
 		{
@@ -58,7 +58,7 @@ namespace ShootAndDestroy
 				return;
 			}
 			for (int i = 0; i < 5; i++) SpawnTarget();
-			Hud?.A(AppHost.StringTable.Cc(), AppHost.StringTable.CD());
+			Hud?.ShowBanner(AppHost.StringTable.Cc(), AppHost.StringTable.CD());
 		}
 		/// <summary>
 		/// Tries up to 40 random spots 10 to 70 units down negative Z and within 17 of the centre
@@ -108,7 +108,7 @@ namespace ShootAndDestroy
 			// A ray from 1 unit above the chest to 3 below finds the ground under the target for
 			// the effect; with no ground hit, no effect is spawned.
 			var ray = Level.Raycast(p + new Vector3(0, 1.0f, 0), p - new Vector3(0, 3.0f, 0), false);
-			if (ray is World.RayHit r) VisualEffects.A(r.Position, MathHelper.RandomRange(0.9f, 1.5f));
+			if (ray is World.RayHit r) VisualEffects.SpawnScorchMark(r.Position, MathHelper.RandomRange(0.9f, 1.5f));
 		}
 		void UpdateTargets(float delta)
 		{
@@ -148,6 +148,8 @@ namespace ShootAndDestroy
 			float lowHpTint = Health < 40 ? (40f - Health) / 40f * 0.85f : 0f;
 			return new(MathF.Min(1, DifficultyScale + (IsAlive ? 0f : 0.4f)), IsAlive ? lowHpTint : 0.9f);
 		}
+		/// <summary>Bodycam roll that leans into turns, eased toward the look speed each frame.</summary>
+		private float bodycamSway;
 		public void ProcessFrame(float delta)
 		{
 			ElapsedTime += delta;
@@ -185,7 +187,7 @@ namespace ShootAndDestroy
 			}
 			if (NetFrozen)
 			{
-				Input.bda = 0f; Input.bdb = 0f;
+				Input.ResetFrame();
 				SyncNetwork(delta);
 				return;
 			}
@@ -196,14 +198,14 @@ namespace ShootAndDestroy
 			// while health is under 35.
 			if (Health < 35) { ShakeStrength -= delta; if (ShakeStrength <= 0f) { AudioSystem.Instance?.PlayClip(AppHost.StringTable.T(), Bus.Breath, 0.9f); ShakeStrength = 0.85f; } }
 			Vector2 moveInput = Vector2.Zero;
-			if (Input.A(GameAction.Forward)) moveInput.Y++;
-			if (Input.A(GameAction.Back)) moveInput.Y--;
-			if (Input.A(GameAction.Right)) moveInput.X++;
-			if (Input.A(GameAction.Left)) moveInput.X--;
+			if (Input.IsHeld(GameAction.Forward)) moveInput.Y++;
+			if (Input.IsHeld(GameAction.Back)) moveInput.Y--;
+			if (Input.IsHeld(GameAction.Right)) moveInput.X++;
+			if (Input.IsHeld(GameAction.Left)) moveInput.X--;
 			// A true result from UpdatePlayer zeroes look input and, below, blocks aiming, crouch,
 			// movement, sprint, slide and jump for the frame.
 			bool drone = UpdatePlayer(delta, moveInput);
-			if (drone) { Input.bda = 0f; Input.bdb = 0f; }
+			if (drone) { Input.AxisX = 0f; Input.AxisY = 0f; }
 			float baseFov = (float)set.Fov;
 			float targetFov = MathHelper.Lerp(baseFov, current.AdsFov, MathHelper.EaseInOutQuad(AimAmount));
 			float sense = (float)set.Sensitivity * 0.0022f;
@@ -211,24 +213,24 @@ namespace ShootAndDestroy
 			// consistent when zoomed. E.g. base 90 and target 60 multiply by tan(30°)/tan(45°) ≈
 			// 0.577 on top of the ADS or scope setting.
 			if (AimAmount > 0.5f) sense *= (float)(current.HasScope ? set.ScopeSensitivity : set.AdsSensitivity) * MathF.Tan(targetFov * MathF.PI / 360f) / MathF.Tan(baseFov * MathF.PI / 360f);
-			Yaw -= Input.bda * sense; Gravity -= Input.bdb * sense * (set.InvertY ? -1 : 1);
+			Yaw -= Input.AxisX * sense; Gravity -= Input.AxisY * sense * (set.InvertY ? -1 : 1);
 			// Gravity holds the view pitch, since it feeds BodyRoot's X rotation, and is clamped
 			// to ±1.5 radians.
 			Gravity = MathHelper.Clamp(Gravity, -1.5f, 1.5f);
 			bool aimIntent;
 			// In toggle modes IsVictory, IsInvulnerable and IsDead keep the latched aim, crouch
 			// and sprint states. Otherwise those states follow the held input each frame.
-			if (set.AdsToggle) { if (Input.a(GameAction.Aim)) IsVictory = !IsVictory; aimIntent = IsVictory && !drone; }
-			else aimIntent = Input.A(GameAction.Aim) && !drone;
-			if (set.CrouchToggle) { if (Input.a(GameAction.Crouch)) IsInvulnerable = !IsInvulnerable; IsJumping = IsInvulnerable; }
-			else IsJumping = Input.A(GameAction.Crouch) && !drone;
-			if (set.SprintToggle) { if (Input.a(GameAction.Sprint)) IsDead = !IsDead; }
-			else IsDead = Input.A(GameAction.Sprint);
+			if (set.AdsToggle) { if (Input.WasPressedThisFrame(GameAction.Aim)) IsVictory = !IsVictory; aimIntent = IsVictory && !drone; }
+			else aimIntent = Input.IsHeld(GameAction.Aim) && !drone;
+			if (set.CrouchToggle) { if (Input.WasPressedThisFrame(GameAction.Crouch)) IsInvulnerable = !IsInvulnerable; IsJumping = IsInvulnerable; }
+			else IsJumping = Input.IsHeld(GameAction.Crouch) && !drone;
+			if (set.SprintToggle) { if (Input.WasPressedThisFrame(GameAction.Sprint)) IsDead = !IsDead; }
+			else IsDead = Input.IsHeld(GameAction.Sprint);
 			Vector2 move = Vector2.Zero;
-			if (Input.A(GameAction.Forward)) move.Y += 1;
-			if (Input.A(GameAction.Back)) move.Y -= 1;
-			if (Input.A(GameAction.Right)) move.X += 1;
-			if (Input.A(GameAction.Left)) move.X -= 1;
+			if (Input.IsHeld(GameAction.Forward)) move.Y += 1;
+			if (Input.IsHeld(GameAction.Back)) move.Y -= 1;
+			if (Input.IsHeld(GameAction.Right)) move.X += 1;
+			if (Input.IsHeld(GameAction.Left)) move.X -= 1;
 			if (drone) { move = Vector2.Zero; IsDead = false; }
 			bool moving = move.Length() > 0;
 			// FallSpeed is the slide cooldown and is decremented unconditionally.
@@ -239,7 +241,7 @@ namespace ShootAndDestroy
 			// A slide starts only when grounded, not already sliding and off cooldown. It is
 			// triggered by the slide key, or by crouch while moving faster than 3.4 units per
 			// second.
-			if (GravityScale <= 0f && FallSpeed <= 0f && IsAlarmed && !drone && (Input.a(GameAction.Slide) || (Input.a(GameAction.Crouch) && horizontalSpeed > 3.4f)))
+			if (GravityScale <= 0f && FallSpeed <= 0f && IsAlarmed && !drone && (Input.WasPressedThisFrame(GameAction.Slide) || (Input.WasPressedThisFrame(GameAction.Crouch) && horizontalSpeed > 3.4f)))
 			{
 				Vector3 dir = fwd * move.Y + right * move.X;
 				// Above 1.2 units per second the slide follows the current velocity, not the
@@ -257,7 +259,7 @@ namespace ShootAndDestroy
 				// Crouch is forced for the whole slide. When it ends the player stays crouched
 				// only if crouch is still held or latched.
 				GravityScale -= delta; IsJumping = true;
-				if (GravityScale <= 0f && !(set.CrouchToggle ? IsInvulnerable : Input.A(GameAction.Crouch))) IsJumping = false;
+				if (GravityScale <= 0f && !(set.CrouchToggle ? IsInvulnerable : Input.IsHeld(GameAction.Crouch))) IsJumping = false;
 			}
 			if (IsJumping)
 			{
@@ -269,7 +271,7 @@ namespace ShootAndDestroy
 			// IsReloading then carries the effective sprint state, which aiming, firing or being
 			// airborne cancels.
 			bool sprinting = IsDead && move.Y > 0 && !IsJumping && (!set.Stamina || !IsCrouching);
-			IsReloading = sprinting && !aimIntent && !Input.A(GameAction.Fire) && IsAlarmed;
+			IsReloading = sprinting && !aimIntent && !Input.IsHeld(GameAction.Fire) && IsAlarmed;
 			if (set.SprintToggle && !(move.Y > 0)) {IsDead = false;}
 			if (set.Stamina)
 			{
@@ -302,7 +304,7 @@ namespace ShootAndDestroy
 			float speed = 4.5f;
 			// Speeds are 4.5 base, 6.9 sprint, 2.1 crouch and 2.3 walk. Aiming past halfway caps
 			// them at 1.9 scoped or 2.8, and exhaustion cuts a further 20%.
-			if (IsReloading) speed = 6.9f; else if (IsJumping) speed = 2.1f; else if (Input.A(GameAction.Walk)) speed = 2.3f;
+			if (IsReloading) speed = 6.9f; else if (IsJumping) speed = 2.1f; else if (Input.IsHeld(GameAction.Walk)) speed = 2.3f;
 			if (AimAmount > 0.5f && !IsReloading) speed = MathF.Min(speed, current.HasScope ? 1.9f : 2.8f);
 			if (IsCrouching) speed *= 0.8f;
 			Vector3 fwd2 = fwd;
@@ -327,7 +329,7 @@ namespace ShootAndDestroy
 			// Jumping needs ground contact and is allowed while crouched only mid-slide, which it
 			// cancels. With 5 up and 15 gravity the apex is about 0.83 units after a third of a
 			// second. It also costs 0.05 stamina and delays regeneration by at least 0.6 seconds.
-			if (IsAlarmed && Input.a(GameAction.Jump) && (!IsJumping || GravityScale > 0f) && !drone)
+			if (IsAlarmed && Input.WasPressedThisFrame(GameAction.Jump) && (!IsJumping || GravityScale > 0f) && !drone)
 			{
 				if (GravityScale > 0f) { GravityScale = 0f; IsJumping = false; }
 				PlayerVelocity.Y = 5f; IsAlarmed = false;
@@ -388,21 +390,21 @@ namespace ShootAndDestroy
 			// BlastRadius accumulates distance walked on the ground. A footstep plays every 0.92
 			// units, 1.35 when sprinting and 0.75 when crouching or walking, with matching
 			// volumes.
-			if (IsAlarmed && speedXZ > 0.6f && GravityScale <= 0f) { BlastRadius += speedXZ * delta; bool sneaking = IsJumping || Input.A(GameAction.Walk); float stepInterval = IsReloading ? 1.35f : sneaking ? 0.75f : 0.92f; if (BlastRadius > stepInterval) { BlastRadius = 0f; AudioSystem.Instance?.PlayClip(AppHost.StringTable.q(), Bus.Foot, IsReloading ? 0.95f : sneaking ? 0.22f : 0.55f); StepFootsteps(); } }
+			if (IsAlarmed && speedXZ > 0.6f && GravityScale <= 0f) { BlastRadius += speedXZ * delta; bool sneaking = IsJumping || Input.IsHeld(GameAction.Walk); float stepInterval = IsReloading ? 1.35f : sneaking ? 0.75f : 0.92f; if (BlastRadius > stepInterval) { BlastRadius = 0f; AudioSystem.Instance?.PlayClip(AppHost.StringTable.q(), Bus.Foot, IsReloading ? 0.95f : sneaking ? 0.22f : 0.55f); StepFootsteps(); } }
 			bool canAimNow = aimIntent && !IsReloading && FireCooldown3 <= 0f && CameraHeight <= 0.1f;
 			// AimAmount moves by delta / Inertia, so an inertia of 0.25 reaches full aim in 0.25
 			// seconds. It cannot rise during sprint, reload or the weapon draw.
 			AimAmount = MathHelper.Clamp(AimAmount + (canAimNow ? delta : -delta) / current.Inertia, 0f, 1f);
 			ScoreBonus = MathHelper.Damp(ScoreBonus, IsReloading ? 1 : 0, 9f, delta);
-			if (Input.a(GameAction.Light)) { IsNightVision = !IsNightVision; Flashlight.Visible = IsNightVision; Flashlight.LightEnergy = IsNightVision ? (set.TimeOfDay == 3 ? 2.5f : 6f) : 0; AudioSystem.Instance?.PlayClip(AppHost.StringTable.K(), Bus.UI, 0.5f); }
+			if (Input.WasPressedThisFrame(GameAction.Light)) { IsNightVision = !IsNightVision; Flashlight.Visible = IsNightVision; Flashlight.LightEnergy = IsNightVision ? (set.TimeOfDay == 3 ? 2.5f : 6f) : 0; AudioSystem.Instance?.PlayClip(AppHost.StringTable.K(), Bus.UI, 0.5f); }
 			HandleToolInput(delta);
 			GameAction[] weaponActions = { GameAction.Weapon1, GameAction.Weapon2, GameAction.Weapon3, GameAction.Weapon4 };
 			// A number key leaves the drone or other tools for the gun and imposes a 0.3-second
 			// draw, then switches slot if it differs.
-			for (int n = 0; n < weaponActions.Length; n++) if (Input.a(weaponActions[n])) { if (ActiveTool == Tool.Drone) UpdateDroneAction(); if (ActiveTool != Tool.Gun && ActiveTool != Tool.Grenade) { ActiveTool = Tool.Gun; FireCooldown = -1f; CameraHeight = 0.3f; } if (n != WeaponIndex) SwitchWeapon(n); }
+			for (int n = 0; n < weaponActions.Length; n++) if (Input.WasPressedThisFrame(weaponActions[n])) { if (ActiveTool == Tool.Drone) UpdateDroneAction(); if (ActiveTool != Tool.Gun && ActiveTool != Tool.Grenade) { ActiveTool = Tool.Gun; FireCooldown = -1f; CameraHeight = 0.3f; } if (n != WeaponIndex) SwitchWeapon(n); }
 			// The modulo keeps the index in range; e.g. with four weapons at slot 0 the previous
 			// slot is (0 + 4 − 1) % 4 = 3.
-			if (Input.B > 0.5f) SwitchWeapon((WeaponIndex + Weapons.Count - 1) % Weapons.Count); else if (Input.B < -0.5f) SwitchWeapon((WeaponIndex + 1) % Weapons.Count);
+			if (Input.Trigger > 0.5f) SwitchWeapon((WeaponIndex + Weapons.Count - 1) % Weapons.Count); else if (Input.Trigger < -0.5f) SwitchWeapon((WeaponIndex + 1) % Weapons.Count);
 			LookPitch -= delta;
 			if (CameraHeight > 0f) CameraHeight -= delta;
 			if (BobPhase2 > 0f) BobPhase2 -= delta;
@@ -425,19 +427,19 @@ namespace ShootAndDestroy
 				}
 			}
 			Weapon currentWeapon = Weapons[WeaponIndex];
-			if (Input.a(GameAction.Reload) && FireCooldown3 <= 0f && currentWeapon.AmmoLoaded < currentWeapon.Data.MagazineSize && CameraHeight <= 0f) StartReload();
+			if (Input.WasPressedThisFrame(GameAction.Reload) && FireCooldown3 <= 0f && currentWeapon.AmmoLoaded < currentWeapon.Data.MagazineSize && CameraHeight <= 0f) StartReload();
 			UpdateAction(delta, aimIntent);
 			// Firing needs reload, draw, bolt cycle and fire interval all finished, and the sprint
 			// blend under 0.35.
 			bool ready = FireCooldown3 <= 0f && CameraHeight <= 0.05f && BobPhase2 <= 0f && ScoreBonus < 0.35f && LookPitch <= 0f;
-			bool shouldFire = currentWeapon.Data.IsAutomatic ? Input.A(GameAction.Fire) : Input.a(GameAction.Fire);
+			bool shouldFire = currentWeapon.Data.IsAutomatic ? Input.IsHeld(GameAction.Fire) : Input.WasPressedThisFrame(GameAction.Fire);
 			// Automatic weapons fire while the button is held and others once per press. Pressing
 			// on an empty magazine plays a click and starts a reload instead.
-			if (shouldFire && ready && ActiveTool == Tool.Gun) { if (currentWeapon.AmmoLoaded > 0 || set.InfiniteAmmo) FireWeapon(currentWeapon); else if (Input.a(GameAction.Fire)) { AudioSystem.Instance?.PlayClip(AppHost.StringTable.K(), Bus.Gun, 0.8f); StartReload(); } }
+			if (shouldFire && ready && ActiveTool == Tool.Gun) { if (currentWeapon.AmmoLoaded > 0 || set.InfiniteAmmo) FireWeapon(currentWeapon); else if (Input.WasPressedThisFrame(GameAction.Fire)) { AudioSystem.Instance?.PlayClip(AppHost.StringTable.K(), Bus.Gun, 0.8f); StartReload(); } }
 			// The burst counter resets once the trigger is released for 1.6 fire intervals. E.g.
 			// MuzzleVelocity 600 gives a 0.1-second interval, so the reset comes after 0.16
 			// seconds.
-			if (!Input.A(GameAction.Fire) && ElapsedTime - BossHealth > 60f / currentWeapon.Data.MuzzleVelocity * 1.6f) currentWeapon.ReserveAmmo = 0;
+			if (!Input.IsHeld(GameAction.Fire) && ElapsedTime - BossHealth > 60f / currentWeapon.Data.MuzzleVelocity * 1.6f) currentWeapon.ReserveAmmo = 0;
 			// The recoil offset in MouseDelta decays exponentially at the weapon's Sway rate once
 			// 0.06 seconds have passed after the interval.
 			if (ElapsedTime - BossHealth > 60f / currentWeapon.Data.MuzzleVelocity + 0.06f) MouseDelta *= Mathf.Exp(-currentWeapon.Data.Sway * delta);
@@ -477,7 +479,7 @@ namespace ShootAndDestroy
 			// FogDensity scales a fast handheld shake and decays toward zero each frame.
 			Vector3 cameraHandheldRot = Vec3(MathF.Sin(ElapsedTime * 31) * 0.6f + MathF.Sin(ElapsedTime * 17.3f), MathF.Sin(ElapsedTime * 23.7f) + MathF.Sin(ElapsedTime * 11.1f) * 0.5f, MathF.Sin(ElapsedTime * 19.3f)) * FogDensity * 0.012f;
 			Vector3 bodycamHandheldRot = bodycam ? Vec3(MathF.Sin(ElapsedTime * 1.3f) * 0.0016f + MathF.Sin(ElapsedTime * 3.1f) * 0.0007f, MathF.Sin(ElapsedTime * 1.7f) * 0.0013f + MathF.Sin(ElapsedTime * 4.3f) * 0.0005f, 0f) * (1f - AimAmount * 0.6f) : Vector3.Zero;
-			bodycamSway = MathHelper.Damp(bodycamSway, bodycam ? MathHelper.Clamp(-Input.bda * 0.0005f, -0.045f, 0.045f) : 0f, 6f, delta);
+			bodycamSway = MathHelper.Damp(bodycamSway, bodycam ? MathHelper.Clamp(-Input.AxisX * 0.0005f, -0.045f, 0.045f) : 0f, 6f, delta);
 			Camera.Rotation = Vec3(cameraHandheldRot.X + bodycamHandheldRot.X, cameraHandheldRot.Y + bodycamHandheldRot.Y, MathF.Sin(BobPhase3) * 0.005f * BobAmount * bobScale + cameraHandheldRot.Z + bodycamSway + StaminaValue * 0.07f);
 			// Sprint widens the FOV by up to 5 degrees; bodycam adds 12 degrees that fade out as
 			// aim eases in.
@@ -489,7 +491,7 @@ namespace ShootAndDestroy
 			// recycles and animates targets.
 			if (HasCustomOrigin)
 			{
-				foreach (var w in Enemies) w.A(delta, this);
+				foreach (var w in Enemies) w.Update(delta, this);
 				UpdateCorpses(delta);
 				UpdateWalkers(delta); UpdateDebris(delta); UpdateRound(delta); SyncNetwork(delta);
 			}
@@ -499,16 +501,16 @@ namespace ShootAndDestroy
 				foreach (Target t in Targets) t.Animate(delta, ElapsedTime);
 			}
 			UpdateFlickerLights(delta);
-			VisualEffects.A(delta);
+			VisualEffects.Process(delta);
 			UpdatePickups(delta); UpdateProjectiles(delta);
 			if (IsSpectating) UpdateTutorial(delta);
-			if (Input.a(GameAction.View)) ToggleThirdPerson();
+			if (Input.WasPressedThisFrame(GameAction.View)) ToggleThirdPerson();
 			UpdateCameraOffset();
 			if (HasCustomOrigin) RecordFrame(delta);
 			// ViewCamera mirrors the posed camera's transform and FOV after all per-frame changes.
 			ViewCamera.GlobalTransform = Camera.GlobalTransform;
 			ViewCamera.Fov = Camera.Fov;
-			Input.A();
+			Input.ResetFrame();
 		}
 		/// <summary>
 		/// Spread in degrees goes from set.ReloadTimeEmpty at hip to set.RecoilKick at full aim. A
@@ -548,7 +550,7 @@ namespace ShootAndDestroy
 			if (FireCooldown3 > 0f || weapon.AmmoLoaded >= weapon.Data.MagazineSize || ActiveTool != Tool.Gun) return;
 			if (Ammo2 <= 0 && !GameSettings.Instance.InfiniteAmmo)
 			{
-				Hud?.A(AppHost.StringTable.Cd());
+				Hud?.ShowNotice(AppHost.StringTable.Cd());
 				return;
 			}
 			// The rounds are transferred only when ProcessFrame counts this timer down to zero, so
@@ -566,7 +568,7 @@ namespace ShootAndDestroy
 			// LookPitch is the fire interval, 60 / MuzzleVelocity seconds (600 gives 0.1).
 			// BossHealth records the shot time for the burst reset and recoil decay.
 			LookPitch = 60f / current.MuzzleVelocity; BossHealth = ElapsedTime;
-			Stats.A++; 
+			Stats.Left++; 
 			int bulletIdx = wep.ReserveAmmo;
 			wep.ReserveAmmo++;
 			// The first shot of a burst while nearly standing still gets half the spread.
@@ -589,7 +591,7 @@ namespace ShootAndDestroy
 			Vector3 direction = (dir + right * MathF.Tan(spreadRad * MathF.Cos(randomAngle)) + up * MathF.Tan(spreadRad * MathF.Sin(randomAngle))).Normalized();
 			// The shot is sent to the match with its origin and direction before local hit
 			// resolution.
-			Match?.B(new RoomState
+			Match?.Send(new RoomState
 			{
 				Kind = AppHost.StringTable.CE(),
 				WeaponSlot = WeaponIndex,

@@ -132,7 +132,7 @@ public sealed partial class Game : Node3D
             // BotIdCounter advances only on an accepted spawn, and each new enemy gets the value
             // held before the increment.
             Humanoid spawned = new(BotIdCounter++, filter.Center, ElapsedTime, (float)settings.BotHealth, true);
-            spawned.a();
+            spawned.Build();
             // Hider (stationary) or patroller (walk a loop of waypoints).
             // Hider: stand at the spot facing its direction, sometimes crouched.
             if (useMarker)
@@ -154,13 +154,13 @@ public sealed partial class Game : Node3D
             }
 
             // Alerted spawns start with the player's current position as last seen; hiders go to
-            // Hunt and patrollers to Chase.
+            // Engage and patrollers to Search.
             if (alerted)
             {
                 spawned.HasTarget = true;
                 spawned.LastSeenPosition = PlayerPosition;
                 spawned.LastSeenTime = ElapsedTime;
-                spawned.State = spawned.BotRole == Humanoid.Role.Hider ? Humanoid.AIState.Hunt : Humanoid.AIState.Chase;
+                spawned.State = spawned.BotRole == Humanoid.Role.Hider ? Humanoid.AIState.Engage : Humanoid.AIState.Search;
             }
 
             // Root rotation is set from Heading before the node enters the tree.
@@ -289,7 +289,7 @@ public sealed partial class Game : Node3D
         // spray and raise DeathWeight to at least 0.7; no damage is applied and no stats change.
         if (!enemy.IsAlive)
         {
-            enemy.Corpse?.A(point, direction * 3.2f * stats.AdsSpeed, 0.4f);
+            enemy.Corpse?.ApplyImpulse(point, direction * 3.2f * stats.AdsSpeed, 0.4f);
             VisualEffects.SpawnBloodSpray(point, 0.8f);
             enemy.DeathWeight = Math.Max(enemy.DeathWeight, 0.7f);
             return;
@@ -406,9 +406,9 @@ public sealed partial class Game : Node3D
         GameSettings settings = GameSettings.Instance;
         WeaponStats stats = weapon.Data;
         float aim = MathHelper.EaseInOutQuad(AimAmount);
-        // The eased aim blends from stats.dec to AdsPos; fully aimed means exactly AdsPos before
+        // The eased aim blends from stats.HipRefPos to AdsPos; fully aimed means exactly AdsPos before
         // the other layers are added.
-        Vector3 position = MathHelper.LerpVector(stats.dec, stats.AdsPos, aim);
+        Vector3 position = MathHelper.LerpVector(stats.HipRefPos, stats.AdsPos, aim);
         Vector3 rotation = Vector3.Zero;
         // Input is scaled by 0.0003, clamped to ±0.03 and smoothed into ScreenShake; swayScale
         // keeps 15 % of the sway when fully aimed.
@@ -878,6 +878,51 @@ public sealed partial class Game : Node3D
             humanoid.Temporary.QueueFree();
         }
         humanoid.Temporary = null;
+    }
+
+    /// <summary>Tests a candidate spawn spot against the enemies already placed.</summary>
+    private sealed class NearbyEnemyFilter
+    {
+        public Vector3 Center;
+
+        /// <summary>True when the enemy stands within 2.2 m of Center horizontally.</summary>
+        public bool IsNearby(Humanoid enemy) => MathHelper.Hypot(enemy.GroundPosition.X - Center.X, enemy.GroundPosition.Z - Center.Z) < 2.2f;
+    }
+
+    /// <summary>Carries a hit prop and its rest point to the delayed settle action.</summary>
+    private sealed class DamageClosure
+    {
+        public VehicleInfo Subject;
+        public Vector3 Destination;
+
+        /// <summary>Moves the nudged anchor back to its rest point, unless the prop was destroyed meanwhile.</summary>
+        public void ApplyPosition()
+        {
+            if (Subject.IsFlipped) return;
+            Subject.Anchor.Position = Destination;
+        }
+    }
+
+    /// <summary>Carries the camera position into the projection that ranks lamp spawns.</summary>
+    private sealed class LightClosure
+    {
+        public Game Owner;
+        public Vector3 Origin;
+
+        /// <summary>Pairs a spawn index with its distance from Origin.</summary>
+        public (int, float) ProjectIndex(int index) => (index, Owner.Level.ItemSpawns[index].pos.DistanceTo(Origin));
+    }
+
+    /// <summary>Cached selectors for ranking lamp spawns.</summary>
+    private static class DelegateCache
+    {
+        public static class Selectors
+        {
+            /// <summary>Keeps lamps within 30 m of the camera.</summary>
+            public static readonly Func<(int, float), bool> GetFirstItem = spawn => spawn.Item2 < 30f;
+            /// <summary>Orders lamps by their distance.</summary>
+            public static readonly Func<(int, float), float> FormatTuple = spawn => spawn.Item2;
+        }
     }
 
     private void UpdateDroneCamera()

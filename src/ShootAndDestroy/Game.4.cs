@@ -361,7 +361,7 @@ public sealed partial class Game : Node3D
 	private void BeginAction(Weapon weapon)
 	{
 		ActionProgress = 0;
-		ActionDuration = GetFireDelay(weapon.Data.dds);
+		ActionDuration = GetFireDelay(weapon.Data.WeaponId);
 		MagazineSize = 0;
 		SavedRotation = weapon.ReceiverMesh?.Quaternion;
 		AudioSystem.Instance?.PlayClip(AppHost.StringTable.k(), Bus.Gun, 0.25f);
@@ -434,7 +434,7 @@ public sealed partial class Game : Node3D
 	/// </summary>
 	private void PlayActionSounds(Weapon weapon, float normalized)
 	{
-		(float time, string key, bool magTick)[] cues = weapon.Data.dds switch
+		(float time, string key, bool magTick)[] cues = weapon.Data.WeaponId switch
 		{
 			WeaponID.Glock => new[] { (0.70f, AppHost.StringTable.j(), true), (0.83f, AppHost.StringTable.J(), false) },
 			WeaponID.M24 => new[] { (0.47f, AppHost.StringTable.I(), true) },
@@ -525,7 +525,7 @@ public sealed partial class Game : Node3D
 	/// </summary>
 	private float? GetScopeBlend()
 	{
-		if (ActionProgress < 0 || Weapons[WeaponIndex].Data.dds != WeaponID.M24)
+		if (ActionProgress < 0 || Weapons[WeaponIndex].Data.WeaponId != WeaponID.M24)
 		{
 			return null;
 		}
@@ -544,17 +544,17 @@ public sealed partial class Game : Node3D
 	{
 		float t = MathHelper.Clamp(ActionProgress / ActionDuration, 0f, 1f);
 		// Glock keys start and end at a lowered holster spot; other weapons start at zero offset.
-		Vector3 holster = weapon.Data.dds == WeaponID.Glock ? new(-0.14f, -0.42f, 0.22f) : Vector3.Zero;
+		Vector3 holster = weapon.Data.WeaponId == WeaponID.Glock ? new(-0.14f, -0.42f, 0.22f) : Vector3.Zero;
 		view.Rotation = Vector3.Zero;
-		switch (weapon.Data.dds)
+		switch (weapon.Data.WeaponId)
 		{
 			case WeaponID.M4:
 			case WeaponID.AK:
 				{
-					Vector3 rest = weapon.Data.dds == WeaponID.M4
+					Vector3 rest = weapon.Data.WeaponId == WeaponID.M4
 						? new(0f, -0.215f, -0.115f)
 						: new(0f, -0.20f, -0.17f);
-					Vector3 reload = weapon.Data.dds == WeaponID.M4
+					Vector3 reload = weapon.Data.WeaponId == WeaponID.M4
 						? new(0f, 0.075f, 0.1f)
 						: new(0.04f, 0.045f, 0f);
 					Vector3 offset = rest + HandOffset - weapon.GripPosition;
@@ -673,7 +673,7 @@ public sealed partial class Game : Node3D
 			return;
 		}
 
-		bool holsterWeapon = weapon.Data.dds == WeaponID.Glock;
+		bool holsterWeapon = weapon.Data.WeaponId == WeaponID.Glock;
 		Vector3 holsterPos = holsterWeapon ? new(-0.14f, -0.42f, 0.22f) : Vector3.Zero;
 		// The Glock arm is shown only during a reload with the gun out. Other weapons always show
 		// it.
@@ -687,17 +687,17 @@ public sealed partial class Game : Node3D
 		if (FireCooldown3 > 0 && ActiveTool == Tool.Gun)
 		{
 			view.Rotation = Vector3.Zero;
-			// Reload progress t runs from 0 to 1 as FireCooldown3 counts down from Data.C. With
-			// C=2 and 0.5 left, t is 0.75.
-			float t = 1 - FireCooldown3 / weapon.Data.C;
-			Vector3 restPos = weapon.Data.dds switch
+			// Reload progress t runs from 0 to 1 as FireCooldown3 counts down from Data.ReloadTime. With
+			// ReloadTime=2 and 0.5 left, t is 0.75.
+			float t = 1 - FireCooldown3 / weapon.Data.ReloadTime;
+			Vector3 restPos = weapon.Data.WeaponId switch
 			{
 				WeaponID.M4 => new Vector3(0f, -0.215f, -0.115f),
 				WeaponID.AK => new Vector3(0f, -0.20f, -0.17f),
 				WeaponID.Glock => new Vector3(0f, -0.105f, 0.03f),
 				_ => new Vector3(0f, -0.06f, -0.07f)
 			};
-			Vector3 reloadPos = weapon.Data.dds switch
+			Vector3 reloadPos = weapon.Data.WeaponId switch
 			{
 				WeaponID.M4 => new Vector3(0f, 0.075f, 0.1f),
 				WeaponID.AK => new Vector3(0.04f, 0.045f, 0f),
@@ -729,7 +729,7 @@ public sealed partial class Game : Node3D
 			}
 
 			view.Position = pos;
-			if (weapon.Data.dds is WeaponID.M4 or WeaponID.AK)
+			if (weapon.Data.WeaponId is WeaponID.M4 or WeaponID.AK)
 			{
 				ApplyAimRotation(weapon, view, pos,
 					MathHelper.SmoothStep(0.74f, 0.80f, t) * (1f - MathHelper.SmoothStep(0.90f, 0.97f, t)));
@@ -767,7 +767,7 @@ public sealed partial class Game : Node3D
 				}
 			}
 
-			if (weapon.Data.dds == WeaponID.Glock && t is > 0.86f and < 0.9f)
+			if (weapon.Data.WeaponId == WeaponID.Glock && t is > 0.86f and < 0.9f)
 			{
 				LevelProgress = 0.03f;
 			}
@@ -807,7 +807,7 @@ public sealed partial class Game : Node3D
 
 	#region COMMAND: Play weapon cycle cues
 	/// <summary>
-	/// Queues two theme ticks at 66% and 86% of Data.C after now. Each tick checks WeaponIndex
+	/// Queues two theme ticks at 66% and 86% of Data.ReloadTime after now. Each tick checks WeaponIndex
 	/// against the value captured here, so it stays silent if the player switches weapons first.
 	/// </summary>
 	private void ScheduleSound(Weapon weapon)
@@ -818,7 +818,7 @@ public sealed partial class Game : Node3D
 		}
 
 		string themeKey = AppHost.StringTable.Ce() + CreatureCatalog.All[weapon.SelectedIndex].ThemeKey;
-		float weaponAnim = weapon.Data.C;
+		float weaponAnim = weapon.Data.ReloadTime;
 		int expectedIndex = WeaponIndex;
 		Action playTick = () =>
 		{

@@ -245,6 +245,16 @@ public sealed partial class Game : Node3D
 
     private void UpdateDroneAction() { UpdateToolAction(); }
 
+    /// <summary>
+    /// The pin pulled from a readied grenade, played 0.12 s after HandleToolInput raises it.
+    /// </summary>
+    private void PlayGunSoundSecondary() => AudioSystem.Instance?.PlayClip(StringTable.U(), Bus.Gun, 0.6f);
+
+    /// <summary>
+    /// The lever springing off a thrown grenade, played 0.15 s after ThrowGrenade.
+    /// </summary>
+    private void PlayReloadSound() => AudioSystem.Instance?.PlayClip(StringTable.u(), Bus.Gun, 0.5f);
+
 
 
     /// <summary>
@@ -549,10 +559,10 @@ public sealed partial class Game : Node3D
             this.ApplyBloodEffect(target, text, parent, point, vector, 1f);
         }
         // A corpse hit passes the point, a push of 2.5 times the aim direction and 0.4 to
-        // target.Corpse.A, and raises DeathWeight to at least 0.8.
+        // target.Corpse.ApplyImpulse, and raises DeathWeight to at least 0.8.
         if (!target.IsAlive && target.Corpse != null)
         {
-            target.Corpse.A(point, vector * 2.5f, 0.4f);
+            target.Corpse.ApplyImpulse(point, vector * 2.5f, 0.4f);
             target.DeathWeight = MathF.Max(target.DeathWeight, 0.8f);
             VisualEffects.SpawnBloodSpray(point, 1f);
         }
@@ -801,15 +811,15 @@ public sealed partial class Game : Node3D
             if (!body.IsAlive && body.Corpse != null)
             {
                 // Corpses within 7 m of the blast, measured from the first entry of
-                // body.Corpse.cma, get an upward-biased push of 9 × (1 - d/7)^1.5; at 3.5 m that
+                // body.Corpse.Positions, get an upward-biased push of 9 × (1 - d/7)^1.5; at 3.5 m that
                 // is about 3.2. DeathWeight is raised to at least 0.9.
-                var pointMasses = body.Corpse.cma;
+                var pointMasses = body.Corpse.Positions;
                 var point = pointMasses[0];
                 var num4 = (point - position).Length();
                 if (!(num4 >= 7f))
                 {
                     var num5 = MathF.Pow(1f - num4 / 7f, 1.5f) * 9f;
-                    body.Corpse.A(point, (point - position + Vec3(0f, 0.6f, 0f)).Normalized() * num5, 2.5f);
+                    body.Corpse.ApplyImpulse(point, (point - position + Vec3(0f, 0.6f, 0f)).Normalized() * num5, 2.5f);
                     body.DeathWeight = MathF.Max(body.DeathWeight, 0.9f);
                     VisualEffects.SpawnBloodSpray(point, 1.4f);
                 }

@@ -297,18 +297,26 @@ public sealed partial class Game : Node3D
         RecordInterval = 0;
     }
     /// <summary>
-    /// Lazy sequence in a fixed order: camera, weapon root, enemies, player body, debris records,
-    /// bullets, pickups. Changing a list while enumerating it will throw.
+    /// Lazy sequence in a fixed order: camera, weapon root, enemy and corpse roots with their held
+    /// weapon and marker, player body, debris records, bullets, pickups, drone. Changing a list
+    /// while enumerating it will throw.
     /// </summary>
     public IEnumerable<Node3D> EnumerateChildren()
     {
         yield return Camera;
         yield return WeaponRoot;
-        foreach (var enemy in Enemies) yield return enemy.Root;
+        foreach (var enemy in Enemies.Concat(Corpses))
+        {
+            yield return enemy.Root;
+            // A null check alone still passes nodes Godot has already freed, so IsInstanceValid is
+            // also required before yielding them.
+            if (enemy.HeldWeapon != null && GodotObject.IsInstanceValid(enemy.HeldWeapon)) yield return enemy.HeldWeapon;
+            if (enemy.Temporary != null && GodotObject.IsInstanceValid(enemy.Temporary)) yield return enemy.Temporary;
+        }
         if (PlayerActor is not null) yield return PlayerActor.Root;
         foreach (var record in Debris2)
         {
-            yield return record.Node;
+            if (GodotObject.IsInstanceValid(record.Node)) yield return record.Node;
         }
         foreach (var bullet in Debris)
         {
@@ -318,6 +326,8 @@ public sealed partial class Game : Node3D
         {
             yield return pickup.Body;
         }
+        if (DroneNode != null && GodotObject.IsInstanceValid(DroneNode))
+            yield return DroneNode;
     }
     public void ApplySkins()
     {
@@ -327,10 +337,10 @@ public sealed partial class Game : Node3D
             // A weapon slot with no equipped entry gets -1, which fails the validity check and
             // clears the skin.
             int id = i < equipped.Count ? equipped[i] : -1;
-            // A skin is applied only when the catalog entry's a field equals this weapon slot;
+            // A skin is applied only when the catalog entry's WeaponIndex equals this weapon slot;
             // otherwise null is passed so the attachments are rebuilt without a skin.
             WeaponVisuals.RebuildWeaponAttachments(
-                CreatureCatalog.IsValidIndex(id) && CreatureCatalog.All[id].a == i
+                CreatureCatalog.IsValidIndex(id) && CreatureCatalog.All[id].WeaponIndex == i
                 ? CreatureCatalog.All[id] : null, Weapons[i]);
         }
         if (PlayerActor?.HeldWeapon is not null)
@@ -383,11 +393,11 @@ public sealed partial class Game : Node3D
         {
             doll.EquipWeapon(stats, 4);
             CurrentWeapon = stats.WeaponId;
-            // Applies the same slot rule as ApplySkins: the skin is used only if its catalog a
-            // field matches the current weapon index.
+            // Applies the same slot rule as ApplySkins: the skin is used only if its catalog
+            // WeaponIndex matches the current weapon index.
             int slotId = Settings2.Shared.Equipped[int.Min(WeaponIndex, 3)];
             WeaponVisuals.RebuildWeaponAttachments(
-                CreatureCatalog.IsValidIndex(slotId) && CreatureCatalog.All[slotId].a == WeaponIndex
+                CreatureCatalog.IsValidIndex(slotId) && CreatureCatalog.All[slotId].WeaponIndex == WeaponIndex
                 ? CreatureCatalog.All[slotId] : null, doll.HeldWeapon);
             UpdatePlayerShadows();
         }
@@ -521,7 +531,7 @@ public sealed partial class Game : Node3D
     {
         // Each target takes the next bot id and is created with 100 as a constructor value.
         var target = new Humanoid(BotIdCounter++, position, ElapsedTime, 100f, true);
-        target.a();
+        target.Build();
         target.IsLocked = true;
         target.IsStunned = stunned;
         target.BotRole = Humanoid.Role.Hider;
@@ -539,13 +549,13 @@ public sealed partial class Game : Node3D
         // Ammo never drops below 999, and grenades go back up to 5 once fewer than 2 remain.
         Ammo2 = Math.Max(Ammo2, 999);
         if (GrenadeCount < 2) GrenadeCount = 5;
-        var candidates = Enemies.Where(enemy => !enemy.IsStunned).ToList();
-        // When more than 8 non-stunned enemies exist, the first is destroyed and every stunned
-        // enemy is taken out of the list.
-        if (candidates.Count > 8) { candidates[0].Destroy(); Enemies.RemoveAll(enemy => enemy.IsStunned); }
+        var candidates = Enemies.Where(enemy => !enemy.IsAlive).ToList();
+        // When more than 8 felled targets lie in the list, the oldest is destroyed and taken out
+        // of the list.
+        if (candidates.Count > 8) { candidates[0].Destroy(); Enemies.Remove(candidates[0]); }
         FogDistance -= delta;
-        // A new target is added every 2.5 seconds while fewer than 5 non-stunned enemies exist.
-        if (Enemies.Count(enemy => !enemy.IsStunned) < 5 && FogDistance <= 0f)
+        // A new target is added every 2.5 seconds while fewer than 5 living enemies exist.
+        if (Enemies.Count(enemy => enemy.IsAlive) < 5 && FogDistance <= 0f)
         {
             FogDistance = 2.5f;
             // A spot counts as free only when no living enemy stands within 5 units of it on the
@@ -571,7 +581,7 @@ public sealed partial class Game : Node3D
         TitleCam.Position = focus + Vec3(MathF.Sin(ShellCasingTimer) * 34f,
             8 + MathF.Sin(ShellCasingTimer * 0.7f) * 2.5f, MathF.Cos(ShellCasingTimer) * 34f);
         TitleCam.LookAt(focus, Vector3.Up);
-        foreach (var enemy in Enemies) enemy.A(delta, this);
+        foreach (var enemy in Enemies) enemy.Update(delta, this);
         VisualEffects.Process(delta);
         // Input is reset at the end so per-frame input does not carry over into the next title
         // frame.

@@ -46,7 +46,7 @@ public sealed partial class Game : Node3D
             if (message.Yaw is { } yaw && float.IsFinite(yaw)) peer.MaxSpeed = yaw;
             peer.Acceleration = MathHelper.Clamp(message.crouch is { } crouch && float.IsFinite(crouch) ? crouch : 0f, 0f, 1f);
             peer.Score = Math.Clamp(message.WeaponSlot.GetValueOrDefault(), 0, Weapons.Count - 1);
-            peer.TargetId = message.Streak is { } skin && CreatureCatalog.IsValidIndex(skin) && CreatureCatalog.All[skin].a == peer.Score ? skin : -1;
+            peer.TargetId = message.Streak is { } skin && CreatureCatalog.IsValidIndex(skin) && CreatureCatalog.All[skin].WeaponIndex == peer.Score ? skin : -1;
             var alive = message.alive ?? true;
             if (alive && !peer.Category.IsAlive)
             {

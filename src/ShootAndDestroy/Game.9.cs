@@ -47,5 +47,14 @@ namespace ShootAndDestroy
         /// Messages are dropped when there is no Hud.
         /// </summary>
         private void ShowHudMessage(string s) { if (Hud != null) Hud.ShowNotice(s); }
+
+        /// <summary>Tests enemies against a candidate point.</summary>
+        private sealed class CloseRangeFilter
+        {
+            public Vector3 Center;
+
+            /// <summary>True when the enemy stands within 4 m of Center, height ignored.</summary>
+            public bool IsCloseRange(Humanoid enemy) => Vec3(enemy.GroundPosition.X - Center.X, 0f, enemy.GroundPosition.Z - Center.Z).Length() < 4f;
+        }
     }
 }

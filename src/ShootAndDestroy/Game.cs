@@ -185,7 +185,8 @@ namespace ShootAndDestroy
         private Godot.Quaternion? SavedRotation;
         private bool IsScoping;
         public Tool ActiveTool;
-        private Tool HolsteredTool;
+        private readonly Godot.Node3D HolsteredTool = new Godot.Node3D();
+        private Tool HolsteredToolKind;
         private float ShootDelay;
         private float KnifeTimer = -1f;
         private bool GrenadeThrown, IsInteracting;
@@ -440,7 +441,7 @@ namespace ShootAndDestroy
                 if (Level.FirstBlockingBox(Vec3(x, 0f, z), 0.6f, 1.8f, 0.45f, 0f) != null) continue;
                 if (Enemies.Any(o => MathHelper.Hypot(o.GroundPosition.X - p.X, o.GroundPosition.Z - p.Z) < 2.2f)) continue;
                 if (i < 70 && Level.IsClearLineOfSight(pc, p + Vec3(0f, 1.4f, 0f))) continue;
-                var bot = new Humanoid(BotIdCounter++, p, ElapsedTime, st.BotHealth, true);
+                var bot = new Humanoid(BotIdCounter++, p, ElapsedTime, (float)st.BotHealth, true);
                 bot.Build();
                 bot.Heading = MathHelper.RandomRange(0f, 6.28f);
                 bot.Root.Rotation = Vec3(0f, bot.Heading, 0f);
@@ -452,20 +453,20 @@ namespace ShootAndDestroy
         }
         /// <summary>
         /// Prunes removed bots first, then steps the round state. Tutorial mode only runs training
-        /// spawns while alive, a running Match skips round logic entirely, and nothing advances
-        /// before Restart or while the player is dead.
+        /// spawns while alive, a running Match or the step-by-step tutorial skips round logic
+        /// entirely, and nothing advances before Restart or while the player is dead.
         /// </summary>
         private void UpdateRound(float dt)
         {
             var setting = GameSettings.Instance;
-            Enemies.RemoveAll(agent => agent.IsRemoved);
+            Enemies.RemoveAll(agent => agent.IsDisposed);
 
             if (IsTutorial)
             {
                 if (IsAlive) UpdateTrainingSpawns(dt);
                 return;
             }
-            if (Match != null) return;
+            if (Match != null || IsSpectating) return;
 
             if (!HasCustomOrigin || !IsAlive) return;
 
@@ -598,7 +599,7 @@ namespace ShootAndDestroy
                 // and a locked bot deals a quarter of that.
                 bool head = (closest.Y - PlayerPosition.Y) > (IsJumping ? 0.98f : 1.48f);
                 float dmg = (head ? 72f : MathHelper.RandomRange(17f, 27f)) * new float[] { 0.45f, 0.65f, 0.9f, 1.3f }[difficulty]
-                          * setting.PlayerDamage * (bot.IsLocked ? 0.25f : 1f);
+                          * (float)setting.PlayerDamage * (bot.IsLocked ? 0.25f : 1f);
                 TakeDamage(dmg, muzzle, head);
                 return;
             }

@@ -274,16 +274,10 @@ public sealed partial class HUD : Control
         // Ammo turns red at or below a fifth of the clip, using integer division (clip 30 gives
         // 6). It is right-aligned at w-92 while the reserve count starts at w-86, leaving a 6 px
         // gap.
-        Txt(bold, w - 92, h - 44, wpn.AmmoLoaded.ToString(), 46, wpn.AmmoLoaded <= wpn.Data.ClipSize / 5 ? new Color(1, 0.35f, 0.25f, 1) : white, HorizontalAlignment.Right);
+        Txt(bold, w - 92, h - 44, wpn.AmmoLoaded.ToString(), 46, wpn.AmmoLoaded <= wpn.Data.MagazineSize / 5 ? new Color(1, 0.35f, 0.25f, 1) : white, HorizontalAlignment.Right);
         Txt(reg, w - 86, h - 44, $"/ {GameSession.Ammo2}", 20, new Color(1, 1, 1, 0.7f), HorizontalAlignment.Left);
-        Txt(bold, w - 40, h - 100, $"{wpn.Data.Id} · {wpn.Data.ModeName}", 18, white, HorizontalAlignment.Right);
-        Txt(reg, w - 40, h - 84, wpn.Data.Cartridges, 12, new Color(1, 1, 1, 0.6f), HorizontalAlignment.Right);
-        string[] slots = { Key(GameAction.Weapon1) + " Slots", Key(GameAction.Weapon2) + " ExplosionSynonim", Key(GameAction.Weapon3) + " Artifacts", Key(GameAction.Weapon4) + " Ex" };
-        for (int i = 0; i < slots.Length; i++)
-        {
-            bool cur = i == GameSession.WeaponIndex;
-            Txt(bold, w - 40, h - 268 + i * 19, (cur ? "◆ " : "") + slots[i], 13, cur ? new Color(1, 0.55f, 0.3f, 1) : new Color(1, 1, 1, 0.65f), HorizontalAlignment.Right);
-        }
+        Txt(bold, w - 40, h - 100, $"{wpn.Data.WeaponId} · {wpn.Data.ModeName}", 18, white, HorizontalAlignment.Right);
+        Txt(reg, w - 40, h - 84, wpn.Data.DisplayName, 12, new Color(1, 1, 1, 0.6f), HorizontalAlignment.Right);
         // For example, 0.5 s of cooldown left with a 2 s `ReloadTime` shows 75%; the int cast
         // truncates.
         if (GameSession.FireCooldown3 > 0) Txt(bold, w / 2, h / 2 + 70, Translator.TranslateWithArguments("Reloading {0}%", new object[] { (int)((1f - GameSession.FireCooldown3 / wpn.Data.ReloadTime) * 100f) }), 14, white, HorizontalAlignment.Center);
@@ -335,8 +329,8 @@ public sealed partial class HUD : Control
 
         GameSettings settings = GameSettings.Instance;
         string KeyAlt(GameAction action) => KeyLabels.KeyName(settings.GetKeyBinding(action));
-        // The first four rows fall on the same screen rows as the slot list drawn above. Four tool
-        // entries follow, and thermal and drone add "EMPTY" when unavailable.
+        // The first four rows are the weapon slots. Four tool entries follow, and thermal and drone
+        // add "EMPTY" when unavailable.
         string[] slotChars = { KeyAlt(GameAction.Weapon1) + " Slots", KeyAlt(GameAction.Weapon2) + " ExplosionSynonim", KeyAlt(GameAction.Weapon3) + " Artifacts", KeyAlt(GameAction.Weapon4) + " Ex", Translator.Translate(KeyAlt(GameAction.Knife) + " Knife"), Translator.Translate($"{KeyAlt(GameAction.Grenade)} GREN {GameSession.GrenadeCount}"), Translator.Translate(KeyAlt(GameAction.Thermal) + " THERM ") + (GameSession.HasThermal ? "" : Translator.Translate("EMPTY")), Translator.Translate(KeyAlt(GameAction.Drone) + " DRONE ") + (GameSession.DroneReady ? "" : Translator.Translate("EMPTY")) };
         // A gun highlights its weapon row. Any tool not listed in the switch falls to row 7, the
         // drone.
@@ -401,14 +395,14 @@ public sealed partial class HUD : Control
         var white = new Color(1, 1, 1, 1);
         var gold = new Color(1f, 0.82f, 0.3f, 1);
         var orange = new Color(1f, 0.55f, 0.3f, 1);
-        bool training = match.Mode == "training";
+        bool training = match.Mode == AppHost.StringTable.cc();
 
         if (!g.ShowScoreboard)
         {
-            // Outside the "playing" phase the clock shows 0m 00.
+            // Outside the playing phase (cl) the clock shows 0m 00.
             string line = training
-                ? Translator.Translate("wave " + match.Room + "   left " + FormatTime(match.Phase == "playing" ? match.Left : 0f))
-                : Translator.Translate("left " + FormatTime(match.Phase == "playing" ? match.Left : 0f));
+                ? Translator.Translate("wave " + match.Room + "   left " + FormatTime(match.Phase == AppHost.StringTable.cl() ? match.Left : 0f))
+                : Translator.Translate("left " + FormatTime(match.Phase == AppHost.StringTable.cl() ? match.Left : 0f));
             var rows = new System.Collections.Generic.List<(string text, Color col)>();
             // This is -1 when the local player is not in the scores.
             int me = match.Scores.FindIndex(e => e.Id == match.LocalId);
@@ -432,7 +426,7 @@ public sealed partial class HUD : Control
                 Txt(bold, w / 2, 54 + i * 20, rows[i].text, 14, rows[i].col, HorizontalAlignment.Center);
         }
 
-        if (match.Phase == "you_won")
+        if (match.Phase == AppHost.StringTable.@do())
         {
             Rect2 r = new Rect2(0, h * 0.28f, w, 190);
             base.DrawRect(r, new Color(0, 0, 0, 0.7f));
@@ -442,7 +436,7 @@ public sealed partial class HUD : Control
             Txt(bold, w / 2, h * 0.28f + 112, placeText, 46, gold, HorizontalAlignment.Center);
             Txt(bold, w / 2, h * 0.28f + 158, Translator.Translate($"{match.Capacity} PARTS"), 22, white, HorizontalAlignment.Center);
         }
-        else if (match.Phase == "milestones")
+        else if (match.Phase == AppHost.StringTable.ch())
         {
             float cw = 520, ch = 250;
             float px = w / 2 - cw / 2, py = h / 2 - ch / 2;

@@ -180,7 +180,7 @@ public partial class LockerView : ColorRect
 		av.BodyMesh = (MeshInstance3D)cache.AddFigure(av, 0, 0, 0, true);
 		cache.ApplyMeshes(av);
 		// Poses the figure once here. Afterwards only _Process touches it, rotating its root.
-		av.a();
+		av.Build();
 		av.StanceBlend = 1f;
 		av.ApplyPose(av.CurrentPose);
 		av.UpdateWeaponTransform();

@@ -31,24 +31,24 @@ public partial class Main : Node3D
 			GetViewport().SetInputAsHandled();
 			return;
 		}
-		// A non-null ActionBindings.A means a rebind is waiting. The method then always returns
+		// A non-null ActionBindings.OnKey means a rebind is waiting. The method then always returns
 		// here, so no event reaches the game, even one that matches neither case, such as mouse
 		// motion or a key release.
-		if (global::Engine.ActionBindings.A != null)
+		if (global::Engine.ActionBindings.OnKey != null)
 		{
 			switch (@event)
 			{
 			case Godot.InputEventKey bindKey when bindKey.Pressed && !bindKey.Echo:
 				// Escape sends -1. Any other key sends its physical keycode when it has one, else
 				// its logical keycode, which is the same choice the gameplay path makes below.
-				global::Engine.ActionBindings.A((bindKey.Keycode == Godot.Key.Escape) ? (-1) : (int)((bindKey.PhysicalKeycode != Godot.Key.None) ? bindKey.PhysicalKeycode : bindKey.Keycode));
+				global::Engine.ActionBindings.OnKey((bindKey.Keycode == Godot.Key.Escape) ? (-1) : (int)((bindKey.PhysicalKeycode != Godot.Key.None) ? bindKey.PhysicalKeycode : bindKey.Keycode));
 				GetViewport().SetInputAsHandled();
 				break;
 			case Godot.InputEventMouseButton bindButton when bindButton.Pressed && bindButton.ButtonIndex != Godot.MouseButton.WheelUp && bindButton.ButtonIndex != Godot.MouseButton.WheelDown:
 				// A mouse button is encoded as 1000 plus its button index, the same encoding the
 				// gameplay path uses, so the left button (index 1) binds as 1001. Wheel notches
 				// are excluded here and are handled as a counter during play.
-				global::Engine.ActionBindings.A(1000 + (int)bindButton.ButtonIndex);
+				global::Engine.ActionBindings.OnKey(1000 + (int)bindButton.ButtonIndex);
 				GetViewport().SetInputAsHandled();
 				break;
 			}
@@ -72,13 +72,13 @@ public partial class Main : Node3D
 			GetViewport().SetInputAsHandled();
 			return;
 		}
-		// Outside play and outside replay, only key releases are forwarded, through Input.a.
+		// Outside play and outside replay, only key releases are forwarded, through Input.Release.
 		// Presses, mouse buttons and motion are dropped.
 		if (!this.Playing && this.appState != AppState.Replay)
 		{
 			if (@event is Godot.InputEventKey releasedKey && !releasedKey.Pressed)
 			{
-				currentGame.Input.a((int)((releasedKey.PhysicalKeycode != Godot.Key.None) ? releasedKey.PhysicalKeycode : releasedKey.Keycode));
+				currentGame.Input.Release((int)((releasedKey.PhysicalKeycode != Godot.Key.None) ? releasedKey.PhysicalKeycode : releasedKey.Keycode));
 			}
 			return;
 		}
@@ -95,8 +95,8 @@ public partial class Main : Node3D
 			{
 			case Godot.InputEventKey keyEvent:
 			{
-				// Echo repeats are skipped, so holding a key gives one Input.A call and one
-				// Input.a call.
+				// Echo repeats are skipped, so holding a key gives one Input.Press call and one
+				// Input.Release call.
 				if (keyEvent.Echo)
 				{
 					break;
@@ -106,29 +106,29 @@ public partial class Main : Node3D
 				int keyCode = (int)((keyEvent.PhysicalKeycode != Godot.Key.None) ? keyEvent.PhysicalKeycode : keyEvent.Keycode);
 				if (keyEvent.Pressed)
 				{
-					currentGame.Input.A(keyCode);
+					currentGame.Input.Press(keyCode);
 				}
 				else
 				{
-					currentGame.Input.a(keyCode);
+					currentGame.Input.Release(keyCode);
 				}
 				break;
 			}
 			case Godot.InputEventMouseButton buttonEvent:
 				switch (buttonEvent.ButtonIndex)
 				{
-				// Wheel notches adjust Input.B on press only: two up notches and one down notch
+				// Wheel notches adjust Input.Trigger on press only: two up notches and one down notch
 				// leave B one higher than before.
 				case Godot.MouseButton.WheelUp:
 					if (buttonEvent.Pressed)
 					{
-						currentGame.Input.B++;
+						currentGame.Input.Trigger++;
 					}
 					break;
 				case Godot.MouseButton.WheelDown:
 					if (buttonEvent.Pressed)
 					{
-						currentGame.Input.B--;
+						currentGame.Input.Trigger--;
 					}
 					break;
 				default:
@@ -136,11 +136,11 @@ public partial class Main : Node3D
 					int buttonCode = 1000 + (int)buttonEvent.ButtonIndex;
 					if (buttonEvent.Pressed)
 					{
-						currentGame.Input.A(buttonCode);
+						currentGame.Input.Press(buttonCode);
 					}
 					else
 					{
-						currentGame.Input.a(buttonCode);
+						currentGame.Input.Release(buttonCode);
 					}
 					break;
 				}
@@ -148,12 +148,12 @@ public partial class Main : Node3D
 				break;
 			case Godot.InputEventMouseMotion motionEvent:
 				// Motion counts only while the mouse is captured. ScreenRelative deltas are added
-				// to bda and bdb rather than assigned, so several motion events in one frame sum
+				// to AxisX and AxisY rather than assigned, so several motion events in one frame sum
 				// up.
 				if (Godot.Input.MouseMode == Godot.Input.MouseModeEnum.Captured)
 				{
-					currentGame.Input.bda += motionEvent.ScreenRelative.X;
-					currentGame.Input.bdb += motionEvent.ScreenRelative.Y;
+					currentGame.Input.AxisX += motionEvent.ScreenRelative.X;
+					currentGame.Input.AxisY += motionEvent.ScreenRelative.Y;
 				}
 				break;
 			}
@@ -194,15 +194,15 @@ public partial class Main : Node3D
 				Strings.Wr(),
 				stageWatch.ElapsedMilliseconds,
 				Strings.WS(),
-				currentGame.Level.axx.Count,
+				currentGame.Level.Boxes.Count,
 				Strings.WN(),
-				currentGame.Level.axl.Count,
+				currentGame.Level.Markers.Count,
 				Strings.Ws(),
-				currentGame.Level.axr.Count,
+				currentGame.Level.Blockers.Count,
 				Strings.WT(),
 				currentGame.EnemiesLeft,
 				Strings.Wt(),
-				currentGame.Level.axq.Count,
+				currentGame.Level.ItemSpawns.Count,
 			});
 			break;
 		}
@@ -255,14 +255,14 @@ public partial class Main : Node3D
 			if (replaying)
 			{
 				// Each of the three rounds sends key code 49+j around one 0.05 s update, calls
-				// Input.A with no argument, then runs four more updates. That makes 15 updates, or
+				// Input.ResetFrame, then runs four more updates. That makes 15 updates, or
 				// 0.75 s of replay time, before Seek(0) rewinds and one more update sets Status.
 				for (int j = 0; j < 3; j++)
 				{
-					currentGame.Input.A(49 + j);
+					currentGame.Input.Press(49 + j);
 					this.replayPlayer.Update(0.05f, currentGame.Input);
-					currentGame.Input.a(49 + j);
-					currentGame.Input.A();
+					currentGame.Input.Release(49 + j);
+					currentGame.Input.ResetFrame();
 					for (int k = 0; k < 4; k++)
 					{
 						this.replayPlayer.Update(0.05f, currentGame.Input);
@@ -291,7 +291,7 @@ public partial class Main : Node3D
 				Strings.wA(),
 				this.pauseView != null,
 				Strings.wa(),
-				currentGame.Enemies.Count((Humanoid enemy) => enemy.deq),
+				currentGame.Enemies.Count((Humanoid enemy) => enemy.IsStunned),
 			});
 			// Resume pairs with the Pause above, so later steps run in a playing match.
 			Resume();
@@ -299,11 +299,11 @@ public partial class Main : Node3D
 		}
 		case 1000:
 		{
-			// The count is taken before the hits, so it prints the number of enemies with deq set
+			// The count is taken before the hits, so it prints the number of enemies with IsStunned set
 			// before any damage. ToList fixes the chosen three, so the loop does not read Enemies
 			// lazily while TakeHit runs.
-			int targetCount = currentGame.Enemies.Count((Humanoid enemy) => enemy.deq);
-			foreach (Humanoid target in currentGame.Enemies.Where((Humanoid enemy) => enemy.deq).Take(3).ToList())
+			int targetCount = currentGame.Enemies.Count((Humanoid enemy) => enemy.IsStunned);
+			foreach (Humanoid target in currentGame.Enemies.Where((Humanoid enemy) => enemy.IsStunned).Take(3).ToList())
 			{
 				target.TakeHit(500f, Zone.Head, new Godot.Vector3(0f, 0f, -1f), currentGame.ElapsedTime, false);
 			}
@@ -324,7 +324,7 @@ public partial class Main : Node3D
 			Godot.GD.Print(new object[]
 			{
 				Strings.wc(),
-				currentGame.Enemies.Count((Humanoid enemy) => enemy.deq),
+				currentGame.Enemies.Count((Humanoid enemy) => enemy.IsStunned),
 				Strings.wD(),
 				currentGame.Enemies.Count,
 			});
@@ -363,7 +363,7 @@ public partial class Main : Node3D
 				Strings.wG(),
 				currentGame.TitleCam.IsCurrent(),
 				Strings.wg(),
-				currentGame.Enemies.Count((Humanoid enemy) => enemy.deq),
+				currentGame.Enemies.Count((Humanoid enemy) => enemy.IsStunned),
 			});
 			Godot.GD.Print(new object[]
 			{
@@ -443,21 +443,21 @@ public partial class Main : Node3D
 			this.coins = game.Ammo2;
 			game.SpawnPickup(PickupKind.Coins, 77, game.PlayerPosition);
 			game.SpawnPickup(PickupKind.Ammo, 33, game.PlayerPosition);
-			Humanoid enemy = game.Enemies.FirstOrDefault((Humanoid candidate) => candidate.deq);
+			Humanoid enemy = game.Enemies.FirstOrDefault((Humanoid candidate) => candidate.IsStunned);
 			if (enemy != null)
 			{
-				// The first enemy with deq set is stunned and put 1.3 units in front of the
+				// The first enemy with IsStunned set is stunned and put 1.3 units in front of the
 				// player, ahead of the knife press.
 				enemy.IsStunned = true;
 				enemy.GroundPosition = game.PlayerPosition + flatForward * 1.3f;
 			}
-			// killCount stores Stats.b, so step 1240 prints its change since this step.
-			this.killCount = game.Stats.b;
-			game.Input.A(settings.GetKeyBinding(GameAction.Knife));
+			// killCount stores Stats.Bottom, so step 1240 prints its change since this step.
+			this.killCount = game.Stats.Bottom;
+			game.Input.Press(settings.GetKeyBinding(GameAction.Knife));
 		}
 		if (step == 1201)
 		{
-			game.Input.a(settings.GetKeyBinding(GameAction.Knife));
+			game.Input.Release(settings.GetKeyBinding(GameAction.Knife));
 		}
 		if (step == 1205)
 		{
@@ -472,24 +472,24 @@ public partial class Main : Node3D
 				Strings.wN(),
 				game.ActiveTool,
 			});
-			Humanoid enemy2 = game.Enemies.FirstOrDefault((Humanoid candidate) => candidate.deq);
+			Humanoid enemy2 = game.Enemies.FirstOrDefault((Humanoid candidate) => candidate.IsStunned);
 			if (enemy2 != null)
 			{
 				// The enemy is placed 1.3 units ahead again before Fire is pressed.
 				enemy2.GroundPosition = game.PlayerPosition + flatForward * 1.3f;
 			}
-			game.Input.A(settings.GetKeyBinding(GameAction.Fire));
+			game.Input.Press(settings.GetKeyBinding(GameAction.Fire));
 		}
 		if (step == 1206)
 		{
-			game.Input.a(settings.GetKeyBinding(GameAction.Fire));
+			game.Input.Release(settings.GetKeyBinding(GameAction.Fire));
 		}
 		if (step == 1240)
 		{
 			Godot.GD.Print(new object[]
 			{
 				Strings.wn(),
-				game.Stats.b - this.killCount,
+				game.Stats.Bottom - this.killCount,
 				Strings.wO(),
 				game.IsInventoryOpen,
 				Strings.wN(),
@@ -498,11 +498,11 @@ public partial class Main : Node3D
 			// deaths stores GrenadeCount before the grenade key, and step 1300 prints it beside
 			// the current count.
 			this.deaths = game.GrenadeCount;
-			game.Input.A(settings.GetKeyBinding(GameAction.Grenade));
+			game.Input.Press(settings.GetKeyBinding(GameAction.Grenade));
 		}
 		if (step == 1241)
 		{
-			game.Input.a(settings.GetKeyBinding(GameAction.Grenade));
+			game.Input.Release(settings.GetKeyBinding(GameAction.Grenade));
 		}
 		if (step == 1300)
 		{
@@ -520,22 +520,22 @@ public partial class Main : Node3D
 		}
 		if (step == 1305)
 		{
-			game.Input.A(settings.GetKeyBinding(GameAction.Knife));
+			game.Input.Press(settings.GetKeyBinding(GameAction.Knife));
 		}
 		if (step == 1306)
 		{
-			game.Input.a(settings.GetKeyBinding(GameAction.Knife));
+			game.Input.Release(settings.GetKeyBinding(GameAction.Knife));
 		}
 		if (step == 1335)
 		{
 			game.Ammo2 = 100;
 			// Reserve Ammo2 is set to 100 with one round loaded before Reload is pressed.
 			game.Weapons[game.WeaponIndex].AmmoLoaded = 1;
-			game.Input.A(settings.GetKeyBinding(GameAction.Reload));
+			game.Input.Press(settings.GetKeyBinding(GameAction.Reload));
 		}
 		if (step == 1336)
 		{
-			game.Input.a(settings.GetKeyBinding(GameAction.Reload));
+			game.Input.Release(settings.GetKeyBinding(GameAction.Reload));
 		}
 		if (step == 1360)
 		{
@@ -555,11 +555,11 @@ public partial class Main : Node3D
 		}
 		if (step == 1365)
 		{
-			game.Input.A(settings.GetKeyBinding(GameAction.Inspect));
+			game.Input.Press(settings.GetKeyBinding(GameAction.Inspect));
 		}
 		if (step == 1366)
 		{
-			game.Input.a(settings.GetKeyBinding(GameAction.Inspect));
+			game.Input.Release(settings.GetKeyBinding(GameAction.Inspect));
 		}
 		if (step == 1440)
 		{
@@ -581,16 +581,16 @@ public partial class Main : Node3D
 			// from 1446 to 1460, and step 1460 prints how far the player moved. Drone distance
 			// prints as -1 when DronePosition has no value.
 			this.markerPosition = game.PlayerPosition;
-			game.Input.A(settings.GetKeyBinding(GameAction.Drone));
+			game.Input.Press(settings.GetKeyBinding(GameAction.Drone));
 		}
 		if (step == 1446)
 		{
-			game.Input.a(settings.GetKeyBinding(GameAction.Drone));
-			game.Input.A(settings.GetKeyBinding(GameAction.Forward));
+			game.Input.Release(settings.GetKeyBinding(GameAction.Drone));
+			game.Input.Press(settings.GetKeyBinding(GameAction.Forward));
 		}
 		if (step == 1460)
 		{
-			game.Input.a(settings.GetKeyBinding(GameAction.Forward));
+			game.Input.Release(settings.GetKeyBinding(GameAction.Forward));
 			Godot.GD.Print(new object[]
 			{
 				Strings.wT(),
@@ -604,11 +604,11 @@ public partial class Main : Node3D
 				Strings.wu(),
 				game.DroneBattery,
 			});
-			game.Input.A(settings.GetKeyBinding(GameAction.View));
+			game.Input.Press(settings.GetKeyBinding(GameAction.View));
 		}
 		if (step == 1461)
 		{
-			game.Input.a(settings.GetKeyBinding(GameAction.View));
+			game.Input.Release(settings.GetKeyBinding(GameAction.View));
 		}
 		if (step == 1463)
 		{
@@ -625,13 +625,13 @@ public partial class Main : Node3D
 			});
 			// View and Drone are pressed together here and released at 1464, and step 1466 prints
 			// the negated DroneActive.
-			game.Input.A(settings.GetKeyBinding(GameAction.View));
-			game.Input.A(settings.GetKeyBinding(GameAction.Drone));
+			game.Input.Press(settings.GetKeyBinding(GameAction.View));
+			game.Input.Press(settings.GetKeyBinding(GameAction.Drone));
 		}
 		if (step == 1464)
 		{
-			game.Input.a(settings.GetKeyBinding(GameAction.View));
-			game.Input.a(settings.GetKeyBinding(GameAction.Drone));
+			game.Input.Release(settings.GetKeyBinding(GameAction.View));
+			game.Input.Release(settings.GetKeyBinding(GameAction.Drone));
 		}
 		if (step == 1466)
 		{
@@ -673,16 +673,16 @@ public partial class Main : Node3D
 				Strings.wz(),
 				game.HintText,
 				Strings.XA(),
-				game.Enemies.Count((Humanoid enemy) => !enemy.deq),
+				game.Enemies.Count((Humanoid enemy) => !enemy.IsStunned),
 				Strings.Xa(),
 				game.IsSpectating,
 			});
 		}
 		if (step == 1491)
 		{
-			// Every enemy without deq set takes a 500 head hit, and step 1520 prints the hint,
+			// Every enemy without IsStunned set takes a 500 head hit, and step 1520 prints the hint,
 			// pickups and coins afterwards.
-			foreach (Humanoid target in game.Enemies.Where((Humanoid enemy) => !enemy.deq).ToList())
+			foreach (Humanoid target in game.Enemies.Where((Humanoid enemy) => !enemy.IsStunned).ToList())
 			{
 				target.TakeHit(500f, Zone.Head, new Godot.Vector3(0f, 0f, -1f), game.ElapsedTime, false);
 			}

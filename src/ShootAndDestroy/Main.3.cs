@@ -271,21 +271,21 @@ public partial class Main : Node3D
     }
 
     /// <summary>
-    /// Runs the scripted bot fight, driven only by the frame counter buf and a fixed 1/60 step no
+    /// Runs the scripted bot fight, driven only by the frame counter and a fixed 1/60 step no
     /// matter how long the real frame took. At fixed frames it sends input, aims at enemies, hits
     /// the spawned Humanoid and prints its state. Frame 700 prints a summary and either quits or
     /// moves to the next stage. After that, only RunDiagnosticStep runs.
     /// </summary>
     private void UpdateGameplay()
     {
-        buf++;
+        counter++;
         float step = 1f / 60f;
         int fireKey = GameSettings.Instance.GetKeyBinding(GameAction.Fire);
         int forwardKey = GameSettings.Instance.GetKeyBinding(GameAction.Forward);
-        int frame = buf;
+        int frame = counter;
 
         // Frame 1 spawns the test Humanoid 12 units along -Z and 0.008 below the level offset. It
-        // calls its a method, sets IsStunned and adds it to the scene and to Enemies, timing the
+        // calls its Build method, sets IsStunned and adds it to the scene and to Enemies, timing the
         // setup.
         if (frame == 1)
         {
@@ -302,7 +302,7 @@ public partial class Main : Node3D
                 StringTable.xq(), VehicleMeshBuilder.placedInstances.Count,
                 StringTable.xR(), currentGame.Level.Bounds);
             configStore = new Humanoid(1, currentGame.Level.Offset + new Vector3(0f, -0.008f, -12f), currentGame.ElapsedTime, 100f, true);
-            configStore.a();
+            configStore.Build();
             configStore.IsStunned = true;
             currentGame.AddChild(configStore.Root);
             currentGame.Enemies.Add(configStore);
@@ -321,7 +321,7 @@ public partial class Main : Node3D
         // configStore is advanced here only once currentGame.Enemies no longer contains it.
         if (configStore != null && !currentGame.Enemies.Contains(configStore))
         {
-            configStore.A(step, currentGame);
+            configStore.Update(step, currentGame);
         }
 
         // Prints a status line every 100 frames. The counts come from predicates in CallbackCache,
@@ -404,15 +404,15 @@ public partial class Main : Node3D
                 StringTable.Yc(), configStore.Pelvis.GlobalPosition);
         }
 
-        // The forward key is passed to Input.A on frames 1 to 119 and to Input.a on every frame
+        // The forward key is passed to Input.Press on frames 1 to 119 and to Input.Release on every frame
         // from 120 on.
         if (frame < 120)
         {
-            currentGame.Input.A(forwardKey);
+            currentGame.Input.Press(forwardKey);
         }
         else
         {
-            currentGame.Input.a(forwardKey);
+            currentGame.Input.Release(forwardKey);
         }
 
         // At frame 125, the script runs two raycasts toward each target's chest. The first is the
@@ -451,11 +451,11 @@ public partial class Main : Node3D
                 currentGame.Yaw = MathF.Atan2(-toEnemy.X, -toEnemy.Z);
                 currentGame.Gravity = MathF.Atan2(toEnemy.Y, new Vector2(toEnemy.X, toEnemy.Z).Length());
             }
-            // Fire goes to Input.A on multiples of 30 (150, 180 … 390) and to Input.a three frames
+            // Fire goes to Input.Press on multiples of 30 (150, 180 … 390) and to Input.Release three frames
             // later (153 … 393). The last pair ends before frame 400.
             if (frame % 30 == 0)
             {
-                currentGame.Input.A(fireKey);
+                currentGame.Input.Press(fireKey);
                 if (enemy != null)
                 {
                     // The printed error is the angle in degrees between the camera's -Z axis and
@@ -468,35 +468,35 @@ public partial class Main : Node3D
             }
             else if (frame % 30 == 3)
             {
-                currentGame.Input.a(fireKey);
+                currentGame.Input.Release(fireKey);
             }
         }
 
-        // Each scripted key is sent to Input.A on one frame and to Input.a on a later frame: Aim
+        // Each scripted key is sent to Input.Press on one frame and to Input.Release on a later frame: Aim
         // at 126 and 405, Weapon4 at 410 and 411, Reload at 450 and 451.
         if (frame == 126)
         {
-            currentGame.Input.A(GameSettings.Instance.GetKeyBinding(GameAction.Aim));
+            currentGame.Input.Press(GameSettings.Instance.GetKeyBinding(GameAction.Aim));
         }
         if (frame == 405)
         {
-            currentGame.Input.a(GameSettings.Instance.GetKeyBinding(GameAction.Aim));
+            currentGame.Input.Release(GameSettings.Instance.GetKeyBinding(GameAction.Aim));
         }
         if (frame == 410)
         {
-            currentGame.Input.A(GameSettings.Instance.GetKeyBinding(GameAction.Weapon4));
+            currentGame.Input.Press(GameSettings.Instance.GetKeyBinding(GameAction.Weapon4));
         }
         if (frame == 411)
         {
-            currentGame.Input.a(GameSettings.Instance.GetKeyBinding(GameAction.Weapon4));
+            currentGame.Input.Release(GameSettings.Instance.GetKeyBinding(GameAction.Weapon4));
         }
         if (frame == 450)
         {
-            currentGame.Input.A(GameSettings.Instance.GetKeyBinding(GameAction.Reload));
+            currentGame.Input.Press(GameSettings.Instance.GetKeyBinding(GameAction.Reload));
         }
         if (frame == 451)
         {
-            currentGame.Input.a(GameSettings.Instance.GetKeyBinding(GameAction.Reload));
+            currentGame.Input.Release(GameSettings.Instance.GetKeyBinding(GameAction.Reload));
         }
 
         // ProcessFrame runs after all of this frame's input calls, so they take effect in the same
@@ -506,14 +506,14 @@ public partial class Main : Node3D
         if (frame == 700)
         {
             GD.Print(StringTable.Yg(), currentGame.CameraRoot.GlobalPosition,
-                StringTable.YH(), currentGame.Stats.A,
-                StringTable.Yh(), currentGame.Stats.a,
-                StringTable.YI(), currentGame.Stats.b,
+                StringTable.YH(), currentGame.Stats.Left,
+                StringTable.Yh(), currentGame.Stats.Right,
+                StringTable.YI(), currentGame.Stats.Bottom,
                 StringTable.WT(), currentGame.Enemies.Count,
                 StringTable.Wu(), currentGame.EnemiesLeft,
                 StringTable.wb(), currentGame.Health,
-                StringTable.Yi(), currentGame.Stats.C,
-                StringTable.Wq(), currentGame.Stats.D,
+                StringTable.Yi(), currentGame.Stats.PaddingX,
+                StringTable.Wq(), currentGame.Stats.Scale,
                 StringTable.YJ(), currentGame.Corpses.Count);
             // If the level is no longer active, the app quits with exit code 0. Otherwise the test
             // Humanoid reference is dropped, and the next stage is loaded, timed and summarized.
@@ -533,7 +533,7 @@ public partial class Main : Node3D
                 StringTable.WN(), currentGame.Level.Markers.Count,
                 StringTable.Ws(), currentGame.Level.Blockers.Count,
                 StringTable.WT(), currentGame.EnemiesLeft,
-                StringTable.Wq(), currentGame.Stats.D);
+                StringTable.Wq(), currentGame.Stats.Scale);
         }
     }
 
@@ -583,7 +583,7 @@ public partial class Main : Node3D
                 loadTask = null;
                 // The follow-up method is invoked with CallDeferred, so it runs later in the
                 // frame.
-                CallDeferred(MainMethodNames.c);
+                CallDeferred(MethodName.StartGame);
             }
             return;
         }
@@ -648,18 +648,18 @@ public partial class Main : Node3D
                 if (replayPlayer != null)
                 {
                     // In replay, the player drives currentGame.Input and the overlay, then
-                    // Input.A() runs. The return skips the camera copy at the end.
+                    // Input.ResetFrame() runs. The return skips the camera copy at the end.
                     replayPlayer.Update(step, currentGame.Input);
                     replayOverlay?.SetReplay(replayPlayer);
-                    currentGame.Input.A();
+                    currentGame.Input.ResetFrame();
                     return;
                 }
                 break;
         }
 
-        // States that reach this point only run Input.A() and copy the game camera's transform
+        // States that reach this point only run Input.ResetFrame() and copy the game camera's transform
         // onto ViewCamera.
-        currentGame.Input.A();
+        currentGame.Input.ResetFrame();
         currentGame.ViewCamera.GlobalTransform = currentGame.Camera.GlobalTransform;
     }
 
@@ -671,7 +671,7 @@ public partial class Main : Node3D
     private void RunStartupDiagnostics()
     {
         Endpoint endpoint = default;
-        endpoint.A = new Uri(StringTable.Yk());
+        endpoint.Url = new Uri(StringTable.Yk());
 
         bool Accepted(string first, string second, string third, string fourth, string fifth)
             => ComputeSignature(BuildUpdateUrl(first, second, third, fourth, fifth), ref endpoint) != null;

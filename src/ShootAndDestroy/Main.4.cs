@@ -37,7 +37,7 @@ public partial class Main : Node3D {
 		GD.Print(StringTable.yo(), string.Join(StringTable.YE(), texts.Select(CallbackCache.DescribeTextSample)));
 		GD.Print(StringTable.yP(), NetworkHelpers.SanitizeName(StringTable.yp()), StringTable.yQ(), NetworkHelpers.SanitizeName(StringTable.yq()), StringTable.yQ(),
 			NetworkHelpers.SanitizeName(StringTable.yR()), StringTable.xn());
-		// Every field gets a fixed, distinct value so the FormatState output shows which fields
+		// Every field gets a fixed, distinct value so the SerializeToText output shows which fields
 		// are carried through.
 		var state = new RoomState {
 			Kind = StringTable.cj(),
@@ -45,7 +45,7 @@ public partial class Main : Node3D {
 			Position = RoomState.ToFloats(new Vector3(1.5f, 0.25f, -7f)), Velocity = RoomState.ToFloats(Vector3.Zero),
 			Yaw = 0.5f, pitch = -0.1f, crouch = 0f, WeaponSlot = 2, alive = true, Streak = 17,
 		};
-		GD.Print(StringTable.yr(), FormatState(state));
+		GD.Print(StringTable.yr(), SerializeToText(state));
 		// Every read below uses ?., so a null parse result or a missing players list prints blanks
 		// instead of throwing; players?[0] still needs a non-empty list when the list exists.
 		var parsed = RoomState.Deserialize(Encoding.UTF8.GetBytes(StringTable.yS()));
@@ -185,8 +185,8 @@ public partial class Main : Node3D {
 			GD.Print(StringTable.ZL(), peer.Category.GroundPosition,
 				StringTable.Zl(), peer.Category.Root.Visible,
 				StringTable.ZM(), peer.Category.Root.GetNodeOrNull(StringTable.cI()) != null,
-				StringTable.Zm(), peer.Category.HeldWeapon?.dej.ddt,
-				StringTable.ZN(), peer.Category.HeldWeapon?.dey);
+				StringTable.Zm(), peer.Category.HeldWeapon?.Data.DisplayName,
+				StringTable.ZN(), peer.Category.HeldWeapon?.SelectedIndex);
 			// Aim is 1.5 above the peer's position, and Direction points from the peer to the
 			// local player, normalized.
 			playerStateSync.Send(new RoomState {
@@ -208,11 +208,11 @@ public partial class Main : Node3D {
 			var direction = (chest - cameraPos).Normalized();
 			// Casts a ray of length 500 from the camera toward the peer's chest; on a hit,
 			// ApplyHit gets the hit player's Id, fields of the hit tuple and the current weapon's
-			// dej, and xU is printed when nothing is hit.
+			// Data, and xU is printed when nothing is hit.
 			var hit = game.RaycastPlayers(cameraPos, direction, 500);
 			GD.Print(StringTable.Zn(), hit.HasValue ? hit.Value.Item2.Item5 : StringTable.xU(), StringTable.yT(), hit?.Item1.Id);
 			if (hit != null) {
-				game.ApplyHit(hit.Value.Item1.Id, hit.Value.Item2.Item5, hit.Value.Item2.Item2, hit.Value.Item2.Item3, direction, game.Weapons[game.WeaponIndex].dej, hit.Value.Item2.Item1);
+				game.ApplyHit(hit.Value.Item1.Id, hit.Value.Item2.Item5, hit.Value.Item2.Item2, hit.Value.Item2.Item3, direction, game.Weapons[game.WeaponIndex].Data, hit.Value.Item2.Item1);
 			}
 			var toChest = chest - game.CameraPos;
 			// atan2(-x, -z) gives 0 for a target along -Z, e.g. toChest (0, 0, -1), and π/2 for
@@ -222,22 +222,22 @@ public partial class Main : Node3D {
 			var pitch = Mathf.Asin(toChest.Normalized().Y);
 			game.Yaw = yaw;
 			game.Gravity = pitch;
-			// Input.A gets the fire binding here, and Input.a gets the same binding on each
+			// Input.Press gets the fire binding here, and Input.Release gets the same binding on each
 			// phase-3 frame.
-			game.Input.A(GameSettings.Instance.GetKeyBinding(GameAction.Fire));
+			game.Input.Press(GameSettings.Instance.GetKeyBinding(GameAction.Fire));
 			this.phase = 3;
 			this.lastTickTime = now;
 			return;
 		case 3:
-			game.Input.a(GameSettings.Instance.GetKeyBinding(GameAction.Fire));
+			game.Input.Release(GameSettings.Instance.GetKeyBinding(GameAction.Fire));
 			if (now - this.lastTickTime < 0.6)
 				return;
 			GD.Print(StringTable.ZO(), game.Health,
-				StringTable.Yh(), game.Stats.a, StringTable.YH(), game.Stats.A, StringTable.Zo(),
+				StringTable.Yh(), game.Stats.Right, StringTable.YH(), game.Stats.Left, StringTable.Zo(),
 				string.Join(StringTable.dZ(), killFeed.Select(CallbackCache.DescribeMessage)));
-			// Baselines are taken before the next message, so phase 4 prints a change in Stats.b
+			// Baselines are taken before the next message, so phase 4 prints a change in Stats.Bottom
 			// and phase 5 a change in Corpses.Count, not totals.
-			this.baselineScore = game.Stats.b;
+			this.baselineScore = game.Stats.Bottom;
 			this.baselineCount = game.Corpses.Count;
 			playerStateSync.Send(new RoomState { Kind = StringTable.ck(), killer = 0, HeadShot = true, });
 			this.phase = 4;
@@ -249,8 +249,8 @@ public partial class Main : Node3D {
 			// units.
 			if (target.Category.IsAlive && now - this.lastTickTime < 3)
 				return;
-			GD.Print(StringTable.ZP(), game.Stats.b - this.baselineScore,
-				StringTable.Zp(), game.Stats.B, StringTable.ZQ(), target.Category.IsAlive, StringTable.Yi(), target.Level);
+			GD.Print(StringTable.ZP(), game.Stats.Bottom - this.baselineScore,
+				StringTable.Zp(), game.Stats.Top, StringTable.ZQ(), target.Category.IsAlive, StringTable.Yi(), target.Level);
 			SendPlayerState(game, true);
 			this.phase = 5;
 			this.lastTickTime = now;
@@ -283,7 +283,7 @@ public partial class Main : Node3D {
 			// Waits for the local game to report not alive, or for 3 units.
 			if (game.IsAlive && now - this.lastTickTime < 3)
 				return;
-			GD.Print(StringTable.ZS(), game.IsAlive, StringTable.Yi(), game.Stats.C, StringTable.wb(), game.Health);
+			GD.Print(StringTable.ZS(), game.IsAlive, StringTable.Yi(), game.Stats.PaddingX, StringTable.wb(), game.Health);
 			game.KickAmount = 4.19f;
 			this.phase = 7;
 			this.lastTickTime = now;
@@ -296,11 +296,11 @@ public partial class Main : Node3D {
 					return;
 			GD.Print(StringTable.Zs(), game.IsAlive, StringTable.wb(), game.Health, StringTable.wC(), game.Ammo2,
 				StringTable.ZT(), string.Join(StringTable.dZ(), killFeed.Where(CallbackCache.IsListedMessage).Select(CallbackCache.DescribeListedMessage)));
-			// Input.A and Input.a both get Tab within one frame, and ShowScoreboard and the
+			// Input.Press and Input.Release both get Tab within one frame, and ShowScoreboard and the
 			// Scoreboard text are read between the two calls.
-			game.Input.A((int)Key.Tab);
+			game.Input.Press((int)Key.Tab);
 			GD.Print(StringTable.Zt(), game.ShowScoreboard, StringTable.ZU(), game.Scoreboard.Replace(StringTable.co(), StringTable.BU()));
-			game.Input.a((int)Key.Tab);
+			game.Input.Release((int)Key.Tab);
 			playerStateSync.Stop2();
 			this.phase = 8;
 			this.lastTickTime = now;
@@ -315,7 +315,7 @@ public partial class Main : Node3D {
 			// The value must be two integers joined by ':'; e.g. "5000:6000" sets localPort 5000
 			// and minPlayers 6000. Any other number of parts goes to phase 10, and int.Parse
 			// throws on non-numeric parts.
-			var endpoint = Environment.GetEnvironmentVariable(StringTable.ZW());
+			var endpoint = System.Environment.GetEnvironmentVariable(StringTable.ZW());
 			if (!string.IsNullOrEmpty(endpoint)) {
 				var parts = endpoint.Split(':');
 				if (parts != null && parts.Length == 2) {
@@ -410,15 +410,15 @@ public partial class Main : Node3D {
 			if (CurrentMatch.Phase != StringTable.ch())
 				if (now - this.lastTickTime < 5)
 					return;
-			game.Input.A((int)Key.Key3);
-			// Key3 goes to Input.A while arenaPeer calls SetVote(3); phase 19 then calls Input.a
+			game.Input.Press((int)Key.Key3);
+			// Key3 goes to Input.Press while arenaPeer calls SetVote(3); phase 19 then calls Input.Release
 			// with Key3.
 			arenaPeer.SetVote(3);
 			this.phase = 19;
 			this.lastTickTime = now;
 			return;
 		case 19:
-			game.Input.a((int)Key.Key3);
+			game.Input.Release((int)Key.Key3);
 			// Continues when Votes[2] reaches 2, or after 3 units.
 			if (CurrentMatch.Votes[2] < 2 && now - this.lastTickTime < 3)
 				return;
@@ -427,16 +427,16 @@ public partial class Main : Node3D {
 			this.lastTickTime = now;
 			return;
 		case 20:
-			// Waits up to 10 units for Phase cl, Level.axj 3 and a game still tied to
+			// Waits up to 10 units for Phase cl, Level.Stage 3 and a game still tied to
 			// CurrentMatch.
-			if (CurrentMatch.Phase != StringTable.cl() || currentGame.Level.axj != 3 || currentGame.Match != CurrentMatch)
+			if (CurrentMatch.Phase != StringTable.cl() || currentGame.Level.Stage != 3 || currentGame.Match != CurrentMatch)
 				if (now - this.lastTickTime < 10)
 					return;
-			GD.Print(StringTable.zG(), CurrentMatch.Phase, StringTable.xP(), currentGame.Level.axj, StringTable.zg(), currentGame.Match == CurrentMatch, StringTable.zE(), currentGame.NetFrozen,
-				StringTable.YI(), currentGame.Stats.b, StringTable.zH(), currentGame.Players.Count, StringTable.Ww(), this.appState);
+			GD.Print(StringTable.zG(), CurrentMatch.Phase, StringTable.xP(), currentGame.Level.Stage, StringTable.zg(), currentGame.Match == CurrentMatch, StringTable.zE(), currentGame.NetFrozen,
+				StringTable.YI(), currentGame.Stats.Bottom, StringTable.zH(), currentGame.Players.Count, StringTable.Ww(), this.appState);
 			QuitToTitle();
 			arenaPeer.Stop2();
-			// probePeer joins with the zI text and 2, and phase 21 waits for Level.axj to become 2
+			// probePeer joins with the zI text and 2, and phase 21 waits for Level.Stage to become 2
 			// and for probePeer.Room to be set.
 			probePeer = Session.Join(NetworkHelpers.ParseAddress($"{StringTable.ZX()}{this.minPlayers}{StringTable.XC()}").Value, StringTable.zh(), StringTable.zI(), 2);
 			BeginSession(probePeer);
@@ -444,7 +444,7 @@ public partial class Main : Node3D {
 			this.lastTickTime = now;
 			return;
 		case 21:
-			if (currentGame.Match != probePeer || probePeer.Room == null || currentGame.Level.axj != 2)
+			if (currentGame.Match != probePeer || probePeer.Room == null || currentGame.Level.Stage != 2)
 				if (now - this.lastTickTime < 8)
 					return;
 			this.lobbyCode = probePeer.Room;
@@ -464,7 +464,7 @@ public partial class Main : Node3D {
 			if (currentGame.Players.Count < 1 || this.ProfilePath == null)
 				if (now - this.lastTickTime < 5)
 					return;
-			GD.Print(StringTable.zk(), probePeer.Mode, StringTable.zL(), Session.IsValidRoomCode(this.lobbyCode), StringTable.xP(), currentGame.Level.axj, StringTable.zl(), currentGame.Players.Count,
+			GD.Print(StringTable.zk(), probePeer.Mode, StringTable.zL(), Session.IsValidRoomCode(this.lobbyCode), StringTable.xP(), currentGame.Level.Stage, StringTable.zl(), currentGame.Players.Count,
 				StringTable.zM(), sessionSlot8.Mode, StringTable.zm(), this.ProfilePath, StringTable.xn());
 			this.phase = 23;
 			this.lastTickTime = now;
@@ -484,8 +484,8 @@ public partial class Main : Node3D {
 		case 10:
 			GD.Print(StringTable.zo());
 			RunStartupDiagnostics();
-			var updateUri = Environment.GetEnvironmentVariable(StringTable.zP());
-			var updateDirectory = Environment.GetEnvironmentVariable(StringTable.zp());
+			var updateUri = System.Environment.GetEnvironmentVariable(StringTable.zP());
+			var updateDirectory = System.Environment.GetEnvironmentVariable(StringTable.zp());
 			// The update phases run only when both variables are set; each CheckForUpdate task is
 			// stored in nameTask and polled on later frames.
 			if (!string.IsNullOrEmpty(updateUri) && !string.IsNullOrEmpty(updateDirectory)) {
@@ -525,8 +525,8 @@ public partial class Main : Node3D {
 				if (now - this.lastTickTime < 20)
 					return;
 			GD.Print(StringTable.zs(), this.nameTask.IsCompleted ? this.nameTask.Result : StringTable.zR());
-			var installDirectory = Environment.GetEnvironmentVariable(StringTable.zT());
-			var profileDirectory = Environment.GetEnvironmentVariable(StringTable.zt());
+			var installDirectory = System.Environment.GetEnvironmentVariable(StringTable.zT());
+			var profileDirectory = System.Environment.GetEnvironmentVariable(StringTable.zt());
 			if (!string.IsNullOrEmpty(installDirectory) && !string.IsNullOrEmpty(profileDirectory)) {
 				UpdateManager.ExecutableDirectory = installDirectory;
 				UpdateManager.UserProfileDirectory = profileDirectory;
@@ -547,12 +547,12 @@ public partial class Main : Node3D {
 				if (now - this.lastTickTime < 60)
 					return;
 			GD.Print(StringTable.zU(), this.nameTask.IsCompleted ? this.nameTask.Result : StringTable.zR(), StringTable.YE(), this.ResultText, StringTable.zu(), UpdateManager.Blocking);
-			var alternateUri = Environment.GetEnvironmentVariable(StringTable.zV());
+			var alternateUri = System.Environment.GetEnvironmentVariable(StringTable.zV());
 			if (!string.IsNullOrEmpty(alternateUri)) {
 				UpdateManager.UpdateUri = new Uri(alternateUri);
 				// ExecutableDirectory returns to the zp directory used in phase 10 before the
 				// alternate URI is checked.
-				UpdateManager.ExecutableDirectory = Environment.GetEnvironmentVariable(StringTable.zp());
+				UpdateManager.ExecutableDirectory = System.Environment.GetEnvironmentVariable(StringTable.zp());
 				UpdateManager.ResetState();
 				UpdateManager.MinimumAllowedVersion = 11;
 				this.nameTask = UpdateManager.CheckForUpdate(true);

@@ -188,7 +188,7 @@ namespace ShootAndDestroy
             // only runs for a living humanoid that is not configStore.
             return humanoid.IsAlive
                    && humanoid != configStore
-                   && currentGame.Level.HasLineOfSight(currentGame.CameraPos, humanoid.ChestWorld);
+                   && currentGame.Level.IsClearLineOfSight(currentGame.CameraPos, humanoid.ChestWorld);
         }
 
         internal static string BuildUpdateUrl(

@@ -317,7 +317,7 @@ public partial class Main : Node3D {
                 telemetry.Send(Translator.Translate(AppHost.StringTable.FQ()), Translator.Translate(AppHost.StringTable.Fr()));
                 return;
             case AppState.Shop:
-                telemetry.Send(stageName, Translator.Translate($"{AppHost.StringTable.WB()}{game.Stats.D}{AppHost.StringTable.Wb()}"));
+                telemetry.Send(stageName, Translator.Translate($"{AppHost.StringTable.WB()}{game.Stats.Scale}{AppHost.StringTable.Wb()}"));
                 return;
             case AppState.Guide:
                 telemetry.Send(Translator.Translate(AppHost.StringTable.Fu()), Translator.Translate(AppHost.StringTable.aV()));
@@ -330,15 +330,15 @@ public partial class Main : Node3D {
                 Session? match = game.Match;
                 if (match != null) {
                     telemetry.Send(Translator.Translate($"{AppHost.StringTable.WC()}{match.PlayerNames.Count}{AppHost.StringTable.Wc()}"),
-                        Translator.Translate($"{AppHost.StringTable.WD()}{game.Stats.b}{AppHost.StringTable.Wd()}{game.Stats.C}"));
+                        Translator.Translate($"{AppHost.StringTable.WD()}{game.Stats.Bottom}{AppHost.StringTable.Wd()}{game.Stats.PaddingX}"));
                     return;
                 }
                 if (game.IsTutorial) {
-                    telemetry.Send(Translator.Translate(AppHost.StringTable.aV()), Translator.Translate($"{AppHost.StringTable.WE()}{game.Stats.b}"));
+                    telemetry.Send(Translator.Translate(AppHost.StringTable.aV()), Translator.Translate($"{AppHost.StringTable.WE()}{game.Stats.Bottom}"));
                     return;
                 }
-                telemetry.Send(Translator.Translate($"{stageName}{AppHost.StringTable.We()}{game.Stats.D}"),
-                    Translator.Translate($"{AppHost.StringTable.WF()}{game.EnemiesLeft}{AppHost.StringTable.Wf()}{game.Stats.b}"));
+                telemetry.Send(Translator.Translate($"{stageName}{AppHost.StringTable.We()}{game.Stats.Scale}"),
+                    Translator.Translate($"{AppHost.StringTable.WF()}{game.EnemiesLeft}{AppHost.StringTable.Wf()}{game.Stats.Bottom}"));
                 return;
         }
     }
@@ -382,7 +382,7 @@ public partial class Main : Node3D {
     }
 
     void SetMouseCaptured(bool captured) {
-        currentGame?.Input.a();
+        currentGame?.Input.ClearAll();
         // Captured locks and hides the cursor for aiming; Visible frees it for menus.
         Input.MouseMode = captured ? Input.MouseModeEnum.Captured : Input.MouseModeEnum.Visible;
     }
@@ -545,10 +545,10 @@ public partial class Main : Node3D {
 
     void ChangeDifficulty(int level) {
         // The level is kept within 1 to 3, so 5 becomes 3 and 0 becomes 1. If the current
-        // Level.axj already equals it, the game is kept; otherwise a new Game is built and the
+        // Level.Stage already equals it, the game is kept; otherwise a new Game is built and the
         // time taken is logged.
         int clamped = Math.Clamp(level, 1, 3);
-        if (currentGame!.Level.axj == clamped) return;
+        if (currentGame!.Level.Stage == clamped) return;
         System.Diagnostics.Stopwatch timer = System.Diagnostics.Stopwatch.StartNew();
         SetCurrentGame(new Game(MaterialTextures.Instance, clamped));
         GD.Print(AppHost.StringTable.WH(), clamped, AppHost.StringTable.Wh(), timer.ElapsedMilliseconds, AppHost.StringTable.WI());
@@ -601,7 +601,7 @@ public partial class Main : Node3D {
         // An open settings view is closed with the same binding reset CloseSettings performs,
         // before returning to the title and showing the message on top.
         if (settingsView != null) {
-            ActionBindings.A = null;
+            ActionBindings.OnKey = null;
             FreeNode(ref settingsView);
         }
         QuitToTitle();
@@ -653,16 +653,16 @@ public partial class Main : Node3D {
 
     void StartTutorialOrPlay() {
         StartPlaying();
-        // When Level.axk is set and the tutorial is not marked done, the round starts with no hint
+        // When Level.IsActive is set and the tutorial is not marked done, the round starts with no hint
         // and the controls guide leads to StartGuidedGame. Otherwise the player is placed at
-        // Level.ayt and the shop opens.
-        if (currentGame!.Level.axk && !GameSettings.Instance.TutorialDone) {
+        // Level.Offset and the shop opens.
+        if (currentGame!.Level.IsActive && !GameSettings.Instance.TutorialDone) {
             currentGame.StartRound();
             hud.controlsHintTimer = 0f;
             ShowControls(Translator.Translate(AppHost.StringTable.fY()), StartGuidedGame);
             return;
         }
-        currentGame.PlayerPosition = currentGame.Level.ayt;
+        currentGame.PlayerPosition = currentGame.Level.Offset;
         ShowShop();
     }
 
@@ -699,8 +699,8 @@ public partial class Main : Node3D {
 
     void NextStage() {
         Game previous = currentGame!;
-        // The new stage is the current Level.axj plus one; finishing stage 2 builds stage 3.
-        int stage = previous.Level.axj + 1;
+        // The new stage is the current Level.Stage plus one; finishing stage 2 builds stage 3.
+        int stage = previous.Level.Stage + 1;
         hud.ShowBanner(AppHost.StringTable.fz(), $"{AppHost.StringTable.bU()}{stage}{AppHost.StringTable.Wl()}");
         Game next = new Game(MaterialTextures.Instance, stage);
         SetCurrentGame(next);
@@ -711,12 +711,12 @@ public partial class Main : Node3D {
         next.HasCustomOrigin = true;
         next.IsFrozen = true;
         next.CurrentRound = Game.RoundState.Intermission;
-        next.PlayerPosition = next.Level.ayt;
+        next.PlayerPosition = next.Level.Offset;
         hud.ShowBanner($"{AppHost.StringTable.bU()}{stage}", next.Level.StageName);
         // Each new stage begins in intermission at the level's start point and opens the shop
         // before play resumes.
         ShowShop();
-        GD.Print(AppHost.StringTable.WM(), stage, AppHost.StringTable.Wm(), next.Level.axx.Count, AppHost.StringTable.WN(), next.Level.axl.Count);
+        GD.Print(AppHost.StringTable.WM(), stage, AppHost.StringTable.Wm(), next.Level.Boxes.Count, AppHost.StringTable.WN(), next.Level.Markers.Count);
     }
 
     void Pause() {
@@ -770,7 +770,7 @@ public partial class Main : Node3D {
     void CloseSettings() {
         // The bindings are reset and the settings saved before the view goes, then the remembered
         // state and any hidden views are restored.
-        ActionBindings.A = null;
+        ActionBindings.OnKey = null;
         GameSettings.Instance.Save();
         FreeNode(ref settingsView);
         appState = previousState;
@@ -786,12 +786,12 @@ public partial class Main : Node3D {
         switch (change) {
             case SettingsChange.Graphics:
                 ApplyDisplaySettings();
-                currentGame?.Level.f();
-                currentGame?.Level.A();
+                currentGame?.Level.ToggleDecor();
+                currentGame?.Level.ApplyQualitySettings();
                 currentGame?.SyncEnvironment();
                 return;
             case SettingsChange.Map:
-                currentGame?.Level.F();
+                currentGame?.Level.ApplyLighting();
                 currentGame?.SyncEnvironment();
                 return;
             case SettingsChange.Audio:
@@ -908,7 +908,7 @@ public partial class Main : Node3D {
         FreeNode(ref replayOverlay);
         if (currentGame != null) {
             currentGame.Camera.MakeCurrent();
-            currentGame.Input.a();
+            currentGame.Input.ClearAll();
         }
         gameLayer.Visible = true;
     }
@@ -922,5 +922,214 @@ public partial class Main : Node3D {
             Settings2.Shared.Save(false);
             TelemetryPipeClient.Instance.Stop();
         }
+    }
+
+    /// <summary>
+    /// Values shared between _Ready and the two startup callbacks: the background load on the
+    /// worker task and the language picker's choice.
+    /// </summary>
+    private sealed class StartupSequence {
+        public Main bzm = null!;
+        public GameSettings bzo = null!;
+        public bool bzl;
+        public AudioSystem bzp = null!;
+        public int bzn;
+
+        /// <summary>
+        /// The background load: an exported Windows build checks its files against the signed
+        /// manifest first, then the textures and the sounds are built, with progress reported
+        /// through SetProgress.
+        /// </summary>
+        public void A() {
+            if (bzl) bzm.connectionResult = IntegrityVerifier.VerifyManifest(IntegrityVerifier.ExeDir);
+            MaterialTextures.Instance = new MaterialTextures(bzn, bzm.SetProgress);
+            bzp.BuildSounds();
+        }
+
+        /// <summary>
+        /// The language picked on first run is saved before the picker goes and the warning shows.
+        /// </summary>
+        public void A(int language) {
+            bzo.Language = language;
+            bzo.Save();
+            bzm.languageIndex = language;
+            bzm.FreeNode(ref bzm.languagePicker);
+            bzm.ShowWarning();
+        }
+    }
+
+    /// <summary>
+    /// Receives the name typed on first run, stores it cleaned and marks the name as chosen, then
+    /// moves on to the title.
+    /// </summary>
+    private sealed class NameSelection {
+        public Main Owner = null!;
+        public GameSettings Settings = null!;
+
+        public void OnNameChosen(string name) {
+            Settings.PlayerName = NameSetupView.SanitizeName(name);
+            Settings.NameChosen = true;
+            Settings.Save();
+            Owner.FreeNode(ref Owner.nameSetup);
+            Owner.ShowTitle2();
+        }
+    }
+
+    /// <summary>
+    /// The map picked in the map chooser (caa) and the stage it starts on (a).
+    /// </summary>
+    private sealed class MapSelection {
+        public int caa;
+        public Main cab = null!;
+        public int a;
+
+        public bool A(MapSelectView.MapInfo map) => map.Id == caa;
+
+        /// <summary>
+        /// Saves the map, builds the game for it when the map or stage differs from the current
+        /// one (the world reads the map when it is built), and starts play: the training range
+        /// when bots are off on a level that has it, otherwise the tutorial or the shop first.
+        /// </summary>
+        public void A() {
+            GameSettings settings = GameSettings.Instance;
+            bool sameMap = settings.MapID == caa;
+            settings.MapID = caa;
+            settings.Save();
+            cab.FreeNode(ref cab.mapSelect);
+            if (sameMap) cab.ChangeDifficulty(a);
+            else cab.SetCurrentGame(new Game(MaterialTextures.Instance, Math.Clamp(a, 1, 3)));
+            if (!settings.BotsEnabled && cab.currentGame!.Level.IsActive) cab.ResumeAndStart();
+            else cab.StartTutorialOrPlay();
+        }
+    }
+
+    /// <summary>
+    /// Runs the controls view's follow-up (cad) after closing the view.
+    /// </summary>
+    private sealed class ControlsOpen {
+        public Main cac = null!;
+        public Action cad = null!;
+
+        public void A() {
+            cac.FreeNode(ref cac.controlsView);
+            cad();
+        }
+    }
+
+    /// <summary>
+    /// Starts the match on a session this program hosts, on the host's map.
+    /// </summary>
+    private sealed class SessionStart {
+        public Main bzt = null!;
+        public Session bzu = null!;
+
+        public void A() {
+            bzt.ChangeDifficulty(bzu.MapNumber);
+            bzt.StartOnlineGame(bzu);
+        }
+    }
+
+    /// <summary>
+    /// Watches a session being joined (bzw): the welcome starts the match on its map, an error is
+    /// shown in the multiplayer view, and after 10 seconds without a welcome the attempt is
+    /// dropped. Each step acts only while this session is still the pending one.
+    /// </summary>
+    private sealed class TimedAction {
+        public Main bzv = null!;
+        public Session bzw = null!;
+
+        public void A(string error) {
+            if (bzv.session != bzw) return;
+            bzv.session = null;
+            bzv.multiplayerView?.SetStatus(error);
+        }
+
+        public void A(RoomState welcome) {
+            if (bzv.session != bzw) return;
+            bzv.session = null;
+            bzv.ChangeDifficulty(bzw.MapNumber);
+            bzv.StartOnlineGame(bzw);
+        }
+
+        public void a() {
+            if (bzv.session != bzw) return;
+            bzw.Stop2();
+            bzv.session = null;
+            bzv.multiplayerView?.SetStatus(Translator.Translate(AppHost.StringTable.iy()));
+        }
+    }
+
+    /// <summary>
+    /// Carries a running match's map changes to OnRoundEnded.
+    /// </summary>
+    private sealed class MatchSetup {
+        public Main bzy = null!;
+        public Session bzz = null!;
+
+        public void A(int map) => bzy.OnRoundEnded(bzz, map);
+    }
+
+    /// <summary>
+    /// Callbacks handed to views and queries by the self-test: the views built only for the layout
+    /// checks get do-nothing actions, and the samples printed get short describers.
+    /// </summary>
+    private sealed class CallbackCache {
+        public static readonly CallbackCache bwl = new();
+        static string Sep => AppHost.StringTable.Dn();
+
+        public int A(int value) => value;
+        public void A(bool _) { }
+        public void A(string _) { }
+        public void A(SettingsChange _) { }
+        public bool A(NodeRecord piece) => piece.IsActive;
+        public string a(ShopItem2 item) => $"{item.Level}{Sep}{item.WeaponName}{Sep}{item.ThemeKey}{Sep}{item.PriceIndex}{Sep}{item.Stock}{Sep}{item.Label}";
+        public void a(int _) { }
+        public void B(int _) { }
+        public void b() { }
+        public void C() { }
+        public void c() { }
+        public void D() { }
+        public void d() { }
+        public void E() { }
+        public void e() { }
+        public bool e(Humanoid enemy) => enemy.IsAlive;
+        public void F() { }
+        public bool F(Humanoid enemy) => enemy.IsAlive;
+        public void f() { }
+        public string f(Humanoid enemy) => enemy.GroundPosition.ToString();
+        public void G() { }
+        public void g() { }
+        public void H() { }
+        public void h() { }
+        public void I() { }
+        public void i() { }
+        public void J() { }
+        public void j() { }
+        public void K() { }
+        public void k() { }
+        public void L() { }
+        public void l() { }
+        public void M() { }
+        public void m() { }
+        public void N() { }
+
+        public static string DescribeNameSample(string name) => NetworkHelpers.ParseHostPort(name) is { } hostPort ? hostPort.host + Sep + hostPort.port : AppHost.StringTable.xU();
+        public static string DescribeTextSample(string text) => NetworkHelpers.Sanitize(text);
+        public static string DescribeAddressSample(string address) => NetworkHelpers.ParseAddress(address) is ServerAddress parsed ? NetworkHelpers.FormatAddress(parsed) : AppHost.StringTable.xU();
+        public static string DescribeServer(ServerList.ServerEntry server) => server.Name + Sep + server.Address;
+        public static string DescribeService(MdnsBrowser.ServiceEndpoint service) => service.Name + Sep + service.Host + Sep + service.Port;
+        public static int PlayerKey(KeyValuePair<int, string> player) => player.Key;
+        public static string PlayerEntryText(KeyValuePair<int, string> player) => player.Key + Sep + player.Value;
+        public static string DescribePeer(NetworkPeer peer) => peer.Id + Sep + peer.Label;
+        public static string DescribeMessage(RoomState message) => message.Kind;
+        public static bool IsTrackedMessage(RoomState message) => message.Kind == AppHost.StringTable.ck();
+        public static bool IsListedMessage(RoomState message) => message.Kind == AppHost.StringTable.ck();
+        public static string DescribeListedMessage(RoomState message) => $"{message.killer}{Sep}{message.HeadShot}";
+        public static bool AllowUpdate() => true;
+        public static void OnTestServerChosen(int players, string name) { }
+        public static void OnTestServiceChosen(MdnsBrowser.ServiceEndpoint service, string name) { }
+        public static void OnTestLobbyJoin(string code, string name) { }
+        public static void OnTestClose() { }
+        public static void OnTestLobbyOptions(string code, string name, string options, int value) { }
     }
 }

@@ -367,16 +367,16 @@ public partial class SettingsView : ColorRect
         Row(LocKeys.SettingsLanguage, langField, null, Translator.Translate(LocKeys.SettingsLanguageNote));
 
         Header(Translator.Translate(LocKeys.SettingsSectionCamera));
-        Toggle(Translator.Translate(LocKeys.SettingsFirstPerson), "FirstPerson", SettingsChange.Gameplay, Translator.Translate(LocKeys.SettingsFirstPersonNote));
-        Slider(Translator.Translate(LocKeys.SettingsMouseSensitivity), "MouseSensitivity", 0, 1, 0.05, Pct, SettingsChange.Gameplay);
+        Toggle(Translator.Translate(LocKeys.SettingsFirstPerson), "Bodycam", SettingsChange.Gameplay, Translator.Translate(LocKeys.SettingsFirstPersonNote));
+        Slider(Translator.Translate(LocKeys.SettingsMouseSensitivity), "BodycamDistortion", 0, 1, 0.05, Pct, SettingsChange.Gameplay);
         Toggle(Translator.Translate(LocKeys.SettingsInvertY), "InvertY", SettingsChange.Gameplay);
-        Toggle(Translator.Translate(LocKeys.SettingsDetachedView), "DetachedView", SettingsChange.Gameplay);
+        Toggle(Translator.Translate(LocKeys.SettingsDetachedView), "BodycamOverlay", SettingsChange.Gameplay);
 
         Header(Translator.Translate(LocKeys.MenuInterface));
-        Toggle(Translator.Translate(LocKeys.SettingsDite), "CrtEnabled", SettingsChange.Graphics, Translator.Translate(LocKeys.SettingsDiteNote));
+        Toggle(Translator.Translate(LocKeys.SettingsDite), "BodycamGrain", SettingsChange.Graphics, Translator.Translate(LocKeys.SettingsDiteNote));
 
         Header(Translator.Translate(LocKeys.SettingsSectionDisplay));
-        Toggle(Translator.Translate(LocKeys.SettingsRemoteCleanup), "RemoteCleanups", SettingsChange.Gameplay, Translator.Translate(LocKeys.SettingsRemoteCleanupNote));
+        Toggle(Translator.Translate(LocKeys.SettingsRemoteCleanup), "Blood", SettingsChange.Gameplay, Translator.Translate(LocKeys.SettingsRemoteCleanupNote));
 
         Header(Translator.Translate(LocKeys.SettingsSectionGraphics));
 
@@ -401,22 +401,22 @@ public partial class SettingsView : ColorRect
 
         Header(Translator.Translate(LocKeys.SettingsSectionRendering));
         Dropdown(Translator.Translate(LocKeys.SettingsTextureQuality), "TextureQuality", new[] { Translator.Translate(LocKeys.SettingsTierLow), Translator.Translate(LocKeys.SettingsTextureQualityMedium), Translator.Translate(LocKeys.SettingsTextureQualityHigh) }, SettingsChange.Graphics, Translator.Translate(LocKeys.SettingsTextureQualityNote));
-        Dropdown(Translator.Translate(LocKeys.SettingsAntialiasing), "AntiAliasing", new[] { Translator.Translate(LocKeys.SettingsAAOff), LocKeys.SettingsAAFXAA, LocKeys.SettingsAA2x, LocKeys.SettingsAA4x }, SettingsChange.Graphics);
+        Dropdown(Translator.Translate(LocKeys.SettingsAntialiasing), "Msaa", new[] { Translator.Translate(LocKeys.SettingsAAOff), LocKeys.SettingsAAFXAA, LocKeys.SettingsAA2x, LocKeys.SettingsAA4x }, SettingsChange.Graphics);
         Toggle(Translator.Translate(LocKeys.SettingsSsao), "Ssao", SettingsChange.Graphics);
-        Dropdown(Translator.Translate(LocKeys.SettingsEffectQuality), "EffectQuality", new[] { Translator.Translate(LocKeys.SettingsAAOff), Translator.Translate(LocKeys.SettingsEffectQualityLow), Translator.Translate(LocKeys.SettingsEffectQualityMedium), Translator.Translate(LocKeys.SettingsEffectQualityHigh), Translator.Translate(LocKeys.SettingsEffectQualityUltra) }, SettingsChange.Graphics);
+        Dropdown(Translator.Translate(LocKeys.SettingsEffectQuality), "ShadowQuality", new[] { Translator.Translate(LocKeys.SettingsAAOff), Translator.Translate(LocKeys.SettingsEffectQualityLow), Translator.Translate(LocKeys.SettingsEffectQualityMedium), Translator.Translate(LocKeys.SettingsEffectQualityHigh), Translator.Translate(LocKeys.SettingsEffectQualityUltra) }, SettingsChange.Graphics);
         Toggle(Translator.Translate(LocKeys.SettingsBloom), "Bloom", SettingsChange.Graphics);
-        Slider(Translator.Translate(LocKeys.SettingsShadowRange), "ShadowDistance", 0.2, 3.0, 0.05, Num1, SettingsChange.Graphics);
-        Dropdown(Translator.Translate(LocKeys.SettingsShadowSharpness), "ShadowSoftness", new[] { Translator.Translate(LocKeys.SettingsShadowCrisp), Translator.Translate(LocKeys.SettingsShadowNormal), Translator.Translate(LocKeys.SettingsShadowSoft) }, SettingsChange.Graphics, Translator.Translate(LocKeys.SettingsShadowSharpnessNote));
+        Slider(Translator.Translate(LocKeys.SettingsShadowRange), "SsaoIntensity", 0.2, 3.0, 0.05, Num1, SettingsChange.Graphics);
+        Dropdown(Translator.Translate(LocKeys.SettingsShadowSharpness), "BodyDetail", new[] { Translator.Translate(LocKeys.SettingsShadowCrisp), Translator.Translate(LocKeys.SettingsShadowNormal), Translator.Translate(LocKeys.SettingsShadowSoft) }, SettingsChange.Graphics, Translator.Translate(LocKeys.SettingsShadowSharpnessNote));
 
         Header(Translator.Translate(LocKeys.SettingsSectionEffects));
-        Toggle(Translator.Translate(LocKeys.SettingsShellEffects), "ImpactDebris", SettingsChange.Graphics);
-        Toggle(Translator.Translate(LocKeys.SettingsSceneLights), "SceneLights", SettingsChange.Graphics);
-        Slider(Translator.Translate(LocKeys.SettingsDebrisAmount), "DebrisAmount", 0, 2, 0.05, Num1, SettingsChange.Graphics);
-        Toggle(Translator.Translate(LocKeys.SettingsAmbientWreckage), "AmbientWreckage", SettingsChange.Graphics);
-        Slider(Translator.Translate(LocKeys.SettingsWreckageAmount), "WreckageDensity", 0, 1, 0.05, Num1, SettingsChange.Graphics);
-        Toggle(Translator.Translate(LocKeys.SettingsShadowOpacity), "ArenaShadows", SettingsChange.Graphics);
-        Toggle(Translator.Translate(LocKeys.SettingsReflections), "Reflections", SettingsChange.Graphics);
-        Toggle(Translator.Translate(LocKeys.SettingsGradedSky), "GradedSky", SettingsChange.Graphics);
+        Toggle(Translator.Translate(LocKeys.SettingsShellEffects), "AutoExposure", SettingsChange.Graphics);
+        Toggle(Translator.Translate(LocKeys.SettingsSceneLights), "DofADS", SettingsChange.Graphics);
+        Slider(Translator.Translate(LocKeys.SettingsDebrisAmount), "BloomIntensity", 0, 2, 0.05, Num1, SettingsChange.Graphics);
+        Toggle(Translator.Translate(LocKeys.SettingsAmbientWreckage), "MotionBlur", SettingsChange.Graphics);
+        Slider(Translator.Translate(LocKeys.SettingsWreckageAmount), "MotionBlurAmount", 0, 1, 0.05, Num1, SettingsChange.Graphics);
+        Toggle(Translator.Translate(LocKeys.SettingsShadowOpacity), "FilmGrain", SettingsChange.Graphics);
+        Toggle(Translator.Translate(LocKeys.SettingsReflections), "TemporalAA", SettingsChange.Graphics);
+        Toggle(Translator.Translate(LocKeys.SettingsGradedSky), "AutoQuality", SettingsChange.Graphics);
 
         Header(Translator.Translate(LocKeys.SettingsSectionDisplay));
         // These display knobs report Controls rather than Graphics, so changing them leaves the
@@ -424,9 +424,9 @@ public partial class SettingsView : ColorRect
         // "Custom".
         Slider(Translator.Translate(LocKeys.SettingsFieldOfView), "Fov", 70, 120, 1, v => v.ToString("0") + "°", SettingsChange.Controls);
         Toggle(Translator.Translate(LocKeys.SettingsVignette), "Vignette", SettingsChange.Controls);
-        Dropdown(Translator.Translate(LocKeys.SettingsFramerateLimit), "FpsCap", new[] { LocKeys.SettingsFps60, LocKeys.SettingsFps120, Translator.Translate(LocKeys.SettingsFpsUncapped) }, SettingsChange.Graphics, Translator.Translate(LocKeys.SettingsFramerateLimitNote));
-        Toggle(Translator.Translate(LocKeys.SettingsReducedMotion), "ReducedMotion", SettingsChange.Controls);
-        Toggle(Translator.Translate(LocKeys.SettingsNetStatsOverlay), "NetStatsOverlay", SettingsChange.Controls);
+        Dropdown(Translator.Translate(LocKeys.SettingsFramerateLimit), "FpsLimit", new[] { LocKeys.SettingsFps60, LocKeys.SettingsFps120, Translator.Translate(LocKeys.SettingsFpsUncapped) }, SettingsChange.Graphics, Translator.Translate(LocKeys.SettingsFramerateLimitNote));
+        Toggle(Translator.Translate(LocKeys.SettingsReducedMotion), "ViewBob", SettingsChange.Controls);
+        Toggle(Translator.Translate(LocKeys.SettingsNetStatsOverlay), "ShowFPS", SettingsChange.Controls);
         Toggle(Translator.Translate(LocKeys.SettingsFullscreen), "Fullscreen", SettingsChange.Fullscreen);
     }
 
@@ -445,12 +445,12 @@ public partial class SettingsView : ColorRect
     private void BuildMap()
     {
         Header(Translator.Translate(LocKeys.SettingsSectionSystem));
-        Dropdown(Translator.Translate(LocKeys.SettingsUnitKit), "UnitScale", new[] { Translator.Translate(LocKeys.SettingsUnitKit14m), Translator.Translate(LocKeys.SettingsUnitKit16m), Translator.Translate(LocKeys.SettingsUnitKit18m), Translator.Translate(LocKeys.SettingsUnitKit20m) }, SettingsChange.Map, Translator.Translate(LocKeys.SettingsUnitKitNote));
-        Slider(Translator.Translate(LocKeys.SettingsWorldSize), "RenderDistance", 0.3, 2.0, 0.05, Pct, SettingsChange.Map);
-        Slider(Translator.Translate(LocKeys.SettingsMapBrightness), "MapBrightness", 0, 1, 0.05, Pct, SettingsChange.Map);
+        Dropdown(Translator.Translate(LocKeys.SettingsUnitKit), "TimeOfDay", new[] { Translator.Translate(LocKeys.SettingsUnitKit14m), Translator.Translate(LocKeys.SettingsUnitKit16m), Translator.Translate(LocKeys.SettingsUnitKit18m), Translator.Translate(LocKeys.SettingsUnitKit20m) }, SettingsChange.Map, Translator.Translate(LocKeys.SettingsUnitKitNote));
+        Slider(Translator.Translate(LocKeys.SettingsWorldSize), "Brightness", 0.3, 2.0, 0.05, Pct, SettingsChange.Map);
+        Slider(Translator.Translate(LocKeys.SettingsMapBrightness), "Fog", 0, 1, 0.05, Pct, SettingsChange.Map);
         // Shows an explicit sign: 0.2 gives "+0.2", -0.1 gives "-0.1" and 0 gives "+0.0".
-        Slider(Translator.Translate(LocKeys.SettingsSunAngle), "SunYaw", -0.3, 0.6, 0.02, v => (v >= 0 ? "+" : string.Empty) + v.ToString("0.0"), SettingsChange.Map);
-        Slider(Translator.Translate(LocKeys.SettingsSunBrightness), "SunBrightness", 0, 2.0, 0.05, Num1, SettingsChange.Map);
+        Slider(Translator.Translate(LocKeys.SettingsSunAngle), "Contrast", -0.3, 0.6, 0.02, v => (v >= 0 ? "+" : string.Empty) + v.ToString("0.0"), SettingsChange.Map);
+        Slider(Translator.Translate(LocKeys.SettingsSunBrightness), "Saturation", 0, 2.0, 0.05, Num1, SettingsChange.Map);
     }
 
     /// <summary>
@@ -460,15 +460,15 @@ public partial class SettingsView : ColorRect
     private void BuildControls()
     {
         Header(Translator.Translate(LocKeys.SettingsSectionFeel));
-        Slider(Translator.Translate(LocKeys.SettingsAiming), "ZoomSensitivity", 0.05, 5, 0.01, Num1, SettingsChange.Controls);
-        Slider(Translator.Translate(LocKeys.SettingsLookSpeedX), "LookSpeedX", 0.1, 2, 0.01, v => "×" + v.ToString("0.0"), SettingsChange.Controls, Translator.Translate(LocKeys.SettingsLookSpeedXNote));
-        Slider(Translator.Translate(LocKeys.SettingsLookSpeedY), "LookSpeedY", 0.1, 2, 0.01, v => "×" + v.ToString("0.0"), SettingsChange.Controls, Translator.Translate(LocKeys.SettingsLookSpeedYNote));
-        Toggle(Translator.Translate(LocKeys.SettingsHoldToAim), "HoldScopeToAim", SettingsChange.Controls);
+        Slider(Translator.Translate(LocKeys.SettingsAiming), "Sensitivity", 0.05, 5, 0.01, Num1, SettingsChange.Controls);
+        Slider(Translator.Translate(LocKeys.SettingsLookSpeedX), "AdsSensitivity", 0.1, 2, 0.01, v => "×" + v.ToString("0.0"), SettingsChange.Controls, Translator.Translate(LocKeys.SettingsLookSpeedXNote));
+        Slider(Translator.Translate(LocKeys.SettingsLookSpeedY), "ScopeSensitivity", 0.1, 2, 0.01, v => "×" + v.ToString("0.0"), SettingsChange.Controls, Translator.Translate(LocKeys.SettingsLookSpeedYNote));
+        Toggle(Translator.Translate(LocKeys.SettingsHoldToAim), "AdsToggle", SettingsChange.Controls);
 
         Header(Translator.Translate(LocKeys.SettingsSectionFiring));
-        Toggle(Translator.Translate(LocKeys.SettingsInstantShot), "InstantShot", SettingsChange.Controls, Translator.Translate(LocKeys.SettingsInstantShotNote));
-        Toggle(Translator.Translate(LocKeys.SettingsTriggerContinuousFire), "TriggerContin", SettingsChange.Controls);
-        Toggle(Translator.Translate(LocKeys.MultiMicGate), "MicGate", SettingsChange.Controls);
+        Toggle(Translator.Translate(LocKeys.SettingsInstantShot), "SprintToggle", SettingsChange.Controls, Translator.Translate(LocKeys.SettingsInstantShotNote));
+        Toggle(Translator.Translate(LocKeys.SettingsTriggerContinuousFire), "CrouchToggle", SettingsChange.Controls);
+        Toggle(Translator.Translate(LocKeys.MultiMicGate), "ShowStats", SettingsChange.Controls);
     }
 
     /// <summary>
@@ -534,15 +534,15 @@ public partial class SettingsView : ColorRect
     private void BuildAudio()
     {
         Header(Translator.Translate(LocKeys.SettingsSectionVolume));
-        Slider(Translator.Translate(LocKeys.MenuMusic), "MusicVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
-        Slider(Translator.Translate(LocKeys.SettingsSoundEffects), "SfxVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
-        Slider(Translator.Translate(LocKeys.SettingsWeaponVolume), "WeaponVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
-        Slider(Translator.Translate(LocKeys.SettingsImpactVolume), "ImpactVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
+        Slider(Translator.Translate(LocKeys.MenuMusic), "MasterVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
+        Slider(Translator.Translate(LocKeys.SettingsSoundEffects), "FootstepVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
+        Slider(Translator.Translate(LocKeys.SettingsWeaponVolume), "GunVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
+        Slider(Translator.Translate(LocKeys.SettingsImpactVolume), "HitVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
         Slider(Translator.Translate(LocKeys.SettingsUiVolume), "UiVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
-        Slider(Translator.Translate(LocKeys.SettingsVehicleVolume), "VehicleVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
-        Slider(Translator.Translate(LocKeys.SettingsLobbyVolume), "AmbienceVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
+        Slider(Translator.Translate(LocKeys.SettingsVehicleVolume), "BreathVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
+        Slider(Translator.Translate(LocKeys.SettingsLobbyVolume), "AmbientVolume", 0, 1, 0.01, Pct, SettingsChange.Audio);
         Header(Translator.Translate(LocKeys.MenuOnline));
-        Toggle(Translator.Translate(LocKeys.SettingsVoiceChat), "Voice", SettingsChange.Audio);
+        Toggle(Translator.Translate(LocKeys.SettingsVoiceChat), "HitSound", SettingsChange.Audio);
     }
 
     private void BuildCrosshair()
@@ -553,18 +553,18 @@ public partial class SettingsView : ColorRect
         _content.AddChild(_crosshairPreview);
 
         Header(Translator.Translate(LocKeys.SettingsSectionDisplay));
-        Toggle(Translator.Translate(LocKeys.SettingsInterface), "InterfaceStyle", SettingsChange.Crosshair, Translator.Translate(LocKeys.SettingsInterfaceNote));
+        Toggle(Translator.Translate(LocKeys.SettingsInterface), "ShowCrosshair", SettingsChange.Crosshair, Translator.Translate(LocKeys.SettingsInterfaceNote));
 
         Header(Translator.Translate(LocKeys.SettingsReticle));
         Dropdown(Translator.Translate(LocKeys.SettingsReticleStyle), "ChStyle", new[] { Translator.Translate(LocKeys.ReticleClassic), Translator.Translate(LocKeys.ReticleDot), Translator.Translate(LocKeys.ReticleCross), Translator.Translate(LocKeys.ReticleRing), Translator.Translate(LocKeys.ReticleChevron), Translator.Translate(LocKeys.ReticleKillzone) }, SettingsChange.Crosshair);
-        Slider(Translator.Translate(LocKeys.SettingsGap), "ChGap", 0, 25, 0.5, Millis, SettingsChange.Crosshair);
-        Slider(Translator.Translate(LocKeys.SettingsArmLength), "ChLength", 0.5, 8, 0.5, Millis, SettingsChange.Crosshair);
-        Slider(Translator.Translate(LocKeys.SettingsVerticalShift), "ChOffsetY", -3, 20, 0.5, Millis, SettingsChange.Crosshair);
-        Slider(Translator.Translate(LocKeys.SettingsLineWidth), "ChThickness", 1, 8, 0.5, Millis, SettingsChange.Crosshair);
-        Slider(Translator.Translate(LocKeys.SettingsDotSize), "ChDotSize", 4, 40, 0.5, Millis, SettingsChange.Crosshair);
+        Slider(Translator.Translate(LocKeys.SettingsGap), "ChGap", -3, 20, 0.5, Millis, SettingsChange.Crosshair);
+        Slider(Translator.Translate(LocKeys.SettingsArmLength), "ChLength", 0, 25, 0.5, Millis, SettingsChange.Crosshair);
+        Slider(Translator.Translate(LocKeys.SettingsVerticalShift), "ChCircleRadius", 4, 40, 0.5, Millis, SettingsChange.Crosshair);
+        Slider(Translator.Translate(LocKeys.SettingsLineWidth), "ChThickness", 0.5, 8, 0.5, Millis, SettingsChange.Crosshair);
+        Slider(Translator.Translate(LocKeys.SettingsDotSize), "ChDotSize", 1, 8, 0.5, Millis, SettingsChange.Crosshair);
 
         Header(Translator.Translate(LocKeys.SettingsColor));
-        // Alpha editing is off because opacity is set by the separate ChAlpha slider, so the
+        // Alpha editing is off because opacity is set by the separate ChOpacity slider, so the
         // picker only writes the red, green and blue channels.
         var colorWell = new ColorPickerButton { Color = S.CrosshairColor, CustomMinimumSize = new Vector2(60, 28), EditAlpha = false, FocusMode = Control.FocusModeEnum.None };
         colorWell.ColorChanged += value =>
@@ -599,13 +599,13 @@ public partial class SettingsView : ColorRect
         }
         Row(Translator.Translate(LocKeys.SettingsCustom), swatches);
 
-        Slider(Translator.Translate(LocKeys.SettingsOpacity), "ChAlpha", 0.1, 1, 0.05, Pct, SettingsChange.Crosshair);
-        Toggle(Translator.Translate(LocKeys.SettingsCenterDot), "ChCenterDot", SettingsChange.Crosshair);
-        Slider(Translator.Translate(LocKeys.SettingsDotRadius), "ChDotRadius", 0.5, 3, 0.5, Millis, SettingsChange.Crosshair);
+        Slider(Translator.Translate(LocKeys.SettingsOpacity), "ChOpacity", 0.1, 1, 0.05, Pct, SettingsChange.Crosshair);
+        Toggle(Translator.Translate(LocKeys.SettingsCenterDot), "ChOutline", SettingsChange.Crosshair);
+        Slider(Translator.Translate(LocKeys.SettingsDotRadius), "ChOutlineThickness", 0.5, 3, 0.5, Millis, SettingsChange.Crosshair);
 
         Header(Translator.Translate(LocKeys.MenuHitConfirm));
         Toggle(Translator.Translate(LocKeys.SettingsHitConfirm), "HitMarker", SettingsChange.Crosshair);
-        Toggle(Translator.Translate(LocKeys.SettingsAirToAir), "AirMarker", SettingsChange.Crosshair);
+        Toggle(Translator.Translate(LocKeys.SettingsAirToAir), "ChDynamic", SettingsChange.Crosshair);
     }
 
     /// <summary>
@@ -614,8 +614,8 @@ public partial class SettingsView : ColorRect
     private void BuildVehicles()
     {
         Header(Translator.Translate(LocKeys.SettingsSectionVehicles));
-        Dropdown(Translator.Translate(LocKeys.SettingsVehicleStyle), "VehicleTrails", new[] { Translator.Translate(LocKeys.InterfaceStyleHud), Translator.Translate(LocKeys.InterfaceStyleModern), Translator.Translate(LocKeys.InterfaceStyleStealth), Translator.Translate(LocKeys.InterfaceStyleClassic), Translator.Translate(LocKeys.InterfaceStyleArcade), Translator.Translate(LocKeys.InterfaceStyleComsat), Translator.Translate(LocKeys.InterfaceStyleCinematic) }, SettingsChange.Skin, Translator.Translate(LocKeys.SettingsVehicleStyleNote));
-        Dropdown(Translator.Translate(LocKeys.SettingsContrailStyle), "ContrailStyle", new[] { Translator.Translate(LocKeys.ContrailStyleSubtle), Translator.Translate(LocKeys.ContrailStyleClassic), Translator.Translate(LocKeys.ContrailStyleBold) }, SettingsChange.Skin);
+        Dropdown(Translator.Translate(LocKeys.SettingsVehicleStyle), "Outfit", new[] { Translator.Translate(LocKeys.InterfaceStyleHud), Translator.Translate(LocKeys.InterfaceStyleModern), Translator.Translate(LocKeys.InterfaceStyleStealth), Translator.Translate(LocKeys.InterfaceStyleClassic), Translator.Translate(LocKeys.InterfaceStyleArcade), Translator.Translate(LocKeys.InterfaceStyleComsat), Translator.Translate(LocKeys.InterfaceStyleCinematic) }, SettingsChange.Skin, Translator.Translate(LocKeys.SettingsVehicleStyleNote));
+        Dropdown(Translator.Translate(LocKeys.SettingsContrailStyle), "Gloves", new[] { Translator.Translate(LocKeys.ContrailStyleSubtle), Translator.Translate(LocKeys.ContrailStyleClassic), Translator.Translate(LocKeys.ContrailStyleBold) }, SettingsChange.Skin);
         Paragraph(Translator.Translate(LocKeys.SettingsVehiclesNote));
     }
 
@@ -651,12 +651,12 @@ public partial class SettingsView : ColorRect
     private static readonly string[][] TabProperties = new[]
     {
         // General includes camera + display knobs.
-        new[] { "GraphicsPreset", "AntiAliasing", "EffectQuality", "Bloom", "ShadowDistance", "SceneLights", "DebrisAmount", "AmbientWreckage", "WreckageDensity", "ImpactDebris", "ShadowSoftness", "ArenaShadows", "Reflections", "GradedSky", "Ssao", "FpsCap", "ReducedMotion", "Fov", "Vignette", "NetStatsOverlay", "Brightness", "TextureQuality", "FirstPerson", "MouseSensitivity", "InvertY", "DetachedView", "CrtEnabled", "RemoteCleanups" },
-        new[] { "RenderDistance", "UnitScale", "MapBrightness", "SunYaw", "SunBrightness" },
-        new[] { "ZoomSensitivity", "LookSpeedX", "LookSpeedY", "HoldScopeToAim", "InstantShot", "TriggerContin", "MicGate" },
+        new[] { "Preset", "Msaa", "ShadowQuality", "Bloom", "SsaoIntensity", "DofADS", "BloomIntensity", "MotionBlur", "MotionBlurAmount", "AutoExposure", "BodyDetail", "FilmGrain", "TemporalAA", "AutoQuality", "Ssao", "FpsLimit", "ViewBob", "Fov", "Vignette", "ShowFPS", "Brightness", "TextureQuality", "Bodycam", "BodycamDistortion", "InvertY", "BodycamOverlay", "BodycamGrain", "Blood" },
+        new[] { "Brightness", "TimeOfDay", "Fog", "Contrast", "Saturation" },
+        new[] { "Sensitivity", "AdsSensitivity", "ScopeSensitivity", "AdsToggle", "SprintToggle", "CrouchToggle", "ShowStats" },
         Array.Empty<string>(),
-        new[] { "MusicVolume", "SfxVolume", "WeaponVolume", "ImpactVolume", "UiVolume", "VehicleVolume", "AmbienceVolume", "Voice" },
-        new[] { "ChStyle", "ChR", "ChG", "ChB", "ChGap", "ChLength", "ChOffsetY", "ChThickness", "ChDotSize", "ChAlpha", "ChCenterDot", "ChDotRadius", "HitMarker", "AirMarker" },
-        new[] { "VehicleTrails", "ContrailStyle" },
+        new[] { "MasterVolume", "FootstepVolume", "GunVolume", "HitVolume", "UiVolume", "BreathVolume", "AmbientVolume", "HitSound" },
+        new[] { "ChStyle", "ChR", "ChG", "ChB", "ChGap", "ChLength", "ChCircleRadius", "ChThickness", "ChDotSize", "ChOpacity", "ChOutline", "ChOutlineThickness", "HitMarker", "ChDynamic" },
+        new[] { "Outfit", "Gloves" },
     };
 }

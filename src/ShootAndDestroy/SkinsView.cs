@@ -185,14 +185,14 @@ public partial class SkinsView : ColorRect
         _studio.Show(_weapon, equippedSkin);
         var backdrop = _container.GetParent().GetNode<TextureRect>(Strings.Background());
         // Passes a null colour when no skin is equipped.
-        backdrop.Texture = SkinPreview.Squircle(equippedSkin == null ? null : CreatureCatalog.RarityColors[equippedSkin.Rarity]);
+        backdrop.Texture = SkinPreview.Squircle(equippedSkin == null ? null : CreatureCatalog.RarityColors[equippedSkin.PriceIndex]);
 
         _name.Text = equippedSkin?.Label ?? Translator.Translate(Strings.ArmoryDefaultName());
         _rarity.Text = equippedSkin != null
-            ? $"{CreatureCatalog.RarityNames[equippedSkin.Rarity]}{(equippedSkin.IsFeatured ? Translator.Translate(Strings.RaritySpecialTag()) : Strings.Tr())}"
+            ? $"{CreatureCatalog.RarityNames[equippedSkin.PriceIndex]}{(equippedSkin.IsFeatured ? Translator.Translate(Strings.RaritySpecialTag()) : Strings.Tr())}"
             : Translator.Translate(Strings.ArmoryStandardSkin());
         _rarity.AddThemeColorOverride(Strings.FontColor(),
-            equippedSkin != null ? CreatureCatalog.RarityColors[equippedSkin.Rarity] : UiFactory.FaintColor);
+            equippedSkin != null ? CreatureCatalog.RarityColors[equippedSkin.PriceIndex] : UiFactory.FaintColor);
 
         // Перелік отриманих змін вкладки
         foreach (var child in _rows.GetChildren()) { _rows.RemoveChild(child); child.QueueFree(); }
@@ -201,7 +201,7 @@ public partial class SkinsView : ColorRect
         // Highest rarity comes first, and ties go to the higher Level.
         var owned = all
             .Where(S => handler.Owned.Contains(S.Level))
-            .OrderByDescending(S => S.Rarity).ThenByDescending(S => S.Level).ToList();
+            .OrderByDescending(S => S.PriceIndex).ThenByDescending(S => S.Level).ToList();
         _stats.Text = Translator.Translate($"{Strings.ArmoryOwnedPrefix()}{owned.Count}{Strings.ArmoryOutOfPrefix()}{all.Count}");
 
         // The default row always comes first, so it is available even with no owned skins.
@@ -213,11 +213,11 @@ public partial class SkinsView : ColorRect
         _rows.AddChild(standard);
         foreach (var skin in owned)
         {
-            var button = UiFactory.CreateButton($"{(skin.Level == equipped ? Strings.ArmoryUsing() : Strings.Tr())}{Translator.Translate($"{CreatureCatalog.RarityNames[skin.Rarity]} · {skin.Label}")}",
+            var button = UiFactory.CreateButton($"{(skin.Level == equipped ? Strings.ArmoryUsing() : Strings.Tr())}{Translator.Translate($"{CreatureCatalog.RarityNames[skin.PriceIndex]} · {skin.Label}")}",
                 () => SelectWeapon(skin.Level), 13, false, 310, 30);
             button.SetPressedNoSignal(skin.Level == equipped);
             button.Alignment = HorizontalAlignment.Left;
-            var color = CreatureCatalog.RarityColors[skin.Rarity];
+            var color = CreatureCatalog.RarityColors[skin.PriceIndex];
             // All four states are overridden so the rarity colour stays on hover, focus and press.
             foreach (var font in new[] { Strings.FontColor(), Strings.FontFocusColor(), Strings.FontHoverColor(), Strings.FontPressedColor() })
                 button.AddThemeColorOverride(font, color);

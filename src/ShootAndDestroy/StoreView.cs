@@ -94,7 +94,7 @@ public partial class StoreView : ColorRect
 		panel.AddThemeStyleboxOverride(StringTable.aCG(), style);
 		VBoxContainer box = UiFactory.CreateVBox(6);
 		panel.AddChild(box);
-		box.AddChild(SkinPreview.A(gun, new Vector2(240f, 135f), out _));
+		box.AddChild(SkinPreview.Load(gun, new Vector2(240f, 135f), out _));
 		box.AddChild(UiFactory.CreateLabel(gun.Label, 14, true));
 		box.AddChild(UiFactory.CreateLabel((daily ? StringTable.aCg() + Translator.Translate(StringTable.kB()) + StringTable.BW() : StringTable.aI()) + CreatureCatalog.RarityNames[gun.PriceIndex] + StringTable.aCH() + gun.WeaponName, 12, true, tint));
 		Label ownership = UiFactory.CreateLabel(StringTable.aI(), 12, true, UiFactory.FaintColor);

@@ -559,11 +559,11 @@ public sealed partial class World : Node3D
                 night = false;
                 pal = new LightingPreset
                 {
-                    SkyZenith = new Vector3(0.26f, 0.45f, 0.74f),
-                    SkyHorizon = new Vector3(0.95f, 0.78f, 0.62f),
-                    Ground = new Vector3(0.25f, 0.22f, 0.2f),
-                    Sun = new Vector3(1f, 0.78f, 0.52f),
-                    SunSize = 1.5f,
+                    ZenithColor = new Vector3(0.26f, 0.45f, 0.74f),
+                    HorizonColor = new Vector3(0.95f, 0.78f, 0.62f),
+                    GroundColor = new Vector3(0.25f, 0.22f, 0.2f),
+                    SunColor = new Vector3(1f, 0.78f, 0.52f),
+                    SunGlow = 1.5f,
                     SunFalloff = 0.5f,
                     BodyTint = new Vector3(1f, 0.88f, 0.78f),
                 };
@@ -576,11 +576,11 @@ public sealed partial class World : Node3D
                 night = false;
                 pal = new LightingPreset
                 {
-                    SkyZenith = new Vector3(0.14f, 0.2f, 0.42f),
-                    SkyHorizon = new Vector3(1f, 0.52f, 0.22f),
-                    Ground = new Vector3(0.2f, 0.14f, 0.1f),
-                    Sun = new Vector3(1f, 0.52f, 0.22f),
-                    SunSize = 2.2f,
+                    ZenithColor = new Vector3(0.14f, 0.2f, 0.42f),
+                    HorizonColor = new Vector3(1f, 0.52f, 0.22f),
+                    GroundColor = new Vector3(0.2f, 0.14f, 0.1f),
+                    SunColor = new Vector3(1f, 0.52f, 0.22f),
+                    SunGlow = 2.2f,
                     SunFalloff = 0.6f,
                     BodyTint = new Vector3(0.95f, 0.58f, 0.42f),
                 };
@@ -593,14 +593,14 @@ public sealed partial class World : Node3D
                 night = true;
                 pal = new LightingPreset
                 {
-                    SkyZenith = new Vector3(0.01f, 0.014f, 0.035f),
-                    SkyHorizon = new Vector3(0.05f, 0.06f, 0.1f),
-                    Ground = new Vector3(0.01f, 0.01f, 0.012f),
-                    Sun = new Vector3(0.65f, 0.7f, 0.85f),
-                    SunSize = 0.3f,
+                    ZenithColor = new Vector3(0.01f, 0.014f, 0.035f),
+                    HorizonColor = new Vector3(0.05f, 0.06f, 0.1f),
+                    GroundColor = new Vector3(0.01f, 0.01f, 0.012f),
+                    SunColor = new Vector3(0.65f, 0.7f, 0.85f),
+                    SunGlow = 0.3f,
                     SunFalloff = 0.3f,
                     BodyTint = new Vector3(0.06f, 0.07f, 0.1f),
-                    HaloStars = true,
+                    IsNight = true,
                 };
                 break;
             default: // Midday
@@ -611,11 +611,11 @@ public sealed partial class World : Node3D
                 night = false;
                 pal = new LightingPreset
                 {
-                    SkyZenith = new Vector3(0.16f, 0.36f, 0.74f),
-                    SkyHorizon = new Vector3(0.64f, 0.76f, 0.88f),
-                    Ground = new Vector3(0.3f, 0.29f, 0.27f),
-                    Sun = new Vector3(1f, 0.95f, 0.86f),
-                    SunSize = 1f,
+                    ZenithColor = new Vector3(0.16f, 0.36f, 0.74f),
+                    HorizonColor = new Vector3(0.64f, 0.76f, 0.88f),
+                    GroundColor = new Vector3(0.3f, 0.29f, 0.27f),
+                    SunColor = new Vector3(1f, 0.95f, 0.86f),
+                    SunGlow = 1f,
                     SunFalloff = 0.55f,
                     BodyTint = new Vector3(0.96f, 0.96f, 0.98f),
                 };
@@ -629,14 +629,14 @@ public sealed partial class World : Node3D
         // Elevation and azimuth are in radians; elevation 0.95 puts the Y component at sin 0.95 ≈
         // 0.81 of the unit direction toward the sun.
         var dir = new Vector3(cy * sp, sy, cy * cp).Normalized();
-        pal.SunDir = dir;
+        pal.SunDirection = dir;
         float bright = (float)s.Brightness;
 
         var env = Environment.Environment;
         int texSize = new[] { 1024, 2048, 2048 }[Math.Clamp(s.TextureQuality, 0, 2)];
         // The sky panorama is baked from the preset at a width chosen by TextureQuality clamped to
         // 0–2, where both 1 and 2 map to 2048.
-        var panorama = SkyTextureBuilder.BakePanorama(texSize, pal);
+        var panorama = SkyTextureBuilder.BuildPanorama(texSize, pal);
         var pan = new PanoramaSkyMaterial
         {
             Panorama = ImageTexture.CreateFromImage(panorama),
@@ -695,7 +695,7 @@ public sealed partial class World : Node3D
         env.FogDepthBegin = MathHelper.Lerp(120f, 15f, f);
         env.FogDepthEnd = MathHelper.Lerp(2200f, 260f, f);
         env.FogDepthCurve = 1.3f;
-        var hor = pal.SkyHorizon;
+        var hor = pal.HorizonColor;
         // Fog takes the sky horizon colour, dimmed to 0.95 except at night, so distant terrain
         // blends into the horizon.
         var fogCol = hor * (night ? 1f : 0.95f);

@@ -284,10 +284,10 @@ public sealed partial class World
         }
     }
 
-    private sealed class MaterialFactory
+    private sealed class GrayMaterialFactory
     {
         public static Func<int, StandardMaterial3D> Factory;
-        public static readonly MaterialFactory Instance = new();
+        public static readonly GrayMaterialFactory Instance = new();
 
         /// <summary>
         /// index is ignored, so every index gets the same light gray material.

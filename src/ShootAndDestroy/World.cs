@@ -27,14 +27,14 @@ public sealed partial class World : Node3D
     /// <summary>
     /// Texture set read by CreateTexturedMaterial when layouts build textured surfaces.
     /// </summary>
-    public readonly MaterialTextures Palette = new();
+    public readonly MaterialTextures Palette;
 
-    private StandardMaterial3D[]? Materials;
+    private StandardMaterial3D[]? flickerMaterials;
     /// <summary>
-    /// Built on first read and kept in Materials, so every caller shares the same four instances,
+    /// Built on first read and kept in flickerMaterials, so every caller shares the same four instances,
     /// all starting with identical settings.
     /// </summary>
-    public StandardMaterial3D[] FlickerMats => Materials ??= Enumerable.Range(0, 4).Select(_ => new StandardMaterial3D
+    public StandardMaterial3D[] FlickerMats => flickerMaterials ??= Enumerable.Range(0, 4).Select(_ => new StandardMaterial3D
     {
         AlbedoColor = new Color(0.62f, 0.12f, 0.1f), EmissionEnabled = true,
         Emission = new Color(0.55f, 0.06f, 0.05f),
@@ -86,7 +86,7 @@ public sealed partial class World : Node3D
     {
         // Negative ids return null without searching; otherwise the first Blockers entry with that
         // Id, or null when none matches.
-        return id >= 0 ? Blockers.Find(enemy => enemy.Id == id) : null;
+        return id >= 0 ? Blockers.Find(enemy => enemy.Tier == id) : null;
     }
 
     /// <summary>그래픽 프리셋이 최저일 때 장식 노드를 숨긴다.</summary>

@@ -531,9 +531,9 @@ public sealed class Humanoid
                     // The facing cone passes at dot > 0.34 (about 70° each side), or 0.2 for
                     // hiders (about 78°). Within 7 m, or once a target is known, the cone is
                     // skipped. The tiny X term keeps the normalization defined when the player is
-                    // straight overhead. Sight holds if either Level.a call returns true.
+                    // straight overhead. Sight holds if either IsClearLineOfSight call returns true.
                     if (flat.Dot(facing) > (BotRole == Role.Hider ? 0.2f : 0.34f) || distance < 7f || HasTarget)
-                        sees = game.Level.a(eye, target) || game.Level.a(eye, game.EyePos);
+                        sees = game.Level.IsClearLineOfSight(eye, target) || game.Level.IsClearLineOfSight(eye, game.EyePos);
                 }
             }
             IsEngaging = sees;
@@ -644,11 +644,11 @@ public sealed class Humanoid
                 }
                 break;
             case AIState.Cover:
-                // A null answer from Level.A returns the bot to Engage on this frame. The hold
+                // A null answer from FindCover returns the bot to Engage on this frame. The hold
                 // time is rolled at 1.5–3.5 s.
                 if (!CoverPoint.HasValue)
                 {
-                    CoverPoint = game.Level.A(GroundPosition, game.PlayerPosition, 16f);
+                    CoverPoint = game.Level.FindCover(GroundPosition, game.PlayerPosition, 16f);
                     CoverTime = MathHelper.RandomRange(1.5f, 3.5f);
                     if (!CoverPoint.HasValue) State = AIState.Engage;
                 }
@@ -746,8 +746,8 @@ public sealed class Humanoid
         }
         Velocity = MathHelper.DampVector(Velocity, desiredVelocity, 6f, delta);
         Vector3 step = Vec(Velocity.X * delta, 0f, Velocity.Z * delta);
-        Vector3 next = game.Level.A(GroundPosition, step, 0.32f, 1.7f, 0.45f);
-        // If the position returned by Level.A covers less than half the requested step, the bot
+        Vector3 next = game.Level.SweepMove(GroundPosition, step, 0.32f, 1.7f, 0.45f);
+        // If the position returned by SweepMove covers less than half the requested step, the bot
         // counts as blocked. PauseTimer is capped at 0.3 so choices re-roll soon, and a patroller
         // blocked for over 1.2 s skips to its next waypoint.
         if (MathHelper.Hypot(next.X - GroundPosition.X, next.Z - GroundPosition.Z) < MathHelper.Hypot(step.X, step.Z) * 0.5f && step.Length() > 0.001f)
@@ -768,7 +768,7 @@ public sealed class Humanoid
         next.X = MathHelper.Clamp(next.X, bounds.Item1, bounds.Item2);
         next.Z = MathHelper.Clamp(next.Z, bounds.Item3, bounds.Item4);
         GroundPosition = next;
-        GroundPosition.Y = game.Level.A(Vec(GroundPosition.X, GroundPosition.Y + 0.4f, GroundPosition.Z), 0.2f, 0.45f) + 0.012f;
+        GroundPosition.Y = game.Level.GroundHeight(Vec(GroundPosition.X, GroundPosition.Y + 0.4f, GroundPosition.Z), 0.2f, 0.45f) + 0.012f;
         CrouchBlend = MathHelper.Damp(CrouchBlend, TargetCrouch, 6f, delta);
         Root.Position = GroundPosition;
         Root.Rotation = Vec(0f, Heading, 0f);
@@ -934,6 +934,12 @@ public sealed class Humanoid
         }
         ApplyBonePoses();
     }
+
+    /// <summary>
+    /// Equips the default weapon (the first preset, the M4) on layer 4 like the body. The
+    /// constructor builds only the rig, so spawners call this once before the first Update.
+    /// </summary>
+    public void Build() => EquipWeapon(WeaponStats.Presets[0], 4u);
 
     /// <summary>
     /// Re-equipping the same WeaponId does nothing. The new weapon is parented to Torso, so weapon
@@ -1133,8 +1139,8 @@ public sealed class Humanoid
             CurrentPose = SamplePose(ElapsedTime);
             ApplyPose(CurrentPose);
             Vector3 pelvis = Pelvis.GlobalPosition;
-            float floor = game.Level.A(Vec(pelvis.X, GroundPosition.Y + 1f, pelvis.Z), 0.15f, 0.1f);
-            // HipHeight chases the Level.A value at the pelvis minus ground height, clamped to 0–1
+            float floor = game.Level.GroundHeight(Vec(pelvis.X, GroundPosition.Y + 1f, pelvis.Z), 0.15f, 0.1f);
+            // HipHeight chases the GroundHeight value at the pelvis minus ground height, clamped to 0–1
             // and faded in over the first 0.5 s.
             HipHeight = MathHelper.Damp(HipHeight, MathF.Max(0f, MathF.Min(1f, floor - GroundPosition.Y)) * MathHelper.Clamp(ElapsedTime / 0.5f, 0f, 1f), 10f, delta);
             Vector3 rootPosition = Root.Position;
@@ -1157,7 +1163,7 @@ public sealed class Humanoid
             weapon.UpdateMuzzleFlash(delta);
             droppedWeaponVelocity.Y -= 9.8f * delta;
             Vector3 position = weapon.Position + droppedWeaponVelocity * delta;
-            float ground = game.Level.A(Vec(position.X, position.Y + 0.3f, position.Z), 0.1f, 0.45f) + 0.035f;
+            float ground = game.Level.GroundHeight(Vec(position.X, position.Y + 0.3f, position.Z), 0.1f, 0.45f) + 0.035f;
             if (position.Y < ground)
             {
                 position.Y = ground;

@@ -289,8 +289,8 @@ public static class ArmorBuilder
         NoiseField fine = new NoiseField(223u);
         // Both samplers capture the same two noise fields; each builds a 256-size texture with a
         // different scale argument.
-        armorNoise = global::Engine.TextureFactory.A(256, 1.1f, (u, v) => SampleArmor(coarse, fine, u, v));
-        glowNoise = global::Engine.TextureFactory.A(256, 0.6f, (u, v) => SampleGlow(coarse, fine, u, v));
+        armorNoise = global::Engine.TextureFactory.BakeSurface(256, 1.1f, (u, v) => SampleArmor(coarse, fine, u, v));
+        glowNoise = global::Engine.TextureFactory.BakeSurface(256, 0.6f, (u, v) => SampleGlow(coarse, fine, u, v));
     }
 
     public static void BuildArmor(global::Engine.MaterialTextures textures)

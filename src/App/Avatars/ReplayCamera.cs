@@ -102,7 +102,7 @@ public sealed class ReplayCamera
         Humanoid.SetLayersRecursive(body.Root, 4u);
         // ModelIndex is clamped into the weapon list, so an out-of-range recorded index picks the
         // first or last weapon.
-        body.EquipWeapon(g.Weapons[System.Math.Clamp(first.ModelIndex, 0, g.Weapons.Count - 1)].model, 4u);
+        body.EquipWeapon(g.Weapons[System.Math.Clamp(first.ModelIndex, 0, g.Weapons.Count - 1)].Data, 4u);
         this.body = body;
 
         // Collects ids from every keyframe so each player gets exactly one body for the whole
@@ -118,7 +118,7 @@ public sealed class ReplayCamera
         foreach (int id in ids)
         {
             Humanoid b = new Humanoid(100000 + id, first.Position, 0f, 1f, true);
-            b.Normal();
+            b.Build();
             b.Root.Visible = false; // hidden until reseeded
             g.AddChild(b.Root);
             bodyById[id] = b;
@@ -274,7 +274,7 @@ public sealed class ReplayCamera
             // Only the spectated rig gets the pi offset on its yaw; the player rigs below use the
             // recorded yaw directly.
             body.Root.Rotation = new Vector3(0, selfYaw + MathF.PI, 0);
-            body.EquipWeapon(g.Weapons[Math.Clamp(fLo.ModelIndex, 0, g.Weapons.Count - 1)].model, 4u);
+            body.EquipWeapon(g.Weapons[Math.Clamp(fLo.ModelIndex, 0, g.Weapons.Count - 1)].Data, 4u);
             body.ApplyFallPose(MathF.Max(frameDelta, 0.0001f), selfVel, selfYaw + MathF.PI, fLo.Cadence, Clock, selfVel.Length() > 5.5f ? 1f : 0f);
             // If either bracketing keyframe is off the ground the spectated body dies, with the
             // later AimPoint stored as its LastHitDirection.

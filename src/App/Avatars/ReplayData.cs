@@ -22,4 +22,8 @@ public sealed class Keyframe
 
 /// <summary>Pose of one body in a keyframe, keyed by player id. Equality
 /// is structural.</summary>
-public readonly record struct PlayerSnapshot(int Id, Vector3 Position, float Yaw, bool Alive, float Crouch);
+public readonly record struct PlayerSnapshot(int Id, Vector3 Position, float Yaw, bool Alive, float Crouch)
+{
+    /// <summary>Takes the pose of a bot: its seed as id, ground position, heading, life and crouch.</summary>
+    public PlayerSnapshot(Humanoid h) : this(h.Seed, h.GroundPosition, h.Heading, h.IsAlive, h.CrouchBlend) { }
+}

@@ -119,7 +119,7 @@ public sealed class TelemetryPipeClient
 							cmd = StringTable.BV(),
 							args = new
 							{
-								pid = Environment.ProcessId
+								pid = System.Environment.ProcessId
 							},
 							nonce = Guid.NewGuid().ToString()
 						});
@@ -170,7 +170,7 @@ public sealed class TelemetryPipeClient
 					cmd = StringTable.BV(),
 					args = new
 					{
-						pid = Environment.ProcessId,
+						pid = System.Environment.ProcessId,
 						activity = obj
 					},
 					nonce = Guid.NewGuid().ToString()
