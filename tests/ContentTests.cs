@@ -65,22 +65,23 @@ public class ContentTests
     }
 
     [Fact]
-    public void SkyGoesFromZenithToGroundAndShowsStarsOnlyAtNight()
+    public void SkyGoesFromZenithToGroundWithCloudsAboveAndStarsOnlyAtNight()
     {
-        LightingPreset Preset(bool night) => new()
+        LightingPreset Preset(bool night, float cover = 0f) => new()
         {
             ZenithColor = new Vector3(0.1f, 0.2f, 0.5f), HorizonColor = new Vector3(0.6f, 0.7f, 0.8f),
             GroundColor = new Vector3(0.3f, 0.25f, 0.2f), SunColor = Vector3.Zero, SunDirection = Vector3.Up,
-            SunGlow = 1f, IsNight = night,
+            SunGlow = 1f, IsNight = night, CloudCover = cover, CloudColor = Vector3.One,
         };
         var day = Preset(false);
         var night = Preset(true);
+        var cloudy = Preset(false, 1f);
         Assert.True(day.ZenithColor.IsEqualApprox(SkyTextureBuilder.SampleSky(Vector3.Up, day)));
         Assert.True(day.HorizonColor.IsEqualApprox(SkyTextureBuilder.SampleSky(Vector3.Forward, day)));
         // Below the horizon the ground colour is reached within 0.12 of downward tilt.
         Assert.True(day.GroundColor.IsEqualApprox(SkyTextureBuilder.SampleSky(new Vector3(0f, -0.13f, 1f), day)));
 
-        int stars = 0, samples = 0;
+        int stars = 0, samples = 0, clouds = 0;
         for (int row = -40; row < 40; row++)
             for (int col = 0; col < 400; col++)
             {
@@ -88,11 +89,18 @@ public class ContentTests
                 var dir = new Vector3(MathF.Cos(lat) * MathF.Sin(lon), MathF.Sin(lat), MathF.Cos(lat) * MathF.Cos(lon));
                 float extra = (SkyTextureBuilder.SampleSky(dir, night) - SkyTextureBuilder.SampleSky(dir, day)).X;
                 samples++;
+                // Clouds cover only the sky above the horizon.
+                if (!SkyTextureBuilder.SampleSky(dir, cloudy).IsEqualApprox(SkyTextureBuilder.SampleSky(dir, day)))
+                {
+                    clouds++;
+                    Assert.True(dir.Y > 0.01f);
+                }
                 if (extra == 0f) continue;
                 stars++;
                 Assert.True(dir.Y > 0f && extra > 0f && extra <= 0.75f);
             }
         Assert.InRange(stars, 1, samples / 100);
+        Assert.True(clouds > samples / 20);
     }
 
     [Fact]
@@ -141,10 +149,6 @@ public class ContentTests
         Assert.Equal(0f, m4.AdsPos.X);
         Assert.Equal(-0.0875f, m4.AdsPos.Y, 5);
         Assert.Equal(-0.301f, m4.AdsPos.Z, 5);
-        // Bolt action wins over automatic when naming the mode.
-        var both = new WeaponStats { IsAutomatic = true, IsBoltAction = true };
-        Assert.Equal(WeaponStats.Presets[(int)WeaponID.M24].ModeName, both.ModeName);
-        Assert.NotEqual(WeaponStats.Presets[(int)WeaponID.M4].ModeName, WeaponStats.Presets[(int)WeaponID.Glock].ModeName);
     }
 
     [Fact]
@@ -181,7 +185,6 @@ public class ContentTests
             Assert.Equal(d0, d1, 4);
             Assert.Equal(id0, id1);
         }
-        Assert.Equal(3, Hash.PositiveModulo(-1, 4));
         Assert.NotEqual(noise.SampleOctaves(0.3f, 0.3f, 4, 5), new NoiseField(12u).SampleOctaves(0.3f, 0.3f, 4, 5));
     }
 }

@@ -33,24 +33,7 @@ public class NetworkTests
     }
 
     [Fact]
-    public void DnsQueryRoundTripsAndMalformedPacketIsRefused()
-    {
-        byte[] packet = DnsPacket.BuildQuery(7, (DnsPacket.ServiceNames, DnsPacket.TypePtr));
-        var message = DnsPacket.ParseMessage(packet);
-        Assert.NotNull(message);
-        Assert.Equal(7, message!.Id);
-        Assert.False(message.IsResponse);
-        var (name, type) = Assert.Single(message.Questions);
-        Assert.True(DnsPacket.NamesEqual(DnsPacket.ServiceNames, name));
-        Assert.Equal(DnsPacket.TypePtr, type);
-
-        Assert.Null(DnsPacket.ParseMessage(packet[..11]));
-        packet[5] = 9; // claims nine questions where one stands
-        Assert.Null(DnsPacket.ParseMessage(packet));
-    }
-
-    [Fact]
-    public void BrowserListsAnsweredLobbyAndDropsItOnGoodbye()
+    public void BrowserListsAnsweredLobbyDropsItOnGoodbyeAndRefusesMalformedPackets()
     {
         var responder = new MdnsResponder("Lobby One", 47777);
         var browser = new MdnsBrowser();
@@ -58,7 +41,8 @@ public class NetworkTests
         browser.Changed = () => changes++;
         List<IPAddress> self = [IPAddress.Loopback];
 
-        var query = DnsPacket.ParseMessage(DnsPacket.BuildQuery(3, (DnsPacket.ServiceNames, DnsPacket.TypePtr)))!;
+        byte[] packet = DnsPacket.BuildQuery(3, (DnsPacket.ServiceNames, DnsPacket.TypePtr));
+        var query = DnsPacket.ParseMessage(packet)!;
         var (an, ar) = responder.BuildAnswers(query, 10, self);
         browser.HandleMessage(DnsPacket.ParseMessage(DnsPacket.BuildResponse(query.Id, query.Questions, an, ar))!);
         var lobby = Assert.Single(browser.Services);
@@ -68,6 +52,10 @@ public class NetworkTests
         browser.HandleMessage(DnsPacket.ParseMessage(DnsPacket.BuildResponse(0, null, gone, extra))!);
         Assert.Empty(browser.Services);
         Assert.Equal(2, changes);
+
+        Assert.Null(DnsPacket.ParseMessage(packet[..11]));
+        packet[5] = 9; // claims nine questions where one stands
+        Assert.Null(DnsPacket.ParseMessage(packet));
     }
 
     [Fact]

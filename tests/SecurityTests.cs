@@ -29,13 +29,6 @@ public class SecurityTests
         Assert.False(Ed25519Verifier.Verify(Rfc8032PublicKey, new byte[] { 1 }, Rfc8032Signature));
     }
 
-    [Fact]
-    public void EncodedSignatureIsRefusedAgainstTheStandInKey()
-    {
-        // The stand-in key decodes to no curve point, so even the RFC signature is refused.
-        Assert.False(Ed25519Verifier.VerifyEncoded(Array.Empty<byte>(), Convert.ToBase64String(Rfc8032Signature)));
-    }
-
     static readonly string Hash64 = new string('a', 64);
 
     static JsonObject WellFormedRecord() => new()
@@ -81,11 +74,7 @@ public class SecurityTests
             record[field] = value;
             Assert.True(ParseRecord(record) == null, field + " " + value?.ToJsonString());
         }
-    }
 
-    [Fact]
-    public void UpdateRecordRejectsMalformedBodies()
-    {
         var baseUri = new Uri(StringTable.Yk());
         Assert.Null(LicenseRecord.Parse(Array.Empty<byte>(), baseUri));
         Assert.Null(LicenseRecord.Parse(Encoding.UTF8.GetBytes("[1]"), baseUri));

@@ -8,8 +8,8 @@ using Godot;
 namespace Engine;
 
 /// <summary>
-/// Mutable bag of sky and sun values; fields left unset are zero, so a preset without clouds
-/// skips the cloud layer and a day preset shows no stars.
+/// Mutable bag of sky and sun values; fields left unset are zero, so a day preset shows no
+/// stars.
 /// </summary>
 public sealed class LightingPreset {
    /// <summary>Sky colour straight up.</summary>
@@ -24,10 +24,6 @@ public sealed class LightingPreset {
    public Vector3 SunDirection { get; set; }
    /// <summary>Strength of the glow around the sun disc.</summary>
    public float SunGlow { get; set; }
-   /// <summary>How the sun light falls off.</summary>
-   public float SunFalloff { get; set; }
-   /// <summary>Tint for lit bodies under this preset.</summary>
-   public Vector3 BodyTint { get; set; }
    /// <summary>Cloud amount from 0 (none) to 1.</summary>
    public float CloudCover { get; set; }
    /// <summary>Colour of the clouds before sun shading.</summary>

@@ -291,7 +291,7 @@ public partial class Main : Node3D
 				Strings.wA(),
 				this.pauseView != null,
 				Strings.wa(),
-				currentGame.Enemies.Count((Humanoid enemy) => enemy.IsStunned),
+				currentGame.Enemies.Count((Humanoid enemy) => enemy.IsAlive),
 			});
 			// Resume pairs with the Pause above, so later steps run in a playing match.
 			Resume();
@@ -299,11 +299,11 @@ public partial class Main : Node3D
 		}
 		case 1000:
 		{
-			// The count is taken before the hits, so it prints the number of enemies with IsStunned set
+			// The count is taken before the hits, so it prints the number of enemies with IsAlive set
 			// before any damage. ToList fixes the chosen three, so the loop does not read Enemies
 			// lazily while TakeHit runs.
-			int targetCount = currentGame.Enemies.Count((Humanoid enemy) => enemy.IsStunned);
-			foreach (Humanoid target in currentGame.Enemies.Where((Humanoid enemy) => enemy.IsStunned).Take(3).ToList())
+			int targetCount = currentGame.Enemies.Count((Humanoid enemy) => enemy.IsAlive);
+			foreach (Humanoid target in currentGame.Enemies.Where((Humanoid enemy) => enemy.IsAlive).Take(3).ToList())
 			{
 				target.TakeHit(500f, Zone.Head, new Godot.Vector3(0f, 0f, -1f), currentGame.ElapsedTime, false);
 			}
@@ -324,7 +324,7 @@ public partial class Main : Node3D
 			Godot.GD.Print(new object[]
 			{
 				Strings.wc(),
-				currentGame.Enemies.Count((Humanoid enemy) => enemy.IsStunned),
+				currentGame.Enemies.Count((Humanoid enemy) => enemy.IsAlive),
 				Strings.wD(),
 				currentGame.Enemies.Count,
 			});
@@ -363,7 +363,7 @@ public partial class Main : Node3D
 				Strings.wG(),
 				currentGame.TitleCam.IsCurrent(),
 				Strings.wg(),
-				currentGame.Enemies.Count((Humanoid enemy) => enemy.IsStunned),
+				currentGame.Enemies.Count((Humanoid enemy) => enemy.IsAlive),
 			});
 			Godot.GD.Print(new object[]
 			{
@@ -443,10 +443,10 @@ public partial class Main : Node3D
 			this.coins = game.Ammo2;
 			game.SpawnPickup(PickupKind.Coins, 77, game.PlayerPosition);
 			game.SpawnPickup(PickupKind.Ammo, 33, game.PlayerPosition);
-			Humanoid enemy = game.Enemies.FirstOrDefault((Humanoid candidate) => candidate.IsStunned);
+			Humanoid enemy = game.Enemies.FirstOrDefault((Humanoid candidate) => candidate.IsAlive);
 			if (enemy != null)
 			{
-				// The first enemy with IsStunned set is stunned and put 1.3 units in front of the
+				// The first living enemy is stunned and put 1.3 units in front of the
 				// player, ahead of the knife press.
 				enemy.IsStunned = true;
 				enemy.GroundPosition = game.PlayerPosition + flatForward * 1.3f;
@@ -472,7 +472,7 @@ public partial class Main : Node3D
 				Strings.wN(),
 				game.ActiveTool,
 			});
-			Humanoid enemy2 = game.Enemies.FirstOrDefault((Humanoid candidate) => candidate.IsStunned);
+			Humanoid enemy2 = game.Enemies.FirstOrDefault((Humanoid candidate) => candidate.IsAlive);
 			if (enemy2 != null)
 			{
 				// The enemy is placed 1.3 units ahead again before Fire is pressed.
@@ -673,16 +673,16 @@ public partial class Main : Node3D
 				Strings.wz(),
 				game.HintText,
 				Strings.XA(),
-				game.Enemies.Count((Humanoid enemy) => !enemy.IsStunned),
+				game.Enemies.Count((Humanoid enemy) => !enemy.IsAlive),
 				Strings.Xa(),
 				game.IsSpectating,
 			});
 		}
 		if (step == 1491)
 		{
-			// Every enemy without IsStunned set takes a 500 head hit, and step 1520 prints the hint,
+			// Every enemy without IsAlive set takes a 500 head hit, and step 1520 prints the hint,
 			// pickups and coins afterwards.
-			foreach (Humanoid target in game.Enemies.Where((Humanoid enemy) => !enemy.IsStunned).ToList())
+			foreach (Humanoid target in game.Enemies.Where((Humanoid enemy) => !enemy.IsAlive).ToList())
 			{
 				target.TakeHit(500f, Zone.Head, new Godot.Vector3(0f, 0f, -1f), game.ElapsedTime, false);
 			}

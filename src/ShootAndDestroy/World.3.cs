@@ -564,8 +564,8 @@ public sealed partial class World : Node3D
                     GroundColor = new Vector3(0.25f, 0.22f, 0.2f),
                     SunColor = new Vector3(1f, 0.78f, 0.52f),
                     SunGlow = 1.5f,
-                    SunFalloff = 0.5f,
-                    BodyTint = new Vector3(1f, 0.88f, 0.78f),
+                    CloudCover = 0.5f,
+                    CloudColor = new Vector3(1f, 0.88f, 0.78f),
                 };
                 break;
             case 2: // Dusk
@@ -581,8 +581,8 @@ public sealed partial class World : Node3D
                     GroundColor = new Vector3(0.2f, 0.14f, 0.1f),
                     SunColor = new Vector3(1f, 0.52f, 0.22f),
                     SunGlow = 2.2f,
-                    SunFalloff = 0.6f,
-                    BodyTint = new Vector3(0.95f, 0.58f, 0.42f),
+                    CloudCover = 0.6f,
+                    CloudColor = new Vector3(0.95f, 0.58f, 0.42f),
                 };
                 break;
             case 3: // Night
@@ -598,8 +598,8 @@ public sealed partial class World : Node3D
                     GroundColor = new Vector3(0.01f, 0.01f, 0.012f),
                     SunColor = new Vector3(0.65f, 0.7f, 0.85f),
                     SunGlow = 0.3f,
-                    SunFalloff = 0.3f,
-                    BodyTint = new Vector3(0.06f, 0.07f, 0.1f),
+                    CloudCover = 0.3f,
+                    CloudColor = new Vector3(0.06f, 0.07f, 0.1f),
                     IsNight = true,
                 };
                 break;
@@ -616,8 +616,8 @@ public sealed partial class World : Node3D
                     GroundColor = new Vector3(0.3f, 0.29f, 0.27f),
                     SunColor = new Vector3(1f, 0.95f, 0.86f),
                     SunGlow = 1f,
-                    SunFalloff = 0.55f,
-                    BodyTint = new Vector3(0.96f, 0.96f, 0.98f),
+                    CloudCover = 0.55f,
+                    CloudColor = new Vector3(0.96f, 0.96f, 0.98f),
                 };
                 break;
         }
