@@ -14,7 +14,8 @@ namespace AppHost;
 public static class StringTable
 {
 	public static string BuyAuthenticBundle => "BuyAuthenticBundle";
-	public static string DiscordLink => "DiscordLink";
+	// Not a bare name: the link stands in TitleView; OpenUrl opens only an absolute URI.
+	public static string DiscordLink => TitleView.DiscordUrl;
 	public static string FontSize => "FontSize";
 	public static string IconMaxWidth => "IconMaxWidth";
 	public static string NamePlaceholder => "NamePlaceholder";
@@ -42,7 +43,8 @@ public static class StringTable
 	public static string WarningProgressClose => "WarningProgressClose";
 	public static string WarningProgressOpen => "WarningProgressOpen";
 	public static string WarningReportSent => "WarningReportSent";
-	public static string WebsiteLink => "WebsiteLink";
+	// Not a bare name: the link stands in TitleView; OpenUrl opens only an absolute URI.
+	public static string WebsiteLink => TitleView.WebsiteUrl;
 	public static string aA() => "aA";
 	public static string aa() => "aa";
 	public static string aaA() => "aaA";
@@ -306,8 +308,10 @@ public static class StringTable
 	public static string Bs() => "Bs";
 	public static string bS() => "bS";
 	public static string bs() => "bs";
-	public static string BT() => "BT";
-	public static string Bt() => "Bt";
+	// Not a bare name: what OS.GetName() returns on Windows, which the export checks, the updater and the presence pipe need.
+	public static string BT() => "Windows";
+	// Not a bare name: the presence client id, which must have 15 or more characters: the pipe client's own ChannelId.
+	public static string Bt() => App.Avatars.TelemetryPipeClient.ChannelId;
 	public static string bT() => "bT";
 	public static string bt() => "bt";
 	public static string BU() => "BU";
@@ -324,7 +328,8 @@ public static class StringTable
 	public static string bW() => "bW";
 	public static string bw() => "bw";
 	public static string BX() => "BX";
-	public static string Bx() => "Bx";
+	// Not a bare name: "." is this machine as a pipe's server name and the separator of DNS labels.
+	public static string Bx() => ".";
 	public static string bX() => "bX";
 	public static string bx() => "bx";
 	public static string BY() => "BY";
@@ -510,7 +515,8 @@ public static class StringTable
 	public static string En() => "En";
 	public static string eN() => "eN";
 	public static string en() => "en";
-	public static string EO() => "EO";
+	// Not a bare name: Godot's feature tag of an export-template build, which the export checks and the updater need.
+	public static string EO() => "template";
 	public static string Eo() => "Eo";
 	public static string eO() => "eO";
 	public static string eo() => "eo";
@@ -2398,7 +2404,8 @@ public static class StringTable
 	public static string VY() => "VY";
 	public static string Vy() => "Vy";
 	public static string vY() => "vY";
-	public static string vy() => "vy";
+	// Not a bare name: the URI scheme OpenUrl accepts, the one the title's links use.
+	public static string vy() => "https";
 	public static string VZ() => "VZ";
 	public static string Vz() => "Vz";
 	public static string vZ() => "vZ";
