@@ -1,6 +1,6 @@
 /*
- * The device-level preference store that Settings2 keeps its profile envelope and flags in. A
- * missing key, or a value of another type, reads as false, null or an empty array.
+ * The device-level preference store that Settings2 keeps its flags, the case id and the redeemed
+ * hashes in. A missing key, or a value of another type, reads as false, null or an empty array.
  */
 namespace Engine;
 

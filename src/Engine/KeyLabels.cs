@@ -1,6 +1,6 @@
 /*
- * Turns an input code into a key label: codes from LogicalOffset up are this program's own keys,
- * and any lower code is named by Godot's OS.GetKeycodeString.
+ * Turns an input code into a key label: codes from LogicalOffset up to Godot's special keys are
+ * this program's own keys, and any other code is named by Godot's OS.GetKeycodeString.
  */
 using Godot;
 
@@ -12,7 +12,7 @@ public static class KeyLabels
 
     public static string KeyName(int code)
     {
-        if (code >= LogicalOffset)
+        if (code >= LogicalOffset && code < (long)Key.Special)
         {
             // Example: 1009 gives offset 9 and the enter label; an unlisted 1042 gives the prefix
             // followed by 42.

@@ -781,6 +781,7 @@ public sealed partial class Game : Node3D
             new Vector3(0.08f, -0.3f, 0.12f).Normalized());
         DroneModel.Visible = false;
         Decals.AddChild(DroneModel);
+        HolsteredTool.AddChild(Decals);
         ApplyLayers(DroneModel);
     }
 

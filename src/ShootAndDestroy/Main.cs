@@ -992,7 +992,7 @@ public partial class Main : Node3D {
         /// </summary>
         public void A() {
             GameSettings settings = GameSettings.Instance;
-            bool sameMap = settings.MapID == caa;
+            bool sameMap = cab.currentGame!.Level.IsActive == (caa == 1);
             settings.MapID = caa;
             settings.Save();
             cab.FreeNode(ref cab.mapSelect);

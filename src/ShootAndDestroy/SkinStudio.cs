@@ -13,8 +13,8 @@ namespace ShootAndDestroy;
 public partial class SkinStudio : SubViewport
 {
     /// <summary>
-    /// Camera distance per weapon index (M4, AK, Glock, M24) at the default zoom; SkinsView uses
-    /// the same table times 1.08.
+    /// Camera distance per weapon index (M4, AK, Glock, M24) at the default zoom; Show places the
+    /// camera at that distance times 1.08.
     /// </summary>
     static readonly float[] Distances = { 0.95f, 0.95f, 0.36f, 1.2f };
 

@@ -1,7 +1,7 @@
 /*
  * Draws a thermal-monitor overlay: a purple noise background picked from four prebuilt textures, a
  * three-ellipse heat figure for each of up to 16 samples, a centre crosshair and a count of hot
- * samples. Callers fill Samples with feet and head points in the -1..1 range plus a heat value and
+ * samples. Callers fill Samples with head and feet points in the -1..1 range plus a heat value and
  * set FrameIndex, and the next _Draw renders them.
  */
 using System;
@@ -18,10 +18,10 @@ namespace ShootAndDestroy;
 public partial class ThermalScreen : Control
 {
     /// <summary>
-    /// Feet and head use -1..1 on both axes with +Y up; heat 0 draws at alpha 0.35 and heat 1 at
+    /// Head and feet use -1..1 on both axes with +Y up; heat 0 draws at alpha 0.35 and heat 1 at
     /// full opacity.
     /// </summary>
-    public readonly List<(Godot.Vector2 feet, Godot.Vector2 head, float heat)> Samples = [];
+    public readonly List<(Godot.Vector2 head, Godot.Vector2 feet, float heat)> Samples = [];
     public int FrameIndex;
     private ImageTexture[] Frames;
 
@@ -60,9 +60,9 @@ public partial class ThermalScreen : Control
             var f = new Godot.Vector2((feet.X + 1) / 2 * sz.X, (1 - (feet.Y + 1) / 2) * sz.Y);
             // Figure height in pixels, never below 4; the radius unit r is that height divided by
             // 2.9.
-            float size = MathF.Max(4, f.Y - c.Y);
+            float size = MathF.Max(4, c.Y - f.Y);
             float r = size / 2.9f;
-            var at = new Godot.Vector2((c.X + f.X) / 2, f.Y - size * 0.05f);
+            var at = new Godot.Vector2((c.X + f.X) / 2, c.Y - size * 0.05f);
             float a = 0.35f + heat * 0.65f;
             // Three stacked ellipses: a tall orange body, a smaller near-white core, and a round
             // head 1.45r above the anchor.
