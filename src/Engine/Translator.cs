@@ -885,8 +885,9 @@ namespace Engine
                 // out, every further marker receives Strings.aI() without throwing. Passing null
                 // explicitly for args throws NullReferenceException here on the first non-escape
                 // marker.
-                object value = k < args.Length ? args[k++] : Strings.aI();
-                if (marker == Strings.DD() && value is System.IConvertible convertible)
+                bool hasArgument = k < args.Length;
+                object value = hasArgument ? args[k++] : Strings.aI();
+                if (hasArgument && marker == Strings.DD() && value is System.IConvertible convertible)
                 {
                     // Uses the digits captured in group 1 as the number of decimals and defaults
                     // to 6 when group 1 is absent. int.Parse throws on a count too large for an
