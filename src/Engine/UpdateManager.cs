@@ -39,6 +39,7 @@ namespace Engine
         /// </summary>
         private static UpdateView view;
         private static Node host;
+        private static System.Threading.Tasks.Task cleanupTask = System.Threading.Tasks.Task.CompletedTask;
 
         public static Uri UpdateUri = new Uri(AppHost.StringTable.Yk());
         public static string ExecutableDirectory = IntegrityVerifier.ExeDir;
@@ -258,6 +259,7 @@ namespace Engine
             string folder = System.IO.Path.Combine(updateRoot, AppHost.StringTable.ajR() + record.Quantity);
             try
             {
+                try { await cleanupTask.ConfigureAwait(false); } catch (Exception) { }
                 await DownloadPackage(record, archive).ConfigureAwait(false);
                 ReportProgress(Translator.Translate(AppHost.StringTable.kw()), 1);
                 // A leftover folder from an earlier attempt must go first, because ExtractArchive
@@ -661,7 +663,7 @@ namespace Engine
             string folder = System.IO.Path.Combine(ExecutableDirectory ?? AppHost.StringTable.aI(), AppHost.StringTable.acL());
             if (!Directory.Exists(folder))
                 return;
-            System.Threading.Tasks.Task.Run(async () =>
+            cleanupTask = System.Threading.Tasks.Task.Run(async () =>
             {
                 // The 4-second delay runs off the main thread, so startup is not held up. Each
                 // entry is then deleted separately, and locked entries are skipped.
