@@ -125,8 +125,8 @@ public partial class PauseView : ColorRect
         col.AddChild(UiFactory.CreateButton(Translator.Translate("RESUME"), resume, 18, true, 320, 0));
         col.AddChild(UiFactory.CreateButton(Translator.Translate("RESTART LANE"), restart, 18, false, 320, 0));
         col.AddChild(UiFactory.CreateButton(Translator.Translate("OPERATIONS"), menu, 18, false, 320, 0));
-        col.AddChild(UiFactory.CreateButton(Translator.Translate("MASTER CONTROLS"), quit, 18, false, 320, 0));
-        col.AddChild(UiFactory.CreateButton(Translator.Translate("QUIT CONFIRM"), master, 13, false, 320, 34));
+        col.AddChild(UiFactory.CreateButton(Translator.Translate("MASTER CONTROLS"), master, 18, false, 320, 0));
+        col.AddChild(UiFactory.CreateButton(Translator.Translate("QUIT CONFIRM"), quit, 13, false, 320, 34));
         col.AddChild(UiFactory.CreateCenterWrapper(UiFactory.CreateLabel(Translator.Translate("Esc/P — RESUME    M — JUMP    N — OPERATIONS    L — MASTER"), 11, false, new Color(1, 1, 1, 0.4f))));
     }
 
