@@ -430,7 +430,7 @@ public sealed partial class HUD : Control
         {
             Rect2 r = new Rect2(0, h * 0.28f, w, 190);
             base.DrawRect(r, new Color(0, 0, 0, 0.7f));
-            Txt(bold, w / 2, h * 0.28f + 46, Translator.Translate(training ? "VICTORY" : "Training_Complete"), 22, white, HorizontalAlignment.Center);
+            Txt(bold, w / 2, h * 0.28f + 46, Translator.Translate(training ? "Training_Complete" : "VICTORY"), 22, white, HorizontalAlignment.Center);
             // An empty `DisplayName` shows the "no time" text instead.
             string placeText = string.IsNullOrEmpty(match.DisplayName) ? Translator.Translate("no time") : Translator.Translate("TIME " + match.DisplayName);
             Txt(bold, w / 2, h * 0.28f + 112, placeText, 46, gold, HorizontalAlignment.Center);
