@@ -111,6 +111,11 @@ public partial class StoreView : ColorRect
 	/// </summary>
 	private void Build()
 	{
+		// The shared labels are reused across builds, so they leave the old tree before it is freed.
+		foreach (Label reused in new[] { _coinsLabel, _dayLabel, _redeemStatus, _gambleResult })
+		{
+			reused.GetParent()?.RemoveChild(reused);
+		}
 		foreach (Node child in GetChildren())
 		{
 			// RemoveChild detaches the old control immediately; QueueFree alone would leave it in
