@@ -50,7 +50,7 @@ public partial class SuspendedView : ColorRect
         var box = UiFactory.CreateVBox(14, BoxContainer.AlignmentMode.Begin);
         card.AddChild(box);
 
-        box.AddChild(UiFactory.CreateCenterWrapper(UiFactory.CreateLabel("suspended.title", 54, true, UiFactory.AccentColor)));
+        box.AddChild(UiFactory.CreateCenterWrapper(UiFactory.CreateLabel(Translator.Translate("suspended.title"), 54, true, UiFactory.AccentColor)));
         box.AddChild(UiFactory.CreateCenterWrapper(UiFactory.CreateLabel(Translator.Translate("suspended.subtitle"), 30, true, new Color(1f, 0.35f, 0.3f))));
 
         var reason = UiFactory.CreateWrappedLabel(Translator.Translate("suspended.reason"), 16, 560f, null);
