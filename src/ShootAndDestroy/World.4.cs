@@ -404,7 +404,7 @@ public sealed partial class World : Node3D
 	/// </summary>
 	private (float, HashSet<int>) MeasureOverlap (Vector3 position, float radius, float offsetHead, float offsetFeet = 0.45f)
 	{
-		float sumDepthToBoxIsWrong = 0f;
+		float sumDepth = 0f;
 		HashSet<int> result = [];
 
 		foreach (int boxIndex in this.GetBoxIndicesNear(position, radius))
@@ -419,15 +419,17 @@ public sealed partial class World : Node3D
 				&& position.Z + radius > box.Position.Z && position.Z - radius < box.Normal.Z
 				&& position.Y + offsetHead - 0.4f > box.Position.Y && position.Y + offsetFeet < box.Normal.Y)
 			{
-				sumDepthToBoxIsWrong += MathF.Min(
-					MathF.Min(position.X + radius - box.Position.X, box.Normal.X - (position.X - radius)),
-					MathF.Min(position.Z + radius - box.Position.Z, box.Normal.Z - (position.Z - radius))
-				);
-				result.Add(boxIndex);
+				if (result.Add(boxIndex))
+				{
+					sumDepth += MathF.Min(
+						MathF.Min(position.X + radius - box.Position.X, box.Normal.X - (position.X - radius)),
+						MathF.Min(position.Z + radius - box.Position.Z, box.Normal.Z - (position.Z - radius))
+					);
+				}
 			}
 		}
 
-		return (sumDepthToBoxIsWrong, result);
+		return (sumDepth, result);
 	}
 
 	/// <summary>
