@@ -116,17 +116,17 @@ public sealed partial class Game : Node3D
 		if (materials is null || part.GetParent() is not Node3D parent) return;
 		// The branch chosen, which side is used and whether an upper segment is added all depend
 		// only on these string tests.
-		bool isArm = limb.StartsWith(StringTable.Cw()), isUpper = limb.EndsWith(StringTable.CV());
+		bool isLeg = limb.StartsWith(StringTable.Cw()), isUpper = limb.EndsWith(StringTable.CV());
 		bool isRight = limb.Contains(StringTable.CX());
 		StandardMaterial3D skin = materials.Visor;
 		Node3D fragment = new();
-		if (isArm)
+		if (isLeg)
 		{
 			Node3D lower = new();
 			lower.AddChild(CreateMeshNode(0.42f, 0.056f, skin));
-			BoxMesh handMesh = new() { Size = Vec3(0.11f, 0.1f, 0.27f) };
-			handMesh.Material = materials.Padding;
-			lower.AddChild(CreateMeshInstance(handMesh, Vec3(0f, -0.42f, 0.045f)));
+			BoxMesh footMesh = new() { Size = Vec3(0.11f, 0.1f, 0.27f) };
+			footMesh.Material = materials.Padding;
+			lower.AddChild(CreateMeshInstance(footMesh, Vec3(0f, -0.42f, 0.045f)));
 			// For an upper segment, the lower part hangs from the end of the upper one and copies
 			// the live rotation of the matching joint node, so the piece keeps its current bend.
 			if (isUpper)
@@ -142,7 +142,7 @@ public sealed partial class Game : Node3D
 			Node3D lower = new();
 			lower.AddChild(CreateMeshNode(0.26f, 0.042f, skin));
 			AvatarMeshCache cache = AvatarMeshCache.Instance;
-			if (cache is not null) lower.AddChild(CreateMeshInstance(isRight ? cache.handMesh : cache.footMesh, Vec3(0f, -0.26f, 0f)));
+			if (cache is not null) lower.AddChild(CreateMeshInstance(isRight ? cache.handMesh : cache.mirroredHandMesh, Vec3(0f, -0.26f, 0f)));
 			if (isUpper)
 			{
 				fragment.AddChild(CreateMeshNode(0.29f, 0.05f, skin));
@@ -151,10 +151,10 @@ public sealed partial class Game : Node3D
 			}
 			fragment.AddChild(lower);
 		}
-		// Picks the same radius as the segment at the cut. An upper arm gives 0.074, matching its
+		// Picks the same radius as the segment at the cut. An upper leg gives 0.074, matching its
 		// CreateMeshNode call.
-		float radius = isArm ? isUpper ? 0.074f : 0.056f : isUpper ? 0.05f : 0.042f;
-		CreateCylinder(fragment, Vector3.Zero, Vector3.Up, radius, isArm ? 0.017f : 0.011f);
+		float radius = isLeg ? isUpper ? 0.074f : 0.056f : isUpper ? 0.05f : 0.042f;
+		CreateCylinder(fragment, Vector3.Zero, Vector3.Up, radius, isLeg ? 0.017f : 0.011f);
 		VisualEffects.AddChild(fragment);
 		// The world transform is set after the node is parented, so the piece appears exactly
 		// where the limb was.
@@ -169,7 +169,7 @@ public sealed partial class Game : Node3D
 		part.Scale = Vector3.One * 0.001f;
 		// The stump is 5% wider than the fragment's cap, so it covers the cut on the body. It
 		// faces opposite to the limb's local up.
-		Node3D stump = CreateCylinder(parent, part.Position, stumpNormal, radius * 1.05f, isArm ? 0.017f : 0.011f);
+		Node3D stump = CreateCylinder(parent, part.Position, stumpNormal, radius * 1.05f, isLeg ? 0.017f : 0.011f);
 		humanoid.BloodSpawns.Add((stump, Vec3(0f, 0.01f, 0f)));
 		humanoid.DeathWeight = 1f;
 		if (humanoid.Corpse is { } ragdoll)

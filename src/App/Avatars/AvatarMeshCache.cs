@@ -64,7 +64,7 @@ public sealed class AvatarMeshCache
 
     public ArrayMesh? handMesh;
 
-    public ArrayMesh? footMesh;
+    public ArrayMesh? mirroredHandMesh;
 
     /// <summary>
     /// One head mesh per skin material, in the same order as skinMaterials, so headMeshes[k] always
@@ -239,8 +239,8 @@ public sealed class AvatarMeshCache
         {
             materials.FrameRim
         });
-        // footMesh is the mirrored hand mesh with the same FrameRim material as handMesh.
-        footMesh = SurfaceNets.ToMesh(mirroredHandData, Vector3.Zero, new Material[1]
+        // The left hand is the mirrored hand data, with the same FrameRim material as handMesh.
+        mirroredHandMesh = SurfaceNets.ToMesh(mirroredHandData, Vector3.Zero, new Material[1]
         {
             materials.FrameRim
         });
@@ -600,7 +600,7 @@ public sealed class AvatarMeshCache
         humanoid.Head.AddChild(item2, false, Node.InternalMode.Disabled);
         humanoid.TertiaryMesh = item2;
         Mesh mesh = handMesh;
-        Mesh mesh2 = footMesh;
+        Mesh mesh2 = mirroredHandMesh;
         // The shared FrameRim hand meshes are used unless the part has its own Visor material, in
         // which case per-part copies are built from the same hand data.
         if (part.Visor != materials.FrameRim)

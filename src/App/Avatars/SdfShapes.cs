@@ -113,7 +113,7 @@ public static class SdfShapes
         Vector3 _ab = b - a;
         float _length = _ab.Length();
         Vector3 _axis = _ab / _length;
-        // Removing the part of up along the segment leaves the direction the flat side faces.
+        // Removing the part of up along the segment leaves the direction the width (halfWidth) lies along.
         Vector3 _side = (up - (_axis * up.Dot(_axis))).Normalized();
         Vector3 _third = _axis.Cross(_side);
         Vector3 _local = p - ((a + b) * 0.5f);
