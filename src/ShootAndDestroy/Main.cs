@@ -136,7 +136,7 @@ public partial class Main : Node3D {
         // The startup object carries values shared with the callbacks created below: this node,
         // the settings instance, the audio system, texture quality and the Windows-export check.
         StartupSequence startup = new StartupSequence();
-        startup.bzm = this;
+        startup.Owner = this;
         string[] args = OS.GetCmdlineUserArgs();
         // With an update argument present, the update is applied from the arguments, its result
         // printed, and the process quits before any UI, audio or loading is set up.
@@ -153,7 +153,7 @@ public partial class Main : Node3D {
         if (uriIndex >= 0 && uriIndex + 1 < args.Length && Uri.TryCreate(args[uriIndex + 1], UriKind.Absolute, out Uri? updateUri)) {
             if (updateUri.Scheme == AppHost.StringTable.vy() || updateUri.IsLoopback) UpdateManager.UpdateUri = updateUri;
         }
-        startup.bzo = GameSettings.Instance;
+        startup.Settings = GameSettings.Instance;
         controlsInverted = !OS.HasFeature(AppHost.StringTable.EO()) && Array.IndexOf(args, AppHost.StringTable.vZ()) >= 0;
         SkinPreview.A(this);
         DisplayServer.WindowSetTitle(AppHost.StringTable.BX());
@@ -169,26 +169,26 @@ public partial class Main : Node3D {
         // The value is read and discarded here, after the in-memory overrides above are in place
         // and before loading starts on the worker task.
         _ = Settings2.Shared;
-        startup.bzl = IntegrityVerifier.IsWindowsExport();
+        startup.IsWindowsExport = IntegrityVerifier.IsWindowsExport();
         theme = new Theme { DefaultFont = UiFonts.Regular, DefaultFontSize = 16 };
         hud2 = new CanvasLayer { Layer = 10 };
         AddChild(hud2);
-        languageIndex = startup.bzo.Language;
+        languageIndex = startup.Settings.Language;
         // The audio system is added to the tree and published as AudioSystem.Instance before
         // background loading starts.
-        startup.bzp = new AudioSystem { Name = AppHost.StringTable.WA() };
-        AddChild(startup.bzp);
-        AudioSystem.Instance = startup.bzp;
-        startup.bzn = startup.bzo.TextureQuality;
+        startup.Audio = new AudioSystem { Name = AppHost.StringTable.WA() };
+        AddChild(startup.Audio);
+        AudioSystem.Instance = startup.Audio;
+        startup.TextureQuality = startup.Settings.TextureQuality;
         // The startup object's A method runs on the thread pool; _Ready returns without waiting
         // for it, and the task is kept in loadTask.
-        loadTask = Task.Run(new Action(startup.A));
+        loadTask = Task.Run(new Action(startup.LoadInBackground));
         if (controlsInverted) return;
         // A negative saved language means none has been chosen yet. The picker is shown and its
         // callback, also on the startup object, takes over from there; with a language already
         // saved the warning appears directly.
-        if (startup.bzo.Language < 0) {
-            languagePicker = new LanguagePickerView(new Action<int>(startup.A)) { Theme = theme };
+        if (startup.Settings.Language < 0) {
+            languagePicker = new LanguagePickerView(new Action<int>(startup.OnLanguageChosen)) { Theme = theme };
             hud2.AddChild(languagePicker);
             return;
         }
@@ -510,13 +510,13 @@ public partial class Main : Node3D {
 
     void ConnectToServer(int playerCount, string name) {
         SessionStart start = new SessionStart();
-        start.bzt = this;
+        start.Owner = this;
         string playerName = ResolveName(name);
         multiplayerView?.SetStatus(Translator.Translate(AppHost.StringTable.fP()));
         try {
             // Hosts on fixed port 47777. A failure to start is shown in the view's status line,
             // and the method stops there.
-            start.bzu = Session.StartHost(playerName, playerCount, false, 47777);
+            start.Session = Session.StartHost(playerName, playerCount, false, 47777);
         } catch (Exception ex) {
             multiplayerView?.SetStatus(Translator.Translate(AppHost.StringTable.WG() + ex.Message));
             return;
@@ -524,23 +524,23 @@ public partial class Main : Node3D {
         GD.Print(AppHost.StringTable.Wg(), playerCount);
         // The next step runs on the start object 0.05 seconds later through a one-shot scene-tree
         // timer.
-        GetTree().CreateTimer(0.05).Timeout += new Action(start.A);
+        GetTree().CreateTimer(0.05).Timeout += new Action(start.Start);
     }
 
     void BeginSession(Session newSession) {
         TimedAction pending = new TimedAction();
-        pending.bzv = this;
-        pending.bzw = newSession;
+        pending.Owner = this;
+        pending.Session = newSession;
         // Any earlier session is stopped before being replaced, so only one connection attempt is
         // live.
         session?.Stop2();
-        session = pending.bzw;
+        session = pending.Session;
         multiplayerView?.SetStatus(Translator.Translate(AppHost.StringTable.fS()));
-        pending.bzw.ErrorRaised = new Action<string>(pending.A);
-        pending.bzw.StateReceived = new Action<RoomState>(pending.A);
+        pending.Session.ErrorRaised = new Action<string>(pending.OnError);
+        pending.Session.StateReceived = new Action<RoomState>(pending.OnWelcome);
         // Errors and room state go to the pending object, and a second callback on it is scheduled
         // 10 seconds later.
-        NetworkHelpers.ScheduleAfter(10d, new Action(pending.a));
+        NetworkHelpers.ScheduleAfter(10d, new Action(pending.OnTimeout));
     }
 
     void ChangeDifficulty(int level) {
@@ -556,8 +556,8 @@ public partial class Main : Node3D {
 
     void StartOnlineGame(Session match) {
         MatchSetup setup = new MatchSetup();
-        setup.bzy = this;
-        setup.bzz = match;
+        setup.Owner = this;
+        setup.Match = match;
         // Every menu, the replay, the pause view and the shop are closed so that no overlay stays
         // over the match.
         multiplayerView?.ReleaseResources();
@@ -566,7 +566,7 @@ public partial class Main : Node3D {
         ClearReplay();
         FreeNode(ref pauseView);
         FreeNode(ref shopView);
-        GD.Print(AppHost.StringTable.Wi(), setup.bzz.IsHost ? AppHost.StringTable.Wj() : AppHost.StringTable.WJ(), AppHost.StringTable.WK());
+        GD.Print(AppHost.StringTable.Wi(), setup.Match.IsHost ? AppHost.StringTable.Wj() : AppHost.StringTable.WJ(), AppHost.StringTable.WK());
         currentGame!.HasCustomOrigin = true;
         currentGame.IsFrozen = true;
         currentGame.ResetRound();
@@ -575,9 +575,9 @@ public partial class Main : Node3D {
         hud.controlsHintTimer = 6f;
         // ErrorRaised is assigned after the game joins the session, replacing any earlier handler,
         // so errors during play reach OnNetworkError. Map changes go to the setup object.
-        currentGame.BeginSession(setup.bzz);
-        setup.bzz.ErrorRaised = OnNetworkError;
-        setup.bzz.MapChanged = new Action<int>(setup.A);
+        currentGame.BeginSession(setup.Match);
+        setup.Match.ErrorRaised = OnNetworkError;
+        setup.Match.MapChanged = new Action<int>(setup.OnMapChanged);
         SetMouseCaptured(true);
     }
 
@@ -618,15 +618,15 @@ public partial class Main : Node3D {
 
     void OnMapChosen(int index) {
         MapSelection selection = new MapSelection();
-        selection.caa = index;
-        selection.cab = this;
+        selection.MapId = index;
+        selection.Owner = this;
         // Index 0 is treated as 1, so picking 0 or 1 gives the same value; any other index passes
         // through unchanged.
-        selection.a = selection.caa == 0 ? 1 : selection.caa;
-        mapSelect!.SetHint(MapSelectView.Maps.First(new Func<MapSelectView.MapInfo, bool>(selection.A)).Name);
+        selection.Stage = selection.MapId == 0 ? 1 : selection.MapId;
+        mapSelect!.SetHint(MapSelectView.Maps.First(new Func<MapSelectView.MapInfo, bool>(selection.IsChosen)).Name);
         // The chosen map's name is shown as a hint first, and the work on the selection object
         // runs 0.05 seconds later.
-        GetTree().CreateTimer(0.05).Timeout += new Action(selection.A);
+        GetTree().CreateTimer(0.05).Timeout += new Action(selection.Start);
     }
 
     /// <summary>
@@ -687,13 +687,13 @@ public partial class Main : Node3D {
 
     void ShowControls(string text, Action onDone) {
         ControlsOpen open = new ControlsOpen();
-        open.cac = this;
-        open.cad = onDone;
+        open.Owner = this;
+        open.OnDone = onDone;
         appState = AppState.Guide;
         SetMouseCaptured(false);
         FreeNode(ref controlsView);
         // The view's callback goes through the open object, which holds onDone.
-        controlsView = new ControlsView(text, new Action(open.A)) { Theme = theme };
+        controlsView = new ControlsView(text, new Action(open.Close)) { Theme = theme };
         hud2.AddChild(controlsView);
     }
 
@@ -929,32 +929,32 @@ public partial class Main : Node3D {
     /// worker task and the language picker's choice.
     /// </summary>
     private sealed class StartupSequence {
-        public Main bzm = null!;
-        public GameSettings bzo = null!;
-        public bool bzl;
-        public AudioSystem bzp = null!;
-        public int bzn;
+        public Main Owner = null!;
+        public GameSettings Settings = null!;
+        public bool IsWindowsExport;
+        public AudioSystem Audio = null!;
+        public int TextureQuality;
 
         /// <summary>
         /// The background load: an exported Windows build checks its files against the signed
         /// manifest first, then the textures and the sounds are built, with progress reported
         /// through SetProgress.
         /// </summary>
-        public void A() {
-            if (bzl) bzm.connectionResult = IntegrityVerifier.VerifyManifest(IntegrityVerifier.ExeDir);
-            MaterialTextures.Instance = new MaterialTextures(bzn, bzm.SetProgress);
-            bzp.BuildSounds();
+        public void LoadInBackground() {
+            if (IsWindowsExport) Owner.connectionResult = IntegrityVerifier.VerifyManifest(IntegrityVerifier.ExeDir);
+            MaterialTextures.Instance = new MaterialTextures(TextureQuality, Owner.SetProgress);
+            Audio.BuildSounds();
         }
 
         /// <summary>
         /// The language picked on first run is saved before the picker goes and the warning shows.
         /// </summary>
-        public void A(int language) {
-            bzo.Language = language;
-            bzo.Save();
-            bzm.languageIndex = language;
-            bzm.FreeNode(ref bzm.languagePicker);
-            bzm.ShowWarning();
+        public void OnLanguageChosen(int language) {
+            Settings.Language = language;
+            Settings.Save();
+            Owner.languageIndex = language;
+            Owner.FreeNode(ref Owner.languagePicker);
+            Owner.ShowWarning();
         }
     }
 
@@ -976,43 +976,43 @@ public partial class Main : Node3D {
     }
 
     /// <summary>
-    /// The map picked in the map chooser (caa) and the stage it starts on (a).
+    /// The map picked in the map chooser (MapId) and the stage it starts on (Stage).
     /// </summary>
     private sealed class MapSelection {
-        public int caa;
-        public Main cab = null!;
-        public int a;
+        public int MapId;
+        public Main Owner = null!;
+        public int Stage;
 
-        public bool A(MapSelectView.MapInfo map) => map.Id == caa;
+        public bool IsChosen(MapSelectView.MapInfo map) => map.Id == MapId;
 
         /// <summary>
         /// Saves the map, builds the game for it when the map or stage differs from the current
         /// one (the world reads the map when it is built), and starts play: the training range
         /// when bots are off on a level that has it, otherwise the tutorial or the shop first.
         /// </summary>
-        public void A() {
+        public void Start() {
             GameSettings settings = GameSettings.Instance;
-            bool sameMap = cab.currentGame!.Level.IsActive == (caa == 1);
-            settings.MapID = caa;
+            bool sameMap = Owner.currentGame!.Level.IsActive == (MapId == 1);
+            settings.MapID = MapId;
             settings.Save();
-            cab.FreeNode(ref cab.mapSelect);
-            if (sameMap) cab.ChangeDifficulty(a);
-            else cab.SetCurrentGame(new Game(MaterialTextures.Instance, Math.Clamp(a, 1, 3)));
-            if (!settings.BotsEnabled && cab.currentGame!.Level.IsActive) cab.ResumeAndStart();
-            else cab.StartTutorialOrPlay();
+            Owner.FreeNode(ref Owner.mapSelect);
+            if (sameMap) Owner.ChangeDifficulty(Stage);
+            else Owner.SetCurrentGame(new Game(MaterialTextures.Instance, Math.Clamp(Stage, 1, 3)));
+            if (!settings.BotsEnabled && Owner.currentGame!.Level.IsActive) Owner.ResumeAndStart();
+            else Owner.StartTutorialOrPlay();
         }
     }
 
     /// <summary>
-    /// Runs the controls view's follow-up (cad) after closing the view.
+    /// Runs the controls view's follow-up (OnDone) after closing the view.
     /// </summary>
     private sealed class ControlsOpen {
-        public Main cac = null!;
-        public Action cad = null!;
+        public Main Owner = null!;
+        public Action OnDone = null!;
 
-        public void A() {
-            cac.FreeNode(ref cac.controlsView);
-            cad();
+        public void Close() {
+            Owner.FreeNode(ref Owner.controlsView);
+            OnDone();
         }
     }
 
@@ -1020,42 +1020,42 @@ public partial class Main : Node3D {
     /// Starts the match on a session this program hosts, on the host's map.
     /// </summary>
     private sealed class SessionStart {
-        public Main bzt = null!;
-        public Session bzu = null!;
+        public Main Owner = null!;
+        public Session Session = null!;
 
-        public void A() {
-            bzt.ChangeDifficulty(bzu.MapNumber);
-            bzt.StartOnlineGame(bzu);
+        public void Start() {
+            Owner.ChangeDifficulty(Session.MapNumber);
+            Owner.StartOnlineGame(Session);
         }
     }
 
     /// <summary>
-    /// Watches a session being joined (bzw): the welcome starts the match on its map, an error is
-    /// shown in the multiplayer view, and after 10 seconds without a welcome the attempt is
+    /// Watches a session being joined: the welcome starts the match on its map, an error is shown
+    /// in the multiplayer view, and after 10 seconds without a welcome the attempt is
     /// dropped. Each step acts only while this session is still the pending one.
     /// </summary>
     private sealed class TimedAction {
-        public Main bzv = null!;
-        public Session bzw = null!;
+        public Main Owner = null!;
+        public Session Session = null!;
 
-        public void A(string error) {
-            if (bzv.session != bzw) return;
-            bzv.session = null;
-            bzv.multiplayerView?.SetStatus(error);
+        public void OnError(string error) {
+            if (Owner.session != Session) return;
+            Owner.session = null;
+            Owner.multiplayerView?.SetStatus(error);
         }
 
-        public void A(RoomState welcome) {
-            if (bzv.session != bzw) return;
-            bzv.session = null;
-            bzv.ChangeDifficulty(bzw.MapNumber);
-            bzv.StartOnlineGame(bzw);
+        public void OnWelcome(RoomState welcome) {
+            if (Owner.session != Session) return;
+            Owner.session = null;
+            Owner.ChangeDifficulty(Session.MapNumber);
+            Owner.StartOnlineGame(Session);
         }
 
-        public void a() {
-            if (bzv.session != bzw) return;
-            bzw.Stop2();
-            bzv.session = null;
-            bzv.multiplayerView?.SetStatus(Translator.Translate(AppHost.StringTable.iy()));
+        public void OnTimeout() {
+            if (Owner.session != Session) return;
+            Session.Stop2();
+            Owner.session = null;
+            Owner.multiplayerView?.SetStatus(Translator.Translate(AppHost.StringTable.iy()));
         }
     }
 
@@ -1063,10 +1063,10 @@ public partial class Main : Node3D {
     /// Carries a running match's map changes to OnRoundEnded.
     /// </summary>
     private sealed class MatchSetup {
-        public Main bzy = null!;
-        public Session bzz = null!;
+        public Main Owner = null!;
+        public Session Match = null!;
 
-        public void A(int map) => bzy.OnRoundEnded(bzz, map);
+        public void OnMapChanged(int map) => Owner.OnRoundEnded(Match, map);
     }
 
     /// <summary>
