@@ -157,12 +157,11 @@ namespace ShootAndDestroy
 			WeaponStats current = Weapons[WeaponIndex].Data;
 			// Due actions are collected before being removed and invoked afterwards, so actions
 			// that schedule new ones do not touch the list mid-pass.
-			var projToRemove = DelayedActions.Count <= 0;
-			if (!projToRemove)
+			if (DelayedActions.Count > 0)
 			{
-				var scheduledProjToAdd = DelayedActions.Where(IsTimerElapsed).ToList();
+				var dueActions = DelayedActions.Where(IsTimerElapsed).ToList();
 				DelayedActions.RemoveAll(IsActionDue);
-				foreach (var p in scheduledProjToAdd) p.Item2();
+				foreach (var p in dueActions) p.Item2();
 			}
 			FogDensity = MathHelper.Damp(FogDensity, 0, 3.5f, delta);
 			IsPlaying = false;
@@ -445,29 +444,17 @@ namespace ShootAndDestroy
 			if (ElapsedTime - BossHealth > 60f / currentWeapon.Data.MuzzleVelocity + 0.06f) MouseDelta *= Mathf.Exp(-currentWeapon.Data.Sway * delta);
 			KnockbackForce = MathHelper.Damp(KnockbackForce, 0f, 4.5f, delta);
 			Recoil = GetWeaponSpread(currentWeapon.Data, speedXZ) + KnockbackForce;
-			{
-				Vector3 targetPos = PlayerPosition;
-				// CameraRoot holds position and yaw including recoil yaw; BodyRoot below adds eye
-				// height and pitch including recoil pitch and sway.
-				CameraRoot.Position = targetPos;
-			}
-			{
-				Vector3 targetRot = Vec3(0, Yaw + MouseDelta.X, 0);
-				CameraRoot.Rotation = targetRot;
-			}
+			// CameraRoot holds position and yaw including recoil yaw; BodyRoot below adds eye
+			// height and pitch including recoil pitch and sway.
+			CameraRoot.Position = PlayerPosition;
+			CameraRoot.Rotation = Vec3(0, Yaw + MouseDelta.X, 0);
 			// Sway grows with breathing intensity, plus a small extra when fully scoped. Sines at
 			// unrelated frequencies keep the motion from looking periodic.
 			float swayScale = CrouchHeight * 0.012f + (currentWeapon.Data.HasScope && AimAmount > 0.9f ? 0.0018f : 0f);
-			float swayYaw = MathF.Sin(ElapsedTime * 1.9f) * swayScale + MathF.Sin(ElapsedTime * 0.73f) * swayScale * 0.5f;
-			float swayPitch = MathF.Cos(ElapsedTime * 1.27f) * swayScale * 0.7f;
-			{
-				Vector3 targetPos = Vec3(0, eyeHeight, 0);
-				BodyRoot.Position = targetPos;
-			}
-			{
-				Vector3 targetRot = Vec3(Gravity + MouseDelta.Y + swayYaw, swayPitch, 0);
-				BodyRoot.Rotation = targetRot;
-			}
+			float swayPitch = MathF.Sin(ElapsedTime * 1.9f) * swayScale + MathF.Sin(ElapsedTime * 0.73f) * swayScale * 0.5f;
+			float swayYaw = MathF.Cos(ElapsedTime * 1.27f) * swayScale * 0.7f;
+			BodyRoot.Position = Vec3(0, eyeHeight, 0);
+			BodyRoot.Rotation = Vec3(Gravity + MouseDelta.Y + swayPitch, swayYaw, 0);
 			float landingView = IsAlarmed ? MathHelper.Clamp(speedXZ / 4.5f, 0f, 1.6f) : 0f;
 			BobAmount = MathHelper.Damp(BobAmount, landingView, 8f, delta);
 			BobPhase3 += speedXZ * delta * 1.9f;
