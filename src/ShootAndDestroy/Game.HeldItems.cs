@@ -767,7 +767,7 @@ public sealed partial class Game : Node3D
 
     /// <summary>
     /// Applies one blast. Volume is 25 divided by the distance, clamped to 0.2..1, so it is full
-    /// within 25 m and 0.5 at 50 m. FogDensity gains 4/(distance + 1.5), capped at 2.2, so a blast
+    /// within 25 m and 0.5 at 50 m. CameraShake gains 4/(distance + 1.5), capped at 2.2, so a blast
     /// 2.5 m away adds 1.
     /// </summary>
     private void Explode(Vector3 position)
@@ -776,7 +776,7 @@ public sealed partial class Game : Node3D
         var num = (CameraPos - position).Length();
         var audio = AudioSystem.Instance;
         audio?.PlayClip(StringTable.t(), Bus.Gun, MathHelper.Clamp(25f / MathF.Max(num, 1f), 0.2f, 1f));
-        FogDensity = MathF.Min(2.2f, FogDensity + 4f / (num + 1.5f));
+        CameraShake = MathF.Min(2.2f, CameraShake + 4f / (num + 1.5f));
         // A snapshot taken with ToList is iterated, so changes to Enemies during the loop do not
         // affect it.
         foreach (var enemy in this.Enemies.ToList())

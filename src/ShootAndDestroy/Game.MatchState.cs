@@ -162,7 +162,7 @@ public sealed partial class Game : Node3D
         // walked from it.
         SpawnPoint = PlayerPosition;
         Yaw = 0;
-        Gravity = -0.03f;
+        ViewPitch = -0.03f;
         // The camera limits of the level are used as the arena bounds while the tutorial runs, and
         // the full bounds are restored when it ends.
         ArenaBounds = Level.CameraLimits;
@@ -273,9 +273,9 @@ public sealed partial class Game : Node3D
     }
     private void RecordFrame(float delta)
     {
-        // ExhaustTimer runs every frame as the recording clock, while RecordInterval only gates
+        // RecordingTime runs every frame as the recording clock, while RecordInterval only gates
         // how often a keyframe is taken.
-        ExhaustTimer += delta;
+        RecordingTime += delta;
         RecordInterval += delta;
         // Samples at most 15 times per second; the leftover time is discarded, not carried over,
         // so frame spikes don't cause bursts.
@@ -283,7 +283,7 @@ public sealed partial class Game : Node3D
         RecordInterval = 0;
         // Each keyframe stores its own snapshot of every enemy taken at this moment.
         var players = Enemies.Select(enemy => new PlayerSnapshot(enemy)).ToArray();
-        Hazards.Add(new Keyframe {Time = ExhaustTimer, Position = PlayerPosition, Yaw = Yaw,
+        Hazards.Add(new Keyframe {Time = RecordingTime, Position = PlayerPosition, Yaw = Yaw,
             Grounded = IsAlive, ModelIndex = WeaponIndex, Cadence = Crouch,
             AimPoint = LastAimPoint, Players = players });
         // Caps the history: at 4500 keyframes the oldest 450 are dropped; at 15 per second that is
@@ -293,7 +293,7 @@ public sealed partial class Game : Node3D
     public void ClearRecording()
     {
         Hazards.Clear();
-        ExhaustTimer = 0;
+        RecordingTime = 0;
         RecordInterval = 0;
     }
     /// <summary>
@@ -477,16 +477,16 @@ public sealed partial class Game : Node3D
         PlayerPosition = Level.Offset;
         PlayerVelocity = Vector3.Zero;
         Yaw = 0;
-        Gravity = -0.02f;
-        MouseDelta = Vector2.Zero;
-        ChargeAmount = 1;
+        ViewPitch = -0.02f;
+        ViewKick = Vector2.Zero;
+        StaminaLevel = 1;
         IsCrouching = false;
         CrouchHeight = 0; AimAmount = 0; FireCooldown3 = 0; CameraHeight = 0.45f; BobPhase2 = 0; LookPitch = 0;
         ActionProgress = -1;
         Health = 100f;
         IsAlive = true;
         // One assignment clears both kick and difficulty to zero.
-        KickAmount = DifficultyScale = 0;
+        TimeSinceDeath = DamageFlash = 0;
         BotSightings.Clear();
         WeaponRoot.Visible = true;
         // Every weapon is reloaded to a full magazine with an empty reserve, and only slot 0 is
@@ -507,7 +507,7 @@ public sealed partial class Game : Node3D
         Enemies.Clear();
         PlayerPosition = Level.SpawnPoint;
         Yaw = 0;
-        Gravity = -0.03f;
+        ViewPitch = -0.03f;
         ArenaBounds = Level.CameraLimits;
         Health = 100f;
         IsAlive = true;

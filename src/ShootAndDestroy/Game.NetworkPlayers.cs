@@ -140,17 +140,17 @@ public sealed partial class Game : Node3D
     {
         var session = Match;
         if (session == null) return;
-        LastHitTime -= dt;
-        if (LastHitTime <= 0f)
+        NetworkSendTimer -= dt;
+        if (NetworkSendTimer <= 0f)
         {
-            LastHitTime = 0.05f;
+            NetworkSendTimer = 0.05f;
             session.Send(new RoomState
             {
                 Kind = StringTable.cj(),
                 Position = RoomState.ToFloats(PlayerPosition),
                 Velocity = RoomState.ToFloats(PlayerVelocity),
                 Yaw = Yaw,
-                pitch = Gravity,
+                pitch = ViewPitch,
                 crouch = Crouch,
                 WeaponSlot = WeaponIndex,
                 alive = IsAlive,
@@ -265,8 +265,8 @@ public sealed partial class Game : Node3D
         PlayerVelocity = Vector3.Zero;
         Health = 100f;
         IsAlive = true;
-        KickAmount = 0f;
-        DifficultyScale = 0f;
+        TimeSinceDeath = 0f;
+        DamageFlash = 0f;
         BodyRoot.Rotation = Vector3.Zero;
         Camera.Position = Vector3.Zero;
         Camera.Rotation = Vector3.Zero;
@@ -283,7 +283,7 @@ public sealed partial class Game : Node3D
         BobPhase2 = 0f;
         AimAmount = 0f;
         Yaw = MathHelper.RandomRange(0f, 6.28f);
-        Gravity = 0f;
+        ViewPitch = 0f;
     }
 
     public string Scoreboard

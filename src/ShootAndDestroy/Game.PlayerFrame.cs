@@ -146,7 +146,7 @@ namespace ShootAndDestroy
 			// Below 40 health the second value rises linearly to 0.85 at zero; e.g. health 20
 			// gives (20/40) × 0.85 = 0.425. When dead it is fixed at 0.9.
 			float lowHpTint = Health < 40 ? (40f - Health) / 40f * 0.85f : 0f;
-			return new(MathF.Min(1, DifficultyScale + (IsAlive ? 0f : 0.4f)), IsAlive ? lowHpTint : 0.9f);
+			return new(MathF.Min(1, DamageFlash + (IsAlive ? 0f : 0.4f)), IsAlive ? lowHpTint : 0.9f);
 		}
 		/// <summary>Bodycam roll that leans into turns, eased toward the look speed each frame.</summary>
 		private float bodycamSway;
@@ -163,9 +163,9 @@ namespace ShootAndDestroy
 				DelayedActions.RemoveAll(IsActionDue);
 				foreach (var p in dueActions) p.Item2();
 			}
-			FogDensity = MathHelper.Damp(FogDensity, 0, 3.5f, delta);
+			CameraShake = MathHelper.Damp(CameraShake, 0, 3.5f, delta);
 			IsPlaying = false;
-			DifficultyScale = MathHelper.Damp(DifficultyScale, 0f, 1.4f, delta);
+			DamageFlash = MathHelper.Damp(DamageFlash, 0f, 1.4f, delta);
 			// Walking backwards lets RemoveAt run without skipping entries. The tuple copy must be
 			// written back because a list indexer returns a copy of a value tuple.
 			for (int i = BotSightings.Count - 1; i >= 0; i--)
@@ -193,9 +193,9 @@ namespace ShootAndDestroy
 			// Regeneration starts 5 seconds after RoundTime at 9 health per second, so 50 to 100
 			// takes about 5.6 seconds.
 			if (set.HealthRegen && ElapsedTime - RoundTime > 5) Health = MathF.Min(100f, Health + 9 * delta);
-			// ShakeStrength serves as a timer here, replaying the breath clip every 0.85 seconds
+			// LowHealthBreathTimer serves as a timer here, replaying the breath clip every 0.85 seconds
 			// while health is under 35.
-			if (Health < 35) { ShakeStrength -= delta; if (ShakeStrength <= 0f) { AudioSystem.Instance?.PlayClip(AppHost.StringTable.T(), Bus.Breath, 0.9f); ShakeStrength = 0.85f; } }
+			if (Health < 35) { LowHealthBreathTimer -= delta; if (LowHealthBreathTimer <= 0f) { AudioSystem.Instance?.PlayClip(AppHost.StringTable.T(), Bus.Breath, 0.9f); LowHealthBreathTimer = 0.85f; } }
 			Vector2 moveInput = Vector2.Zero;
 			if (Input.IsHeld(GameAction.Forward)) moveInput.Y++;
 			if (Input.IsHeld(GameAction.Back)) moveInput.Y--;
@@ -212,10 +212,10 @@ namespace ShootAndDestroy
 			// consistent when zoomed. E.g. base 90 and target 60 multiply by tan(30°)/tan(45°) ≈
 			// 0.577 on top of the ADS or scope setting.
 			if (AimAmount > 0.5f) sense *= (float)(current.HasScope ? set.ScopeSensitivity : set.AdsSensitivity) * MathF.Tan(targetFov * MathF.PI / 360f) / MathF.Tan(baseFov * MathF.PI / 360f);
-			Yaw -= Input.AxisX * sense; Gravity -= Input.AxisY * sense * (set.InvertY ? -1 : 1);
-			// Gravity holds the view pitch, since it feeds BodyRoot's X rotation, and is clamped
+			Yaw -= Input.AxisX * sense; ViewPitch -= Input.AxisY * sense * (set.InvertY ? -1 : 1);
+			// ViewPitch holds the view pitch, since it feeds BodyRoot's X rotation, and is clamped
 			// to ±1.5 radians.
-			Gravity = MathHelper.Clamp(Gravity, -1.5f, 1.5f);
+			ViewPitch = MathHelper.Clamp(ViewPitch, -1.5f, 1.5f);
 			bool aimIntent;
 			// In toggle modes IsVictory, IsInvulnerable and IsDead keep the latched aim, crouch
 			// and sprint states. Otherwise those states follow the held input each frame.
@@ -240,7 +240,7 @@ namespace ShootAndDestroy
 			// A slide starts only when grounded, not already sliding and off cooldown. It is
 			// triggered by the slide key, or by crouch while moving faster than 3.4 units per
 			// second.
-			if (GravityScale <= 0f && FallSpeed <= 0f && IsAlarmed && !drone && (Input.WasPressedThisFrame(GameAction.Slide) || (Input.WasPressedThisFrame(GameAction.Crouch) && horizontalSpeed > 3.4f)))
+			if (GravityScale <= 0f && FallSpeed <= 0f && IsGrounded && !drone && (Input.WasPressedThisFrame(GameAction.Slide) || (Input.WasPressedThisFrame(GameAction.Crouch) && horizontalSpeed > 3.4f)))
 			{
 				Vector3 dir = fwd * move.Y + right * move.X;
 				// Above 1.2 units per second the slide follows the current velocity, not the
@@ -270,7 +270,7 @@ namespace ShootAndDestroy
 			// IsReloading then carries the effective sprint state, which aiming, firing or being
 			// airborne cancels.
 			bool sprinting = IsDead && move.Y > 0 && !IsJumping && (!set.Stamina || !IsCrouching);
-			IsReloading = sprinting && !aimIntent && !Input.IsHeld(GameAction.Fire) && IsAlarmed;
+			IsReloading = sprinting && !aimIntent && !Input.IsHeld(GameAction.Fire) && IsGrounded;
 			if (set.SprintToggle && !(move.Y > 0)) {IsDead = false;}
 			if (set.Stamina)
 			{
@@ -279,23 +279,23 @@ namespace ShootAndDestroy
 					// Stamina drains at 1 / SprintDuration per second (at least a 1-second
 					// duration) and CrouchTimer holds off regeneration. Hitting zero sets
 					// IsCrouching as the exhausted flag until stamina climbs back above 0.45.
-					ChargeAmount -= delta / (float)System.Math.Max(1f, set.SprintDuration); CrouchTimer = 1f;
-					if (ChargeAmount <= 0f) { ChargeAmount = 0f; IsCrouching = true; IsReloading = false; IsDead = false; XpGain = 0f; }
+					StaminaLevel -= delta / (float)System.Math.Max(1f, set.SprintDuration); CrouchTimer = 1f;
+					if (StaminaLevel <= 0f) { StaminaLevel = 0f; IsCrouching = true; IsReloading = false; IsDead = false; XpGain = 0f; }
 				}
 				else
 				{
 					CrouchTimer -= delta;
 					// After the 1-second delay stamina refills at 0.2 per second standing or 0.11
 					// moving, times 1.2 while crouched.
-					if (CrouchTimer <= 0f) ChargeAmount = MathF.Min(1f, ChargeAmount + delta * (moving ? 0.11f : 0.2f) * (IsJumping ? 1.2f : 1f));
+					if (CrouchTimer <= 0f) StaminaLevel = MathF.Min(1f, StaminaLevel + delta * (moving ? 0.11f : 0.2f) * (IsJumping ? 1.2f : 1f));
 				}
-				if (IsCrouching && ChargeAmount > 0.45f) IsCrouching = false;
+				if (IsCrouching && StaminaLevel > 0.45f) IsCrouching = false;
 			}
-			else { ChargeAmount = 1f; IsCrouching = false; }
+			else { StaminaLevel = 1f; IsCrouching = false; }
 			// Breathing intensity rises as stamina falls below 0.8; e.g. stamina 0.4 gives
 			// (0.4/0.8) × 1.25 = 0.625. Exhaustion holds it at 0.9 or more. It rises quickly (rate
 			// 2.2) and fades slowly (0.3).
-			float sprintBreath = set.Stamina ? MathF.Max(MathHelper.Clamp((0.8f - ChargeAmount) / 0.8f * 1.25f, 0f, 1f), IsCrouching ? 0.9f : 0f) : 0f;
+			float sprintBreath = set.Stamina ? MathF.Max(MathHelper.Clamp((0.8f - StaminaLevel) / 0.8f * 1.25f, 0f, 1f), IsCrouching ? 0.9f : 0f) : 0f;
 			CrouchHeight = sprintBreath > CrouchHeight ? MathHelper.Damp(CrouchHeight, sprintBreath, 2.2f, delta) : MathHelper.Damp(CrouchHeight, sprintBreath, 0.3f, delta);
 			// XpGain times the breath clip, whose interval shortens from 1.7 to 0.95 seconds as
 			// intensity grows.
@@ -313,7 +313,7 @@ namespace ShootAndDestroy
 			Vector3 wishSpeed = wish * speed;
 			// Velocity approaches the wished speed at rate 11 on the ground but only 2.2 in the
 			// air, giving limited air control.
-			float accel = IsAlarmed ? 11f : 2.2f;
+			float accel = IsGrounded ? 11f : 2.2f;
 			if (GravityScale > 0f)
 			{
 				// The slide speed eases from SprintMultiplier down to 2.2 along a smoothstep of
@@ -328,11 +328,11 @@ namespace ShootAndDestroy
 			// Jumping needs ground contact and is allowed while crouched only mid-slide, which it
 			// cancels. With 5 up and 15 gravity the apex is about 0.83 units after a third of a
 			// second. It also costs 0.05 stamina and delays regeneration by at least 0.6 seconds.
-			if (IsAlarmed && Input.WasPressedThisFrame(GameAction.Jump) && (!IsJumping || GravityScale > 0f) && !drone)
+			if (IsGrounded && Input.WasPressedThisFrame(GameAction.Jump) && (!IsJumping || GravityScale > 0f) && !drone)
 			{
 				if (GravityScale > 0f) { GravityScale = 0f; IsJumping = false; }
-				PlayerVelocity.Y = 5f; IsAlarmed = false;
-				if (set.Stamina) { ChargeAmount = MathF.Max(0, ChargeAmount - 0.05f); CrouchTimer = MathF.Max(CrouchTimer, 0.6f); }
+				PlayerVelocity.Y = 5f; IsGrounded = false;
+				if (set.Stamina) { StaminaLevel = MathF.Max(0, StaminaLevel - 0.05f); CrouchTimer = MathF.Max(CrouchTimer, 0.6f); }
 			}
 			PlayerVelocity.Y -= 15f * delta;
 			// If something overhead leaves less than 1.82 units of standing room, crouch is forced
@@ -363,10 +363,10 @@ namespace ShootAndDestroy
 			{
 				// Landing faster than 5 downward plays an impact clip scaled by speed/9 and dips
 				// the view by up to 0.12. E.g. −8 gives a dip of 0.096.
-				if (!IsAlarmed && PlayerVelocity.Y < -5) { AudioSystem.Instance?.PlayClip(AppHost.StringTable.R(), Bus.Foot, MathF.Min(1f, -PlayerVelocity.Y / 9f)); HeatLevel = MathF.Min(0.12f, -PlayerVelocity.Y * 0.012f); }
-				next.Y = floorY; PlayerVelocity.Y = 0.0f; IsAlarmed = true;
+				if (!IsGrounded && PlayerVelocity.Y < -5) { AudioSystem.Instance?.PlayClip(AppHost.StringTable.R(), Bus.Foot, MathF.Min(1f, -PlayerVelocity.Y / 9f)); HeatLevel = MathF.Min(0.12f, -PlayerVelocity.Y * 0.012f); }
+				next.Y = floorY; PlayerVelocity.Y = 0.0f; IsGrounded = true;
 			}
-			else if (next.Y - floorY > 0.06f) IsAlarmed = false;
+			else if (next.Y - floorY > 0.06f) IsGrounded = false;
 			// If the new position overlaps geometry, a pushed-out position is used when it is
 			// clear. Otherwise the last clear position in AimTarget is restored, provided it is
 			// within 4 units, for at most 0.3 accumulated seconds before the overlap is allowed.
@@ -389,7 +389,7 @@ namespace ShootAndDestroy
 			// BlastRadius accumulates distance walked on the ground. A footstep plays every 0.92
 			// units, 1.35 when sprinting and 0.75 when crouching or walking, with matching
 			// volumes.
-			if (IsAlarmed && speedXZ > 0.6f && GravityScale <= 0f) { BlastRadius += speedXZ * delta; bool sneaking = IsJumping || Input.IsHeld(GameAction.Walk); float stepInterval = IsReloading ? 1.35f : sneaking ? 0.75f : 0.92f; if (BlastRadius > stepInterval) { BlastRadius = 0f; AudioSystem.Instance?.PlayClip(AppHost.StringTable.q(), Bus.Foot, IsReloading ? 0.95f : sneaking ? 0.22f : 0.55f); StepFootsteps(); } }
+			if (IsGrounded && speedXZ > 0.6f && GravityScale <= 0f) { BlastRadius += speedXZ * delta; bool sneaking = IsJumping || Input.IsHeld(GameAction.Walk); float stepInterval = IsReloading ? 1.35f : sneaking ? 0.75f : 0.92f; if (BlastRadius > stepInterval) { BlastRadius = 0f; AudioSystem.Instance?.PlayClip(AppHost.StringTable.q(), Bus.Foot, IsReloading ? 0.95f : sneaking ? 0.22f : 0.55f); StepFootsteps(); } }
 			bool canAimNow = aimIntent && !IsReloading && FireCooldown3 <= 0f && CameraHeight <= 0.1f;
 			// AimAmount moves by delta / Inertia, so an inertia of 0.25 reaches full aim in 0.25
 			// seconds. It cannot rise during sprint, reload or the weapon draw.
@@ -439,23 +439,23 @@ namespace ShootAndDestroy
 			// MuzzleVelocity 600 gives a 0.1-second interval, so the reset comes after 0.16
 			// seconds.
 			if (!Input.IsHeld(GameAction.Fire) && ElapsedTime - BossHealth > 60f / currentWeapon.Data.MuzzleVelocity * 1.6f) currentWeapon.ReserveAmmo = 0;
-			// The recoil offset in MouseDelta decays exponentially at the weapon's Sway rate once
+			// The recoil offset in ViewKick decays exponentially at the weapon's Sway rate once
 			// 0.06 seconds have passed after the interval.
-			if (ElapsedTime - BossHealth > 60f / currentWeapon.Data.MuzzleVelocity + 0.06f) MouseDelta *= Mathf.Exp(-currentWeapon.Data.Sway * delta);
+			if (ElapsedTime - BossHealth > 60f / currentWeapon.Data.MuzzleVelocity + 0.06f) ViewKick *= Mathf.Exp(-currentWeapon.Data.Sway * delta);
 			KnockbackForce = MathHelper.Damp(KnockbackForce, 0f, 4.5f, delta);
 			Recoil = GetWeaponSpread(currentWeapon.Data, speedXZ) + KnockbackForce;
 			// CameraRoot holds position and yaw including recoil yaw; BodyRoot below adds eye
 			// height and pitch including recoil pitch and sway.
 			CameraRoot.Position = PlayerPosition;
-			CameraRoot.Rotation = Vec3(0, Yaw + MouseDelta.X, 0);
+			CameraRoot.Rotation = Vec3(0, Yaw + ViewKick.X, 0);
 			// Sway grows with breathing intensity, plus a small extra when fully scoped. Sines at
 			// unrelated frequencies keep the motion from looking periodic.
 			float swayScale = CrouchHeight * 0.012f + (currentWeapon.Data.HasScope && AimAmount > 0.9f ? 0.0018f : 0f);
 			float swayPitch = MathF.Sin(ElapsedTime * 1.9f) * swayScale + MathF.Sin(ElapsedTime * 0.73f) * swayScale * 0.5f;
 			float swayYaw = MathF.Cos(ElapsedTime * 1.27f) * swayScale * 0.7f;
 			BodyRoot.Position = Vec3(0, eyeHeight, 0);
-			BodyRoot.Rotation = Vec3(Gravity + MouseDelta.Y + swayPitch, swayYaw, 0);
-			float landingView = IsAlarmed ? MathHelper.Clamp(speedXZ / 4.5f, 0f, 1.6f) : 0f;
+			BodyRoot.Rotation = Vec3(ViewPitch + ViewKick.Y + swayPitch, swayYaw, 0);
+			float landingView = IsGrounded ? MathHelper.Clamp(speedXZ / 4.5f, 0f, 1.6f) : 0f;
 			BobAmount = MathHelper.Damp(BobAmount, landingView, 8f, delta);
 			BobPhase3 += speedXZ * delta * 1.9f;
 			float bobScale = (set.ViewBob ? 1f : 0.15f) * (1 - AimAmount * 0.75f) * (bodycam ? 1.8f : 1f);
@@ -463,8 +463,8 @@ namespace ShootAndDestroy
 			// side-to-side cycle. Aiming reduces bob by up to 75%, bodycam multiplies it by 1.8,
 			// and disabled bob leaves 15%.
 			Camera.Position = Vec3(MathF.Cos(BobPhase3) * 0.022f * BobAmount, MathF.Abs(MathF.Sin(BobPhase3)) * 0.035f * BobAmount - 0.015f * BobAmount, 0) * bobScale;
-			// FogDensity scales a fast handheld shake and decays toward zero each frame.
-			Vector3 cameraHandheldRot = Vec3(MathF.Sin(ElapsedTime * 31) * 0.6f + MathF.Sin(ElapsedTime * 17.3f), MathF.Sin(ElapsedTime * 23.7f) + MathF.Sin(ElapsedTime * 11.1f) * 0.5f, MathF.Sin(ElapsedTime * 19.3f)) * FogDensity * 0.012f;
+			// CameraShake scales a fast handheld shake and decays toward zero each frame.
+			Vector3 cameraHandheldRot = Vec3(MathF.Sin(ElapsedTime * 31) * 0.6f + MathF.Sin(ElapsedTime * 17.3f), MathF.Sin(ElapsedTime * 23.7f) + MathF.Sin(ElapsedTime * 11.1f) * 0.5f, MathF.Sin(ElapsedTime * 19.3f)) * CameraShake * 0.012f;
 			Vector3 bodycamHandheldRot = bodycam ? Vec3(MathF.Sin(ElapsedTime * 1.3f) * 0.0016f + MathF.Sin(ElapsedTime * 3.1f) * 0.0007f, MathF.Sin(ElapsedTime * 1.7f) * 0.0013f + MathF.Sin(ElapsedTime * 4.3f) * 0.0005f, 0f) * (1f - AimAmount * 0.6f) : Vector3.Zero;
 			bodycamSway = MathHelper.Damp(bodycamSway, bodycam ? MathHelper.Clamp(-Input.AxisX * 0.0005f, -0.045f, 0.045f) : 0f, 6f, delta);
 			Camera.Rotation = Vec3(cameraHandheldRot.X + bodycamHandheldRot.X, cameraHandheldRot.Y + bodycamHandheldRot.Y, MathF.Sin(BobPhase3) * 0.005f * BobAmount * bobScale + cameraHandheldRot.Z + bodycamSway + StaminaValue * 0.07f);
@@ -510,7 +510,7 @@ namespace ShootAndDestroy
 			float ads = MathHelper.EaseInOutQuad(AimAmount);
 			float spreadDeg = MathHelper.Lerp(set.ReloadTimeEmpty, set.RecoilKick, ads);
 			spreadDeg += MathHelper.Clamp(speed / 4.5f, 0, 1.5f) * set.RecoilRecovery * (1f - ads * 0.65f);
-			if (!IsAlarmed) spreadDeg += 4.0f;
+			if (!IsGrounded) spreadDeg += 4.0f;
 			if (IsJumping) spreadDeg *= 0.75f;
 			spreadDeg += CrouchHeight * 1.2f;
 			return spreadDeg;
@@ -526,7 +526,7 @@ namespace ShootAndDestroy
 			// A 0.45-second draw blocks firing until it falls to 0.05. The reload and bolt cycle
 			// are cancelled and aim restarts from zero.
 			CameraHeight = 0.45f; FireCooldown3 = 0f; BobPhase2 = 0f; AimAmount = 0f;
-			MouseDelta *= 0.5f;
+			ViewKick *= 0.5f;
 			AudioSystem.Instance?.PlayClip(AppHost.StringTable.k(), Bus.Gun, 0.5f);
 		}
 		void StartReload()
@@ -650,14 +650,14 @@ namespace ShootAndDestroy
 			// Horizontal kick is random for the first four shots, then follows a sine drift by
 			// shot index plus jitter.
 			float yawAmt = current.AimSpeed * (bulletIdx < 4 ? MathHelper.RandomRange(-0.45f, 0.45f) : MathF.Sin(bulletIdx * 0.55f) * 1.2f + MathHelper.RandomRange(-0.5f, 0.5f));
-			MouseDelta.Y += pitchAmt * deg2rad;
-			MouseDelta.X += yawAmt * deg2rad;
+			ViewKick.Y += pitchAmt * deg2rad;
+			ViewKick.X += yawAmt * deg2rad;
 			RecoilZSpeed += current.BulletMass * 55f;
 			ComboMultiplier += current.BulletMass * 160f * (current.HasScope ? 1.5f : 1f);
 			wep.ShowMuzzleFlash();
 			AudioSystem.Instance?.PlayClip(current.ModelPath, Bus.Gun, 1f);
 			if (CreatureCatalog.IsValidIndex(wep.SelectedIndex)) AudioSystem.Instance?.PlayClip(AppHost.StringTable.Ce() + CreatureCatalog.All[wep.SelectedIndex].ThemeKey, Bus.Gun, 0.6f);
-			RecoilSeed = 1;
+			SkinFirePulse = 1;
 			if (current.WeaponId == WeaponID.Glock) LevelProgress = 0.034f;
 			// Bolt-action weapons block firing for 1.15 seconds and emit their trail 0.62 seconds
 			// after the shot; other weapons emit it immediately.

@@ -391,16 +391,16 @@ public sealed partial class Game : Node3D
     private void UpdateWeaponView(float delta, Weapon weapon)
     {
         // On a weapon switch, the previous weapon's float parameter is reset to 0 before the new
-        // index is tracked. RecoilSeed then decays by 5 per second to 0, so 1 reaches 0 in 0.2 s.
-        if (RecoilSeed > 0f || LastWeaponIndex != weapon.SelectedIndex)
+        // index is tracked. SkinFirePulse then decays by 5 per second to 0, so 1 reaches 0 in 0.2 s.
+        if (SkinFirePulse > 0f || LastWeaponIndex != weapon.SelectedIndex)
         {
             if (LastWeaponIndex != weapon.SelectedIndex)
             {
                 WeaponVisuals.SetWeaponFloatParameter(LastWeaponIndex, 0f);
                 LastWeaponIndex = weapon.SelectedIndex;
             }
-            RecoilSeed = Math.Max(0f, RecoilSeed - (delta * 5f));
-            WeaponVisuals.SetWeaponFloatParameter(weapon.SelectedIndex, RecoilSeed);
+            SkinFirePulse = Math.Max(0f, SkinFirePulse - (delta * 5f));
+            WeaponVisuals.SetWeaponFloatParameter(weapon.SelectedIndex, SkinFirePulse);
         }
 
         GameSettings settings = GameSettings.Instance;

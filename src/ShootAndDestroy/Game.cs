@@ -4,8 +4,8 @@
  * out the player's physical collapse on death. Each frame, Tick moves the rig, animates the body,
  * updates bots, corpses, debris, network and round state, then copies the main camera onto the
  * hand camera and clears input. Damage flows from FireShot into TakeDamage, which on death zeroes
- * KickAmount and seeds ResetRagdoll. AnimateBody replays that state, and Tick restarts play once
- * KickAmount passes 4.2 s. Dead bots and corpses share the push-back and bleeding logic.
+ * TimeSinceDeath and seeds ResetRagdoll. AnimateBody replays that state, and Tick restarts play once
+ * TimeSinceDeath passes 4.2 s. Dead bots and corpses share the push-back and bleeding logic.
  */
 using System;
 using System.Collections.Generic;
@@ -33,7 +33,7 @@ namespace ShootAndDestroy
         public bool IsFrozen;
         public float ElapsedTime;
         /// <summary>
-        /// Root of the rig. Tick moves it to PlayerPosition and yaws it by Yaw + MouseDelta.X, so
+        /// Root of the rig. Tick moves it to PlayerPosition and yaws it by Yaw + ViewKick.X, so
         /// every node below it works in the player's turned frame.
         /// </summary>
         public readonly Node3D CameraRoot = new Node3D { Name = "PlayerBody" };
@@ -67,8 +67,8 @@ namespace ShootAndDestroy
         /// adds dt to it, AnimateBody uses it to time the sink, roll and camera jitter, and after
         /// 4.2 s the round restarts.
         /// </summary>
-        public float KickAmount;
-        public float DifficultyScale;
+        public float TimeSinceDeath;
+        public float DamageFlash;
         /// <summary>
         /// Set to ElapsedTime by every hit in TakeDamage, so it records when the player was last
         /// damaged.
@@ -91,7 +91,7 @@ namespace ShootAndDestroy
         /// spawn.
         /// </summary>
         public const int MaxCorpses = 16;
-        private float ShakeStrength;
+        private float LowHealthBreathTimer;
         private float ShakeDuration;
         private float ShakeTimer;
         /// <summary>
@@ -116,7 +116,7 @@ namespace ShootAndDestroy
 
         private bool IsDead, IsVictory, IsInvulnerable;
         public float AimAmount;
-        private Godot.Vector2 MouseDelta;
+        private Godot.Vector2 ViewKick;
         private float LookPitch;
         public float FireCooldown3;
         private float CameraHeight;
@@ -141,7 +141,7 @@ namespace ShootAndDestroy
         /// Raised by hits, near misses and hard landings of the collapsing body, each time up to
         /// its own ceiling (1.2, 1.6 or 1.8). BeginRound zeroes it.
         /// </summary>
-        private float FogDensity;
+        private float CameraShake;
         private bool IsNightVision;
         private float offsetX;
         private Godot.Vector3 AimTarget;
@@ -215,13 +215,13 @@ namespace ShootAndDestroy
         private int ThermalLevel;
         private float FlashlightPower;
         private Godot.Vector3 SpawnPoint;
-        private float ExhaustTimer, RecordInterval, RecoilSeed;
+        private float RecordingTime, RecordInterval, SkinFirePulse;
         public Humanoid PlayerActor;
         public bool IsTutorial;
         private float FogDistance, ShellCasingTimer;
         private Godot.Camera3D Scope;
         public Session Match;
-        private float LastHitTime;
+        private float NetworkSendTimer;
 
         public Game(MaterialTextures mode, int botCount = 1)
         {
@@ -362,12 +362,12 @@ namespace ShootAndDestroy
             PlayerPosition = Level.Offset;
             PlayerVelocity = Godot.Vector3.Zero;
             Yaw = 0f;
-            Gravity = -0.02f;
+            ViewPitch = -0.02f;
             Health = 100f;
             IsAlive = true;
-            KickAmount = 0f;
-            DifficultyScale = 0f;
-            FogDensity = 0f;
+            TimeSinceDeath = 0f;
+            DamageFlash = 0f;
+            CameraShake = 0f;
             BotSightings.Clear();
             WeaponRoot.Visible = true;
             // Every weapon gets a full magazine and an empty reserve at each round start.
@@ -376,7 +376,7 @@ namespace ShootAndDestroy
             ArenaBounds = Level.Bounds;
             FireCooldown3 = 0f;
             BobPhase2 = 0f;
-            ChargeAmount = 1f;
+            StaminaLevel = 1f;
             IsCrouching = false;
             ActiveTool = Tool.Gun;
             FireCooldown = -1f;
@@ -622,17 +622,17 @@ namespace ShootAndDestroy
 
             float d = (hitPoint - (PlayerPosition + Vec3(0f, aimHeight, 0f))).Length();
             // A near miss within 3 m of the aim point that has travelled more than 2 m plays the
-            // whiz, louder the closer it passes, and adds 0.12 to FogDensity.
+            // whiz, louder the closer it passes, and adds 0.12 to CameraShake.
             if (d < 3f && wallDist > 2f)
             {
                 AudioSystem.Instance?.PlayClip(AppHost.StringTable.Q(), Bus.Hit, MathHelper.Clamp(1.2f - d / 3f, 0.25f, 1f) * 0.6f);
-                FogDensity = MathF.Min(1.2f, FogDensity + 0.12f);
+                CameraShake = MathF.Min(1.2f, CameraShake + 0.12f);
             }
         }
 
         /// <summary>
-        /// Ignored once dead. Each hit stamps RoundTime, raises DifficultyScale by amount/45 + 0.25
-        /// (capped at 1; 20 damage adds about 0.69), raises FogDensity, and kicks MouseDelta as a
+        /// Ignored once dead. Each hit stamps RoundTime, raises DamageFlash by amount/45 + 0.25
+        /// (capped at 1; 20 damage adds about 0.69), raises CameraShake, and kicks ViewKick as a
         /// view punch.
         /// </summary>
         public void TakeDamage(float amount, Godot.Vector3 source, bool headshot)
@@ -640,10 +640,10 @@ namespace ShootAndDestroy
             if (!IsAlive) return;
             Health -= amount;
             RoundTime = ElapsedTime;
-            DifficultyScale = MathF.Min(1f, DifficultyScale + amount / 45f + 0.25f);
-            FogDensity = MathF.Min(1.6f, FogDensity + amount / 28f);
-            MouseDelta.Y += MathHelper.RandomRange(0.004f, 0.018f);
-            MouseDelta.X += MathHelper.RandomRange(-0.015f, 0.015f);
+            DamageFlash = MathF.Min(1f, DamageFlash + amount / 45f + 0.25f);
+            CameraShake = MathF.Min(1.6f, CameraShake + amount / 28f);
+            ViewKick.Y += MathHelper.RandomRange(0.004f, 0.018f);
+            ViewKick.X += MathHelper.RandomRange(-0.015f, 0.015f);
             Godot.Vector3 from = source - PlayerPosition;
             // Skipped when the source is almost directly above or below, because normalising a
             // near-zero horizontal vector is not meaningful.
@@ -654,7 +654,7 @@ namespace ShootAndDestroy
             {
                 Health = 0f;
                 IsAlive = false;
-                KickAmount = 0f;   // restart the crumple timer: 4.2 s of "drop" pose before the round resets
+                TimeSinceDeath = 0f;   // restart the crumple timer: 4.2 s of "drop" pose before the round resets
                 RecallDrone();
                 // Randomly ±1 on each death.
                 ShakeDuration = MathHelper.Chance(0.5f) ? 1 : -1;
@@ -674,7 +674,7 @@ namespace ShootAndDestroy
         /// <summary>
         /// Seeds the death fall. The fall axis points horizontally away from the damage source,
         /// with a fallback along the yaw when the source coincides with the player. It is then
-        /// rotated by −(Yaw + MouseDelta.X) into CameraRoot's local frame, since Tick yaws that
+        /// rotated by −(Yaw + ViewKick.X) into CameraRoot's local frame, since Tick yaws that
         /// node by the same amount, and jittered by up to ±0.45 rad.
         /// </summary>
         private void ResetRagdoll(Godot.Vector3 source)
@@ -684,35 +684,35 @@ namespace ShootAndDestroy
             if (d.Length() < 0.01f) d = Vec3(MathF.Sin(Yaw), 0f, MathF.Cos(Yaw));
             d = d.Normalized();
 
-            Godot.Vector3 fallDir = new Godot.Quaternion(Godot.Vector3.Up, -(Yaw + MouseDelta.X)) * d;
+            Godot.Vector3 fallDir = new Godot.Quaternion(Godot.Vector3.Up, -(Yaw + ViewKick.X)) * d;
             RagdollAxis = (new Godot.Quaternion(Godot.Vector3.Up, MathHelper.RandomRange(-0.45f, 0.45f)) * fallDir).Normalized();
             // A small non-zero start angle is needed because the pendulum acceleration in
             // AnimateBody scales with sin(angle); starting at 0 the body would never begin to tip.
             RagdollAngle = 0.04f;
-            FireCooldown2 = MathHelper.RandomRange(0.6f, 1.6f);
-            AimSpread = MathHelper.Chance(0.5f) ? MathHelper.RandomRange(0.25f, 0.45f) : 0f;
-            IsAiming = false;
-            RecoilAmount = MathHelper.RandomRange(-0.9f, 0.9f);
+            RagdollAngularVelocity = MathHelper.RandomRange(0.6f, 1.6f);
+            RagdollSinkFraction = MathHelper.Chance(0.5f) ? MathHelper.RandomRange(0.25f, 0.45f) : 0f;
+            IsRagdollSettled = false;
+            RagdollRoll = MathHelper.RandomRange(-0.9f, 0.9f);
 
-            // Captures the current eye height as the fall radius, and the combined Gravity and
-            // MouseDelta.Y as the pitch the head keeps while falling.
-            BobPhase = BodyRoot.Position.Y;
-            RecoilRecovery = Gravity + MouseDelta.Y;
+            // Captures the current eye height as the fall radius, and the combined ViewPitch and
+            // ViewKick.Y as the pitch the head keeps while falling.
+            RagdollEyeHeight = BodyRoot.Position.Y;
+            RagdollHeadPitch = ViewPitch + ViewKick.Y;
         }
 
-        private bool IsAiming;              // torso has reached the ground
+        private bool IsRagdollSettled;              // torso has reached the ground
         private float RagdollAngle;         // current fall angle (rad from standing)
-        private float FireCooldown2;        // angular velocity while falling
-        private float AimSpread;            // how far the body sinks while collapsing
-        private float RecoilAmount;         // how much the body rolls onto its side
+        private float RagdollAngularVelocity;        // angular velocity while falling
+        private float RagdollSinkFraction;            // how far the body sinks while collapsing
+        private float RagdollRoll;         // how much the body rolls onto its side
         private Godot.Vector3 RagdollAxis = new Godot.Vector3(0, 0, 1);   // horizontal fall direction
-        private float RecoilRecovery;       // residual pitch (for head look)
+        private float RagdollHeadPitch;       // residual pitch (for head look)
 
-        private float BobPhase = 1.45f;     // body height captured at fall start
+        private float RagdollEyeHeight = 1.45f;     // body height captured at fall start
 
-        public float Gravity = -0.03f;
-        public bool IsAlarmed = true;
-        public float ChargeAmount = 1f;
+        public float ViewPitch = -0.03f;
+        public bool IsGrounded = true;
+        public float StaminaLevel = 1f;
 
         /// <summary>
         /// Simulates the body as a pendulum pivoting at the feet with radius r0. The angle
@@ -725,33 +725,33 @@ namespace ShootAndDestroy
             Camera.Position = Godot.Vector3.Zero;
 
             Godot.Vector3 up = Godot.Vector3.Up;
-            // The sink is eased in over the first 0.35 s of KickAmount.
-            float dropT = AimSpread * MathHelper.SmoothStep(0f, 0.35f, KickAmount);
-            float r0 = BobPhase * (1f - dropT);
+            // The sink is eased in over the first 0.35 s of TimeSinceDeath.
+            float dropT = RagdollSinkFraction * MathHelper.SmoothStep(0f, 0.35f, TimeSinceDeath);
+            float r0 = RagdollEyeHeight * (1f - dropT);
             // The angle at which the eye sits 0.17 m above the feet. Example: r0 = 1.45 gives
             // acos(0.117) ≈ 1.45 rad, about 83°. r0 is floored at 0.3 here so the ratio stays
             // below 1.
             float limit = MathF.Acos(MathHelper.Clamp(0.17f / MathF.Max(r0, 0.3f), -1f, 1f));
 
-            if (!IsAiming)
+            if (!IsRagdollSettled)
             {
-                FireCooldown2 += (9.8f / MathF.Max(r0 * 0.7f, 0.4f)) * MathF.Sin(RagdollAngle) * dt;
-                RagdollAngle += FireCooldown2 * dt;
-                Godot.Vector3 tip = PlayerPosition + (new Godot.Quaternion(up, Yaw + MouseDelta.X))
+                RagdollAngularVelocity += (9.8f / MathF.Max(r0 * 0.7f, 0.4f)) * MathF.Sin(RagdollAngle) * dt;
+                RagdollAngle += RagdollAngularVelocity * dt;
+                Godot.Vector3 tip = PlayerPosition + (new Godot.Quaternion(up, Yaw + ViewKick.X))
                     * (up * (r0 * MathF.Cos(RagdollAngle)) + RagdollAxis * (r0 * MathF.Sin(RagdollAngle)));
                 // If the eye point would pass through level geometry once past 0.3 rad, the step
                 // is undone and the angular velocity reverses at 20 % strength, so the body rests
                 // against walls.
-                if (!Level.IsClearLineOfSight(PlayerPosition + up * 0.5f, tip) && RagdollAngle > 0.3f) { RagdollAngle -= FireCooldown2 * dt; FireCooldown2 = -FireCooldown2 * 0.2f; }
+                if (!Level.IsClearLineOfSight(PlayerPosition + up * 0.5f, tip) && RagdollAngle > 0.3f) { RagdollAngle -= RagdollAngularVelocity * dt; RagdollAngularVelocity = -RagdollAngularVelocity * 0.2f; }
                 if (RagdollAngle >= limit)
                 {
                     RagdollAngle = limit;
                     // Arriving faster than 0.6 rad/s bounces back at 28 % with a thump and a
-                    // FogDensity jolt. Slower arrivals stop and set IsAiming, which ends the
+                    // CameraShake jolt. Slower arrivals stop and set IsRagdollSettled, which ends the
                     // simulation for later frames.
-                    if (MathF.Abs(FireCooldown2) > 0.6f) { FireCooldown2 = -FireCooldown2 * 0.28f; FogDensity = MathF.Min(1.8f, FogDensity + 0.9f);
+                    if (MathF.Abs(RagdollAngularVelocity) > 0.6f) { RagdollAngularVelocity = -RagdollAngularVelocity * 0.28f; CameraShake = MathF.Min(1.8f, CameraShake + 0.9f);
                         AudioSystem.Instance?.PlayClip(AppHost.StringTable.n(), Bus.Hit, 0.8f); }
-                    else { FireCooldown2 = 0f; IsAiming = true; }
+                    else { RagdollAngularVelocity = 0f; IsRagdollSettled = true; }
                 }
             }
 
@@ -765,18 +765,18 @@ namespace ShootAndDestroy
             Godot.Vector3 fwd = up.Cross(RagdollAxis).Normalized();
             Godot.Quaternion qFall = new Godot.Quaternion(fwd, r);
 
-            // Roll and turn ease in between 0.9 s and 2.1 s of KickAmount, after the fall has
+            // Roll and turn ease in between 0.9 s and 2.1 s of TimeSinceDeath, after the fall has
             // normally landed.
-            float rollT = MathHelper.SmoothStep(0f, 1f, (KickAmount - 0.9f) / 1.2f);
-            Godot.Quaternion qRoll = new Godot.Quaternion((RagdollAxis + up * 0.2f).Normalized(), RecoilAmount * rollT);
+            float rollT = MathHelper.SmoothStep(0f, 1f, (TimeSinceDeath - 0.9f) / 1.2f);
+            Godot.Quaternion qRoll = new Godot.Quaternion((RagdollAxis + up * 0.2f).Normalized(), RagdollRoll * rollT);
             // The extra yaw turn of up to 0.9 rad, signed like the roll, is added only when the
             // fall axis is within about 72° of local −Z.
             bool fall_onto_spine = RagdollAxis.Dot(Vec3(0,0,-1)) > 0.3f;
-            Godot.Quaternion qTurn = new Godot.Quaternion(up, fall_onto_spine ? 0.9f * rollT * (RecoilAmount >= 0 ? 1 : -1) : 0f);
+            Godot.Quaternion qTurn = new Godot.Quaternion(up, fall_onto_spine ? 0.9f * rollT * (RagdollRoll >= 0 ? 1 : -1) : 0f);
 
-            BodyRoot.Quaternion = qRoll * qFall * qTurn * new Godot.Quaternion(Vec3(1,0,0), RecoilRecovery * (1f - rollT * 0.5f));
+            BodyRoot.Quaternion = qRoll * qFall * qTurn * new Godot.Quaternion(Vec3(1,0,0), RagdollHeadPitch * (1f - rollT * 0.5f));
             // Camera jitter fades linearly to zero over the first 1.5 s after death.
-            float weaponPivotSpread = MathF.Max(0f, 1f - KickAmount / 1.5f);
+            float weaponPivotSpread = MathF.Max(0f, 1f - TimeSinceDeath / 1.5f);
             Camera.Rotation = Vec3(MathF.Sin(ElapsedTime * 23f) * 0.012f * weaponPivotSpread, 0f,
                              MathF.Sin(ElapsedTime * 17f) * 0.01f * weaponPivotSpread);
         }
@@ -788,13 +788,13 @@ namespace ShootAndDestroy
         /// </summary>
         private void Tick(float dt)
         {
-            KickAmount += dt;
+            TimeSinceDeath += dt;
             CameraRoot.Position = PlayerPosition;
-            CameraRoot.Rotation = Vec3(0f, Yaw + MouseDelta.X, 0f);
+            CameraRoot.Rotation = Vec3(0f, Yaw + ViewKick.X, 0f);
             AnimateBody(dt);
-            // The weapon is shown only during the first 0.18 s of KickAmount.
-            WeaponRoot.Visible = KickAmount < 0.18f;
-            DifficultyScale = Math.Max(DifficultyScale, 0.55f);
+            // The weapon is shown only during the first 0.18 s of TimeSinceDeath.
+            WeaponRoot.Visible = TimeSinceDeath < 0.18f;
+            DamageFlash = Math.Max(DamageFlash, 0.55f);
 
             foreach (var agent in Enemies) agent.Update(dt, this);
             UpdateCorpses(dt);
@@ -808,14 +808,14 @@ namespace ShootAndDestroy
 
             // Once the collapse has played for 4.2 s: a Match respawns the player, tutorial and
             // spectating reset in place, and otherwise the round restarts with afterDeath set.
-            if (KickAmount > 4.2f)
+            if (TimeSinceDeath > 4.2f)
             {
                 if (Match != null)
                 {
                     Respawn();
                     return;
                 }
-                if (IsTutorial || IsSpectating) { PlayerPosition = Level.SpawnPoint; Health = 100f; IsAlive = true; KickAmount = 0f; WeaponRoot.Visible = true; }
+                if (IsTutorial || IsSpectating) { PlayerPosition = Level.SpawnPoint; Health = 100f; IsAlive = true; TimeSinceDeath = 0f; WeaponRoot.Visible = true; }
                 else BeginRound(true);
             }
         }
@@ -839,7 +839,7 @@ namespace ShootAndDestroy
 
         /// <summary>
         /// The forward vector is local −Z turned by Yaw. The walking direction is used only above
-        /// 0.3 m/s, and IsFirstPerson flips each call to alternate the feet 0.11 m either side of
+        /// 0.3 m/s, and IsLeftFootstep flips each call to alternate the feet 0.11 m either side of
         /// the centre.
         /// </summary>
         private void StepFootsteps()
@@ -847,12 +847,12 @@ namespace ShootAndDestroy
             Godot.Vector3 fwd = Vec3(-MathF.Sin(Yaw), 0, -MathF.Cos(Yaw));
             Godot.Vector3 right = Vec3(MathF.Cos(Yaw), 0, -MathF.Sin(Yaw));
             Godot.Vector3 velDir = MathHelper.Hypot(PlayerVelocity.X, PlayerVelocity.Z) > 0.3f ? Vec3(PlayerVelocity.X, 0, PlayerVelocity.Z).Normalized() : fwd;
-            IsFirstPerson = !IsFirstPerson;
-            PlaceDecal(PlayerPosition + right * (IsFirstPerson ? -0.11f : 0.11f), velDir, IsFirstPerson, ref StepPhase);
+            IsLeftFootstep = !IsLeftFootstep;
+            PlaceDecal(PlayerPosition + right * (IsLeftFootstep ? -0.11f : 0.11f), velDir, IsLeftFootstep, ref FootprintBloodStrength);
         }
 
-        private bool IsFirstPerson;
-        private float StepPhase;
+        private bool IsLeftFootstep;
+        private float FootprintBloodStrength;
 
         /// <summary>
         /// Bob accumulates the distance walked above 0.25 m/s. Every 0.78 m a print is placed,
@@ -882,7 +882,7 @@ namespace ShootAndDestroy
     public sealed partial class Game
     {
         /// <summary>
-        /// Collects everyone who can shove a ragdoll: the player (only while alive and IsAlarmed)
+        /// Collects everyone who can shove a ragdoll: the player (only while alive and IsGrounded)
         /// and every living bot. Then it runs bleeding and push-back for dead bots still in Enemies
         /// and for retained corpses alike.
         /// </summary>
@@ -890,7 +890,7 @@ namespace ShootAndDestroy
         {
             foreach (var agent in Corpses) agent.Update(dt, this);
             var walkers = new List<(Godot.Vector3, Godot.Vector3)>();
-            if (IsAlive && IsAlarmed) walkers.Add((PlayerPosition, PlayerVelocity));
+            if (IsAlive && IsGrounded) walkers.Add((PlayerPosition, PlayerVelocity));
             foreach (var agent in Enemies) if (agent.IsAlive) walkers.Add((agent.GroundPosition, agent.Velocity));
             foreach (var agent in Enemies) if (!agent.IsAlive) UpdateBotSight(agent, dt, walkers);
             foreach (var agent in Corpses) UpdateBotSight(agent, dt, walkers);

@@ -169,9 +169,9 @@ public sealed partial class HUD : Control
         Font bold = UiFonts.Bold, reg = UiFonts.Regular;
         Color white = Colors.White;
 
-        if (GameSession != null && GameSession.DifficultyScale > 0.01f)
+        if (GameSession != null && GameSession.DamageFlash > 0.01f)
         {
-            float rage = MathHelper.Clamp(GameSession.DifficultyScale, 0f, 1f);
+            float rage = MathHelper.Clamp(GameSession.DamageFlash, 0f, 1f);
             // Six nested edge bands share one tint, so layers pile up and the color darkens toward
             // the border. With a 1080 px short side, the widest band is 5/6·1080·0.18 + 4 = 166
             // px.
@@ -283,11 +283,11 @@ public sealed partial class HUD : Control
         if (GameSession.FireCooldown3 > 0) Txt(bold, w / 2, h / 2 + 70, Translator.TranslateWithArguments("Reloading {0}%", new object[] { (int)((1f - GameSession.FireCooldown3 / wpn.Data.ReloadTime) * 100f) }), 14, white, HorizontalAlignment.Center);
 
         // The charge bar is shown only while charge is below full or the player is crouching.
-        if (GameSession.ChargeAmount < 0.999f || GameSession.IsCrouching)
+        if (GameSession.StaminaLevel < 0.999f || GameSession.IsCrouching)
         {
             base.DrawRect(new Rect2(32, h - 51, 240, 6), new Color(0, 0, 0, 0.45f));
-            Color tcol = GameSession.IsCrouching ? new Color(1, 0.2f, 0.15f, 1) : GameSession.ChargeAmount < 0.3f ? new Color(1, 0.7f, 0.2f, 1) : white;
-            base.DrawRect(new Rect2(32, h - 51, 240 * MathF.Max(0, GameSession.ChargeAmount), 6), tcol);
+            Color tcol = GameSession.IsCrouching ? new Color(1, 0.2f, 0.15f, 1) : GameSession.StaminaLevel < 0.3f ? new Color(1, 0.7f, 0.2f, 1) : white;
+            base.DrawRect(new Rect2(32, h - 51, 240 * MathF.Max(0, GameSession.StaminaLevel), 6), tcol);
             // Alpha swings between 0.1 and 1.0 at 8 rad/s and is used only for the offline label.
             float flash = 0.55f + 0.45f * MathF.Sin((float)Time.GetTicksMsec() / 1000f * 8);
             Txt(bold, 32, h - 58, Translator.Translate(GameSession.IsCrouching ? "THRUSTER OFFLINE" : "THRUSTER"), 11,

@@ -449,7 +449,7 @@ public partial class Main : Node3D
                 // enemy straight ahead at (0, 0, -10) gives yaw 0 and angle 0. One at (0, 10, -10)
                 // gives yaw 0 and an angle of atan2(10, 10) = π/4.
                 currentGame.Yaw = MathF.Atan2(-toEnemy.X, -toEnemy.Z);
-                currentGame.Gravity = MathF.Atan2(toEnemy.Y, new Vector2(toEnemy.X, toEnemy.Z).Length());
+                currentGame.ViewPitch = MathF.Atan2(toEnemy.Y, new Vector2(toEnemy.X, toEnemy.Z).Length());
             }
             // Fire goes to Input.Press on multiples of 30 (150, 180 … 390) and to Input.Release three frames
             // later (153 … 393). The last pair ends before frame 400.

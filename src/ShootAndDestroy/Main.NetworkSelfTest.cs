@@ -221,7 +221,7 @@ public partial class Main : Node3D {
 			var yaw = Mathf.Atan2(-toChest.X, -toChest.Z);
 			var pitch = Mathf.Asin(toChest.Normalized().Y);
 			game.Yaw = yaw;
-			game.Gravity = pitch;
+			game.ViewPitch = pitch;
 			// Input.Press gets the fire binding here, and Input.Release gets the same binding on each
 			// phase-3 frame.
 			game.Input.Press(GameSettings.Instance.GetKeyBinding(GameAction.Fire));
@@ -284,7 +284,7 @@ public partial class Main : Node3D {
 			if (game.IsAlive && now - this.lastTickTime < 3)
 				return;
 			GD.Print(StringTable.ZS(), game.IsAlive, StringTable.Yi(), game.Stats.PaddingX, StringTable.wb(), game.Health);
-			game.KickAmount = 4.19f;
+			game.TimeSinceDeath = 4.19f;
 			this.phase = 7;
 			this.lastTickTime = now;
 			return;
