@@ -1,10 +1,10 @@
 /*
  * Runs per-frame gameplay on one Node3D: drone flight with enemy spotting, the weapon inspect and
  * reload poses, the view mode, and shop prices. UpdatePlayer first refreshes spotted-enemy markers
- * from the times stored in AmmoByWeapon. Then, while the drone is active, it flies the drone,
- * drains Health2 and re-stamps enemies that Camera2 can see. An inspect runs through UpdateAction:
+ * from the times stored in SpottedTimeBySeed. Then, while the drone is active, it flies the drone,
+ * drains DroneBatteryCharge and re-stamps enemies that DroneCamera can see. An inspect runs through UpdateAction:
  * BeginAction starts it, each frame advances ActionProgress, and EndAction stops it.
- * ActionProgress below zero means no inspect, and MagazineSize counts the cues already played.
+ * ActionProgress below zero means no inspect, and InspectCuesPlayed counts the cues already played.
  * UpdateWeaponModel picks the inspect pose from AnimateWeaponModel, a keyframed reload pose driven
  * by FireCooldown3, or an idle sway, and these share SampleCurve and ApplyAimRotation.
  */
@@ -31,7 +31,7 @@ public sealed partial class Game : Node3D
 			// A marker stays for 8 seconds after the last spotting time stored under the enemy's
 			// Seed, and only while the enemy is alive. For example, an enemy stamped at 10.0 keeps
 			// its marker until ElapsedTime reaches 18.0.
-			if (AmmoByWeapon.TryGetValue(data.Seed, out float start) && ElapsedTime - start < 8f && data.IsAlive)
+			if (SpottedTimeBySeed.TryGetValue(data.Seed, out float start) && ElapsedTime - start < 8f && data.IsAlive)
 			{
 				// Rebuilds the marker if it was never made or its node was freed elsewhere, so a
 				// freed node is never moved.
@@ -67,12 +67,12 @@ public sealed partial class Game : Node3D
 		}
 
 		GameSettings settings = GameSettings.Instance;
-		// Mouse axes are scaled by sensitivity times 0.0022. ReticleSize accumulates the drone's
+		// Mouse axes are scaled by sensitivity times 0.0022. DroneYaw accumulates the drone's
 		// yaw. Pitch stays between -1.3 and 0.6 radians and is flipped when InvertY is set.
 		float sens = (float)settings.Sensitivity * 0.0022f;
-		ReticleSize -= Input.AxisX * sens;
+		DroneYaw -= Input.AxisX * sens;
 		Pitch = MathHelper.Clamp(Pitch - Input.AxisY * sens * (settings.InvertY ? -1 : 1), -1.3f, 0.6f);
-		float yaw = ReticleSize;
+		float yaw = DroneYaw;
 
 		// Horizontal forward and right vectors for this yaw. At yaw 0, forward is -Z and right is
 		// +X.
@@ -101,17 +101,17 @@ public sealed partial class Game : Node3D
 		// vertically, which cancel when both are held.
 		float speed = Input.IsHeld(GameAction.Sprint) ? 11 : 6;
 		Vector3 target = desiredH * speed + new Vector3(0, vertical * 4, 0);
-		// CameraTarget holds the drone's smoothed velocity, damped on each axis toward the target
+		// DroneVelocity holds the drone's smoothed velocity, damped on each axis toward the target
 		// at rate 3.
-		CameraTarget.X = MathHelper.Damp(CameraTarget.X, target.X, 3f, delta);
-		CameraTarget.Y = MathHelper.Damp(CameraTarget.Y, target.Y, 3f, delta);
-		CameraTarget.Z = MathHelper.Damp(CameraTarget.Z, target.Z, 3f, delta);
+		DroneVelocity.X = MathHelper.Damp(DroneVelocity.X, target.X, 3f, delta);
+		DroneVelocity.Y = MathHelper.Damp(DroneVelocity.Y, target.Y, 3f, delta);
+		DroneVelocity.Z = MathHelper.Damp(DroneVelocity.Z, target.Z, 3f, delta);
 
 		Vector3 from = DroneNode.Position;
 		// Only horizontal motion is swept against the level; the probe is lowered by 0.15 and
 		// raised back afterward. Vertical motion is added after the sweep.
-		Vector3 next = Level.SweepMove(from - new Vector3(0, 0.15f, 0), new Vector3(CameraTarget.X, 0, CameraTarget.Z) * delta, 0.3f, 0.3f, 0f) + new Vector3(0, 0.15f, 0);
-		next.Y += CameraTarget.Y * delta;
+		Vector3 next = Level.SweepMove(from - new Vector3(0, 0.15f, 0), new Vector3(DroneVelocity.X, 0, DroneVelocity.Z) * delta, 0.3f, 0.3f, 0f) + new Vector3(0, 0.15f, 0);
+		next.Y += DroneVelocity.Y * delta;
 		float ground = Level.GroundHeight(next, 0.3f, 0.2f);
 		// Keeps the drone at least 0.35 above the ground and no higher than 45.
 		next.Y = MathHelper.Clamp(next.Y, ground + 0.35f, 45f);
@@ -120,7 +120,7 @@ public sealed partial class Game : Node3D
 		if (Level.FirstBlockingBox(next - new Vector3(0, 0.15f, 0), 0.3f, 0.3f, 0f, 0f).HasValue)
 		{
 			next.Y = from.Y;
-			CameraTarget.Y = 0;
+			DroneVelocity.Y = 0;
 		}
 
 		// Item1 and Item2 bound X; Item3 and Item4 bound Z.
@@ -138,7 +138,7 @@ public sealed partial class Game : Node3D
 
 		// Velocity is rotated into the drone's own axes, so it tilts 0.04 rad per unit of forward
 		// speed and per unit of side speed. At speed 11 that is 0.44 rad.
-		Vector3 localVel = new Quaternion(Vector3.Up, -yaw) * CameraTarget;
+		Vector3 localVel = new Quaternion(Vector3.Up, -yaw) * DroneVelocity;
 		DroneNode.Basis = new Basis(Vector3.Up, yaw) * Basis.FromEuler(new Vector3(-localVel.Z * 0.04f, 0, localVel.X * 0.04f));
 		foreach (Node3D rotor in DroneParts)
 		{
@@ -147,19 +147,19 @@ public sealed partial class Game : Node3D
 		}
 
 		UpdateDroneCamera();
-		// Health2 drains by 1/50 per second, so a value of 1 lasts 50 seconds and shows as 100 in
+		// DroneBatteryCharge drains by 1/50 per second, so a value of 1 lasts 50 seconds and shows as 100 in
 		// the message.
-		Health2 -= delta / 50f;
-		FootstepTimer -= delta;
+		DroneBatteryCharge -= delta / 50f;
+		DroneScanTimer -= delta;
 		// Every 0.5 seconds this shows a status message, plays a sound and runs a spotting scan.
 		// The sound's volume is 4 divided by the distance to CameraPos, clamped to 0.05–0.4; at
 		// distance 20 it is 0.2.
-		if (FootstepTimer <= 0f)
+		if (DroneScanTimer <= 0f)
 		{
-			FootstepTimer = 0.5f;
-			ShowMessage(Translator.TranslateWithArguments(AppHost.StringTable.Ch(), new object[] { (int)(Max(0f, Health2) * 100), (next - PlayerPosition).Length() }));
+			DroneScanTimer = 0.5f;
+			ShowMessage(Translator.TranslateWithArguments(AppHost.StringTable.Ch(), new object[] { (int)(Max(0f, DroneBatteryCharge) * 100), (next - PlayerPosition).Length() }));
 			AudioSystem.Instance?.PlayClip(AppHost.StringTable.V(), Bus.Foot, MathHelper.Clamp(4f / Max((next - CameraPos).Length(), 1f), 0.05f, 0.4f));
-			Transform3D camTransform = Camera2.GlobalTransform;
+			Transform3D camTransform = DroneCamera.GlobalTransform;
 			Vector3 lookDir = -camTransform.Basis.Z.Normalized();
 			Vector3 camPos = camTransform.Origin;
 			foreach (Humanoid npc in Enemies.Where(n => n.IsAlive))
@@ -174,27 +174,27 @@ public sealed partial class Game : Node3D
 					// The cue sound plays only if this enemy was not stamped in the last second.
 					// The stamp is refreshed on every scan, which restarts the 8-second marker
 					// window.
-					if (!AmmoByWeapon.TryGetValue(npc.Seed, out float lastTip) || ElapsedTime - lastTip > 1f)
+					if (!SpottedTimeBySeed.TryGetValue(npc.Seed, out float lastTip) || ElapsedTime - lastTip > 1f)
 					{
 						AudioSystem.Instance?.PlayClip(AppHost.StringTable.m(), Bus.UI, 0.5f);
 					}
 
-					AmmoByWeapon[npc.Seed] = ElapsedTime;
+					SpottedTimeBySeed[npc.Seed] = ElapsedTime;
 				}
 			}
 		}
 
 		// An empty battery recalls the drone and reports that there was no flight this frame.
-		if (Health2 <= 0f)
+		if (DroneBatteryCharge <= 0f)
 		{
 			ShowMessage(AppHost.StringTable.CI());
 			RecallDrone();
 			return false;
 		}
 
-		// ComboCount counts flown frames. ScopeViewport is redrawn once every third frame.
-		ComboCount++;
-		if (ComboCount % 3 == 0)
+		// DroneFrameCount counts flown frames. ScopeViewport is redrawn once every third frame.
+		DroneFrameCount++;
+		if (DroneFrameCount % 3 == 0)
 		{
 			ScopeViewport.RenderTargetUpdateMode = SubViewport.UpdateMode.Once;
 		}
@@ -362,7 +362,7 @@ public sealed partial class Game : Node3D
 	{
 		ActionProgress = 0;
 		ActionDuration = GetFireDelay(weapon.Data.WeaponId);
-		MagazineSize = 0;
+		InspectCuesPlayed = 0;
 		SavedRotation = weapon.ReceiverMesh?.Quaternion;
 		AudioSystem.Instance?.PlayClip(AppHost.StringTable.k(), Bus.Gun, 0.25f);
 	}
@@ -428,7 +428,7 @@ public sealed partial class Game : Node3D
 
 	#region QUERY: Weapon animation cues
 	/// <summary>
-	/// Cues fire in order as normalized time passes each one. MagazineSize indexes the next
+	/// Cues fire in order as normalized time passes each one. InspectCuesPlayed indexes the next
 	/// unplayed cue, so a long frame plays every cue it skipped and no cue repeats. For a Glock at
 	/// 0.75, cue 0 (0.70) plays once and cue 1 waits until 0.83.
 	/// </summary>
@@ -445,15 +445,15 @@ public sealed partial class Game : Node3D
 				(0.79f, AppHost.StringTable.j(), true)
 			}
 		};
-		while (MagazineSize < cues.Length && normalized >= cues[MagazineSize].time)
+		while (InspectCuesPlayed < cues.Length && normalized >= cues[InspectCuesPlayed].time)
 		{
-			(_, string key, bool magTick) = cues[MagazineSize];
+			(_, string key, bool magTick) = cues[InspectCuesPlayed];
 			AudioSystem.Instance?.PlayClip(key, Bus.Gun, 0.70f);
 			// Cues flagged true also play a theme clip picked by the weapon's SelectedIndex, but
 			// only when that index is valid.
 			if (magTick && CreatureCatalog.IsValidIndex(weapon.SelectedIndex))
 				AudioSystem.Instance?.PlayClip(AppHost.StringTable.Ce() + CreatureCatalog.All[weapon.SelectedIndex].ThemeKey, Bus.Gun, 0.55f);
-			MagazineSize++;
+			InspectCuesPlayed++;
 		}
 	}
 	#endregion
@@ -748,10 +748,10 @@ public sealed partial class Game : Node3D
 				{
 					// A copy of the receiver is dropped once, at its world transform, as debris.
 					// It moves downward at 1.5 with random sideways drift, plus PlayerVelocity.
-					// IsScoping stays set, so later frames in this window drop no more copies.
-					if (!IsScoping)
+					// ReceiverCopyDropped stays set, so later frames in this window drop no more copies.
+					if (!ReceiverCopyDropped)
 					{
-						IsScoping = true;
+						ReceiverCopyDropped = true;
 						Node3D drop = (Node3D)weapon.ReceiverMesh.Duplicate();
 						drop.Transform = weapon.ReceiverMesh.GlobalTransform;
 						Humanoid.SetLayersRecursive(drop, 1u);

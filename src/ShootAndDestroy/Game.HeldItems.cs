@@ -54,13 +54,13 @@ public sealed partial class Game : Node3D
         // The viewport starts with updates disabled; UpdateViewModel turns it to Always only while
         // the thermal viewer is the active tool. With Disable3D set, it draws only the 2D
         // ThermalScreen child.
-        ScopeViewport2 = new SubViewport() { Size = new Vector2I(512, 320), RenderTargetUpdateMode = SubViewport.UpdateMode.Disabled, TransparentBg = false, Disable3D = true };
+        ThermalViewport = new SubViewport() { Size = new Vector2I(512, 320), RenderTargetUpdateMode = SubViewport.UpdateMode.Disabled, TransparentBg = false, Disable3D = true };
         Thermal = new ThermalScreen();
-        ScopeViewport2.AddChild(Thermal);
-        AddChild(ScopeViewport2);
+        ThermalViewport.AddChild(Thermal);
+        AddChild(ThermalViewport);
         // The card uses the viewport's texture, so each viewport render shows on the held card
         // without further copying.
-        ThermalModel.AddChild(PickupVisuals.BuildSignCard(ScopeViewport2.GetTexture()));
+        ThermalModel.AddChild(PickupVisuals.BuildSignCard(ThermalViewport.GetTexture()));
         // The two arms mirror each other in X: start point, direction and bend vector all flip
         // sign on X.
         PickupVisuals.BuildArm(ThermalModel, Vec3(-0.14f, -0.06f, 0f) + Vec3(-0.25f, -0.8f, 0.5f).Normalized() * 0.05f, Vec3(0.25f, 0.8f, -0.5f), Vec3(-0.08f, -0.3f, 0.1f).Normalized());
@@ -181,21 +181,21 @@ public sealed partial class Game : Node3D
         if (ActiveTool == Tool.Knife)
         {
             // A strike timeline: KnifeTimer starts at 0, the hit lands once after 0.12 s because
-            // IsInteracting guards it, and the timer returns to -1 after 0.5 s. Fire presses are
+            // KnifeStrikeResolved guards it, and the timer returns to -1 after 0.5 s. Fire presses are
             // ignored until then.
             if (Input.WasPressedThisFrame(GameAction.Fire) && KnifeTimer < 0f)
             {
                 KnifeTimer = 0f;
-                IsInteracting = false;
+                KnifeStrikeResolved = false;
                 var audio = AudioSystem.Instance;
                 audio?.PlayClip(StringTable.V(), Bus.Gun, 0.8f);
             }
             if (KnifeTimer >= 0f)
             {
                 KnifeTimer += delta;
-                if (!IsInteracting && KnifeTimer > 0.12f)
+                if (!KnifeStrikeResolved && KnifeTimer > 0.12f)
                 {
-                    IsInteracting = true;
+                    KnifeStrikeResolved = true;
                     PerformMelee();
                 }
                 if (KnifeTimer > 0.5f)
@@ -269,7 +269,7 @@ public sealed partial class Game : Node3D
         GrenadeModel.Visible = ActiveTool == Tool.Grenade;
         ThermalModel.Visible = ActiveTool == Tool.Thermal;
         DroneModel.Visible = ActiveTool == Tool.Drone;
-        ScopeViewport2.RenderTargetUpdateMode = ActiveTool == Tool.Thermal ? SubViewport.UpdateMode.Always : SubViewport.UpdateMode.Disabled;
+        ThermalViewport.RenderTargetUpdateMode = ActiveTool == Tool.Thermal ? SubViewport.UpdateMode.Always : SubViewport.UpdateMode.Disabled;
         var vector = Vec3(MathF.Cos(BobPhase3) * 0.011f, -MathF.Abs(MathF.Sin(BobPhase3)) * 0.01f, 0.0f) * BobAmount;
         switch (ActiveTool)
         {

@@ -5,7 +5,7 @@
  * sync, orbits the title camera, resets everything between rounds and builds layered wound meshes
  * on hit bones. Round entry points (StartRound, StartTraining, ResetRound) set the fields that the
  * per-frame updates then read. Most state is shared through the Enemies, Pickups, Debris and
- * Debris2 lists and through ThermalLevel and FlashlightPower, which UpdateTutorial uses as its
+ * Debris2 lists and through TutorialStep and TutorialStepTimer, which UpdateTutorial uses as its
  * step index and step timer.
  */
 #pragma warning disable CA2211
@@ -152,8 +152,8 @@ public sealed partial class Game : Node3D
         // Starts the tutorial: step index and step timer go back to zero so UpdateTutorial begins
         // at its first step.
         IsSpectating = true;
-        ThermalLevel = 0;
-        FlashlightPower = 0;
+        TutorialStep = 0;
+        TutorialStepTimer = 0;
         foreach (var enemy in Enemies) enemy.Destroy();
         Enemies.Clear();
         ClearPickups();
@@ -173,22 +173,22 @@ public sealed partial class Game : Node3D
     }
     private void UpdateTutorial(float delta)
     {
-        // FlashlightPower works as the seconds spent in the current step; every transition resets
+        // TutorialStepTimer works as the seconds spent in the current step; every transition resets
         // it to zero.
-        FlashlightPower += delta;
+        TutorialStepTimer += delta;
         var end = Level.EndPosition;
         var settings = GameSettings.Instance;
-        switch (ThermalLevel)
+        switch (TutorialStep)
         {
             case 0:
                 HintText = Translator.Translate(AppHost.StringTable.Co());
                 var moved = Vec3(PlayerPosition.X - SpawnPoint.X, 0, PlayerPosition.Z - SpawnPoint.Z);
                 // Advances after the player walks more than 5 units horizontally from the spawn,
                 // or after 12 seconds if they don't.
-                if (moved.Length() > 5f || FlashlightPower > 12f)
+                if (moved.Length() > 5f || TutorialStepTimer > 12f)
                 {
-                    ThermalLevel = 1;
-                    FlashlightPower = 0;
+                    TutorialStep = 1;
+                    TutorialStepTimer = 0;
                     // Three targets, not stunned, are placed relative to the level end position;
                     // these offsets match the first three TrainingSpots.
                     foreach (var spot in new (float, float)[] {(-6, -10), (0, -13), (7, -9)})
@@ -202,18 +202,18 @@ public sealed partial class Game : Node3D
                 // Advances once no living enemy remains, meaning all three targets were shot.
                 if (!Enemies.Any(enemy => enemy.IsAlive))
                 {
-                    ThermalLevel = 2;
-                    FlashlightPower = 0;
+                    TutorialStep = 2;
+                    TutorialStepTimer = 0;
                 }
                 break;
             case 2:
                 HintText = Translator.Translate(AppHost.StringTable.Cp());
                 // Advances once every pickup is collected and more than one second has passed, or
                 // after 25 seconds regardless.
-                if ((Pickups.Count == 0 && FlashlightPower > 1f) || FlashlightPower > 25f)
+                if ((Pickups.Count == 0 && TutorialStepTimer > 1f) || TutorialStepTimer > 25f)
                 {
-                    ThermalLevel = 3;
-                    FlashlightPower = 0;
+                    TutorialStep = 3;
+                    TutorialStepTimer = 0;
                     // A single stunned target is placed for the knife step, at the fourth
                     // TrainingSpots offset.
                     SpawnTarget(end + Vec3(1.5f, 0, -4), true);
@@ -227,8 +227,8 @@ public sealed partial class Game : Node3D
                     AppHost.StringTable.Cq());
                 if (!Enemies.Any(enemy => enemy.IsAlive))
                 {
-                    ThermalLevel = 4;
-                    FlashlightPower = 0;
+                    TutorialStep = 4;
+                    TutorialStepTimer = 0;
                     GrenadesThrown = 0;
                     // One grenade is granted and the throw counter cleared, so step 4 can detect a
                     // throw made during this step.
@@ -244,17 +244,17 @@ public sealed partial class Game : Node3D
                     AppHost.StringTable.CS());
                 // Advances when both stunned targets are dead, or when a grenade has been thrown
                 // and 20 seconds have passed.
-                if (!Enemies.Any(enemy => enemy.IsAlive) || (GrenadesThrown > 0 && FlashlightPower > 20f))
+                if (!Enemies.Any(enemy => enemy.IsAlive) || (GrenadesThrown > 0 && TutorialStepTimer > 20f))
                 {
-                    ThermalLevel = 5;
-                    FlashlightPower = 0;
+                    TutorialStep = 5;
+                    TutorialStepTimer = 0;
                 }
                 break;
             default:
                 HintText = Translator.Translate(AppHost.StringTable.Cs());
                 // The final step shows its hint for 2.5 seconds, then marks the tutorial done,
                 // saves settings, clears targets and restores the full arena bounds.
-                if (FlashlightPower > 2.5f)
+                if (TutorialStepTimer > 2.5f)
                 {
                     IsSpectating = false;
                     HintText = AppHost.StringTable.aI();
@@ -472,7 +472,7 @@ public sealed partial class Game : Node3D
         IsTutorial = false;
         HintText = AppHost.StringTable.aI();
         IsSpectating = false;
-        IsBossRound = false;
+        IsStageCleared = false;
         CurrentRound = RoundState.Intermission;
         PlayerPosition = Level.Offset;
         PlayerVelocity = Vector3.Zero;
@@ -522,9 +522,9 @@ public sealed partial class Game : Node3D
         ClearPickups();
         // Five stunned targets are placed on the first five training spots.
         foreach (var spot in TrainingSpots.Take(5)) SpawnTarget(spot, true);
-        // FogDistance is the respawn countdown for training, so starting it at zero lets the first
+        // TrainingSpawnTimer is the respawn countdown for training, so starting it at zero lets the first
         // refill happen at once.
-        FogDistance = 0;
+        TrainingSpawnTimer = 0;
         Hud?.ShowBanner(AppHost.StringTable.aV(), AppHost.StringTable.Ct());
     }
     public void SpawnTarget(Vector3 position, bool stunned)
@@ -553,11 +553,11 @@ public sealed partial class Game : Node3D
         // When more than 8 felled targets lie in the list, the oldest is destroyed and taken out
         // of the list.
         if (candidates.Count > 8) { candidates[0].Destroy(); Enemies.Remove(candidates[0]); }
-        FogDistance -= delta;
+        TrainingSpawnTimer -= delta;
         // A new target is added every 2.5 seconds while fewer than 5 living enemies exist.
-        if (Enemies.Count(enemy => enemy.IsAlive) < 5 && FogDistance <= 0f)
+        if (Enemies.Count(enemy => enemy.IsAlive) < 5 && TrainingSpawnTimer <= 0f)
         {
-            FogDistance = 2.5f;
+            TrainingSpawnTimer = 2.5f;
             // A spot counts as free only when no living enemy stands within 5 units of it on the
             // horizontal plane.
             var freeSpots = TrainingSpots.Where(spot =>
@@ -574,12 +574,12 @@ public sealed partial class Game : Node3D
     {
         ElapsedTime += delta;
         // The orbit angle grows at 0.035 rad/s, so one full circle takes about 180 seconds.
-        ShellCasingTimer += delta * 0.035f;
+        TitleOrbitAngle += delta * 0.035f;
         var focus = Vec3(0, 1.5f, -26);
         // Circles the focus point at radius 34, at a height between 5.5 and 10.5 above it that
         // rises and falls on a slower 0.7 factor.
-        TitleCam.Position = focus + Vec3(MathF.Sin(ShellCasingTimer) * 34f,
-            8 + MathF.Sin(ShellCasingTimer * 0.7f) * 2.5f, MathF.Cos(ShellCasingTimer) * 34f);
+        TitleCam.Position = focus + Vec3(MathF.Sin(TitleOrbitAngle) * 34f,
+            8 + MathF.Sin(TitleOrbitAngle * 0.7f) * 2.5f, MathF.Cos(TitleOrbitAngle) * 34f);
         TitleCam.LookAt(focus, Vector3.Up);
         foreach (var enemy in Enemies) enemy.Update(delta, this);
         VisualEffects.Process(delta);

@@ -543,7 +543,7 @@ namespace ShootAndDestroy
 			// The rounds are transferred only when ProcessFrame counts this timer down to zero, so
 			// switching weapons before then loses the reload.
 			FireCooldown3 = weapon.Data.ReloadTime;
-			IsScoping = false; BobPhase2 = 0;
+			ReceiverCopyDropped = false; BobPhase2 = 0;
 			AudioSystem.Instance?.PlayClip(weapon.Data.ShotSoundPath, Bus.Gun, 0.75f);
 			ScheduleSound(weapon);
 		}

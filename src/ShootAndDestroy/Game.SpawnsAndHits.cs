@@ -3,7 +3,7 @@
  * along patrol loops. Bullet hits on the world, on enemies and on practice targets all share one
  * distance-based volume and one zone multiplier, then play effects, update Stats counters and
  * report either a kill or a hit marker. Reinforcements call TrySpawnEnemy on a countdown kept in
- * Armor, and destructible props hit by world shots turn into Debris2 pieces once their Durability
+ * ReinforcementTimer, and destructible props hit by world shots turn into Debris2 pieces once their Durability
  * runs out. SetupScope must run before DeployDrone, which builds the drone and turns on the scope
  * viewport that RecallDrone turns off again.
  */
@@ -25,19 +25,19 @@ public sealed partial class Game : Node3D
     public bool Scoped => Weapons[WeaponIndex].Data.HasScope && AimAmount > 0.8f;
 
     /// <summary>
-    /// Drone state is kept in HasCover, so any code that writes HasCover also deploys or clears the
+    /// Drone state is kept in IsDroneActive, so any code that writes IsDroneActive also deploys or clears the
     /// drone flag.
     /// </summary>
     public bool DroneActive
     {
-        get => HasCover;
-        private set => HasCover = value;
+        get => IsDroneActive;
+        private set => IsDroneActive = value;
     }
 
     /// <summary>
-    /// Reads Health2, which DeployDrone resets to 1 on each deploy.
+    /// Reads DroneBatteryCharge, which DeployDrone resets to 1 on each deploy.
     /// </summary>
-    public float DroneBattery => Health2;
+    public float DroneBattery => DroneBatteryCharge;
 
     /// <summary>
     /// Null whenever the drone is inactive, even if DroneNode still points at a node.
@@ -554,7 +554,7 @@ public sealed partial class Game : Node3D
     }
 
     /// <summary>
-    /// Returns whether reinforcements remain. Armor serves as the countdown and is reset to 35–55 s
+    /// Returns whether reinforcements remain. ReinforcementTimer serves as the countdown and is reset to 35–55 s
     /// after each wave.
     /// </summary>
     private bool TickReinforcements(float delta)
@@ -563,10 +563,10 @@ public sealed partial class Game : Node3D
         {
             return false;
         }
-        Armor -= delta;
-        if (Armor <= 0f)
+        ReinforcementTimer -= delta;
+        if (ReinforcementTimer <= 0f)
         {
-            Armor = MathHelper.RandomRange(35f, 55f);
+            ReinforcementTimer = MathHelper.RandomRange(35f, 55f);
             // The wave is one bot, or two with chance 0.4, never more than BonusBots remaining.
             int batch = Math.Min(BonusBots, MathHelper.Chance(0.4f) ? 2 : 1);
             int spawned = 0;
@@ -681,7 +681,7 @@ public sealed partial class Game : Node3D
             return;
         }
 
-        // Four lights are created once, on the first call with spawns. ClipCounts maps each light
+        // Four lights are created once, on the first call with spawns. FlickerLightSpawnIndices maps each light
         // to a spawn index, with −1 meaning unused.
         if (FlickerLights.Count == 0)
         {
@@ -699,7 +699,7 @@ public sealed partial class Game : Node3D
                 AddChild(light);
                 FlickerLights.Add(light);
             }
-            Array.Fill(ClipCounts, -1);
+            Array.Fill(FlickerLightSpawnIndices, -1);
         }
         LightTimer -= delta;
         // Every 0.4 s, spawns are projected, filtered and ordered through the cached selectors;
@@ -714,10 +714,10 @@ public sealed partial class Game : Node3D
                 .OrderBy(DelegateCache.Selectors.FormatTuple)
                 .Take(4)
                 .ToList();
-            Array.Fill(ClipCounts, -1);
+            Array.Fill(FlickerLightSpawnIndices, -1);
             for (int i = 0; i < nearest.Count; i++)
             {
-                ClipCounts[i] = nearest[i].Item1;
+                FlickerLightSpawnIndices[i] = nearest[i].Item1;
                 FlickerLights[i].Position = Level.ItemSpawns[nearest[i].Item1].Item1;
             }
         }
@@ -734,7 +734,7 @@ public sealed partial class Game : Node3D
         }
         for (int i = 0; i < FlickerLights.Count; i++)
         {
-            int spawnIndex = ClipCounts[i];
+            int spawnIndex = FlickerLightSpawnIndices[i];
             FlickerLights[i].Visible = spawnIndex >= 0;
             if (spawnIndex >= 0)
             {
@@ -756,7 +756,7 @@ public sealed partial class Game : Node3D
             Msaa3D = Viewport.Msaa.Disabled
         };
         ScopeViewport = viewport;
-        Camera2 = new Camera3D
+        DroneCamera = new Camera3D
         {
             Near = 0.05f,
             Far = 800f,
@@ -764,10 +764,10 @@ public sealed partial class Game : Node3D
             KeepAspect = Camera3D.KeepAspectEnum.Width,
             CullMask = 0xFFFFFu & ~((1u << 1) | (1u << 5))
         };
-        ScopeViewport.AddChild(Camera2);
+        ScopeViewport.AddChild(DroneCamera);
         AddChild(ScopeViewport);
         // The badge shows the viewport texture, and the two arms mirror each other on X;
-        // DroneModel starts hidden under Decals.
+        // DroneModel starts hidden under DroneModelParent.
         DroneModel.AddChild(MeshFactory.BuildBadge(ScopeViewport.GetTexture()));
         PickupVisuals.BuildArm(
             DroneModel,
@@ -780,8 +780,8 @@ public sealed partial class Game : Node3D
             new Vector3(-0.2f, 0.8f, -0.55f),
             new Vector3(0.08f, -0.3f, 0.12f).Normalized());
         DroneModel.Visible = false;
-        Decals.AddChild(DroneModel);
-        HolsteredTool.AddChild(Decals);
+        DroneModelParent.AddChild(DroneModel);
+        HolsteredTool.AddChild(DroneModelParent);
         ApplyLayers(DroneModel);
     }
 
@@ -808,13 +808,13 @@ public sealed partial class Game : Node3D
         }
 
         DroneNode = drone;
-        // ReticleSize keeps the deploy yaw that UpdateDroneCamera uses to orient CameraTarget.
-        ReticleSize = Yaw;
+        // DroneYaw keeps the deploy yaw that UpdateDroneCamera uses to orient DroneVelocity.
+        DroneYaw = Yaw;
         Pitch = -0.25f;
-        CameraTarget = new Vector3(0f, 2.5f, 0f);
-        Health2 = 1f;
-        FootstepTimer = 0f;
-        ComboCount = 0;
+        DroneVelocity = new Vector3(0f, 2.5f, 0f);
+        DroneBatteryCharge = 1f;
+        DroneScanTimer = 0f;
+        DroneFrameCount = 0;
         DroneActive = true;
         ActiveTool = Tool.Drone;
         ShootDelay = 0f;
@@ -856,12 +856,12 @@ public sealed partial class Game : Node3D
     }
 
     /// <summary>
-    /// Frees the Temporary nodes of live enemies and corpses and clears AmmoByWeapon; the Enemies
+    /// Frees the Temporary nodes of live enemies and corpses and clears SpottedTimeBySeed; the Enemies
     /// and Corpses lists are left as they are.
     /// </summary>
     private void ResetEnemies()
     {
-        AmmoByWeapon.Clear();
+        SpottedTimeBySeed.Clear();
         foreach (Humanoid enemy in Enemies)
         {
             FreeEnemyView(enemy);
@@ -933,13 +933,13 @@ public sealed partial class Game : Node3D
             return;
         }
 
-        // CameraTarget is rotated by −ReticleSize about Up, and its X and Z tilt roll and pitch by
+        // DroneVelocity is rotated by −DroneYaw about Up, and its X and Z tilt roll and pitch by
         // a factor of 0.04. With the deploy value (0, 2.5, 0) both are 0, so the lens pitch is
         // just Pitch, −0.25.
-        Vector3 tilt = new Quaternion(Vector3.Up, -ReticleSize) * CameraTarget;
+        Vector3 tilt = new Quaternion(Vector3.Up, -DroneYaw) * DroneVelocity;
         Transform3D body = DroneNode.GlobalTransform;
         // The lens sits 0.05 m below and 0.14 m ahead of the drone body, in the body's space.
         Transform3D lens = new(Basis.FromEuler(new Vector3(Pitch + (tilt.Z * 0.04f), 0f, -tilt.X * 0.04f), EulerOrder.Yxz), new Vector3(0f, -0.05f, -0.14f));
-        Camera2.GlobalTransform = body * lens;
+        DroneCamera.GlobalTransform = body * lens;
     }
 }

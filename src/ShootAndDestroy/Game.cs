@@ -98,7 +98,7 @@ namespace ShootAndDestroy
         /// Counts bot shots: FireShot increments it once per shot that isn't skipped for a stunned
         /// bot.
         /// </summary>
-        public int Ammo;
+        public int BotShotCount;
 
         public Godot.Vector3 PlayerPosition, PlayerVelocity;
         public float Yaw;
@@ -157,46 +157,46 @@ namespace ShootAndDestroy
         /// </summary>
         public int Ammo2 = 999;
         public const int RoundsPerStage = 3;
-        public bool IsBossRound;
+        public bool IsStageCleared;
         private readonly List<(float, System.Action)> DelayedActions = new List<(float, System.Action)>();
         public System.Action OnRoundWon;
         private float IdleTimer;
         public int BonusBots;
         private readonly List<Godot.OmniLight3D> FlickerLights = new List<Godot.OmniLight3D>();
-        private int[] ClipCounts = new int[4];
-        public float Armor;
+        private int[] FlickerLightSpawnIndices = new int[4];
+        public float ReinforcementTimer;
         private float LightTimer;
         private Godot.SubViewport ScopeViewport;
-        private Godot.Camera3D Camera2;
+        private Godot.Camera3D DroneCamera;
         private readonly Godot.Node3D DroneModel = new Godot.Node3D { Name = "MeshDecoyParts" };
         private Godot.Node3D DroneNode;
         private readonly List<Godot.Node3D> DroneParts = new List<Godot.Node3D>();
-        private bool HasCover;
-        private float ReticleSize;
-        private float Health2 = 1f;
-        private readonly Dictionary<int, float> AmmoByWeapon = new Dictionary<int, float>();
-        private float ActionProgress = -1f, Pitch, FootstepTimer;
-        private Godot.Vector3 CameraTarget;
-        private int ComboCount;
+        private bool IsDroneActive;
+        private float DroneYaw;
+        private float DroneBatteryCharge = 1f;
+        private readonly Dictionary<int, float> SpottedTimeBySeed = new Dictionary<int, float>();
+        private float ActionProgress = -1f, Pitch, DroneScanTimer;
+        private Godot.Vector3 DroneVelocity;
+        private int DroneFrameCount;
         private bool thirdPerson;
         private float ActionDuration;
-        private int MagazineSize;
+        private int InspectCuesPlayed;
         private float FireCooldown = -1f;
         private Godot.Quaternion? SavedRotation;
-        private bool IsScoping;
+        private bool ReceiverCopyDropped;
         public Tool ActiveTool;
         private readonly Godot.Node3D HolsteredTool = new Godot.Node3D();
         private Tool HolsteredToolKind;
         private float ShootDelay;
         private float KnifeTimer = -1f;
-        private bool GrenadeThrown, IsInteracting;
+        private bool GrenadeThrown, KnifeStrikeResolved;
         public bool IsInventoryOpen;
         private int GrenadesThrown;
         public int GrenadeCount;
         public bool HasThermal, DroneReady;
         public readonly List<PickupItem> Pickups = new List<PickupItem>();
         public readonly List<Bullet> Debris = new List<Bullet>();
-        private readonly Godot.Node3D Decals = new Godot.Node3D { Name = "HandDecoyParts" };
+        private readonly Godot.Node3D DroneModelParent = new Godot.Node3D { Name = "HandDecoyParts" };
         private readonly Godot.Node3D KnifeModel = new Godot.Node3D(), GrenadeModel = new Godot.Node3D(), ThermalModel = new Godot.Node3D();
         public string HintText = "";
 
@@ -208,17 +208,17 @@ namespace ShootAndDestroy
         private Godot.Node3D EffectsRoot;
         public readonly List<NodeRecord> Debris2 = new List<NodeRecord>();
         public readonly Dictionary<int, NetworkPeer> Players = new Dictionary<int, NetworkPeer>();
-        private Godot.SubViewport ScopeViewport2;
+        private Godot.SubViewport ThermalViewport;
         private ThermalScreen Thermal;
         public System.Action OnRoundCleared;
         public bool IsSpectating;
-        private int ThermalLevel;
-        private float FlashlightPower;
+        private int TutorialStep;
+        private float TutorialStepTimer;
         private Godot.Vector3 SpawnPoint;
         private float RecordingTime, RecordInterval, SkinFirePulse;
         public Humanoid PlayerActor;
         public bool IsTutorial;
-        private float FogDistance, ShellCasingTimer;
+        private float TrainingSpawnTimer, TitleOrbitAngle;
         private Godot.Camera3D Scope;
         public Session Match;
         private float NetworkSendTimer;
@@ -386,7 +386,7 @@ namespace ShootAndDestroy
                 SpawnPickups();
 
             var settings = GameSettings.Instance;
-            // With bots disabled the method returns here, so BonusBots, Armor and the banner are
+            // With bots disabled the method returns here, so BonusBots, ReinforcementTimer and the banner are
             // only set when bots are enabled.
             if (!settings.BotsEnabled)
             {
@@ -404,7 +404,7 @@ namespace ShootAndDestroy
                 Kills = spawned;
             }
             BonusBots = Level.IsActive ? 1 + Stats.Scale : 0;
-            Armor = MathHelper.RandomRange(30f, 45f);
+            ReinforcementTimer = MathHelper.RandomRange(30f, 45f);
             // The banner text depends on whether the round restarted after a death.
             Hud?.ShowBanner(afterDeath ? AppHost.StringTable.bs() + Stats.Scale.ToString() : AppHost.StringTable.bS() + Stats.Scale.ToString(),
                    AppHost.StringTable.bT() + Kills.ToString() + AppHost.StringTable.bt());
@@ -484,8 +484,8 @@ namespace ShootAndDestroy
                         // Tested after the increment, so a Scale that becomes 4, 7, 10 … gives
                         // (Scale − 1) % 3 == 0 and a boss round, but only in an active level. Boss
                         // rounds also hold the banner for 6 s instead of 4.5 s.
-                        IsBossRound = Level.IsActive && (Stats.Scale - 1) % 3 == 0;
-                        if (IsBossRound)
+                        IsStageCleared = Level.IsActive && (Stats.Scale - 1) % 3 == 0;
+                        if (IsStageCleared)
                         {
                             RoundTimer = 6f;
                             Hud?.ShowBanner(AppHost.StringTable.bU() + Level.Stage.ToString() + AppHost.StringTable.bu(),
@@ -506,9 +506,9 @@ namespace ShootAndDestroy
                     RoundTimer -= dt;
                     if (RoundTimer <= 0f)
                     {
-                        if (IsBossRound && OnRoundWon != null)
+                        if (IsStageCleared && OnRoundWon != null)
                         {
-                            IsBossRound = false;
+                            IsStageCleared = false;
                             CurrentRound = RoundState.Intermission;
                             OnRoundWon();
                         }
@@ -536,7 +536,7 @@ namespace ShootAndDestroy
         public void FireShot(Humanoid bot, Weapon weapon)
         {
             if (bot.IsStunned) return;
-            Ammo++;
+            BotShotCount++;
             var setting = GameSettings.Instance;
             // The difficulty is clamped to 0–3 because it indexes the four-entry tables below.
             int difficulty = Math.Clamp(setting.BotDifficulty, 0, 3);

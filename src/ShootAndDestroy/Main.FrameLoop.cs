@@ -333,7 +333,7 @@ public partial class Main : Node3D
                 StringTable.Wu(), currentGame.IsAlive,
                 StringTable.WT(), currentGame.EnemiesLeft,
                 StringTable.xs(), currentGame.Enemies.Count(CallbackCache.bwl.e),
-                StringTable.WV(), currentGame.Ammo,
+                StringTable.WV(), currentGame.BotShotCount,
                 StringTable.xT(), string.Join(StringTable.dZ(), currentGame.Enemies.Where(CallbackCache.bwl.F).Select<Humanoid, string>(CallbackCache.bwl.f)));
         }
 

@@ -215,7 +215,7 @@ public partial class Main : Node3D
 				Strings.Wu(),
 				currentGame.IsAlive,
 				Strings.WV(),
-				currentGame.Ammo,
+				currentGame.BotShotCount,
 				Strings.Wv(),
 				currentGame.PlayerPosition,
 			});
@@ -314,7 +314,7 @@ public partial class Main : Node3D
 				Strings.wb(),
 				currentGame.Health,
 				Strings.WV(),
-				currentGame.Ammo,
+				currentGame.BotShotCount,
 				Strings.wC(),
 				currentGame.Ammo2,
 			});
