@@ -6,7 +6,7 @@
  * BeginAction starts it, each frame advances ActionProgress, and EndAction stops it.
  * ActionProgress below zero means no inspect, and InspectCuesPlayed counts the cues already played.
  * UpdateWeaponModel picks the inspect pose from AnimateWeaponModel, a keyframed reload pose driven
- * by FireCooldown3, or an idle sway, and these share SampleCurve and ApplyAimRotation.
+ * by ReloadTimer, or an idle sway, and these share SampleCurve and ApplyAimRotation.
  */
 using System;
 using System.Linq;
@@ -403,9 +403,9 @@ public sealed partial class Game : Node3D
 		Weapon weapon = Weapons[WeaponIndex];
 		if (ActionProgress >= 0)
 		{
-			// Firing, reloading, an interruption, any nonzero FireCooldown3, CameraHeight or
-			// BobPhase2, or switching away from the gun cancels the inspect at once.
-			if (Input.IsHeld(GameAction.Fire) || interrupted || Input.WasPressedThisFrame(GameAction.Reload) || IsReloading || CameraHeight > 0 || FireCooldown3 > 0 || BobPhase2 > 0 || ActiveTool != Tool.Gun)
+			// Firing, reloading, an interruption, any nonzero ReloadTimer, WeaponDrawTimer or
+			// BoltCycleTimer, or switching away from the gun cancels the inspect at once.
+			if (Input.IsHeld(GameAction.Fire) || interrupted || Input.WasPressedThisFrame(GameAction.Reload) || IsSprinting || WeaponDrawTimer > 0 || ReloadTimer > 0 || BoltCycleTimer > 0 || ActiveTool != Tool.Gun)
 			{
 				EndAction();
 			}
@@ -419,7 +419,7 @@ public sealed partial class Game : Node3D
 				}
 			}
 		}
-		else if (Input.WasPressedThisFrame(GameAction.Inspect) && ActiveTool == Tool.Gun && FireCooldown3 <= 0 && CameraHeight <= 0 && BobPhase2 <= 0 && AimAmount < 0.1f && !IsReloading)
+		else if (Input.WasPressedThisFrame(GameAction.Inspect) && ActiveTool == Tool.Gun && ReloadTimer <= 0 && WeaponDrawTimer <= 0 && BoltCycleTimer <= 0 && AimAmount < 0.1f && !IsSprinting)
 		{
 			BeginAction(weapon);
 		}
@@ -608,7 +608,7 @@ public sealed partial class Game : Node3D
 					view.Visible = t is > 0.6f and < 0.97f;
 					if (t is > 0.72f and < 0.82f)
 					{
-						LevelProgress = 0.014f;
+						PistolSlideOffset = 0.014f;
 					}
 
 					if (weapon.ReceiverMesh != null)
@@ -662,8 +662,8 @@ public sealed partial class Game : Node3D
 
 	#region Command: Apply active weapon pose
 	/// <summary>
-	/// Three cases, checked in order: the inspect pose (gun out and no FireCooldown3), the reload
-	/// pose while FireCooldown3 runs, or the idle sway.
+	/// Three cases, checked in order: the inspect pose (gun out and no ReloadTimer), the reload
+	/// pose while ReloadTimer runs, or the idle sway.
 	/// </summary>
 	private void UpdateWeaponModel(Weapon weapon)
 	{
@@ -677,19 +677,19 @@ public sealed partial class Game : Node3D
 		Vector3 holsterPos = holsterWeapon ? new(-0.14f, -0.42f, 0.22f) : Vector3.Zero;
 		// The Glock arm is shown only during a reload with the gun out. Other weapons always show
 		// it.
-		view.Visible = !holsterWeapon || FireCooldown3 > 0 && ActiveTool == Tool.Gun;
-		if (ActionProgress >= 0 && ActiveTool == Tool.Gun && FireCooldown3 <= 0)
+		view.Visible = !holsterWeapon || ReloadTimer > 0 && ActiveTool == Tool.Gun;
+		if (ActionProgress >= 0 && ActiveTool == Tool.Gun && ReloadTimer <= 0)
 		{
 			AnimateWeaponModel(weapon, view);
 			return;
 		}
 
-		if (FireCooldown3 > 0 && ActiveTool == Tool.Gun)
+		if (ReloadTimer > 0 && ActiveTool == Tool.Gun)
 		{
 			view.Rotation = Vector3.Zero;
-			// Reload progress t runs from 0 to 1 as FireCooldown3 counts down from Data.ReloadTime. With
+			// Reload progress t runs from 0 to 1 as ReloadTimer counts down from Data.ReloadTime. With
 			// ReloadTime=2 and 0.5 left, t is 0.75.
-			float t = 1 - FireCooldown3 / weapon.Data.ReloadTime;
+			float t = 1 - ReloadTimer / weapon.Data.ReloadTime;
 			Vector3 restPos = weapon.Data.WeaponId switch
 			{
 				WeaponID.M4 => new Vector3(0f, -0.215f, -0.115f),
@@ -769,31 +769,31 @@ public sealed partial class Game : Node3D
 
 			if (weapon.Data.WeaponId == WeaponID.Glock && t is > 0.86f and < 0.9f)
 			{
-				LevelProgress = 0.03f;
+				PistolSlideOffset = 0.03f;
 			}
 
 			return;
 		}
 
-		// Idle sway: a sine jitter that grows with CrouchHeight, plus a BobPhase3 bob scaled by
+		// Idle sway: a sine jitter that grows with BreathIntensity, plus a BobPhase3 bob scaled by
 		// BobAmount, plus KickBack. Together these are damped by up to 60% at full aim, then a
-		// ScoreBonus-weighted lowered offset is added.
-		if (FireCooldown3 <= 0 || ActiveTool != Tool.Gun)
+		// SprintBlend-weighted lowered offset is added.
+		if (ReloadTimer <= 0 || ActiveTool != Tool.Gun)
 		{
 			Vector3 jitter = ToVector3(
 				Sin(ElapsedTime * 1.13f) * 0.003f,
 				Sin(ElapsedTime * 0.87f + 1f) * 0.0025f,
-				Cos(ElapsedTime * 0.71f) * 0.002f) * (1 + CrouchHeight * 3);
+				Cos(ElapsedTime * 0.71f) * 0.002f) * (1 + BreathIntensity * 3);
 			Vector3 shoot = ToVector3(
 				Cos(BobPhase3) * 0.004f,
 				Abs(Sin(BobPhase3)) * 0.006f,
 				Sin(BobPhase3) * 0.005f) * BobAmount;
 			Vector3 shootRot = ToVector3(0, KickBack * 0.15f, KickBack * 0.7f);
-			Vector3 reload = (ToVector3(-0.07f, -0.20f, 0.10f) + ToVector3(0, Sin(BobPhase3) * 0.05f, Cos(BobPhase3) * 0.09f)) * ScoreBonus;
+			Vector3 reload = (ToVector3(-0.07f, -0.20f, 0.10f) + ToVector3(0, Sin(BobPhase3) * 0.05f, Cos(BobPhase3) * 0.09f)) * SprintBlend;
 			Vector3 offset = holsterPos + (jitter + shoot + shootRot) * (1 - MathHelper.EaseInOutQuad(AimAmount) * 0.6f) + reload;
 			view.Position = MathHelper.DampVector(view.Position, offset, 14f, 1f / 60f);
 			view.Rotation = ToVector3(
-				Sin(BobPhase3) * 0.04f * ScoreBonus + ComboTimer * 0.3f,
+				Sin(BobPhase3) * 0.04f * SprintBlend + RecoilPitch * 0.3f,
 				0,
 				Sin(ElapsedTime * 0.9f) * 0.01f);
 			if (weapon.ReceiverMesh != null)

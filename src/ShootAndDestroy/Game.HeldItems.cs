@@ -121,7 +121,7 @@ public sealed partial class Game : Node3D
             if (ActiveTool == Tool.Knife)
             {
                 ActiveTool = Tool.Gun;
-                CameraHeight = 0.3f;
+                WeaponDrawTimer = 0.3f;
             }
             else
             {
@@ -213,7 +213,7 @@ public sealed partial class Game : Node3D
             {
                 ActiveTool = HolsteredToolKind;
                 ShootDelay = 0f;
-                CameraHeight = 0.25f;
+                WeaponDrawTimer = 0.25f;
             }
         }
         // The lowering ends after 0.3 s and always switches to the gun, whatever tool was held
@@ -225,7 +225,7 @@ public sealed partial class Game : Node3D
             {
                 ActiveTool = Tool.Gun;
                 FireCooldown = -1f;
-                CameraHeight = 0.25f;
+                WeaponDrawTimer = 0.25f;
             }
         }
         // With infinite ammo set, Ammo2 is raised to at least 999 every frame and never lowered.
@@ -277,8 +277,8 @@ public sealed partial class Game : Node3D
                 {
                     var pos = Vec3(0.15f, -0.16f, -0.34f) + vector;
                     var rotation = Vec3(0.15f, 0.1f, 0.1f);
-                    if (CameraHeight > 0.0f)
-                        pos.Y -= CameraHeight * 0.5f;
+                    if (WeaponDrawTimer > 0.0f)
+                        pos.Y -= WeaponDrawTimer * 0.5f;
                     // During the first 0.25 s after a switch, the knife rises from 0.25 below its
                     // rest height and eases up to rest; from 0.25 s on there is no offset.
                     if (ShootDelay < 0.25f)

@@ -401,7 +401,7 @@ public sealed partial class Game : Node3D
                 ? CreatureCatalog.All[slotId] : null, doll.HeldWeapon);
             UpdatePlayerShadows();
         }
-        doll.ApplyFallPose(delta, PlayerVelocity, Yaw + MathF.PI, Crouch, ElapsedTime, ScoreBonus);
+        doll.ApplyFallPose(delta, PlayerVelocity, Yaw + MathF.PI, Crouch, ElapsedTime, SprintBlend);
     }
     public int Coins
     {
@@ -480,8 +480,8 @@ public sealed partial class Game : Node3D
         ViewPitch = -0.02f;
         ViewKick = Vector2.Zero;
         StaminaLevel = 1;
-        IsCrouching = false;
-        CrouchHeight = 0; AimAmount = 0; FireCooldown3 = 0; CameraHeight = 0.45f; BobPhase2 = 0; LookPitch = 0;
+        IsExhausted = false;
+        BreathIntensity = 0; AimAmount = 0; ReloadTimer = 0; WeaponDrawTimer = 0.45f; BoltCycleTimer = 0; FireIntervalTimer = 0;
         ActionProgress = -1;
         Health = 100f;
         IsAlive = true;

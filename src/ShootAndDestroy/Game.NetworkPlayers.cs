@@ -279,8 +279,8 @@ public sealed partial class Game : Node3D
         Ammo2 = 999;
         ActiveTool = Tool.Gun;
         FireCooldown = -1f;
-        FireCooldown3 = 0f;
-        BobPhase2 = 0f;
+        ReloadTimer = 0f;
+        BoltCycleTimer = 0f;
         AimAmount = 0f;
         Yaw = MathHelper.RandomRange(0f, 6.28f);
         ViewPitch = 0f;

@@ -4,8 +4,8 @@
  * due delayed actions, reads input, moves the player with slide, stamina and collision, poses the
  * camera rig, and handles aiming, reloading, switching and firing. It then updates either the bots
  * and round or the practice targets. Many fields double as countdown timers decremented here and
- * checked elsewhere: LookPitch as the fire interval, FireCooldown3 as the reload, CameraHeight as
- * the weapon draw, BobPhase2 as the bolt cycle and offsetX as the target respawn. FireWeapon
+ * checked elsewhere: FireIntervalTimer as the fire interval, ReloadTimer as the reload, WeaponDrawTimer as
+ * the weapon draw, BoltCycleTimer as the bolt cycle and TargetRespawnTimer as the target respawn. FireWeapon
  * resolves a shot by narrowing a hit distance through walls, targets, bodies and players, so the
  * nearest hit wins.
  */
@@ -125,12 +125,12 @@ namespace ShootAndDestroy
 					Targets.Remove(t);
 				}
 			}
-			// offsetX counts down as a respawn timer. While fewer than five targets are alive, one
+			// TargetRespawnTimer counts down as a respawn timer. While fewer than five targets are alive, one
 			// is spawned every 1.2 seconds rather than all at once.
-			offsetX -= delta;
-			if (Targets.Count(t => t.IsAlive) < 5 && offsetX <= 0f)
+			TargetRespawnTimer -= delta;
+			if (Targets.Count(t => t.IsAlive) < 5 && TargetRespawnTimer <= 0f)
 			{
-				offsetX = 1.2f;
+				TargetRespawnTimer = 1.2f;
 				SpawnTarget();
 			}
 		}
@@ -217,30 +217,30 @@ namespace ShootAndDestroy
 			// to ±1.5 radians.
 			ViewPitch = MathHelper.Clamp(ViewPitch, -1.5f, 1.5f);
 			bool aimIntent;
-			// In toggle modes IsVictory, IsInvulnerable and IsDead keep the latched aim, crouch
+			// In toggle modes IsAimToggled, IsCrouchToggled and IsSprintRequested keep the latched aim, crouch
 			// and sprint states. Otherwise those states follow the held input each frame.
-			if (set.AdsToggle) { if (Input.WasPressedThisFrame(GameAction.Aim)) IsVictory = !IsVictory; aimIntent = IsVictory && !drone; }
+			if (set.AdsToggle) { if (Input.WasPressedThisFrame(GameAction.Aim)) IsAimToggled = !IsAimToggled; aimIntent = IsAimToggled && !drone; }
 			else aimIntent = Input.IsHeld(GameAction.Aim) && !drone;
-			if (set.CrouchToggle) { if (Input.WasPressedThisFrame(GameAction.Crouch)) IsInvulnerable = !IsInvulnerable; IsJumping = IsInvulnerable; }
-			else IsJumping = Input.IsHeld(GameAction.Crouch) && !drone;
-			if (set.SprintToggle) { if (Input.WasPressedThisFrame(GameAction.Sprint)) IsDead = !IsDead; }
-			else IsDead = Input.IsHeld(GameAction.Sprint);
+			if (set.CrouchToggle) { if (Input.WasPressedThisFrame(GameAction.Crouch)) IsCrouchToggled = !IsCrouchToggled; IsCrouched = IsCrouchToggled; }
+			else IsCrouched = Input.IsHeld(GameAction.Crouch) && !drone;
+			if (set.SprintToggle) { if (Input.WasPressedThisFrame(GameAction.Sprint)) IsSprintRequested = !IsSprintRequested; }
+			else IsSprintRequested = Input.IsHeld(GameAction.Sprint);
 			Vector2 move = Vector2.Zero;
 			if (Input.IsHeld(GameAction.Forward)) move.Y += 1;
 			if (Input.IsHeld(GameAction.Back)) move.Y -= 1;
 			if (Input.IsHeld(GameAction.Right)) move.X += 1;
 			if (Input.IsHeld(GameAction.Left)) move.X -= 1;
-			if (drone) { move = Vector2.Zero; IsDead = false; }
+			if (drone) { move = Vector2.Zero; IsSprintRequested = false; }
 			bool moving = move.Length() > 0;
-			// FallSpeed is the slide cooldown and is decremented unconditionally.
-			FallSpeed -= delta;
+			// SlideCooldown is the slide cooldown and is decremented unconditionally.
+			SlideCooldown -= delta;
 			float horizontalSpeed = MathHelper.Hypot(PlayerVelocity.X, PlayerVelocity.Z);
 			Vector3 fwd = Vec3(-MathF.Sin(Yaw), 0, -MathF.Cos(Yaw));
 			Vector3 right = Vec3(MathF.Cos(Yaw), 0, -MathF.Sin(Yaw));
 			// A slide starts only when grounded, not already sliding and off cooldown. It is
 			// triggered by the slide key, or by crouch while moving faster than 3.4 units per
 			// second.
-			if (GravityScale <= 0f && FallSpeed <= 0f && IsGrounded && !drone && (Input.WasPressedThisFrame(GameAction.Slide) || (Input.WasPressedThisFrame(GameAction.Crouch) && horizontalSpeed > 3.4f)))
+			if (SlideTimer <= 0f && SlideCooldown <= 0f && IsGrounded && !drone && (Input.WasPressedThisFrame(GameAction.Slide) || (Input.WasPressedThisFrame(GameAction.Crouch) && horizontalSpeed > 3.4f)))
 			{
 				Vector3 dir = fwd * move.Y + right * move.X;
 				// Above 1.2 units per second the slide follows the current velocity, not the
@@ -248,64 +248,64 @@ namespace ShootAndDestroy
 				if (horizontalSpeed > 1.2f) dir = Vec3(PlayerVelocity.X, 0, PlayerVelocity.Z);
 				if (dir.Length() < 0.01f) dir = fwd;
 				// Slide speed is 1.4 × the current speed, at least 4.5 and capped at 9.2. E.g.
-				// sprinting at 6.9 gives 9.66, capped to 9.2. GravityScale then counts the
-				// 0.75-second slide and FallSpeed the 1.05-second cooldown.
-				CameraOffset = dir.Normalized(); SprintMultiplier = MathF.Min(9.2f, MathF.Max(horizontalSpeed, 4.5f) * 1.4f); GravityScale = 0.75f; FallSpeed = 1.05f;
-				IsDead = false; AudioSystem.Instance?.PlayClip(AppHost.StringTable.s(), Bus.Foot, 0.8f);
+				// sprinting at 6.9 gives 9.66, capped to 9.2. SlideTimer then counts the
+				// 0.75-second slide and SlideCooldown the 1.05-second cooldown.
+				SlideDirection = dir.Normalized(); SlideStartSpeed = MathF.Min(9.2f, MathF.Max(horizontalSpeed, 4.5f) * 1.4f); SlideTimer = 0.75f; SlideCooldown = 1.05f;
+				IsSprintRequested = false; AudioSystem.Instance?.PlayClip(AppHost.StringTable.s(), Bus.Foot, 0.8f);
 			}
-			if (GravityScale > 0f)
+			if (SlideTimer > 0f)
 			{
 				// Crouch is forced for the whole slide. When it ends the player stays crouched
 				// only if crouch is still held or latched.
-				GravityScale -= delta; IsJumping = true;
-				if (GravityScale <= 0f && !(set.CrouchToggle ? IsInvulnerable : Input.IsHeld(GameAction.Crouch))) IsJumping = false;
+				SlideTimer -= delta; IsCrouched = true;
+				if (SlideTimer <= 0f && !(set.CrouchToggle ? IsCrouchToggled : Input.IsHeld(GameAction.Crouch))) IsCrouched = false;
 			}
-			if (IsJumping)
+			if (IsCrouched)
 			{
 				// Crouching clears the sprint flag when sprint toggle is on and keeps it
 				// otherwise.
-				IsDead = IsDead && !set.SprintToggle && IsDead;
+				IsSprintRequested = IsSprintRequested && !set.SprintToggle && IsSprintRequested;
 			}
 			// Sprint needs forward input, no crouch and, with stamina on, no exhaustion.
-			// IsReloading then carries the effective sprint state, which aiming, firing or being
+			// IsSprinting then carries the effective sprint state, which aiming, firing or being
 			// airborne cancels.
-			bool sprinting = IsDead && move.Y > 0 && !IsJumping && (!set.Stamina || !IsCrouching);
-			IsReloading = sprinting && !aimIntent && !Input.IsHeld(GameAction.Fire) && IsGrounded;
-			if (set.SprintToggle && !(move.Y > 0)) {IsDead = false;}
+			bool sprinting = IsSprintRequested && move.Y > 0 && !IsCrouched && (!set.Stamina || !IsExhausted);
+			IsSprinting = sprinting && !aimIntent && !Input.IsHeld(GameAction.Fire) && IsGrounded;
+			if (set.SprintToggle && !(move.Y > 0)) {IsSprintRequested = false;}
 			if (set.Stamina)
 			{
-				if (IsReloading && moving)
+				if (IsSprinting && moving)
 				{
 					// Stamina drains at 1 / SprintDuration per second (at least a 1-second
-					// duration) and CrouchTimer holds off regeneration. Hitting zero sets
-					// IsCrouching as the exhausted flag until stamina climbs back above 0.45.
-					StaminaLevel -= delta / (float)System.Math.Max(1f, set.SprintDuration); CrouchTimer = 1f;
-					if (StaminaLevel <= 0f) { StaminaLevel = 0f; IsCrouching = true; IsReloading = false; IsDead = false; XpGain = 0f; }
+					// duration) and StaminaRegenDelay holds off regeneration. Hitting zero sets
+					// IsExhausted until stamina climbs back above 0.45.
+					StaminaLevel -= delta / (float)System.Math.Max(1f, set.SprintDuration); StaminaRegenDelay = 1f;
+					if (StaminaLevel <= 0f) { StaminaLevel = 0f; IsExhausted = true; IsSprinting = false; IsSprintRequested = false; BreathSoundTimer = 0f; }
 				}
 				else
 				{
-					CrouchTimer -= delta;
+					StaminaRegenDelay -= delta;
 					// After the 1-second delay stamina refills at 0.2 per second standing or 0.11
 					// moving, times 1.2 while crouched.
-					if (CrouchTimer <= 0f) StaminaLevel = MathF.Min(1f, StaminaLevel + delta * (moving ? 0.11f : 0.2f) * (IsJumping ? 1.2f : 1f));
+					if (StaminaRegenDelay <= 0f) StaminaLevel = MathF.Min(1f, StaminaLevel + delta * (moving ? 0.11f : 0.2f) * (IsCrouched ? 1.2f : 1f));
 				}
-				if (IsCrouching && StaminaLevel > 0.45f) IsCrouching = false;
+				if (IsExhausted && StaminaLevel > 0.45f) IsExhausted = false;
 			}
-			else { StaminaLevel = 1f; IsCrouching = false; }
+			else { StaminaLevel = 1f; IsExhausted = false; }
 			// Breathing intensity rises as stamina falls below 0.8; e.g. stamina 0.4 gives
 			// (0.4/0.8) × 1.25 = 0.625. Exhaustion holds it at 0.9 or more. It rises quickly (rate
 			// 2.2) and fades slowly (0.3).
-			float sprintBreath = set.Stamina ? MathF.Max(MathHelper.Clamp((0.8f - StaminaLevel) / 0.8f * 1.25f, 0f, 1f), IsCrouching ? 0.9f : 0f) : 0f;
-			CrouchHeight = sprintBreath > CrouchHeight ? MathHelper.Damp(CrouchHeight, sprintBreath, 2.2f, delta) : MathHelper.Damp(CrouchHeight, sprintBreath, 0.3f, delta);
-			// XpGain times the breath clip, whose interval shortens from 1.7 to 0.95 seconds as
+			float sprintBreath = set.Stamina ? MathF.Max(MathHelper.Clamp((0.8f - StaminaLevel) / 0.8f * 1.25f, 0f, 1f), IsExhausted ? 0.9f : 0f) : 0f;
+			BreathIntensity = sprintBreath > BreathIntensity ? MathHelper.Damp(BreathIntensity, sprintBreath, 2.2f, delta) : MathHelper.Damp(BreathIntensity, sprintBreath, 0.3f, delta);
+			// BreathSoundTimer times the breath clip, whose interval shortens from 1.7 to 0.95 seconds as
 			// intensity grows.
-			if (CrouchHeight > 0.1f) { XpGain -= delta; if (XpGain <= 0f) { AudioSystem.Instance?.PlayClip(AppHost.StringTable.r(), Bus.Breath, MathF.Min(1f, 0.25f + CrouchHeight * 0.85f)); XpGain = MathHelper.Lerp(1.7f, 0.95f, CrouchHeight); } }
+			if (BreathIntensity > 0.1f) { BreathSoundTimer -= delta; if (BreathSoundTimer <= 0f) { AudioSystem.Instance?.PlayClip(AppHost.StringTable.r(), Bus.Breath, MathF.Min(1f, 0.25f + BreathIntensity * 0.85f)); BreathSoundTimer = MathHelper.Lerp(1.7f, 0.95f, BreathIntensity); } }
 			float speed = 4.5f;
 			// Speeds are 4.5 base, 6.9 sprint, 2.1 crouch and 2.3 walk. Aiming past halfway caps
 			// them at 1.9 scoped or 2.8, and exhaustion cuts a further 20%.
-			if (IsReloading) speed = 6.9f; else if (IsJumping) speed = 2.1f; else if (Input.IsHeld(GameAction.Walk)) speed = 2.3f;
-			if (AimAmount > 0.5f && !IsReloading) speed = MathF.Min(speed, current.HasScope ? 1.9f : 2.8f);
-			if (IsCrouching) speed *= 0.8f;
+			if (IsSprinting) speed = 6.9f; else if (IsCrouched) speed = 2.1f; else if (Input.IsHeld(GameAction.Walk)) speed = 2.3f;
+			if (AimAmount > 0.5f && !IsSprinting) speed = MathF.Min(speed, current.HasScope ? 1.9f : 2.8f);
+			if (IsExhausted) speed *= 0.8f;
 			Vector3 fwd2 = fwd;
 			Vector3 right2 = right;
 			Vector3 wish = fwd2 * move.Y + right2 * move.X;
@@ -314,31 +314,31 @@ namespace ShootAndDestroy
 			// Velocity approaches the wished speed at rate 11 on the ground but only 2.2 in the
 			// air, giving limited air control.
 			float accel = IsGrounded ? 11f : 2.2f;
-			if (GravityScale > 0f)
+			if (SlideTimer > 0f)
 			{
-				// The slide speed eases from SprintMultiplier down to 2.2 along a smoothstep of
+				// The slide speed eases from SlideStartSpeed down to 2.2 along a smoothstep of
 				// the remaining slide time. Input only bends the slide direction slowly, at 1.2
 				// per second.
-				float p = MathHelper.Clamp(GravityScale / 0.75f, 0, 1);
-				float mag = MathHelper.Lerp(2.2f, SprintMultiplier, p * p * (3f - 2f * p));
-				PlayerVelocity.X = CameraOffset.X * mag; PlayerVelocity.Z = CameraOffset.Z * mag;
-				if (wish.Length() > 0) CameraOffset = (CameraOffset + wish * delta * 1.2f).Normalized();
+				float p = MathHelper.Clamp(SlideTimer / 0.75f, 0, 1);
+				float mag = MathHelper.Lerp(2.2f, SlideStartSpeed, p * p * (3f - 2f * p));
+				PlayerVelocity.X = SlideDirection.X * mag; PlayerVelocity.Z = SlideDirection.Z * mag;
+				if (wish.Length() > 0) SlideDirection = (SlideDirection + wish * delta * 1.2f).Normalized();
 			}
 			else { PlayerVelocity.X = MathHelper.Damp(PlayerVelocity.X, wishSpeed.X, accel, delta); PlayerVelocity.Z = MathHelper.Damp(PlayerVelocity.Z, wishSpeed.Z, accel, delta); }
 			// Jumping needs ground contact and is allowed while crouched only mid-slide, which it
 			// cancels. With 5 up and 15 gravity the apex is about 0.83 units after a third of a
 			// second. It also costs 0.05 stamina and delays regeneration by at least 0.6 seconds.
-			if (IsGrounded && Input.WasPressedThisFrame(GameAction.Jump) && (!IsJumping || GravityScale > 0f) && !drone)
+			if (IsGrounded && Input.WasPressedThisFrame(GameAction.Jump) && (!IsCrouched || SlideTimer > 0f) && !drone)
 			{
-				if (GravityScale > 0f) { GravityScale = 0f; IsJumping = false; }
+				if (SlideTimer > 0f) { SlideTimer = 0f; IsCrouched = false; }
 				PlayerVelocity.Y = 5f; IsGrounded = false;
-				if (set.Stamina) { StaminaLevel = MathF.Max(0, StaminaLevel - 0.05f); CrouchTimer = MathF.Max(CrouchTimer, 0.6f); }
+				if (set.Stamina) { StaminaLevel = MathF.Max(0, StaminaLevel - 0.05f); StaminaRegenDelay = MathF.Max(StaminaRegenDelay, 0.6f); }
 			}
 			PlayerVelocity.Y -= 15f * delta;
 			// If something overhead leaves less than 1.82 units of standing room, crouch is forced
 			// so the player cannot stand up into it.
-			if (!IsJumping && Level.FindFloorAbove(PlayerPosition, 0.288f, PlayerPosition.Y + 0.45f) is float c && c - PlayerPosition.Y < 1.82f) IsJumping = true;
-			float height = IsJumping ? 1.25f : 1.8f;
+			if (!IsCrouched && Level.FindFloorAbove(PlayerPosition, 0.288f, PlayerPosition.Y + 0.45f) is float c && c - PlayerPosition.Y < 1.82f) IsCrouched = true;
+			float height = IsCrouched ? 1.25f : 1.8f;
 			Vector3 delta2 = Vec3(PlayerVelocity.X * delta, 0, PlayerVelocity.Z * delta);
 			// Only horizontal motion is swept against the level; vertical motion is applied
 			// afterwards.
@@ -349,7 +349,7 @@ namespace ShootAndDestroy
 			if (MathF.Abs(next.Z - PlayerPosition.Z - delta2.Z) > 0.0005f && MathF.Abs(delta2.Z) > 0.0005f) PlayerVelocity.Z *= 0.5f;
 			// A slide that achieves under 35% of its intended distance is cut down to at most 0.08
 			// seconds left.
-			if (GravityScale > 0f && MathHelper.Hypot(next.X - PlayerPosition.X, next.Z - PlayerPosition.Z) < MathHelper.Hypot(delta2.X, delta2.Z) * 0.35f) GravityScale = MathF.Min(GravityScale, 0.08f);
+			if (SlideTimer > 0f && MathHelper.Hypot(next.X - PlayerPosition.X, next.Z - PlayerPosition.Z) < MathHelper.Hypot(delta2.X, delta2.Z) * 0.35f) SlideTimer = MathF.Min(SlideTimer, 0.08f);
 			next.Y = PlayerPosition.Y + PlayerVelocity.Y * delta;
 			next.X = MathHelper.Clamp(next.X, ArenaBounds.Item1, ArenaBounds.Item2); next.Z = MathHelper.Clamp(next.Z, ArenaBounds.Item3, ArenaBounds.Item4);
 			// Rising into a ceiling clamps the head just under it, never below the previous
@@ -363,60 +363,60 @@ namespace ShootAndDestroy
 			{
 				// Landing faster than 5 downward plays an impact clip scaled by speed/9 and dips
 				// the view by up to 0.12. E.g. −8 gives a dip of 0.096.
-				if (!IsGrounded && PlayerVelocity.Y < -5) { AudioSystem.Instance?.PlayClip(AppHost.StringTable.R(), Bus.Foot, MathF.Min(1f, -PlayerVelocity.Y / 9f)); HeatLevel = MathF.Min(0.12f, -PlayerVelocity.Y * 0.012f); }
+				if (!IsGrounded && PlayerVelocity.Y < -5) { AudioSystem.Instance?.PlayClip(AppHost.StringTable.R(), Bus.Foot, MathF.Min(1f, -PlayerVelocity.Y / 9f)); LandingDip = MathF.Min(0.12f, -PlayerVelocity.Y * 0.012f); }
 				next.Y = floorY; PlayerVelocity.Y = 0.0f; IsGrounded = true;
 			}
 			else if (next.Y - floorY > 0.06f) IsGrounded = false;
 			// If the new position overlaps geometry, a pushed-out position is used when it is
-			// clear. Otherwise the last clear position in AimTarget is restored, provided it is
+			// clear. Otherwise the last clear position in LastClearPosition is restored, provided it is
 			// within 4 units, for at most 0.3 accumulated seconds before the overlap is allowed.
 			if (Level.FirstBlockingBox(next, 0.272f, height, 0.45f, 0.4f).HasValue)
 			{
 				Vector3 pushed = Level.ResolvePenetration(next, 0.32f, height, 0.45f);
-				if (!Level.FirstBlockingBox(pushed, 0.272f, height, 0.45f, 0.4f).HasValue) { next = pushed; Elevation = 0f; AimTarget = next; }
-				else if (Elevation < 0.3f) { if ((AimTarget - next).Length() < 4f) { Elevation += delta; next = AimTarget; PlayerVelocity.X = 0f; PlayerVelocity.Z = 0f; } }
+				if (!Level.FirstBlockingBox(pushed, 0.272f, height, 0.45f, 0.4f).HasValue) { next = pushed; StuckTime = 0f; LastClearPosition = next; }
+				else if (StuckTime < 0.3f) { if ((LastClearPosition - next).Length() < 4f) { StuckTime += delta; next = LastClearPosition; PlayerVelocity.X = 0f; PlayerVelocity.Z = 0f; } }
 			}
-			else { Elevation = 0f; AimTarget = next; }
+			else { StuckTime = 0f; LastClearPosition = next; }
 			PlayerPosition = next;
-			Crouch = MathHelper.Damp(Crouch, IsJumping ? 1f : 0f, 10f, delta);
-			StaminaValue = MathHelper.Damp(StaminaValue, GravityScale > 0f ? 1f : 0f, GravityScale > 0f ? 14 : 6, delta);
-			HeatLevel = MathHelper.Damp(HeatLevel, 0f, 7f, delta);
+			Crouch = MathHelper.Damp(Crouch, IsCrouched ? 1f : 0f, 10f, delta);
+			SlideBlend = MathHelper.Damp(SlideBlend, SlideTimer > 0f ? 1f : 0f, SlideTimer > 0f ? 14 : 6, delta);
+			LandingDip = MathHelper.Damp(LandingDip, 0f, 7f, delta);
 			bool bodycam = set.Bodycam;
 			// Eye height goes from 1.64 standing to 1.08 crouched (1.45 and 0.98 with bodycam).
 			// Landing dip and up to 0.22 of slide drop are subtracted.
-			float eyeHeight = (bodycam ? MathHelper.Lerp(1.45f, 0.98f, Crouch) : MathHelper.Lerp(1.64f, 1.08f, Crouch)) - HeatLevel - StaminaValue * 0.22f;
+			float eyeHeight = (bodycam ? MathHelper.Lerp(1.45f, 0.98f, Crouch) : MathHelper.Lerp(1.64f, 1.08f, Crouch)) - LandingDip - SlideBlend * 0.22f;
 			float speedXZ = MathHelper.Hypot(PlayerVelocity.X, PlayerVelocity.Z);
-			// BlastRadius accumulates distance walked on the ground. A footstep plays every 0.92
+			// FootstepDistance accumulates distance walked on the ground. A footstep plays every 0.92
 			// units, 1.35 when sprinting and 0.75 when crouching or walking, with matching
 			// volumes.
-			if (IsGrounded && speedXZ > 0.6f && GravityScale <= 0f) { BlastRadius += speedXZ * delta; bool sneaking = IsJumping || Input.IsHeld(GameAction.Walk); float stepInterval = IsReloading ? 1.35f : sneaking ? 0.75f : 0.92f; if (BlastRadius > stepInterval) { BlastRadius = 0f; AudioSystem.Instance?.PlayClip(AppHost.StringTable.q(), Bus.Foot, IsReloading ? 0.95f : sneaking ? 0.22f : 0.55f); StepFootsteps(); } }
-			bool canAimNow = aimIntent && !IsReloading && FireCooldown3 <= 0f && CameraHeight <= 0.1f;
+			if (IsGrounded && speedXZ > 0.6f && SlideTimer <= 0f) { FootstepDistance += speedXZ * delta; bool sneaking = IsCrouched || Input.IsHeld(GameAction.Walk); float stepInterval = IsSprinting ? 1.35f : sneaking ? 0.75f : 0.92f; if (FootstepDistance > stepInterval) { FootstepDistance = 0f; AudioSystem.Instance?.PlayClip(AppHost.StringTable.q(), Bus.Foot, IsSprinting ? 0.95f : sneaking ? 0.22f : 0.55f); StepFootsteps(); } }
+			bool canAimNow = aimIntent && !IsSprinting && ReloadTimer <= 0f && WeaponDrawTimer <= 0.1f;
 			// AimAmount moves by delta / Inertia, so an inertia of 0.25 reaches full aim in 0.25
 			// seconds. It cannot rise during sprint, reload or the weapon draw.
 			AimAmount = MathHelper.Clamp(AimAmount + (canAimNow ? delta : -delta) / current.Inertia, 0f, 1f);
-			ScoreBonus = MathHelper.Damp(ScoreBonus, IsReloading ? 1 : 0, 9f, delta);
-			if (Input.WasPressedThisFrame(GameAction.Light)) { IsNightVision = !IsNightVision; Flashlight.Visible = IsNightVision; Flashlight.LightEnergy = IsNightVision ? (set.TimeOfDay == 3 ? 2.5f : 6f) : 0; AudioSystem.Instance?.PlayClip(AppHost.StringTable.K(), Bus.UI, 0.5f); }
+			SprintBlend = MathHelper.Damp(SprintBlend, IsSprinting ? 1 : 0, 9f, delta);
+			if (Input.WasPressedThisFrame(GameAction.Light)) { IsFlashlightOn = !IsFlashlightOn; Flashlight.Visible = IsFlashlightOn; Flashlight.LightEnergy = IsFlashlightOn ? (set.TimeOfDay == 3 ? 2.5f : 6f) : 0; AudioSystem.Instance?.PlayClip(AppHost.StringTable.K(), Bus.UI, 0.5f); }
 			HandleToolInput(delta);
 			GameAction[] weaponActions = { GameAction.Weapon1, GameAction.Weapon2, GameAction.Weapon3, GameAction.Weapon4 };
 			// A number key leaves the drone or other tools for the gun and imposes a 0.3-second
 			// draw, then switches slot if it differs.
-			for (int n = 0; n < weaponActions.Length; n++) if (Input.WasPressedThisFrame(weaponActions[n])) { if (ActiveTool == Tool.Drone) UpdateDroneAction(); if (ActiveTool != Tool.Gun && ActiveTool != Tool.Grenade) { ActiveTool = Tool.Gun; FireCooldown = -1f; CameraHeight = 0.3f; } if (n != WeaponIndex) SwitchWeapon(n); }
+			for (int n = 0; n < weaponActions.Length; n++) if (Input.WasPressedThisFrame(weaponActions[n])) { if (ActiveTool == Tool.Drone) UpdateDroneAction(); if (ActiveTool != Tool.Gun && ActiveTool != Tool.Grenade) { ActiveTool = Tool.Gun; FireCooldown = -1f; WeaponDrawTimer = 0.3f; } if (n != WeaponIndex) SwitchWeapon(n); }
 			// The modulo keeps the index in range; e.g. with four weapons at slot 0 the previous
 			// slot is (0 + 4 − 1) % 4 = 3.
 			if (Input.Trigger > 0.5f) SwitchWeapon((WeaponIndex + Weapons.Count - 1) % Weapons.Count); else if (Input.Trigger < -0.5f) SwitchWeapon((WeaponIndex + 1) % Weapons.Count);
-			LookPitch -= delta;
-			if (CameraHeight > 0f) CameraHeight -= delta;
-			if (BobPhase2 > 0f) BobPhase2 -= delta;
-			if (FireCooldown3 > 0f)
+			FireIntervalTimer -= delta;
+			if (WeaponDrawTimer > 0f) WeaponDrawTimer -= delta;
+			if (BoltCycleTimer > 0f) BoltCycleTimer -= delta;
+			if (ReloadTimer > 0f)
 			{
-				FireCooldown3 -= delta;
-				if (FireCooldown3 <= 0f)
+				ReloadTimer -= delta;
+				if (ReloadTimer <= 0f)
 				{
 					// The reload completes when its timer runs out and fills only what is missing
 					// from the reserve. E.g. magazine 30, 12 loaded and 10 in reserve gives 22
 					// loaded and 0 in reserve. ReserveAmmo, used as the burst shot counter,
 					// restarts.
-					FireCooldown3 = 0f;
+					ReloadTimer = 0f;
 					Weapon w = Weapons[WeaponIndex];
 					int needed = w.Data.MagazineSize - w.AmmoLoaded;
 					int fromReserve = set.InfiniteAmmo ? needed : System.Math.Min(needed, Ammo2);
@@ -426,11 +426,11 @@ namespace ShootAndDestroy
 				}
 			}
 			Weapon currentWeapon = Weapons[WeaponIndex];
-			if (Input.WasPressedThisFrame(GameAction.Reload) && FireCooldown3 <= 0f && currentWeapon.AmmoLoaded < currentWeapon.Data.MagazineSize && CameraHeight <= 0f) StartReload();
+			if (Input.WasPressedThisFrame(GameAction.Reload) && ReloadTimer <= 0f && currentWeapon.AmmoLoaded < currentWeapon.Data.MagazineSize && WeaponDrawTimer <= 0f) StartReload();
 			UpdateAction(delta, aimIntent);
 			// Firing needs reload, draw, bolt cycle and fire interval all finished, and the sprint
 			// blend under 0.35.
-			bool ready = FireCooldown3 <= 0f && CameraHeight <= 0.05f && BobPhase2 <= 0f && ScoreBonus < 0.35f && LookPitch <= 0f;
+			bool ready = ReloadTimer <= 0f && WeaponDrawTimer <= 0.05f && BoltCycleTimer <= 0f && SprintBlend < 0.35f && FireIntervalTimer <= 0f;
 			bool shouldFire = currentWeapon.Data.IsAutomatic ? Input.IsHeld(GameAction.Fire) : Input.WasPressedThisFrame(GameAction.Fire);
 			// Automatic weapons fire while the button is held and others once per press. Pressing
 			// on an empty magazine plays a click and starts a reload instead.
@@ -438,19 +438,19 @@ namespace ShootAndDestroy
 			// The burst counter resets once the trigger is released for 1.6 fire intervals. E.g.
 			// MuzzleVelocity 600 gives a 0.1-second interval, so the reset comes after 0.16
 			// seconds.
-			if (!Input.IsHeld(GameAction.Fire) && ElapsedTime - BossHealth > 60f / currentWeapon.Data.MuzzleVelocity * 1.6f) currentWeapon.ReserveAmmo = 0;
+			if (!Input.IsHeld(GameAction.Fire) && ElapsedTime - LastShotTime > 60f / currentWeapon.Data.MuzzleVelocity * 1.6f) currentWeapon.ReserveAmmo = 0;
 			// The recoil offset in ViewKick decays exponentially at the weapon's Sway rate once
 			// 0.06 seconds have passed after the interval.
-			if (ElapsedTime - BossHealth > 60f / currentWeapon.Data.MuzzleVelocity + 0.06f) ViewKick *= Mathf.Exp(-currentWeapon.Data.Sway * delta);
-			KnockbackForce = MathHelper.Damp(KnockbackForce, 0f, 4.5f, delta);
-			Recoil = GetWeaponSpread(currentWeapon.Data, speedXZ) + KnockbackForce;
+			if (ElapsedTime - LastShotTime > 60f / currentWeapon.Data.MuzzleVelocity + 0.06f) ViewKick *= Mathf.Exp(-currentWeapon.Data.Sway * delta);
+			SpreadBloom = MathHelper.Damp(SpreadBloom, 0f, 4.5f, delta);
+			CurrentSpread = GetWeaponSpread(currentWeapon.Data, speedXZ) + SpreadBloom;
 			// CameraRoot holds position and yaw including recoil yaw; BodyRoot below adds eye
 			// height and pitch including recoil pitch and sway.
 			CameraRoot.Position = PlayerPosition;
 			CameraRoot.Rotation = Vec3(0, Yaw + ViewKick.X, 0);
 			// Sway grows with breathing intensity, plus a small extra when fully scoped. Sines at
 			// unrelated frequencies keep the motion from looking periodic.
-			float swayScale = CrouchHeight * 0.012f + (currentWeapon.Data.HasScope && AimAmount > 0.9f ? 0.0018f : 0f);
+			float swayScale = BreathIntensity * 0.012f + (currentWeapon.Data.HasScope && AimAmount > 0.9f ? 0.0018f : 0f);
 			float swayPitch = MathF.Sin(ElapsedTime * 1.9f) * swayScale + MathF.Sin(ElapsedTime * 0.73f) * swayScale * 0.5f;
 			float swayYaw = MathF.Cos(ElapsedTime * 1.27f) * swayScale * 0.7f;
 			BodyRoot.Position = Vec3(0, eyeHeight, 0);
@@ -467,10 +467,10 @@ namespace ShootAndDestroy
 			Vector3 cameraHandheldRot = Vec3(MathF.Sin(ElapsedTime * 31) * 0.6f + MathF.Sin(ElapsedTime * 17.3f), MathF.Sin(ElapsedTime * 23.7f) + MathF.Sin(ElapsedTime * 11.1f) * 0.5f, MathF.Sin(ElapsedTime * 19.3f)) * CameraShake * 0.012f;
 			Vector3 bodycamHandheldRot = bodycam ? Vec3(MathF.Sin(ElapsedTime * 1.3f) * 0.0016f + MathF.Sin(ElapsedTime * 3.1f) * 0.0007f, MathF.Sin(ElapsedTime * 1.7f) * 0.0013f + MathF.Sin(ElapsedTime * 4.3f) * 0.0005f, 0f) * (1f - AimAmount * 0.6f) : Vector3.Zero;
 			bodycamSway = MathHelper.Damp(bodycamSway, bodycam ? MathHelper.Clamp(-Input.AxisX * 0.0005f, -0.045f, 0.045f) : 0f, 6f, delta);
-			Camera.Rotation = Vec3(cameraHandheldRot.X + bodycamHandheldRot.X, cameraHandheldRot.Y + bodycamHandheldRot.Y, MathF.Sin(BobPhase3) * 0.005f * BobAmount * bobScale + cameraHandheldRot.Z + bodycamSway + StaminaValue * 0.07f);
+			Camera.Rotation = Vec3(cameraHandheldRot.X + bodycamHandheldRot.X, cameraHandheldRot.Y + bodycamHandheldRot.Y, MathF.Sin(BobPhase3) * 0.005f * BobAmount * bobScale + cameraHandheldRot.Z + bodycamSway + SlideBlend * 0.07f);
 			// Sprint widens the FOV by up to 5 degrees; bodycam adds 12 degrees that fade out as
 			// aim eases in.
-			Camera.Fov = targetFov + ScoreBonus * 5f + (bodycam ? 12f * (1f - MathHelper.EaseInOutQuad(AimAmount)) : 0f);
+			Camera.Fov = targetFov + SprintBlend * 5f + (bodycam ? 12f * (1f - MathHelper.EaseInOutQuad(AimAmount)) : 0f);
 			UpdateViewModel2(delta);
 			UpdateWeaponView(delta, currentWeapon);
 			currentWeapon.UpdateMuzzleFlash(delta);
@@ -511,8 +511,8 @@ namespace ShootAndDestroy
 			float spreadDeg = MathHelper.Lerp(set.ReloadTimeEmpty, set.RecoilKick, ads);
 			spreadDeg += MathHelper.Clamp(speed / 4.5f, 0, 1.5f) * set.RecoilRecovery * (1f - ads * 0.65f);
 			if (!IsGrounded) spreadDeg += 4.0f;
-			if (IsJumping) spreadDeg *= 0.75f;
-			spreadDeg += CrouchHeight * 1.2f;
+			if (IsCrouched) spreadDeg *= 0.75f;
+			spreadDeg += BreathIntensity * 1.2f;
 			return spreadDeg;
 		}
 		void SwitchWeapon(int index)
@@ -525,7 +525,7 @@ namespace ShootAndDestroy
 			Weapons[WeaponIndex].Visible = true;
 			// A 0.45-second draw blocks firing until it falls to 0.05. The reload and bolt cycle
 			// are cancelled and aim restarts from zero.
-			CameraHeight = 0.45f; FireCooldown3 = 0f; BobPhase2 = 0f; AimAmount = 0f;
+			WeaponDrawTimer = 0.45f; ReloadTimer = 0f; BoltCycleTimer = 0f; AimAmount = 0f;
 			ViewKick *= 0.5f;
 			AudioSystem.Instance?.PlayClip(AppHost.StringTable.k(), Bus.Gun, 0.5f);
 		}
@@ -534,7 +534,7 @@ namespace ShootAndDestroy
 			Weapon weapon = Weapons[WeaponIndex];
 			// No reload starts while one is running, with a full magazine, or with a tool other
 			// than the gun out.
-			if (FireCooldown3 > 0f || weapon.AmmoLoaded >= weapon.Data.MagazineSize || ActiveTool != Tool.Gun) return;
+			if (ReloadTimer > 0f || weapon.AmmoLoaded >= weapon.Data.MagazineSize || ActiveTool != Tool.Gun) return;
 			if (Ammo2 <= 0 && !GameSettings.Instance.InfiniteAmmo)
 			{
 				Hud?.ShowNotice(AppHost.StringTable.Cd());
@@ -542,8 +542,8 @@ namespace ShootAndDestroy
 			}
 			// The rounds are transferred only when ProcessFrame counts this timer down to zero, so
 			// switching weapons before then loses the reload.
-			FireCooldown3 = weapon.Data.ReloadTime;
-			ReceiverCopyDropped = false; BobPhase2 = 0;
+			ReloadTimer = weapon.Data.ReloadTime;
+			ReceiverCopyDropped = false; BoltCycleTimer = 0;
 			AudioSystem.Instance?.PlayClip(weapon.Data.ShotSoundPath, Bus.Gun, 0.75f);
 			ScheduleSound(weapon);
 		}
@@ -552,15 +552,15 @@ namespace ShootAndDestroy
 			var set = GameSettings.Instance;
 			if (!set.InfiniteAmmo) wep.AmmoLoaded--;
 			WeaponStats current = wep.Data;
-			// LookPitch is the fire interval, 60 / MuzzleVelocity seconds (600 gives 0.1).
-			// BossHealth records the shot time for the burst reset and recoil decay.
-			LookPitch = 60f / current.MuzzleVelocity; BossHealth = ElapsedTime;
+			// FireIntervalTimer is the fire interval, 60 / MuzzleVelocity seconds (600 gives 0.1).
+			// LastShotTime records the shot time for the burst reset and recoil decay.
+			FireIntervalTimer = 60f / current.MuzzleVelocity; LastShotTime = ElapsedTime;
 			Stats.Left++; 
 			int bulletIdx = wep.ReserveAmmo;
 			wep.ReserveAmmo++;
 			// The first shot of a burst while nearly standing still gets half the spread.
-			float dispersion = (wep.ReserveAmmo == 1 && MathHelper.Hypot(PlayerVelocity.X, PlayerVelocity.Z) < 0.5f ? 0.5f : 1f) * Recoil;
-			KnockbackForce = MathF.Min(2.5f, KnockbackForce + (current.IsAutomatic ? 0.2f : 0.35f) * (1f - AimAmount * 0.6f));
+			float dispersion = (wep.ReserveAmmo == 1 && MathHelper.Hypot(PlayerVelocity.X, PlayerVelocity.Z) < 0.5f ? 0.5f : 1f) * CurrentSpread;
+			SpreadBloom = MathF.Min(2.5f, SpreadBloom + (current.IsAutomatic ? 0.2f : 0.35f) * (1f - AimAmount * 0.6f));
 			Transform3D cam = Camera.GlobalTransform;
 			Vector3 start = cam.Origin;
 			Vector3 dir = -cam.Basis.Z.Normalized();
@@ -646,24 +646,24 @@ namespace ShootAndDestroy
 			float deg2rad = 0.017453292f;
 			// Vertical kick is full for the first eight shots and 0.55 after, with ±12% jitter. It
 			// is reduced while crouched and slightly while aiming.
-			float pitchAmt = current.AimDistance * (bulletIdx < 8 ? 1f : 0.55f) * MathHelper.RandomRange(0.88f, 1.12f) * (IsJumping ? 0.8f : 1f) * (1f - AimAmount * 0.15f);
+			float pitchAmt = current.AimDistance * (bulletIdx < 8 ? 1f : 0.55f) * MathHelper.RandomRange(0.88f, 1.12f) * (IsCrouched ? 0.8f : 1f) * (1f - AimAmount * 0.15f);
 			// Horizontal kick is random for the first four shots, then follows a sine drift by
 			// shot index plus jitter.
 			float yawAmt = current.AimSpeed * (bulletIdx < 4 ? MathHelper.RandomRange(-0.45f, 0.45f) : MathF.Sin(bulletIdx * 0.55f) * 1.2f + MathHelper.RandomRange(-0.5f, 0.5f));
 			ViewKick.Y += pitchAmt * deg2rad;
 			ViewKick.X += yawAmt * deg2rad;
 			RecoilZSpeed += current.BulletMass * 55f;
-			ComboMultiplier += current.BulletMass * 160f * (current.HasScope ? 1.5f : 1f);
+			RecoilPitchSpeed += current.BulletMass * 160f * (current.HasScope ? 1.5f : 1f);
 			wep.ShowMuzzleFlash();
 			AudioSystem.Instance?.PlayClip(current.ModelPath, Bus.Gun, 1f);
 			if (CreatureCatalog.IsValidIndex(wep.SelectedIndex)) AudioSystem.Instance?.PlayClip(AppHost.StringTable.Ce() + CreatureCatalog.All[wep.SelectedIndex].ThemeKey, Bus.Gun, 0.6f);
 			SkinFirePulse = 1;
-			if (current.WeaponId == WeaponID.Glock) LevelProgress = 0.034f;
+			if (current.WeaponId == WeaponID.Glock) PistolSlideOffset = 0.034f;
 			// Bolt-action weapons block firing for 1.15 seconds and emit their trail 0.62 seconds
 			// after the shot; other weapons emit it immediately.
 			if (current.IsBoltAction)
 			{
-				BobPhase2 = 1.15f;
+				BoltCycleTimer = 1.15f;
 				DelayedActions.Add(new(ElapsedTime + 0.32f, () => { }));
 				DelayedActions.Add(new(ElapsedTime + 0.62f, () => { FireMuzzleTrail(wep); }));
 			}

@@ -410,27 +410,27 @@ public sealed partial class Game : Node3D
         // the other layers are added.
         Vector3 position = MathHelper.LerpVector(stats.HipRefPos, stats.AdsPos, aim);
         Vector3 rotation = Vector3.Zero;
-        // Input is scaled by 0.0003, clamped to ±0.03 and smoothed into ScreenShake; swayScale
+        // Input is scaled by 0.0003, clamped to ±0.03 and smoothed into LookSway; swayScale
         // keeps 15 % of the sway when fully aimed.
         float swayX = MathHelper.Clamp(-Input.AxisX * 0.0003f, -0.03f, 0.03f);
         float swayY = MathHelper.Clamp(Input.AxisY * 0.0003f, -0.03f, 0.03f);
-        ScreenShake = new Vector2(MathHelper.Damp(ScreenShake.X, swayX, 9f, delta), MathHelper.Damp(ScreenShake.Y, swayY, 9f, delta));
+        LookSway = new Vector2(MathHelper.Damp(LookSway.X, swayX, 9f, delta), MathHelper.Damp(LookSway.Y, swayY, 9f, delta));
         float swayScale = 1f - (aim * 0.85f);
-        position += new Vector3(ScreenShake.X, ScreenShake.Y, 0f) * swayScale;
+        position += new Vector3(LookSway.X, LookSway.Y, 0f) * swayScale;
         // Player velocity is turned into view space by −Yaw, and sideways speed drives roll.
         // Example: 4 m/s sideways gives −0.1, which is clamped to −0.08.
         Vector3 localVelocity = new Basis(Vector3.Up, -Yaw) * PlayerVelocity;
-        NoiseLevel = MathHelper.Damp(NoiseLevel, MathHelper.Clamp(-localVelocity.X * 0.025f, -0.08f, 0.08f), 6f, delta);
-        rotation.Z += NoiseLevel * (1f - (aim * 0.7f));
-        position.X += NoiseLevel * 0.05f * (1f - aim);
-        rotation += new Vector3(ScreenShake.Y * 1.4f, ScreenShake.X * 2.2f, ScreenShake.X * 1.2f) * swayScale;
+        StrafeTilt = MathHelper.Damp(StrafeTilt, MathHelper.Clamp(-localVelocity.X * 0.025f, -0.08f, 0.08f), 6f, delta);
+        rotation.Z += StrafeTilt * (1f - (aim * 0.7f));
+        position.X += StrafeTilt * 0.05f * (1f - aim);
+        rotation += new Vector3(LookSway.Y * 1.4f, LookSway.X * 2.2f, LookSway.X * 1.2f) * swayScale;
         // With ViewBob off, bob is cut to 30 % rather than removed. The vertical term uses −|sin|,
         // so the weapon only dips.
         float bob = settings.ViewBob ? BobAmount : BobAmount * 0.3f;
         position += new Vector3(MathF.Cos(BobPhase3) * 0.011f, -MathF.Abs(MathF.Sin(BobPhase3)) * 0.01f, 0f) * bob * (1f - (aim * 0.85f));
-        // Idle drift grows with CrouchHeight by a factor of 1 + 5h.
-        position.Y += MathF.Sin(ElapsedTime * 1.6f) * 0.0015f * (1f + (CrouchHeight * 5f)) * (1f - (aim * 0.6f));
-        position.X += MathF.Cos(ElapsedTime * 1.1f) * 0.0008f * (1f + (CrouchHeight * 5f)) * (1f - (aim * 0.6f));
+        // Idle drift grows with BreathIntensity by a factor of 1 + 5h.
+        position.Y += MathF.Sin(ElapsedTime * 1.6f) * 0.0015f * (1f + (BreathIntensity * 5f)) * (1f - (aim * 0.6f));
+        position.X += MathF.Cos(ElapsedTime * 1.1f) * 0.0008f * (1f + (BreathIntensity * 5f)) * (1f - (aim * 0.6f));
         // The default WeaponID value is posed like the AK.
         bool isRifle = stats.WeaponId == default(WeaponID) || stats.WeaponId == WeaponID.AK;
         if (settings.Bodycam)
@@ -456,14 +456,14 @@ public sealed partial class Game : Node3D
             rotation += new Vector3(0f, 0.08f, 0.03f) * (1f - aim);
         }
 
-        // ScoreBonus scales a fixed tilted pose linearly; at 0 it has no effect.
-        position += new Vector3(-0.05f, -0.045f, 0.04f) * ScoreBonus;
-        rotation += new Vector3(-0.32f, 0.8f, 0.28f) * ScoreBonus;
-        if (FireCooldown3 > 0f)
+        // SprintBlend scales a fixed tilted pose linearly; at 0 it has no effect.
+        position += new Vector3(-0.05f, -0.045f, 0.04f) * SprintBlend;
+        rotation += new Vector3(-0.32f, 0.8f, 0.28f) * SprintBlend;
+        if (ReloadTimer > 0f)
         {
-            // Progress runs from 0 to 1 as FireCooldown3 counts down over ReloadTime, and sin(πp)
+            // Progress runs from 0 to 1 as ReloadTimer counts down over ReloadTime, and sin(πp)
             // peaks halfway. Example: half the time left gives an arc of 1.
-            float progress = 1f - (FireCooldown3 / stats.ReloadTime);
+            float progress = 1f - (ReloadTimer / stats.ReloadTime);
             float arc = MathF.Sin(MathF.Min(1f, progress) * MathF.PI);
             position += new Vector3(-0.01f, -0.03f, 0.02f) * arc;
             rotation += new Vector3(-0.12f, 0.2f, 0.45f) * arc;
@@ -479,25 +479,25 @@ public sealed partial class Game : Node3D
             actionTwist = twist;
         }
 
-        if (CameraHeight > 0f)
+        if (WeaponDrawTimer > 0f)
         {
             // Example: the 0.3 set by RecallDrone gives lowered = 0.667, so the weapon drops about
             // 0.111 and pitches down about 0.467.
-            float lowered = CameraHeight / 0.45f;
+            float lowered = WeaponDrawTimer / 0.45f;
             position.Y -= MathHelper.Square(lowered) * 0.25f;
             rotation.X -= lowered * 0.7f;
         }
 
         // Two damped springs, each updating velocity before position. KickBack uses stiffness 170
-        // and damping 19 and pushes the weapon back; ComboTimer uses 190 and 21 and pitches it.
+        // and damping 19 and pushes the weapon back; RecoilPitch uses 190 and 21 and pitches it.
         // Both settle toward 0.
         RecoilZSpeed += ((-170f * KickBack) - (19f * RecoilZSpeed)) * delta;
         KickBack += RecoilZSpeed * delta;
-        ComboMultiplier += ((-190f * ComboTimer) - (21f * ComboMultiplier)) * delta;
-        ComboTimer += ComboMultiplier * delta;
+        RecoilPitchSpeed += ((-190f * RecoilPitch) - (21f * RecoilPitchSpeed)) * delta;
+        RecoilPitch += RecoilPitchSpeed * delta;
         position.Z += KickBack * (1f - (aim * 0.4f));
         position.Y += KickBack * 0.15f;
-        rotation.X += ComboTimer * (1f - (aim * 0.5f));
+        rotation.X += RecoilPitch * (1f - (aim * 0.5f));
         weapon.Position = position;
         weapon.Rotation = rotation;
         if (ActionProgress >= 0f)
@@ -511,9 +511,9 @@ public sealed partial class Game : Node3D
         {
             // The sight slides 0.03 along Z only when the magazine is empty, ammo is finite and no
             // reload is running; it moves at damping rate 30.
-            bool empty = weapon.AmmoLoaded == 0 && !settings.InfiniteAmmo && FireCooldown3 <= 0f;
-            LevelProgress = MathHelper.Damp(LevelProgress, empty ? 0.03f : 0f, 30f, delta);
-            weapon.SightPivot.Position = weapon.SightRestPosition + new Vector3(0f, 0f, LevelProgress);
+            bool empty = weapon.AmmoLoaded == 0 && !settings.InfiniteAmmo && ReloadTimer <= 0f;
+            PistolSlideOffset = MathHelper.Damp(PistolSlideOffset, empty ? 0.03f : 0f, 30f, delta);
+            weapon.SightPivot.Position = weapon.SightRestPosition + new Vector3(0f, 0f, PistolSlideOffset);
         }
 
         if (weapon.BarrelPivot != null)
@@ -521,9 +521,9 @@ public sealed partial class Game : Node3D
             float open = 0f;
             float slide = 0f;
             float? scopeBlend = GetScopeBlend();
-            // A scope blend maps to phases 0.22–0.82. Otherwise BobPhase2, counting down from
+            // A scope blend maps to phases 0.22–0.82. Otherwise BoltCycleTimer, counting down from
             // 1.15, maps to 0–1. When neither applies the phase is −1, so open and slide stay 0.
-            float phase = scopeBlend.HasValue ? 0.22f + (scopeBlend.Value * 0.6f) : BobPhase2 > 0f ? 1f - (BobPhase2 / 1.15f) : -1f;
+            float phase = scopeBlend.HasValue ? 0.22f + (scopeBlend.Value * 0.6f) : BoltCycleTimer > 0f ? 1f - (BoltCycleTimer / 1.15f) : -1f;
             if (phase >= 0f)
             {
                 // Timeline: opens from 0.22 to 0.36, stays open while the slide goes out until
@@ -845,12 +845,12 @@ public sealed partial class Game : Node3D
         {
             ScopeViewport.RenderTargetUpdateMode = SubViewport.UpdateMode.Disabled;
         }
-        // The tool switches back to Gun only if the drone was the active tool; CameraHeight 0.3
+        // The tool switches back to Gun only if the drone was the active tool; WeaponDrawTimer 0.3
         // starts the lowered-weapon pose used in UpdateWeaponView.
         if (ActiveTool == Tool.Drone)
         {
             ActiveTool = Tool.Gun;
-            CameraHeight = 0.3f;
+            WeaponDrawTimer = 0.3f;
         }
         AudioSystem.Instance?.PlayClip(AppHost.StringTable.k(), Bus.Gun, 0.4f);
     }

@@ -102,50 +102,50 @@ namespace ShootAndDestroy
 
         public Godot.Vector3 PlayerPosition, PlayerVelocity;
         public float Yaw;
-        public bool IsJumping;
+        public bool IsCrouched;
         private float Crouch;
-        private float GravityScale;
-        private float FallSpeed;
-        private float SprintMultiplier;
-        private float StaminaValue;
-        private Godot.Vector3 CameraOffset;
-        public bool IsCrouching;
-        public float CrouchHeight;
-        private float CrouchTimer;
-        public bool IsReloading;
+        private float SlideTimer;
+        private float SlideCooldown;
+        private float SlideStartSpeed;
+        private float SlideBlend;
+        private Godot.Vector3 SlideDirection;
+        public bool IsExhausted;
+        public float BreathIntensity;
+        private float StaminaRegenDelay;
+        public bool IsSprinting;
 
-        private bool IsDead, IsVictory, IsInvulnerable;
+        private bool IsSprintRequested, IsAimToggled, IsCrouchToggled;
         public float AimAmount;
         private Godot.Vector2 ViewKick;
-        private float LookPitch;
-        public float FireCooldown3;
-        private float CameraHeight;
-        private float BobPhase2;
-        private float KnockbackForce;
-        private float BlastRadius;
+        private float FireIntervalTimer;
+        public float ReloadTimer;
+        private float WeaponDrawTimer;
+        private float BoltCycleTimer;
+        private float SpreadBloom;
+        private float FootstepDistance;
         private float BobPhase3;
         private float BobAmount;
-        private Godot.Vector2 ScreenShake;
+        private Godot.Vector2 LookSway;
         private float KickBack;
         private float RecoilZSpeed;
-        private float ComboTimer;
-        private float ComboMultiplier;
-        private float ScoreBonus;
-        private float XpGain;
-        private float BossHealth = -10f;
-        private float LevelProgress;
-        private float HeatLevel;
-        public float Recoil;
-        private float NoiseLevel;
+        private float RecoilPitch;
+        private float RecoilPitchSpeed;
+        private float SprintBlend;
+        private float BreathSoundTimer;
+        private float LastShotTime = -10f;
+        private float PistolSlideOffset;
+        private float LandingDip;
+        public float CurrentSpread;
+        private float StrafeTilt;
         /// <summary>
         /// Raised by hits, near misses and hard landings of the collapsing body, each time up to
         /// its own ceiling (1.2, 1.6 or 1.8). BeginRound zeroes it.
         /// </summary>
         private float CameraShake;
-        private bool IsNightVision;
-        private float offsetX;
-        private Godot.Vector3 AimTarget;
-        private float Elevation;
+        private bool IsFlashlightOn;
+        private float TargetRespawnTimer;
+        private Godot.Vector3 LastClearPosition;
+        private float StuckTime;
         /// <summary>
         /// TakeDamage clamps it to 0 when it drops to or below 0 and marks the player dead.
         /// BeginRound and the tutorial reset restore it to 100.
@@ -235,7 +235,7 @@ namespace ShootAndDestroy
 
             ArenaBounds = Level.Bounds;
             PlayerPosition = Level.Offset;
-            AimTarget = PlayerPosition;   // avoid a lerp streak from the origin on the first frame
+            LastClearPosition = PlayerPosition;   // avoid a lerp streak from the origin on the first frame
             // Builds the chain CameraRoot → BodyRoot → Camera. The death animation moves BodyRoot,
             // so the camera follows the falling body without changing the yaw held by CameraRoot.
             AddChild(CameraRoot);
@@ -374,10 +374,10 @@ namespace ShootAndDestroy
             foreach (var w in Weapons) { w.AmmoLoaded = w.Data.MagazineSize; w.ReserveAmmo = 0; }
             CurrentRound = RoundState.Active;
             ArenaBounds = Level.Bounds;
-            FireCooldown3 = 0f;
-            BobPhase2 = 0f;
+            ReloadTimer = 0f;
+            BoltCycleTimer = 0f;
             StaminaLevel = 1f;
-            IsCrouching = false;
+            IsExhausted = false;
             ActiveTool = Tool.Gun;
             FireCooldown = -1f;
             if (afterDeath) Ammo2 = Math.Max(Ammo2, 120);
@@ -541,7 +541,7 @@ namespace ShootAndDestroy
             // The difficulty is clamped to 0–3 because it indexes the four-entry tables below.
             int difficulty = Math.Clamp(setting.BotDifficulty, 0, 3);
             Godot.Vector3 muzzle = weapon.MuzzleWorld;
-            float aimHeight = IsJumping ? 1.05f : 1.6f;
+            float aimHeight = IsCrouched ? 1.05f : 1.6f;
             bool aimAtBody = MathHelper.Chance(new float[] { 0.04f, 0.09f, 0.16f, 0.24f }[difficulty]);
             // With a small chance that rises with difficulty, the shot aims at aimHeight.
             // Otherwise it aims 0.3–0.55 m lower.
@@ -555,7 +555,7 @@ namespace ShootAndDestroy
             float spread = new float[] { 4.2f, 2.8f, 1.7f, 1.0f }[difficulty]
                          * (bot.IsLocked ? 1.7f : 1f) * (1f + moveSpeed / 3.5f)
                          * Math.Max(0.45f, 1.7f - bot.Alertness * 0.35f)
-                         * (IsJumping ? 1.15f : 1f);
+                         * (IsCrouched ? 1.15f : 1f);
             // The helper axis switches to X when the shot is almost vertical, so the cross product
             // never collapses to zero.
             Godot.Vector3 side = Math.Abs(dir.Y) < 0.95f ? Vec3(0, 1, 0) : Vec3(1, 0, 0);
@@ -577,7 +577,7 @@ namespace ShootAndDestroy
             // while jumping). The lines below solve for the segment parameter t closest to the
             // shot ray, clamped to the segment's ends.
             Godot.Vector3 origin = PlayerPosition + Vec3(0f, 0.1f, 0f);
-            Godot.Vector3 ep = Vec3(0f, IsJumping ? 1.15f : 1.72f, 0f);
+            Godot.Vector3 ep = Vec3(0f, IsCrouched ? 1.15f : 1.72f, 0f);
             float a_dd = dir.Dot(ep), dd = ep.Dot(ep);
             Godot.Vector3 ao = muzzle - origin;
             float dao = dir.Dot(ao), doo = ep.Dot(ao);
@@ -597,7 +597,7 @@ namespace ShootAndDestroy
                 // The point counts as a headshot if it lies above 1.48 m (0.98 m while jumping).
                 // Example: a headshot at difficulty 3 with PlayerDamage 1 deals 72 · 1.3 = 93.6,
                 // and a locked bot deals a quarter of that.
-                bool head = (closest.Y - PlayerPosition.Y) > (IsJumping ? 0.98f : 1.48f);
+                bool head = (closest.Y - PlayerPosition.Y) > (IsCrouched ? 0.98f : 1.48f);
                 float dmg = (head ? 72f : MathHelper.RandomRange(17f, 27f)) * new float[] { 0.45f, 0.65f, 0.9f, 1.3f }[difficulty]
                           * (float)setting.PlayerDamage * (bot.IsLocked ? 0.25f : 1f);
                 TakeDamage(dmg, muzzle, head);

@@ -245,10 +245,10 @@ public sealed partial class HUD : Control
         // The crosshair is hidden once aiming passes 0.45.
         if (GameSession.AimAmount <= 0.45f && cfg.ShowCrosshair)
         {
-            // Recoil in degrees is turned to radians and divided by tan(fov/2), then scaled to
+            // CurrentSpread in degrees is turned to radians and divided by tan(fov/2), then scaled to
             // half the width and halved, with a cap of 60 px. For example, recoil 2, FOV 90 and
             // width 1920 give 0.0349·960·0.5 ≈ 16.8 px.
-            float dynPx = cfg.ChDynamic ? MathF.Min(60f, GameSession.Recoil * MathF.PI / 180f / MathF.Tan((float)cfg.Fov * MathF.PI / 360f) * w / 2 * 0.5f) : 0;
+            float dynPx = cfg.ChDynamic ? MathF.Min(60f, GameSession.CurrentSpread * MathF.PI / 180f / MathF.Tan((float)cfg.Fov * MathF.PI / 360f) * w / 2 * 0.5f) : 0;
             CrosshairDrawer.DrawCrosshair(this, center, dynPx, 1f);
         }
         if (hitMarkerTime > 0)
@@ -280,18 +280,18 @@ public sealed partial class HUD : Control
         Txt(reg, w - 40, h - 84, wpn.Data.DisplayName, 12, new Color(1, 1, 1, 0.6f), HorizontalAlignment.Right);
         // For example, 0.5 s of cooldown left with a 2 s `ReloadTime` shows 75%; the int cast
         // truncates.
-        if (GameSession.FireCooldown3 > 0) Txt(bold, w / 2, h / 2 + 70, Translator.TranslateWithArguments("Reloading {0}%", new object[] { (int)((1f - GameSession.FireCooldown3 / wpn.Data.ReloadTime) * 100f) }), 14, white, HorizontalAlignment.Center);
+        if (GameSession.ReloadTimer > 0) Txt(bold, w / 2, h / 2 + 70, Translator.TranslateWithArguments("Reloading {0}%", new object[] { (int)((1f - GameSession.ReloadTimer / wpn.Data.ReloadTime) * 100f) }), 14, white, HorizontalAlignment.Center);
 
         // The charge bar is shown only while charge is below full or the player is crouching.
-        if (GameSession.StaminaLevel < 0.999f || GameSession.IsCrouching)
+        if (GameSession.StaminaLevel < 0.999f || GameSession.IsExhausted)
         {
             base.DrawRect(new Rect2(32, h - 51, 240, 6), new Color(0, 0, 0, 0.45f));
-            Color tcol = GameSession.IsCrouching ? new Color(1, 0.2f, 0.15f, 1) : GameSession.StaminaLevel < 0.3f ? new Color(1, 0.7f, 0.2f, 1) : white;
+            Color tcol = GameSession.IsExhausted ? new Color(1, 0.2f, 0.15f, 1) : GameSession.StaminaLevel < 0.3f ? new Color(1, 0.7f, 0.2f, 1) : white;
             base.DrawRect(new Rect2(32, h - 51, 240 * MathF.Max(0, GameSession.StaminaLevel), 6), tcol);
             // Alpha swings between 0.1 and 1.0 at 8 rad/s and is used only for the offline label.
             float flash = 0.55f + 0.45f * MathF.Sin((float)Time.GetTicksMsec() / 1000f * 8);
-            Txt(bold, 32, h - 58, Translator.Translate(GameSession.IsCrouching ? "THRUSTER OFFLINE" : "THRUSTER"), 11,
-                GameSession.IsCrouching ? new Color(1, 0.35f, 0.3f, flash) : new Color(1, 1, 1, 0.75f), HorizontalAlignment.Left);
+            Txt(bold, 32, h - 58, Translator.Translate(GameSession.IsExhausted ? "THRUSTER OFFLINE" : "THRUSTER"), 11,
+                GameSession.IsExhausted ? new Color(1, 0.35f, 0.3f, flash) : new Color(1, 1, 1, 0.75f), HorizontalAlignment.Left);
         }
         base.DrawRect(new Rect2(32, h - 82, 240, 8), new Color(0, 0, 0, 0.45f));
         // The bar assumes health on a 0–100 scale, so 50 fills 120 of the 240 px. `Max` keeps the

@@ -459,11 +459,11 @@ public partial class Main : Node3D
                 if (enemy != null)
                 {
                     // The printed error is the angle in degrees between the camera's -Z axis and
-                    // the direction to the chest, shown next to the current Recoil.
+                    // the direction to the chest, shown next to CurrentSpread.
                     Vector3 aim = -currentGame.Camera.GlobalBasis.Z;
                     Vector3 toChest = (enemy.ChestWorld - currentGame.CameraPos).Normalized();
                     GD.Print(StringTable.Yf(), Mathf.RadToDeg(aim.AngleTo(toChest)).ToString(StringTable.wR()),
-                        StringTable.YG(), currentGame.Recoil.ToString(StringTable.wR()));
+                        StringTable.YG(), currentGame.CurrentSpread.ToString(StringTable.wR()));
                 }
             }
             else if (frame % 30 == 3)

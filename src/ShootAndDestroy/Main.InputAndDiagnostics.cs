@@ -546,12 +546,12 @@ public partial class Main : Node3D
 				Strings.wQ(),
 				game.Weapons[game.WeaponIndex].ArmRoot?.Position,
 				Strings.wq(),
-				game.FireCooldown3.ToString(Strings.wR()),
+				game.ReloadTimer.ToString(Strings.wR()),
 				Strings.wi(),
 				game.Weapons[game.WeaponIndex].ReceiverMesh?.Position,
 			});
-			// FireCooldown3 is printed first and then set to 0.001.
-			game.FireCooldown3 = 0.001f;
+			// ReloadTimer is printed first and then set to 0.001.
+			game.ReloadTimer = 0.001f;
 		}
 		if (step == 1365)
 		{

@@ -513,7 +513,7 @@ public sealed class Humanoid
         // Eye height drops from 1.55 to 1.05 once the bot is more than half crouched. The target
         // point sits 1.3 above the player, or 0.85 while the player is jumping.
         Vector3 eye = GroundPosition + Vec(0f, CrouchBlend > 0.5f ? 1.05f : 1.55f, 0f) * Scale;
-        Vector3 target = game.PlayerPosition + Vec(0f, game.IsJumping ? 0.85f : 1.3f, 0f);
+        Vector3 target = game.PlayerPosition + Vec(0f, game.IsCrouched ? 0.85f : 1.3f, 0f);
         bool targetAvailable = game.HasCustomOrigin && game.IsAlive;
         FireCooldown -= delta;
         if (FireCooldown <= 0f)
