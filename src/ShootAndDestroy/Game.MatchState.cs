@@ -173,7 +173,7 @@ public sealed partial class Game : Node3D
     }
     private void UpdateTutorial(float delta)
     {
-        // TutorialStepTimer works as the seconds spent in the current step; every transition resets
+        // TutorialStepTimer counts the seconds spent in the current step; every transition resets
         // it to zero.
         TutorialStepTimer += delta;
         var end = Level.EndPosition;

@@ -3,11 +3,10 @@
  * networked play when HasCustomOrigin is set. ProcessFrame is the per-frame entry point. It runs
  * due delayed actions, reads input, moves the player with slide, stamina and collision, poses the
  * camera rig, and handles aiming, reloading, switching and firing. It then updates either the bots
- * and round or the practice targets. Many fields double as countdown timers decremented here and
- * checked elsewhere: FireIntervalTimer as the fire interval, ReloadTimer as the reload, WeaponDrawTimer as
- * the weapon draw, BoltCycleTimer as the bolt cycle and TargetRespawnTimer as the target respawn. FireWeapon
- * resolves a shot by narrowing a hit distance through walls, targets, bodies and players, so the
- * nearest hit wins.
+ * and round or the practice targets. The countdowns FireIntervalTimer, ReloadTimer,
+ * WeaponDrawTimer, BoltCycleTimer and TargetRespawnTimer are decremented here and checked
+ * elsewhere. FireWeapon resolves a shot by narrowing a hit distance through walls, targets, bodies
+ * and players, so the nearest hit wins.
  */
 using Godot;
 using Godot.Collections;
@@ -193,8 +192,7 @@ namespace ShootAndDestroy
 			// Regeneration starts 5 seconds after RoundTime at 9 health per second, so 50 to 100
 			// takes about 5.6 seconds.
 			if (set.HealthRegen && ElapsedTime - RoundTime > 5) Health = MathF.Min(100f, Health + 9 * delta);
-			// LowHealthBreathTimer serves as a timer here, replaying the breath clip every 0.85 seconds
-			// while health is under 35.
+			// LowHealthBreathTimer replays the breath clip every 0.85 seconds while health is under 35.
 			if (Health < 35) { LowHealthBreathTimer -= delta; if (LowHealthBreathTimer <= 0f) { AudioSystem.Instance?.PlayClip(AppHost.StringTable.T(), Bus.Breath, 0.9f); LowHealthBreathTimer = 0.85f; } }
 			Vector2 moveInput = Vector2.Zero;
 			if (Input.IsHeld(GameAction.Forward)) moveInput.Y++;

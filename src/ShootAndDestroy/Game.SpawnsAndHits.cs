@@ -554,8 +554,8 @@ public sealed partial class Game : Node3D
     }
 
     /// <summary>
-    /// Returns whether reinforcements remain. ReinforcementTimer serves as the countdown and is reset to 35–55 s
-    /// after each wave.
+    /// Returns whether reinforcements remain. ReinforcementTimer is the countdown; it is reset to
+    /// 35–55 s after each wave.
     /// </summary>
     private bool TickReinforcements(float delta)
     {
