@@ -132,15 +132,15 @@ public partial class PauseView : ColorRect
 
     public void RefreshStats(Bounds st)
     {
-        // Accuracy is Right as a percentage of Left. It is forced to 0 when Left is zero or
-        // negative, which avoids dividing by zero. For example, Left 40 and Right 10 give 25.0%.
-        double acc = st.Left > 0 ? (double)st.Right / st.Left * 100.0 : 0;
+        // Accuracy is Hits as a percentage of Shots. It is forced to 0 when Shots is zero or
+        // negative, which avoids dividing by zero. For example, Shots 40 and Hits 10 give 25.0%.
+        double acc = st.Shots > 0 ? (double)st.Hits / st.Shots * 100.0 : 0;
         // The translated template is expected to hold "{accuracy}" and "%d" slots. Accuracy is
         // substituted first, so Fmtd only sees the %d markers.
         _stats.Text = Translator.Translate("pause.stats")
             .Replace("{accuracy}", acc.ToString("F1") + "%");
-        // Fills the %d slots in order with Scale, Bottom, PaddingX and Top.
-        _stats.Text = Fmtd(_stats.Text, st.Scale, st.Bottom, st.PaddingX, st.Top);
+        // Fills the %d slots in order with Sector, Kills, Deaths and Headshots.
+        _stats.Text = Fmtd(_stats.Text, st.Sector, st.Kills, st.Deaths, st.Headshots);
     }
 
     /// <summary>

@@ -363,7 +363,7 @@ public sealed partial class Game : Node3D
 	}
 	private void ResetStats()
 	{
-		Stats.Bottom = 0; Stats.PaddingX = 0; Stats.Top = 0; Stats.Right = 0; Stats.Left = 0;
+		Stats.Kills = 0; Stats.Deaths = 0; Stats.Headshots = 0; Stats.Hits = 0; Stats.Shots = 0;
 		// Also resets each remote peer's Lives and Level before respawning.
 		foreach (NetworkPeer peer in Players.Values) { peer.Lives = 0; peer.Level = 0; }
 		Respawn();

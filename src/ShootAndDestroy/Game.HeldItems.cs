@@ -568,11 +568,11 @@ public sealed partial class Game : Node3D
         }
         var hitAudio = AudioSystem.Instance;
         hitAudio?.PlayClip(StringTable.l(), Bus.Hit, 1f);
-        // Only live targets add to Stats.Right and take damage. TakeHit returning true counts as a
+        // Only live targets add to Stats.Hits and take damage. TakeHit returning true counts as a
         // kill; otherwise a hit marker is shown, flagged when the hit was to the head.
         if (target.IsAlive)
         {
-            ++Stats.Right;
+            ++Stats.Hits;
             if (target.TakeHit(num4, zone2, vector, ElapsedTime, false))
             {
                 var killed = target;
@@ -846,20 +846,20 @@ public sealed partial class Game : Node3D
         }
     }
     /// <summary>
-    /// Counts the kill in Stats, adding to Stats.Top only for a headshot. Score is 100, plus 50 for
+    /// Counts the kill in Stats, adding to Stats.Headshots only for a headshot. Score is 100, plus 50 for
     /// a headshot, plus whole metres of distance, so a headshot at 23.7 m scores 173. The score is
-    /// added to Stats.PaddingY and shown in a popup, and loot drops at the enemy's ground position.
+    /// added to Stats.Score and shown in a popup, and loot drops at the enemy's ground position.
     /// </summary>
     private void OnEnemyKilled(Humanoid enemy, bool headshot, float distance, string verdict)
     {
         var settings = GameSettings.Instance;
-        ++Stats.Bottom;
+        ++Stats.Kills;
         if (headshot)
         {
-            ++Stats.Top;
+            ++Stats.Headshots;
         }
         var num = 100 + (headshot ? 50 : 0) + (int)distance;
-        Stats.PaddingY += num;
+        Stats.Score += num;
         var hud = this.Hud;
         hud?.ShowPopup(headshot, distance, num);
         if (settings.HitSound)

@@ -119,8 +119,8 @@ public sealed partial class Game : Node3D
             }
             if (killerId == session.LocalId)
             {
-                Stats.Bottom++;
-                if (headShot) Stats.Top++;
+                Stats.Kills++;
+                if (headShot) Stats.Headshots++;
                 var distance = victim == null ? 0f : (victim.Position - PlayerPosition).Length();
                 Hud?.ShowPopup(headShot, distance, 100);
                 AudioSystem.Instance?.PlayClip(StringTable.N(), Bus.UI, 0.8f);
@@ -209,7 +209,7 @@ public sealed partial class Game : Node3D
         int z = zone == Zone.Head ? 0 : zone == Zone.Torso ? 1 : 2;
         session.Send(new RoomState { Kind = StringTable.cL(), Direction = RoomState.ToFloats(dir), victim = id, Damage = dmg, Zone = z });
         if (GameSettings.Instance.Blood) VisualEffects.SpawnBodyImpact(hitPoint, hitNormal, dir, stats.AdsSpeed, zone == Zone.Head);
-        Stats.Right++;
+        Stats.Hits++;
         Hud?.SetHitMarker(false, zone == Zone.Head);
         if (GameSettings.Instance.HitSound) AudioSystem.Instance?.PlayClip(StringTable.m(), Bus.UI, 0.7f);
         float pitch = MathHelper.Clamp(14f / MathF.Max(dist, 1f), 0.3f, 1f);
@@ -296,7 +296,7 @@ public sealed partial class Game : Node3D
             {
                 return string.Join(StringTable.co(), s.Scores.Select((part, i) => $"{i + 1}. {part.Name}  {part.Rank}"));
             }
-            var rows = new List<(string, int, int)> { (s.LocalName + Translator.Translate(StringTable.cP()), Stats.Bottom, Stats.PaddingX) };
+            var rows = new List<(string, int, int)> { (s.LocalName + Translator.Translate(StringTable.cP()), Stats.Kills, Stats.Deaths) };
             foreach (var p in Players.Values)
             {
                 rows.Add((p.Label, p.Lives, p.Level));

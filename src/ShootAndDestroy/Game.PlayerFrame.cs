@@ -553,7 +553,7 @@ namespace ShootAndDestroy
 			// FireIntervalTimer is the fire interval, 60 / MuzzleVelocity seconds (600 gives 0.1).
 			// LastShotTime records the shot time for the burst reset and recoil decay.
 			FireIntervalTimer = 60f / current.MuzzleVelocity; LastShotTime = ElapsedTime;
-			Stats.Left++; 
+			Stats.Shots++; 
 			int bulletIdx = wep.ReserveAmmo;
 			wep.ReserveAmmo++;
 			// The first shot of a burst while nearly standing still gets half the spread.

@@ -258,7 +258,7 @@ public sealed partial class Game : Node3D
             }
         }
 
-        // Zeroed damage still goes through TakeHit and is counted in Stats.Right, but it skips the
+        // Zeroed damage still goes through TakeHit and is counted in Stats.Hits, but it skips the
         // hit sound below.
         if (settings.HeadshotOnly && zone != Zone.Head)
         {
@@ -297,7 +297,7 @@ public sealed partial class Game : Node3D
 
         // Counted for every hit on a living enemy before damage is applied, zero-damage hits
         // included.
-        Stats.Right++;
+        Stats.Hits++;
         // A true result means this hit killed the enemy, so OnEnemyKilled replaces the hit marker
         // and hit sound. The last argument is true when AdsSpeed is at least 1.9.
         if (enemy.TakeHit(damage, zone, direction, ElapsedTime, stats.AdsSpeed >= 1.9f))
@@ -315,8 +315,8 @@ public sealed partial class Game : Node3D
 
     /// <summary>
     /// Follows the enemy path without the Blood or HeadshotOnly settings, and scores kills here:
-    /// Stats.Bottom on each kill, Stats.Top on head kills, and 150 or 100 points added to
-    /// Stats.PaddingY.
+    /// Stats.Kills on each kill, Stats.Headshots on head kills, and 150 or 100 points added to
+    /// Stats.Score.
     /// </summary>
     private void HandleTargetHit(Target target, Vector3 point, Vector3 normal, Zone zone, Vector3 origin, Vector3 direction, WeaponStats stats)
     {
@@ -359,17 +359,17 @@ public sealed partial class Game : Node3D
             return;
         }
 
-        Stats.Right++;
+        Stats.Hits++;
         if (target.TakeDamage(damage, zone, direction))
         {
-            Stats.Bottom++;
+            Stats.Kills++;
             if (zone == Zone.Head)
             {
-                Stats.Top++;
+                Stats.Headshots++;
             }
 
             int points = zone == Zone.Head ? 150 : 100;
-            Stats.PaddingY += points;
+            Stats.Score += points;
             Hud?.ShowPopup(zone == Zone.Head, distance, points);
             AudioSystem.Instance?.PlayClip(AppHost.StringTable.N(), Bus.UI, 0.8f);
             return;

@@ -398,15 +398,15 @@ namespace ShootAndDestroy
                 // The target grows by two bots per stage and is kept between 1 and MaxCorpses.
                 // Example: BotCount 3 at Scale 4 gives 3 + 3·2 = 9 attempts. A failed TrySpawnBot
                 // only lowers the spawned count.
-                int botTarget = Math.Min(MaxCorpses, Math.Max(1, settings.BotCount + (Stats.Scale - 1) * 2));
+                int botTarget = Math.Min(MaxCorpses, Math.Max(1, settings.BotCount + (Stats.Sector - 1) * 2));
                 int spawned = 0;
                 for (int i = 0; i < botTarget; i++) if (TrySpawnBot()) spawned++;
                 Kills = spawned;
             }
-            BonusBots = Level.IsActive ? 1 + Stats.Scale : 0;
+            BonusBots = Level.IsActive ? 1 + Stats.Sector : 0;
             ReinforcementTimer = MathHelper.RandomRange(30f, 45f);
             // The banner text depends on whether the round restarted after a death.
-            Hud?.ShowBanner(afterDeath ? AppHost.StringTable.bs() + Stats.Scale.ToString() : AppHost.StringTable.bS() + Stats.Scale.ToString(),
+            Hud?.ShowBanner(afterDeath ? AppHost.StringTable.bs() + Stats.Sector.ToString() : AppHost.StringTable.bS() + Stats.Sector.ToString(),
                    AppHost.StringTable.bT() + Kills.ToString() + AppHost.StringTable.bt());
         }
 
@@ -478,13 +478,13 @@ namespace ShootAndDestroy
                     bool keepActive = TickReinforcements(dt);
                     if (Kills > 0 && !Enemies.Any(u => u.IsAlive) && !keepActive)
                     {
-                        Stats.Scale++;
+                        Stats.Sector++;
                         CurrentRound = RoundState.Cleared;
                         RoundTimer = 4.5f;
                         // Tested after the increment, so a Scale that becomes 4, 7, 10 … gives
                         // (Scale − 1) % 3 == 0 and a boss round, but only in an active level. Boss
                         // rounds also hold the banner for 6 s instead of 4.5 s.
-                        IsStageCleared = Level.IsActive && (Stats.Scale - 1) % 3 == 0;
+                        IsStageCleared = Level.IsActive && (Stats.Sector - 1) % 3 == 0;
                         if (IsStageCleared)
                         {
                             RoundTimer = 6f;
@@ -493,7 +493,7 @@ namespace ShootAndDestroy
                         }
                         else
                         {
-                            Hud?.ShowBanner(AppHost.StringTable.bS() + (Stats.Scale - 1).ToString() + AppHost.StringTable.bv(),
+                            Hud?.ShowBanner(AppHost.StringTable.bS() + (Stats.Sector - 1).ToString() + AppHost.StringTable.bv(),
                                    OnRoundCleared != null ? AppHost.StringTable.bw() : AppHost.StringTable.bW());
                         }
                     }
@@ -659,7 +659,7 @@ namespace ShootAndDestroy
                 // Randomly ±1 on each death.
                 ShakeDuration = MathHelper.Chance(0.5f) ? 1 : -1;
                 // Incremented once per death.
-                Stats.PaddingX++;
+                Stats.Deaths++;
                 ResetRagdoll(source);
                 AimAmount = 0f;
                 AudioSystem.Instance?.PlayClip(AppHost.StringTable.n(), Bus.Hit, 0.9f);

@@ -201,7 +201,7 @@ public sealed partial class HUD : Control
         }
 
         if (GameSession != null && GameSession.HasCustomOrigin && !GameSession.IsSpectating)
-            Txt(bold, w / 2, 34, Translator.Translate(GameSession.Kills <= 0 ? $"SECTOR {GameSession.Stats.Scale}" : $"SECTOR {GameSession.Stats.Scale}   Hostiles {GameSession.EnemiesLeft}   Bounty ~{GameSession.Kills}"), 15, white, HorizontalAlignment.Center);
+            Txt(bold, w / 2, 34, Translator.Translate(GameSession.Kills <= 0 ? $"SECTOR {GameSession.Stats.Sector}" : $"SECTOR {GameSession.Stats.Sector}   Hostiles {GameSession.EnemiesLeft}   Bounty ~{GameSession.Kills}"), 15, white, HorizontalAlignment.Center);
 
         // This is drawn before the early return, so the FPS counter shows even with no session or
         // a hidden HUD.
@@ -299,12 +299,12 @@ public sealed partial class HUD : Control
         base.DrawRect(new Rect2(32, h - 82, 240 * MathF.Max(0, GameSession.Health) / 100, 8), GameSession.Health < 35 ? new Color(1, 0.2f, 0.15f, 1) : new Color(0.95f, 0.95f, 0.95f, 1));
         Txt(bold, 32, h - 90, Translator.TranslateWithArguments("HULL {0:0}%", new object[] { GameSession.Health }), 12, white, HorizontalAlignment.Left);
         var stats = GameSession.Stats;
-        // These are ratios as percentages, with a zero guard; Right 3 over Left 12 gives 25.
-        float aMem = stats.Left > 0 ? (float)stats.Right / stats.Left * 100 : 0;
-        float yMem = stats.Bottom > 0 ? (float)stats.Top / stats.Bottom * 100 : 0;
+        // These are ratios as percentages, with a zero guard; Hits 3 over Shots 12 gives 25.
+        float aMem = stats.Shots > 0 ? (float)stats.Hits / stats.Shots * 100 : 0;
+        float yMem = stats.Kills > 0 ? (float)stats.Headshots / stats.Kills * 100 : 0;
         // The template is translated with its arguments filled in, then split on '\n' into lines
         // drawn 20 px apart.
-        string[] statLines = Translator.TranslateWithArguments("cartridges: {0} ({1:0} f.cap)\ndebris {2} f.cap / {3} b.cap (max 15)", new object[] { stats.Bottom, stats.PaddingX, aMem, yMem }).Split('\n');
+        string[] statLines = Translator.TranslateWithArguments("cartridges: {0} ({1:0} f.cap)\ndebris {2} f.cap / {3} b.cap (max 15)", new object[] { stats.Kills, stats.Deaths, aMem, yMem }).Split('\n');
         for (int i = 0; i < statLines.Length; i++)
             Txt(bold, 28, 54 + i * 20, statLines[i], 14, white, HorizontalAlignment.Left);
 

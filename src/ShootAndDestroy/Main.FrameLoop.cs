@@ -506,14 +506,14 @@ public partial class Main : Node3D
         if (frame == 700)
         {
             GD.Print(StringTable.Yg(), currentGame.CameraRoot.GlobalPosition,
-                StringTable.YH(), currentGame.Stats.Left,
-                StringTable.Yh(), currentGame.Stats.Right,
-                StringTable.YI(), currentGame.Stats.Bottom,
+                StringTable.YH(), currentGame.Stats.Shots,
+                StringTable.Yh(), currentGame.Stats.Hits,
+                StringTable.YI(), currentGame.Stats.Kills,
                 StringTable.WT(), currentGame.Enemies.Count,
                 StringTable.Wu(), currentGame.EnemiesLeft,
                 StringTable.wb(), currentGame.Health,
-                StringTable.Yi(), currentGame.Stats.PaddingX,
-                StringTable.Wq(), currentGame.Stats.Scale,
+                StringTable.Yi(), currentGame.Stats.Deaths,
+                StringTable.Wq(), currentGame.Stats.Sector,
                 StringTable.YJ(), currentGame.Corpses.Count);
             // If the level is no longer active, the app quits with exit code 0. Otherwise the test
             // Humanoid reference is dropped, and the next stage is loaded, timed and summarized.
@@ -533,7 +533,7 @@ public partial class Main : Node3D
                 StringTable.WN(), currentGame.Level.Markers.Count,
                 StringTable.Ws(), currentGame.Level.Blockers.Count,
                 StringTable.WT(), currentGame.EnemiesLeft,
-                StringTable.Wq(), currentGame.Stats.Scale);
+                StringTable.Wq(), currentGame.Stats.Sector);
         }
     }
 

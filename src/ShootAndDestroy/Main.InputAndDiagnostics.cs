@@ -451,8 +451,8 @@ public partial class Main : Node3D
 				enemy.IsStunned = true;
 				enemy.GroundPosition = game.PlayerPosition + flatForward * 1.3f;
 			}
-			// killCount stores Stats.Bottom, so step 1240 prints its change since this step.
-			this.killCount = game.Stats.Bottom;
+			// killCount stores Stats.Kills, so step 1240 prints its change since this step.
+			this.killCount = game.Stats.Kills;
 			game.Input.Press(settings.GetKeyBinding(GameAction.Knife));
 		}
 		if (step == 1201)
@@ -489,7 +489,7 @@ public partial class Main : Node3D
 			Godot.GD.Print(new object[]
 			{
 				Strings.wn(),
-				game.Stats.Bottom - this.killCount,
+				game.Stats.Kills - this.killCount,
 				Strings.wO(),
 				game.IsInventoryOpen,
 				Strings.wN(),

@@ -233,11 +233,11 @@ public partial class Main : Node3D {
 			if (now - this.lastTickTime < 0.6)
 				return;
 			GD.Print(StringTable.ZO(), game.Health,
-				StringTable.Yh(), game.Stats.Right, StringTable.YH(), game.Stats.Left, StringTable.Zo(),
+				StringTable.Yh(), game.Stats.Hits, StringTable.YH(), game.Stats.Shots, StringTable.Zo(),
 				string.Join(StringTable.dZ(), killFeed.Select(CallbackCache.DescribeMessage)));
-			// Baselines are taken before the next message, so phase 4 prints a change in Stats.Bottom
+			// Baselines are taken before the next message, so phase 4 prints a change in Stats.Kills
 			// and phase 5 a change in Corpses.Count, not totals.
-			this.baselineScore = game.Stats.Bottom;
+			this.baselineScore = game.Stats.Kills;
 			this.baselineCount = game.Corpses.Count;
 			playerStateSync.Send(new RoomState { Kind = StringTable.ck(), killer = 0, HeadShot = true, });
 			this.phase = 4;
@@ -249,8 +249,8 @@ public partial class Main : Node3D {
 			// units.
 			if (target.Category.IsAlive && now - this.lastTickTime < 3)
 				return;
-			GD.Print(StringTable.ZP(), game.Stats.Bottom - this.baselineScore,
-				StringTable.Zp(), game.Stats.Top, StringTable.ZQ(), target.Category.IsAlive, StringTable.Yi(), target.Level);
+			GD.Print(StringTable.ZP(), game.Stats.Kills - this.baselineScore,
+				StringTable.Zp(), game.Stats.Headshots, StringTable.ZQ(), target.Category.IsAlive, StringTable.Yi(), target.Level);
 			SendPlayerState(game, true);
 			this.phase = 5;
 			this.lastTickTime = now;
@@ -283,7 +283,7 @@ public partial class Main : Node3D {
 			// Waits for the local game to report not alive, or for 3 units.
 			if (game.IsAlive && now - this.lastTickTime < 3)
 				return;
-			GD.Print(StringTable.ZS(), game.IsAlive, StringTable.Yi(), game.Stats.PaddingX, StringTable.wb(), game.Health);
+			GD.Print(StringTable.ZS(), game.IsAlive, StringTable.Yi(), game.Stats.Deaths, StringTable.wb(), game.Health);
 			game.TimeSinceDeath = 4.19f;
 			this.phase = 7;
 			this.lastTickTime = now;
@@ -433,7 +433,7 @@ public partial class Main : Node3D {
 				if (now - this.lastTickTime < 10)
 					return;
 			GD.Print(StringTable.zG(), CurrentMatch.Phase, StringTable.xP(), currentGame.Level.Stage, StringTable.zg(), currentGame.Match == CurrentMatch, StringTable.zE(), currentGame.NetFrozen,
-				StringTable.YI(), currentGame.Stats.Bottom, StringTable.zH(), currentGame.Players.Count, StringTable.Ww(), this.appState);
+				StringTable.YI(), currentGame.Stats.Kills, StringTable.zH(), currentGame.Players.Count, StringTable.Ww(), this.appState);
 			QuitToTitle();
 			arenaPeer.Stop2();
 			// probePeer joins with the zI text and 2, and phase 21 waits for Level.Stage to become 2

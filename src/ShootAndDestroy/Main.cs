@@ -317,7 +317,7 @@ public partial class Main : Node3D {
                 telemetry.Send(Translator.Translate(AppHost.StringTable.FQ()), Translator.Translate(AppHost.StringTable.Fr()));
                 return;
             case AppState.Shop:
-                telemetry.Send(stageName, Translator.Translate($"{AppHost.StringTable.WB()}{game.Stats.Scale}{AppHost.StringTable.Wb()}"));
+                telemetry.Send(stageName, Translator.Translate($"{AppHost.StringTable.WB()}{game.Stats.Sector}{AppHost.StringTable.Wb()}"));
                 return;
             case AppState.Guide:
                 telemetry.Send(Translator.Translate(AppHost.StringTable.Fu()), Translator.Translate(AppHost.StringTable.aV()));
@@ -330,15 +330,15 @@ public partial class Main : Node3D {
                 Session? match = game.Match;
                 if (match != null) {
                     telemetry.Send(Translator.Translate($"{AppHost.StringTable.WC()}{match.PlayerNames.Count}{AppHost.StringTable.Wc()}"),
-                        Translator.Translate($"{AppHost.StringTable.WD()}{game.Stats.Bottom}{AppHost.StringTable.Wd()}{game.Stats.PaddingX}"));
+                        Translator.Translate($"{AppHost.StringTable.WD()}{game.Stats.Kills}{AppHost.StringTable.Wd()}{game.Stats.Deaths}"));
                     return;
                 }
                 if (game.IsTutorial) {
-                    telemetry.Send(Translator.Translate(AppHost.StringTable.aV()), Translator.Translate($"{AppHost.StringTable.WE()}{game.Stats.Bottom}"));
+                    telemetry.Send(Translator.Translate(AppHost.StringTable.aV()), Translator.Translate($"{AppHost.StringTable.WE()}{game.Stats.Kills}"));
                     return;
                 }
-                telemetry.Send(Translator.Translate($"{stageName}{AppHost.StringTable.We()}{game.Stats.Scale}"),
-                    Translator.Translate($"{AppHost.StringTable.WF()}{game.EnemiesLeft}{AppHost.StringTable.Wf()}{game.Stats.Bottom}"));
+                telemetry.Send(Translator.Translate($"{stageName}{AppHost.StringTable.We()}{game.Stats.Sector}"),
+                    Translator.Translate($"{AppHost.StringTable.WF()}{game.EnemiesLeft}{AppHost.StringTable.Wf()}{game.Stats.Kills}"));
                 return;
         }
     }

@@ -48,7 +48,7 @@ public partial class ShopView : ColorRect
         card.AddChild(box);
 
         box.AddChild(UiFactory.CreateCenterWrapper(UiFactory.CreateLabel(Translator.Translate("shop.title"), 30, true, null)));
-        box.AddChild(UiFactory.CreateCenterWrapper(UiFactory.CreateLabel(Translator.Translate($"shop.cost({game.Stats.Scale})"), 13, false, UiFactory.FaintColor)));
+        box.AddChild(UiFactory.CreateCenterWrapper(UiFactory.CreateLabel(Translator.Translate($"shop.cost({game.Stats.Sector})"), 13, false, UiFactory.FaintColor)));
         box.AddChild(UiFactory.CreateCenterWrapper(_coinsLabel));
         box.AddChild(UiFactory.CreateCenterWrapper(_statusLabel));
 
@@ -97,7 +97,7 @@ public partial class ShopView : ColorRect
         box.AddChild(rowsHost);
 
         box.AddChild(UiFactory.CreateSpacer(16));
-        box.AddChild(UiFactory.CreateCenterWrapper(UiFactory.CreateButton(Translator.Translate($"shop.close({game.Stats.Scale})"), onOpenAnimal, 18, true, 360, 0, false)));
+        box.AddChild(UiFactory.CreateCenterWrapper(UiFactory.CreateButton(Translator.Translate($"shop.close({game.Stats.Sector})"), onOpenAnimal, 18, true, 360, 0, false)));
 
         // Checked once at construction. With a callback and four hazards there is no gift button,
         // and it does not appear later if more hazards are added while the shop is open.

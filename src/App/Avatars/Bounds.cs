@@ -1,16 +1,17 @@
 /*
- * Holds integer edges, padding and a scale; all start at zero, Scale at one.
+ * Holds a player's match statistics: shots fired, hits, headshot kills, kills, deaths, score and
+ * the current sector; all start at zero, Sector at one.
  */
 namespace App.Avatars;
 
 
 public sealed class Bounds
 {
-    public int Left = 0,
-               Right = 0,
-               Top = 0,
-               Bottom = 0,
-               PaddingX = 0,
-               PaddingY = 0,
-               Scale = 1;
+    public int Shots = 0,
+               Hits = 0,
+               Headshots = 0,
+               Kills = 0,
+               Deaths = 0,
+               Score = 0,
+               Sector = 1;
 }
