@@ -13,27 +13,27 @@ public class WorldTests
     public void DeathTrackStartsAtPoseLandsLinearAndMirrorsBySide()
     {
         var start = ViewPose.Default;
-        List<G> right = Humanoid.BuildDeathTrack(DeathKind.FallBack, start, 1f, false);
-        List<G> left = Humanoid.BuildDeathTrack(DeathKind.FallBack, start, -1f, true);
+        List<DeathKey> right = Humanoid.BuildDeathTrack(DeathKind.FallBack, start, 1f, false);
+        List<DeathKey> left = Humanoid.BuildDeathTrack(DeathKind.FallBack, start, -1f, true);
 
-        Assert.Equal(0f, right[0].A);
-        Assert.Equal(start.HeadPosition, right[0].atk.HeadPosition);
+        Assert.Equal(0f, right[0].Time);
+        Assert.Equal(start.HeadPosition, right[0].Pose.HeadPosition);
         // Landing key (third from the end) is Linear at 0.8 s; the track settles with InOut at 1.12 s.
-        Assert.Equal(0.8f, right[right.Count - 3].A);
-        Assert.Equal(EaseKind.Linear, right[right.Count - 3].atl);
-        Assert.Equal(EaseKind.InOut, right[^1].atl);
-        Assert.Equal(1.12f, right[^1].A);
+        Assert.Equal(0.8f, right[right.Count - 3].Time);
+        Assert.Equal(EaseKind.Linear, right[right.Count - 3].Ease);
+        Assert.Equal(EaseKind.InOut, right[^1].Ease);
+        Assert.Equal(1.12f, right[^1].Time);
         // Keys only change what they list, so the settle key keeps the earlier keys' other values.
-        Assert.Equal(right[^2].atk.LeftHandOffset, right[^1].atk.LeftHandOffset);
+        Assert.Equal(right[^2].Pose.LeftHandOffset, right[^1].Pose.LeftHandOffset);
         // side mirrors the fall; heavy stretches the first backward reach by 1.5.
-        Assert.Equal(0.7f, right[^1].atk.RightHandPosition.Y, 5);
-        Assert.Equal(-0.7f, left[^1].atk.RightHandPosition.Y, 5);
-        Assert.Equal(-0.45f, right[1].atk.LeftHandPosition.X, 5);
-        Assert.Equal(-0.675f, left[1].atk.LeftHandPosition.X, 5);
+        Assert.Equal(0.7f, right[^1].Pose.RightHandPosition.Y, 5);
+        Assert.Equal(-0.7f, left[^1].Pose.RightHandPosition.Y, 5);
+        Assert.Equal(-0.45f, right[1].Pose.LeftHandPosition.X, 5);
+        Assert.Equal(-0.675f, left[1].Pose.LeftHandPosition.X, 5);
 
-        List<G> crumple = Humanoid.BuildDeathTrack(DeathKind.Crumple, start, 1f, false);
-        Assert.Equal(0.76f, crumple[crumple.Count - 3].A);
-        Assert.Equal(1.38f, crumple[^1].atk.BodyPosition.Z, 5);
+        List<DeathKey> crumple = Humanoid.BuildDeathTrack(DeathKind.Crumple, start, 1f, false);
+        Assert.Equal(0.76f, crumple[crumple.Count - 3].Time);
+        Assert.Equal(1.38f, crumple[^1].Pose.BodyPosition.Z, 5);
     }
 
     [Fact]

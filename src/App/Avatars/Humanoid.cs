@@ -75,7 +75,7 @@ public sealed class Humanoid
     public readonly Dictionary<string, float> Stats = new();
     public readonly HashSet<string> Tags = new(), Flags = new();
     public bool IsAlive = true;
-    public List<G> DeathTrack = new();
+    public List<DeathKey> DeathTrack = new();
     public ViewPose CurrentPose = ViewPose.Default;
     public float StrafeSign = 1f;
     /// <summary>
@@ -1034,14 +1034,14 @@ public sealed class Humanoid
     }
 
     // Authored key poses over time; side mirrors the fall, heavy stretches the backward travel.
-    public static List<G> BuildDeathTrack(DeathKind kind, ViewPose start, float side, bool heavy)
+    public static List<DeathKey> BuildDeathTrack(DeathKind kind, ViewPose start, float side, bool heavy)
     {
         // AddKey passes the previous key's pose to its lambda, so each lambda lists only what
         // changes. The ease stored on a key shapes the segment that ends at it. A heavy hit scales
         // reach to 1.5.
-        var keys = new List<G> { new G { A = 0f, atk = start, atl = EaseKind.Linear } };
+        var keys = new List<DeathKey> { new DeathKey { Time = 0f, Pose = start, Ease = EaseKind.Linear } };
         float reach = heavy ? 1.5f : 1f;
-        void AddKey(float time, EaseKind ease, Func<ViewPose, ViewPose> shape) => keys.Add(new G { A = time, atk = shape(keys[keys.Count - 1].atk), atl = ease });
+        void AddKey(float time, EaseKind ease, Func<ViewPose, ViewPose> shape) => keys.Add(new DeathKey { Time = time, Pose = shape(keys[keys.Count - 1].Pose), Ease = ease });
         switch (kind)
         {
             case DeathKind.KneeCollapse:
@@ -1091,31 +1091,31 @@ public sealed class Humanoid
     public ViewPose SamplePose(float time)
     {
         if (DeathTrack.Count == 0) return CurrentPose;
-        G last = DeathTrack[DeathTrack.Count - 1];
-        if (time >= last.A) return last.atk;
+        DeathKey last = DeathTrack[DeathTrack.Count - 1];
+        if (time >= last.Time) return last.Pose;
         for (int index = 1; index < DeathTrack.Count; index++)
         {
-            if (time >= DeathTrack[index].A) continue;
-            G from = DeathTrack[index - 1];
-            G to = DeathTrack[index];
-            float t = (time - from.A) / MathF.Max(0.0001f, to.A - from.A);
-            t = to.atl switch
+            if (time >= DeathTrack[index].Time) continue;
+            DeathKey from = DeathTrack[index - 1];
+            DeathKey to = DeathTrack[index];
+            float t = (time - from.Time) / MathF.Max(0.0001f, to.Time - from.Time);
+            t = to.Ease switch
             {
                 EaseKind.InQ => MathHelper.Square(t),
                 EaseKind.OutQ => MathHelper.EaseOutQuad(t),
                 EaseKind.InOut => MathHelper.EaseInOutQuad(t),
                 _ => t,
             };
-            return ViewPose.Blend(from.atk, to.atk, t);
+            return ViewPose.Blend(from.Pose, to.Pose, t);
         }
-        return last.atk;
+        return last.Pose;
     }
 
     /// <summary>
     /// The landing key's time: 1.22 s for KneeCollapse, 0.8 for FallBack and Faceplant, 0.76 for
     /// Crumple, or 1 for a track that is too short.
     /// </summary>
-    public float LandTime => DeathTrack.Count < 3 ? 1f : DeathTrack[DeathTrack.Count - 3].A;
+    public float LandTime => DeathTrack.Count < 3 ? 1f : DeathTrack[DeathTrack.Count - 3].Time;
 
     /// <summary>
     /// Until a Ragdoll exists, the track is sampled and Root is raised by HipHeight. A Ragdoll is
@@ -1146,7 +1146,7 @@ public sealed class Humanoid
             Vector3 rootPosition = Root.Position;
             rootPosition.Y = GroundPosition.Y + HipHeight;
             Root.Position = rootPosition;
-            float trackEnd = DeathTrack.Count <= 0 ? 1f : DeathTrack[DeathTrack.Count - 1].A;
+            float trackEnd = DeathTrack.Count <= 0 ? 1f : DeathTrack[DeathTrack.Count - 1].Time;
             if (ElapsedTime > trackEnd + 0.12f)
             {
                 var ragdoll = new Ragdoll(this);
